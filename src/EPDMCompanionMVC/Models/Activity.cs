@@ -1,0 +1,5 @@
+using System.Web;
+
+namespace EPDMCompanionMVC.Models
+{
+}

@@ -1,0 +1,6 @@
+using EPDMCompanionMVC.Utilities;
+using System.Web;
+
+namespace EPDMCompanionMVC.Models.WebApi
+{
+}

@@ -1,0 +1,7 @@
+using EPDMCompanionMVC.Models;
+using System.Web;
+using System.Web.Mvc;
+
+namespace EPDMCompanionMVC.Models.WebApi
+{
+}

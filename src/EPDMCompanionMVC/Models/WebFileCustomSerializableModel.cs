@@ -1,0 +1,6 @@
+using EPDMCompanionMVC.Services;
+using System.Web;
+
+namespace EPDMCompanionMVC.Models
+{
+}

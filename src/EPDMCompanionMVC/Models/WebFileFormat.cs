@@ -1,0 +1,5 @@
+using EPDMCompanionMVC.Services;
+
+namespace EPDMCompanionMVC.Models
+{
+}
