@@ -11,6 +11,7 @@ using EPDMCompanionMVC.Extensions;
 using EPDMCompanionMVC.Utilities;
 using EPDMCompanionMVC.Helpers;
 using EPDMCompanionMVC.Services;
+using FileExtendedInfo = EPDMCompanionMVC.Models.FileExtendedInfo;
 using EPDM.Interop.epdm;
 
 namespace EPDMCompanionMVC.Controllers

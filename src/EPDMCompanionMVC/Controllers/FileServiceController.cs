@@ -13,6 +13,8 @@ using EPDMCompanionMVC.Extensions;
 using EPDMCompanionMVC.Helpers;
 using EPDMCompanionMVC.Services;
 using EPDMCompanionMVC.Services.BOM;
+using FileListFilter = EPDMCompanionMVC.Models.FileListFilter;
+using ReferenceType = EPDMCompanionMVC.Utilities.ReferenceType;
 
 namespace EPDMCompanionMVC.Controllers
 {
@@ -156,7 +158,7 @@ namespace EPDMCompanionMVC.Controllers
 		{
 			try 
 			{
-				BomResults results = BomService.GetBomResults(pdm.Vault, filter);
+				BomListResponse results = BomService.GetBomResults(pdm.Vault, filter);
 
 				return CustomJsonResult.Json(results);
 			} 
@@ -177,7 +179,7 @@ namespace EPDMCompanionMVC.Controllers
 		{
 			try 
 			{
-				BomOptions options = BomService.GetOptions(pdm.Vault, path);
+				BomOptionsModel options = BomService.GetOptions(pdm.Vault, path);
 				
 				return CustomJsonResult.Json(options, JsonRequestBehavior.AllowGet);
 			} 

@@ -11,6 +11,8 @@ using EPDMCompanionMVC.Extensions;
 using EPDMCompanionMVC.Localization;
 using EPDMCompanionMVC.Helpers;
 using EPDMCompanionMVC.Services;
+using FileListFilter = EPDMCompanionMVC.Models.FileListFilter;
+using FileListResponse = EPDMCompanionMVC.Models.FileListResponse;
 
 namespace EPDMCompanionMVC.Controllers
 {

@@ -132,7 +132,7 @@ namespace EPDMCompanionMVC.Controllers
             ViewBag.IsAndroid = IsAndroid;
             ViewBag.DenyDownload = Settings.DenyDownload(pdm.Vault);
 
-            FileListData res = pdm.FileLister.GetFileObjectForFile(ViewBag.Path, true);
+            FileListData res = new FileListData(); PDMFileLister.GetFileObjectForFile(pdm, res, (string)ViewBag.Path, true);
             return View(res);
         }
 
@@ -151,7 +151,7 @@ namespace EPDMCompanionMVC.Controllers
             ViewBag.IsAndroid = IsAndroid;
             ViewBag.Path = CleanPath(resolvePathAndFile(path, file));
 
-            FileListData viewRes = pdm.FileLister.GetFileObjectForFile(ViewBag.Path, false);
+            FileListData viewRes = new FileListData(); PDMFileLister.GetFileObjectForFile(pdm, viewRes, (string)ViewBag.Path, false);
             FileListModel viewModel = viewRes.Model;
 
             IEdmVault13 vault = new EdmVault5Class() as IEdmVault13; // COMs don't do generics
@@ -160,7 +160,7 @@ namespace EPDMCompanionMVC.Controllers
 
             //generate page-specific javascript
             Dictionary<int, bool> possibleTransitionsFromStates = new Dictionary<int, bool>(); //used to show/hide items in ddl
-            PDM.GetModelTransitionInfo(viewModel, vault, possibleTransitionsFromStates);
+            PDMUtility.GetModelTransitionInfo(viewModel, vault, possibleTransitionsFromStates);
 
             List<SelectListItem> items = new List<SelectListItem>();
             if (viewModel.AvailableTransitions.Count() > 0)
@@ -216,7 +216,7 @@ namespace EPDMCompanionMVC.Controllers
             if (vault != null)
                 vault.LoginEx(User.Username, User.Password, User.Vault, 0);
          
-            pdm.ChangeState(ref changeStateArr, vault);
+            ServiceController.ChangeState(pdm, ref changeStateArr, vault);
 
             string itemName = null;
             string itemPath = null;
@@ -275,7 +275,7 @@ namespace EPDMCompanionMVC.Controllers
             
             string tempFolder = GetFileTempPath();
             DownloadParam[] arr = new DownloadParam[1] { new DownloadParam(path) };
-            pdm.Download(ref arr, Server.MapPath("~" + tempFolder), tempFolder);
+            ServiceController.Download(pdm, ref arr, Server.MapPath("~" + tempFolder), tempFolder, null, HttpContext.Session.SessionID);
 
             string filePath = Server.MapPath("~" + CleanPath(arr[0].DownloadLocation));
             

@@ -4,7 +4,7 @@ using System.IO;
 using System.Web.Mvc;
 using EPDMCompanionMVC.Models;
 using EPDMCompanionMVC.Services.File;
-using EPDMCompanionMVC.Services.File.FileCache;
+using static EPDMCompanionMVC.Services.File.FileCache;
 using EPDMCompanionMVC.Utilities;
 
 namespace EPDMCompanionMVC.Controllers

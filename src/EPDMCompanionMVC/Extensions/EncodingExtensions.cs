@@ -68,7 +68,7 @@ namespace EPDMCompanionMVC.Extensions
             return url.Replace("\'", "%27").Replace("+", "%2B");
 
         }
-        public static string DecodeValue(string value)
+        public static string DecodeValue(this string value)
         {
             return HttpUtility.UrlDecode(FixUrlEncoding(value));
         }
@@ -77,7 +77,7 @@ namespace EPDMCompanionMVC.Extensions
             return DecodeValue(value);
         }
 
-        public static string DecodePath(string path)
+        public static string DecodePath(this string path)
         {
             if (string.IsNullOrEmpty(path)) { return string.Empty; }
             return DecodeValue(path).Replace('/', '\\');

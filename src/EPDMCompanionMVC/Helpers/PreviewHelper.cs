@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using EPDMCompanionMVC.Utilities.Settings ;
+using static EPDMCompanionMVC.Utilities.Settings ;
 using System.Web;
 using System.Web.Mvc;
 using EPDMCompanionMVC.Models;

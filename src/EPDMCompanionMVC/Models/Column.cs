@@ -43,5 +43,21 @@ namespace EPDMCompanionMVC.Models
             }
             return col.mbsCaption;
         }
+
+        /// <summary>
+        /// True when the column's type is one of StandardColumns.
+        /// </summary>
+        public static bool IsStandardColumn(EdmListCol col)
+        {
+            throw new System.NotImplementedException();
+        }
+
+        /// <summary>
+        /// True when the column's type is one of CustomStandardColumns.
+        /// </summary>
+        public static bool IsCustomStandardColumn(EdmListCol col)
+        {
+            throw new System.NotImplementedException();
+        }
     }
 }

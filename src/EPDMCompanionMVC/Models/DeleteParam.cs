@@ -1,3 +1,4 @@
+using EPDMCompanionMVC.Utilities;
 namespace EPDMCompanionMVC.Models
 {
     /// <summary>

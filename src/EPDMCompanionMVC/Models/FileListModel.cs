@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using EPDMCompanionMVC.Services.File.FileCache;
+using static EPDMCompanionMVC.Services.File.FileCache;
 using EPDM.Interop.epdm;
 using EPDM.Interop.EdmInternal;
 using System.IO;

@@ -13,7 +13,8 @@ namespace EPDMCompanionMVC.Models
     InternalComponent,
     CutListItem,
     ToolboxPart,
-    SubParent
+    SubParent,
+    NotInternal = File
   }
 
 }

@@ -36,7 +36,8 @@ namespace EPDMCompanionMVC.Models
   {
     ListItem, 
     UploadTreeItem,
-    DownloadTreeItem
+    DownloadTreeItem,
+    UpdateTreeItem = UploadTreeItem
   }
 
 }

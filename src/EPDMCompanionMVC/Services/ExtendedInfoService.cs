@@ -19,7 +19,7 @@ namespace EPDMCompanionMVC.Services
         /// </summary>
         private static MemoryCache Cache = new MemoryCache("ExtendedInfo",null);
 
-        public static void AddCachedPage(FileListModelPage page)
+        public static void AddCachedPage(Models.FileListModelPage page)
         {
             CacheItemPolicy pol = new CacheItemPolicy();
             // The sliding expiration is 30 seconds, so a page stays cached only while something
@@ -32,15 +32,15 @@ namespace EPDMCompanionMVC.Services
             Cache.Add(cItem, pol);
         }
 
-        public static FileListModelPage GetCachedPage(string key)
+        public static Models.FileListModelPage GetCachedPage(string key)
         {
-            FileListModelPage page = null;
+            Models.FileListModelPage page = null;
             try
             {
                 CacheItem cItem = Cache.GetCacheItem(key);
                 if (cItem != null)
                 {
-                    page = cItem.Value as FileListModelPage;
+                    page = cItem.Value as Models.FileListModelPage;
                     // Status 1 marks a finished page. It is handed out once and then dropped, so a
                     // later request with the same key gets null. Pages still filling stay cached
                     // for polling.
@@ -62,10 +62,10 @@ namespace EPDMCompanionMVC.Services
         }
 
 
-        public static CustomColumnSet GetFolderCustomColumns(PDM pdm, Dictionary<string, FileExtendedInfo> info, IEdmBatchListing4 batchListing)
+        public static CustomColumnSet GetFolderCustomColumns(PDM pdm, Dictionary<string, Models.FileExtendedInfo> info, IEdmBatchListing4 batchListing)
         {
             EdmListFolder[] folders = null;
-            FileExtendedInfo qinfo;
+            Models.FileExtendedInfo qinfo;
             int Id;
             string key;
 
@@ -79,12 +79,12 @@ namespace EPDMCompanionMVC.Services
                     Id = folder.mlFolderID;
                     // Folder and file ids can overlap, so the key carries a folder flag to keep a
                     // folder and a file with the same number apart in one dictionary.
-                    key = FileExtendedInfo.GenerateKey(folder.mlFolderID, true);
+                    key = Models.FileExtendedInfo.GenerateKey(folder.mlFolderID, true);
                     if (info.ContainsKey(key))
                         qinfo = info[key];
                     else
                     {
-                        qinfo = new FileExtendedInfo()
+                        qinfo = new Models.FileExtendedInfo()
                         {
                             Id = Id
                         };
@@ -107,11 +107,11 @@ namespace EPDMCompanionMVC.Services
         }
 
 
-        public static void GetCustomColumnData(PDM pdm, FileListResponse response, Dictionary<string, FileExtendedInfo> info, IEdmBatchListing4 batchListing,IEdmBatchListing4 batchListingForFolder = null)
+        public static void GetCustomColumnData(PDM pdm, Models.FileListResponse response, Dictionary<string, Models.FileExtendedInfo> info, IEdmBatchListing4 batchListing,IEdmBatchListing4 batchListingForFolder = null)
         {
             EdmListFile2[] files = null;
             EdmListFolder[] folders = null;
-            FileExtendedInfo qinfo;
+            Models.FileExtendedInfo qinfo;
             int Id;
             string key;
             // The column set is read once per response. Later batches only create the list with
@@ -167,12 +167,12 @@ namespace EPDMCompanionMVC.Services
                 foreach (EdmListFile2 file in files)
                 {
                     Id = file.mlFileID;
-                    key = FileExtendedInfo.GenerateKey(file.mlFileID, false);
+                    key = Models.FileExtendedInfo.GenerateKey(file.mlFileID, false);
                     if (info.ContainsKey(key))
                         qinfo = info[key];
                     else
                     {
-                        qinfo = new FileExtendedInfo()
+                        qinfo = new Models.FileExtendedInfo()
                         {
                             Id = Id
                         };
@@ -194,12 +194,12 @@ namespace EPDMCompanionMVC.Services
                     foreach (EdmListFolder folder in folders)
                     {
                         Id = folder.mlFolderID;
-                        key = FileExtendedInfo.GenerateKey(folder.mlFolderID, true);
+                        key = Models.FileExtendedInfo.GenerateKey(folder.mlFolderID, true);
                         if (info.ContainsKey(key))
                             qinfo = info[key];
                         else
                         {
-                            qinfo = new FileExtendedInfo()
+                            qinfo = new Models.FileExtendedInfo()
                             {
                                 Id = Id
                             };
@@ -217,11 +217,11 @@ namespace EPDMCompanionMVC.Services
             catch (Exception) { }
         }
 
-        public static void AggregateHistory(Dictionary<string, FileExtendedInfo> info, IEdmHistory history)
+        public static void AggregateHistory(Dictionary<string, Models.FileExtendedInfo> info, IEdmHistory history)
         {
             int Id;
             string key;
-            FileExtendedInfo qinfo = null;
+            Models.FileExtendedInfo qinfo = null;
 
             EdmHistoryItem[] items = null;
             // Only state-change history is read, so LastHistory ends up as the date of the latest
@@ -233,7 +233,7 @@ namespace EPDMCompanionMVC.Services
                 // Entries with id 0 belong to no file and are skipped.
                 if (Id == 0)
                     continue;
-                key = FileExtendedInfo.GenerateKey(Id, false);
+                key = Models.FileExtendedInfo.GenerateKey(Id, false);
                 // History comes grouped by file, so the last looked-up entry is reused until the
                 // id changes, which saves a dictionary lookup per row.
                 if (qinfo == null || qinfo.Id != Id)
@@ -245,7 +245,7 @@ namespace EPDMCompanionMVC.Services
                         // A new entry starts with this item's date as LastHistory, so the check
                         // below is false for it and DaysInState stays unset until a later item is
                         // newer.
-                        qinfo = new FileExtendedInfo()
+                        qinfo = new Models.FileExtendedInfo()
                         {
                             Id = Id,
                             LastHistory = item.moDate
@@ -269,12 +269,12 @@ namespace EPDMCompanionMVC.Services
 
         public delegate void FillDelegate();
 
-        public delegate void ResultDelegate(PDM pdm, IEdmSearchResult5 res, FileExtendedInfo info);
+        public delegate void ResultDelegate(PDM pdm, IEdmSearchResult5 res, Models.FileExtendedInfo info);
 
-        public static List<FileExtendedInfo> ExtendedInfoRequest(PDM pdm, IEnumerable<IEdmSearchResult5> results, FileListResponse response,int batch_size)
+        public static List<Models.FileExtendedInfo> ExtendedInfoRequest(PDM pdm, IEnumerable<IEdmSearchResult5> results, Models.FileListResponse response,int batch_size)
         {
-            Dictionary<string, FileExtendedInfo> data = new Dictionary<string, FileExtendedInfo>();
-            List<FileExtendedInfo> infos = new List<FileExtendedInfo>();
+            Dictionary<string, Models.FileExtendedInfo> data = new Dictionary<string, Models.FileExtendedInfo>();
+            List<Models.FileExtendedInfo> infos = new List<Models.FileExtendedInfo>();
             // Count, Take and Skip run the query again on each pass, and each Skip is stacked on
             // the last, so a lazy source is walked again every time. Each batch gets new history
             // and listing utilities, so nothing carries over between batches.
@@ -286,11 +286,11 @@ namespace EPDMCompanionMVC.Services
                 var listingFolders = pdm.Vault.CreateUtility(EdmUtility.EdmUtil_BatchListing) as IEdmBatchListing4;
                 foreach (IEdmSearchResult5 itm in workingItems)
                 {
-                    FileExtendedInfo info = new FileExtendedInfo();
+                    Models.FileExtendedInfo info = new Models.FileExtendedInfo();
                     info.Item = itm;
                     infos.Add(info);
                     // Dictionary.Add throws if the same item shows up twice in the input.
-                    data.Add(FileExtendedInfo.GenerateKey(itm), info);
+                    data.Add(Models.FileExtendedInfo.GenerateKey(itm), info);
                     // Files go to the history and file listing; folders go to a separate folder
                     // listing, because the vault lists them apart.
                     if (itm.ObjectType != EdmObjectType.EdmObject_Folder)
@@ -310,10 +310,10 @@ namespace EPDMCompanionMVC.Services
             return infos;
         }
 
-        public static List<FileExtendedInfo> ExtendedInfoRequest(PDM pdm, IEnumerable<IEdmObject5> results, FileListResponse response, int batch_size)
+        public static List<Models.FileExtendedInfo> ExtendedInfoRequest(PDM pdm, IEnumerable<IEdmObject5> results, Models.FileListResponse response, int batch_size)
         {
-            Dictionary<string, FileExtendedInfo> data = new Dictionary<string, FileExtendedInfo>();
-            List<FileExtendedInfo> infos = new List<FileExtendedInfo>();
+            Dictionary<string, Models.FileExtendedInfo> data = new Dictionary<string, Models.FileExtendedInfo>();
+            List<Models.FileExtendedInfo> infos = new List<Models.FileExtendedInfo>();
             while (results.Count() > 0)
             {
                 IEnumerable<IEdmObject5> workingItems = results.Take(batch_size);
@@ -322,10 +322,10 @@ namespace EPDMCompanionMVC.Services
                 var listingFolders = pdm.Vault.CreateUtility(EdmUtility.EdmUtil_BatchListing) as IEdmBatchListing4;
                 foreach (IEdmObject5 itm in workingItems)
                 {
-                    FileExtendedInfo info = new FileExtendedInfo();
+                    Models.FileExtendedInfo info = new Models.FileExtendedInfo();
                     info.ItemObj5 = itm;
                     infos.Add(info);
-                    data.Add(FileExtendedInfo.GenerateKey(itm), info);
+                    data.Add(Models.FileExtendedInfo.GenerateKey(itm), info);
                     if (itm.ObjectType != EdmObjectType.EdmObject_Folder)
                     {
                         IEdmFile5 file = itm as IEdmFile5;
@@ -350,11 +350,11 @@ namespace EPDMCompanionMVC.Services
             return infos;
         }
 
-        public static FileListModelPage FillExtendedPage(PDM pdm, FileListModelPage page, FileListResponse response, int batch_size, FileListFilter filter)
+        public static Models.FileListModelPage FillExtendedPage(PDM pdm, Models.FileListModelPage page, Models.FileListResponse response, int batch_size, Models.FileListFilter filter)
         {
             FileListModel model = null;
             List<FileListModel> models = new List<FileListModel>();
-            foreach (FileExtendedInfo data in page.Info)
+            foreach (Models.FileExtendedInfo data in page.Info)
             {
 
                 // Search results and folder browsing wrap different item types, so the constructor
@@ -461,14 +461,14 @@ namespace EPDMCompanionMVC.Services
         }
         #endregion
 
-        public static FileListModelPage FillPage(PDM pdm, FileListModelPage page, FileListResponse response, FileListFilter filter, int batch_size)
+        public static Models.FileListModelPage FillPage(PDM pdm, Models.FileListModelPage page, Models.FileListResponse response, Models.FileListFilter filter, int batch_size)
         {
             // A non-empty search goes the search-result path, which also gathers state history;
             // browsing does not.
             if (!string.IsNullOrEmpty(filter.Search))
                 return FillPageSearch(pdm, page, response,filter, batch_size);
-            TimingEntry modelTiming = new TimingEntry("Model Instantiation");
-            TimingEntry columnTiming = new TimingEntry("Custom Columns");
+            Models.TimingEntry modelTiming = new Models.TimingEntry("Model Instantiation");
+            Models.TimingEntry columnTiming = new Models.TimingEntry("Custom Columns");
             page.Timing.Add(modelTiming);
             page.Timing.Add(columnTiming);
             List<FileListModel> models = new List<FileListModel>();
@@ -580,7 +580,7 @@ namespace EPDMCompanionMVC.Services
                             if (modelReferenceId.ContainsKey(_index))
                                 modelReferenceId.TryGetValue(_index, out model);
                             object[] data = file.moColumnData as object[];
-                            LoadCustomColumnValues(pdm, new FileExtendedInfo() { Model = model }, ref data, response.CustomColumnSet);
+                            LoadCustomColumnValues(pdm, new Models.FileExtendedInfo() { Model = model }, ref data, response.CustomColumnSet);
                         }
                     }
                     else
@@ -603,7 +603,7 @@ namespace EPDMCompanionMVC.Services
                             if (modelReferenceFolderId.ContainsKey(_index))
                                 modelReferenceFolderId.TryGetValue(_index, out model);
                             object[] data = folder.moColumnData as object[];
-                            LoadCustomColumnValues(pdm, new FileExtendedInfo() { Model = model }, ref data, response.CustomColumnSet);
+                            LoadCustomColumnValues(pdm, new Models.FileExtendedInfo() { Model = model }, ref data, response.CustomColumnSet);
                         }
                     }
                 }
@@ -628,14 +628,14 @@ namespace EPDMCompanionMVC.Services
             return page;
         }
 
-        public static FileListModelPage FillPageSearch(PDM pdm, FileListModelPage page, FileListResponse response, FileListFilter filter, int batch_size)
+        public static Models.FileListModelPage FillPageSearch(PDM pdm, Models.FileListModelPage page, Models.FileListResponse response, Models.FileListFilter filter, int batch_size)
         {
-            TimingEntry modelTiming = new TimingEntry("Model Instantiation");
-            TimingEntry columnTiming = new TimingEntry("Custom Columns");
+            Models.TimingEntry modelTiming = new Models.TimingEntry("Model Instantiation");
+            Models.TimingEntry columnTiming = new Models.TimingEntry("Custom Columns");
             page.Timing.Add(modelTiming);
             page.Timing.Add(columnTiming);
             List<ResultDelegate> delegates = new List<ResultDelegate>();
-            FileListRequest request = new FileListRequest();
+            Models.FileListRequest request = new Models.FileListRequest();
             List<FileListModel> models = new List<FileListModel>();
             List<IEdmBatchListing4> listings = new List<IEdmBatchListing4>();
             List<IEdmHistory> histories = new List<IEdmHistory>();
@@ -754,7 +754,7 @@ namespace EPDMCompanionMVC.Services
                             if (modelFileReferenceId.ContainsKey(_index))
                                 modelFileReferenceId.TryGetValue(_index, out model);
                             object[] data = file.moColumnData as object[];
-                            LoadCustomColumnValues(pdm, new FileExtendedInfo() { Model = model }, ref data, response.CustomColumnSet);
+                            LoadCustomColumnValues(pdm, new Models.FileExtendedInfo() { Model = model }, ref data, response.CustomColumnSet);
                         }
                     }
                     else
@@ -777,7 +777,7 @@ namespace EPDMCompanionMVC.Services
                             if (modelFolderReferenceId.ContainsKey(_index))
                                 modelFolderReferenceId.TryGetValue(_index, out model);
                             object[] data = folder.moColumnData as object[];
-                            LoadCustomColumnValues(pdm, new FileExtendedInfo() { Model = model }, ref data, response.CustomColumnSet);
+                            LoadCustomColumnValues(pdm, new Models.FileExtendedInfo() { Model = model }, ref data, response.CustomColumnSet);
                         }
                     }
                 }
@@ -863,7 +863,7 @@ namespace EPDMCompanionMVC.Services
             return new CustomColumnSet(columnSet);
         }
 
-        public static void LoadCustomColumnValues(PDM pdm, FileExtendedInfo info, 
+        public static void LoadCustomColumnValues(PDM pdm, Models.FileExtendedInfo info, 
             ref object[] columnData, CustomColumnSet customColumnSet)
         {
             FileListModel model = info.Model;

@@ -88,10 +88,10 @@ namespace EPDMCompanionMVC.Services
         /// already in collectedIds. Returns how many results were read, including skipped and
         /// duplicate ones, not how many were added.
         /// </summary>
-        private static int GetSearchResults(PDM pdm, IEdmSearch5 search, List<IEdmSearchResult5> results, HashSet<Tuple<int, EdmObjectType>> collectedIds, FileListFilter searchFilter)
+        private static int GetSearchResults(PDM pdm, IEdmSearch5 search, List<IEdmSearchResult5> results, HashSet<Tuple<int, EdmObjectType>> collectedIds, Models.FileListFilter searchFilter)
         {
             IEdmSearchResult5 result = search.GetFirstResult();
-            FileListFilter.SearchType searchType = searchFilter.GetSearchType();
+            Models.FileListFilter.SearchType searchType = searchFilter.GetSearchType();
             int count = 0;
 
             // GetNextResult returns null at the end of the cursor; the loop relies on that to
@@ -108,13 +108,13 @@ namespace EPDMCompanionMVC.Services
                 if (!string.IsNullOrEmpty(searchFilter.Search))
                 {
                     // Regular case: Current Folder (no recursive search) - only include if in this folder
-                    if (searchType == FileListFilter.SearchType.CurrentFolder &&
+                    if (searchType == Models.FileListFilter.SearchType.CurrentFolder &&
                         result.ParentFolderID == search.StartFolderID)
                     {
                         isIncluded = true;
                     }
                     // Current Folder & Subfolders: use LIKE % matching on path (mirrors WebAPI postsql=C.path LIKE '%search%')
-                    else if (searchType == FileListFilter.SearchType.CurrentFolderAndSubfolders)
+                    else if (searchType == Models.FileListFilter.SearchType.CurrentFolderAndSubfolders)
                     {
                         // If the path does not resolve to a folder, the result stays included
                         // rather than being rejected.
@@ -318,7 +318,7 @@ namespace EPDMCompanionMVC.Services
         /// Creates a client API search over files and folders. allVersions is passed straight to
         /// the AllVersions token in the non-free search mode.
         /// </summary>
-        public static IEdmSearch6 BuildSearch(PDM pdm, FileListFilter searchFilter, object allVersions)
+        public static IEdmSearch6 BuildSearch(PDM pdm, Models.FileListFilter searchFilter, object allVersions)
         {
             IEdmSearch6 search = null;
             IEdmVault21 v21 = pdm.Vault as IEdmVault21;
@@ -382,7 +382,7 @@ namespace EPDMCompanionMVC.Services
             }
             // AllFolders starts at the vault root; every other search type starts at the folder
             // resolved from the filter path.
-            int searchId = FileListFilter.SearchType.AllFolders == searchFilter.GetSearchType()
+            int searchId = Models.FileListFilter.SearchType.AllFolders == searchFilter.GetSearchType()
                 ? pdm.Vault.RootFolderID
                 : pdm.Vault.GetFolderId(searchFilter.Path);
             search.StartFolderID = searchId;
@@ -425,7 +425,7 @@ namespace EPDMCompanionMVC.Services
             }
         }
 
-        public static Func<IEdmObject5, object> getQuickSortObj5(FileListFilter filter, int folder_id = 0)
+        public static Func<IEdmObject5, object> getQuickSortObj5(Models.FileListFilter filter, int folder_id = 0)
         {
             return getFieldMap_edmObj(filter.Sort, filter.Path, folder_id);
         }
@@ -495,7 +495,7 @@ namespace EPDMCompanionMVC.Services
             return results;
         }
 
-        public static IOrderedEnumerable<FileExtendedInfo> DaysInStateSort(IEnumerable<FileExtendedInfo> updates, bool direction)
+        public static IOrderedEnumerable<Models.FileExtendedInfo> DaysInStateSort(IEnumerable<Models.FileExtendedInfo> updates, bool direction)
         {
             return (direction ?
                 updates.OrderBy(kV => kV.DaysInState) :
@@ -506,7 +506,7 @@ namespace EPDMCompanionMVC.Services
         /// A null ColumnData or a negative index sorts as a null key. The cast to string throws if
         /// the stored value is not a string.
         /// </summary>
-        public static IOrderedEnumerable<FileExtendedInfo> CustomColumnSort(IEnumerable<FileExtendedInfo> updates, int columnIndex, bool direction)
+        public static IOrderedEnumerable<Models.FileExtendedInfo> CustomColumnSort(IEnumerable<Models.FileExtendedInfo> updates, int columnIndex, bool direction)
         {
             return (direction ?
                 updates.OrderBy(kV => kV.ColumnData != null && columnIndex >= 0 ? (string)kV.ColumnData[columnIndex] : null) :
@@ -516,7 +516,7 @@ namespace EPDMCompanionMVC.Services
         /// <summary>
         /// Runs one client API search built from the filter and returns the de-duplicated results.
         /// </summary>
-        public static List<IEdmSearchResult5> GetResults(PDM pdm, FileListFilter searchFilter)
+        public static List<IEdmSearchResult5> GetResults(PDM pdm, Models.FileListFilter searchFilter)
         {
             var results = new List<IEdmSearchResult5>();
             var collectedIds = new HashSet<Tuple<int, EdmObjectType>>(); // Track collected results by (file/folder ID, ObjectType)
@@ -533,7 +533,7 @@ namespace EPDMCompanionMVC.Services
         /// <summary>
         /// Helper method to collect PI variables search results for a specific folder and add them to results
         /// </summary>
-        public static void IncludeSearchResults(PDM pdm, FileListFilter searchFilter, int folderId, IEdmSearch6 search, List<IEdmSearchResult5> results, HashSet<Tuple<int, EdmObjectType>> collectedIds)
+        public static void IncludeSearchResults(PDM pdm, Models.FileListFilter searchFilter, int folderId, IEdmSearch6 search, List<IEdmSearchResult5> results, HashSet<Tuple<int, EdmObjectType>> collectedIds)
         {
             // Additional Settings: Collect all versions setting
             bool onlyLatestVersion = !Settings.OnlySearchLatestVersion;
@@ -579,7 +579,7 @@ namespace EPDMCompanionMVC.Services
         /// general exception falls through to the client API, while a timeout returns an error
         /// without falling back.
         /// </summary>
-        public static FileListResponse GetList(IVaultPrincipal principal, FileListFilter search)
+        public static Models.FileListResponse GetList(IVaultPrincipal principal, Models.FileListFilter search)
         {
             // Try WebAPI first if available
             if (Settings.IsWebApiEnabled && WebApiAuthenticationService.IsWebApiAvailable)
@@ -602,7 +602,7 @@ namespace EPDMCompanionMVC.Services
                     // Do NOT fall back to COM — it would attempt the same heavy query and timeout too.
                     Logger.WriteLog(new Logger.LogMessage(Logger.MessageSeverity.Warning, "FileListService.GetList", $"WebAPI timeout after 200 sec, skipping COM fallback: {timeoutEx.Message}"));
                     // Status -1 marks the response as failed for the front end.
-                    return new FileListResponse() { Status = -1, Error = "Search timed out. Please narrow your search criteria." };
+                    return new Models.FileListResponse() { Status = -1, Error = "Search timed out. Please narrow your search criteria." };
                 }
                 catch (Exception ex)
                 {
@@ -624,9 +624,9 @@ namespace EPDMCompanionMVC.Services
         /// Status to non-zero. If the worker ended without ever setting Status, this loop would not
         /// return.
         /// </summary>
-        private static FileListResponse GetComResponse(IVaultPrincipal principal, FileListFilter search)
+        private static Models.FileListResponse GetComResponse(IVaultPrincipal principal, Models.FileListFilter search)
         {
-            FileListResponse response = new FileListResponse();
+            Models.FileListResponse response = new Models.FileListResponse();
             response.principal = principal;
             response.filter = search;
 
@@ -651,7 +651,7 @@ namespace EPDMCompanionMVC.Services
         /// Builds the whole listing from the web service. Returns null whenever any step fails,
         /// which makes GetList fall back to the client API.
         /// </summary>
-        private static FileListResponse GetFullWebApiResponse(IVaultPrincipal principal, FileListFilter filter)
+        private static Models.FileListResponse GetFullWebApiResponse(IVaultPrincipal principal, Models.FileListFilter filter)
         {
             // Verify WebAPI is ready and authenticated for this vault
             if (!WebApiAuthenticationService.IsWebApiAvailable)
@@ -786,7 +786,7 @@ namespace EPDMCompanionMVC.Services
             if (folderRights == null)
                 return null;
 
-            var response = new FileListResponse()
+            var response = new Models.FileListResponse()
             {
                 principal = principal,
                 filter = filter,
@@ -1007,15 +1007,15 @@ namespace EPDMCompanionMVC.Services
         /// <summary>
         /// Unknown search types widen to AllFolders.
         /// </summary>
-        private static Models.WebApi.SearchPathCriteria MapSearchPathCriteria(FileListFilter filter)
+        private static Models.WebApi.SearchPathCriteria MapSearchPathCriteria(Models.FileListFilter filter)
         {
             switch (filter.GetSearchType())
             {
-                case FileListFilter.SearchType.CurrentFolder:
+                case Models.FileListFilter.SearchType.CurrentFolder:
                     return Models.WebApi.SearchPathCriteria.CurrentFolder;
-                case FileListFilter.SearchType.CurrentFolderAndSubfolders:
+                case Models.FileListFilter.SearchType.CurrentFolderAndSubfolders:
                     return Models.WebApi.SearchPathCriteria.CurrentFolderAndSubFolders;
-                case FileListFilter.SearchType.AllFolders:
+                case Models.FileListFilter.SearchType.AllFolders:
                     return Models.WebApi.SearchPathCriteria.AllFolders;
                 default:
                     return Models.WebApi.SearchPathCriteria.AllFolders;
@@ -1265,9 +1265,9 @@ namespace EPDMCompanionMVC.Services
         /// the last group is reached, so a group is never split and a page can run larger than its
         /// size. Page.Groups records how many groups each page holds.
         /// </summary>
-        private static List<FileListModelPage> CreateGroupedPagesFromObjectInfo(List<ObjectInfoWeb2> items, Func<ObjectInfoWeb2, object> groupBy, Func<ObjectInfoWeb2, object> sortBy, bool ascending, int firstPageSize, int pageSize, IVaultPrincipal principal, CustomColInfo customColInfo = null, List<ColInfo> columnsToSend = null)
+        private static List<Models.FileListModelPage> CreateGroupedPagesFromObjectInfo(List<ObjectInfoWeb2> items, Func<ObjectInfoWeb2, object> groupBy, Func<ObjectInfoWeb2, object> sortBy, bool ascending, int firstPageSize, int pageSize, IVaultPrincipal principal, CustomColInfo customColInfo = null, List<ColInfo> columnsToSend = null)
         {
-            var pages = new List<FileListModelPage>();
+            var pages = new List<Models.FileListModelPage>();
             var grouped = items.GroupBy(groupBy).ToList();
 
             if (!grouped.Any())
@@ -1310,9 +1310,9 @@ namespace EPDMCompanionMVC.Services
         /// First page takes pageSize rows, later pages always take PAGE_SIZE. An empty list still
         /// yields one empty page.
         /// </summary>
-        private static List<FileListModelPage> CreatePagesFromObjectInfo(List<ObjectInfoWeb2> items, int pageSize, IVaultPrincipal principal, CustomColInfo customColInfo = null, List<ColInfo> columnsToSend = null)
+        private static List<Models.FileListModelPage> CreatePagesFromObjectInfo(List<ObjectInfoWeb2> items, int pageSize, IVaultPrincipal principal, CustomColInfo customColInfo = null, List<ColInfo> columnsToSend = null)
         {
-            var pages = new List<FileListModelPage>();
+            var pages = new List<Models.FileListModelPage>();
             var remaining = items.AsEnumerable();
 
             // First page
@@ -1336,9 +1336,9 @@ namespace EPDMCompanionMVC.Services
         /// Builds display models directly from web service data. Pages are marked complete (Status
         /// 1) because no later fill pass runs for this path.
         /// </summary>
-        private static FileListModelPage CreatePageFromObjectInfo(List<ObjectInfoWeb2> pageItems, IVaultPrincipal principal, CustomColInfo customColInfo = null, List<ColInfo> columnsToSend = null)
+        private static Models.FileListModelPage CreatePageFromObjectInfo(List<ObjectInfoWeb2> pageItems, IVaultPrincipal principal, CustomColInfo customColInfo = null, List<ColInfo> columnsToSend = null)
         {
-            var page = new FileListModelPage()
+            var page = new Models.FileListModelPage()
             {
                 Key = Guid.NewGuid().ToString(),
                 Status = 1, // Cached/complete for WebAPI
@@ -1498,9 +1498,9 @@ namespace EPDMCompanionMVC.Services
         private static void BuildResponseTask(object objResponse)
         {
             PDM pdm = null;
-            FileListResponse response = objResponse as FileListResponse;
+            Models.FileListResponse response = objResponse as Models.FileListResponse;
             IVaultPrincipal principal = response.principal;
-            FileListFilter filter = response.filter;
+            Models.FileListFilter filter = response.filter;
 
             try
             {
@@ -1544,7 +1544,7 @@ namespace EPDMCompanionMVC.Services
         /// Loads results, sorts, pages and fills each page, then logs out. With a search the
         /// results are search hits, otherwise the folder's direct contents.
         /// </summary>
-        private static void BuildResponse(IVaultPrincipal principal, FileListResponse response, FileListFilter filter, PDM pdm)
+        private static void BuildResponse(IVaultPrincipal principal, Models.FileListResponse response, Models.FileListFilter filter, PDM pdm)
         {
             try
             {
@@ -1585,7 +1585,7 @@ namespace EPDMCompanionMVC.Services
                 else
                 {
                     var updates = ExtendedInfoService.ExtendedInfoRequest(pdm, results, response, CUSTOM_COLUMN_SORT_BATCH_SIZE);
-                    IOrderedEnumerable<FileExtendedInfo> sorted = isDaysInStateSort(filter.Sort)
+                    IOrderedEnumerable<Models.FileExtendedInfo> sorted = isDaysInStateSort(filter.Sort)
                         ? DaysInStateSort(updates, filter.ASC)
                         : CustomColumnSort(updates, response.CustomColumnSet.ColumnSet.Find(visibleColumn => visibleColumn.SortKey == filter.Sort).ColumnIndex, filter.ASC);
                     CreateResultPages(response, sorted, PAGE_SIZE_FIRST, PAGE_SIZE);
@@ -1652,7 +1652,7 @@ namespace EPDMCompanionMVC.Services
         /// details. Sets response Status to 1 after the first filled page so the caller can return
         /// early.
         /// </summary>
-        private static void PerformQuickSort<T>(Func<T, object> quickSort, PDM pdm, FileListResponse response, IEnumerable<T> results, FileListFilter filter, IVaultPrincipal principal)
+        private static void PerformQuickSort<T>(Func<T, object> quickSort, PDM pdm, Models.FileListResponse response, IEnumerable<T> results, Models.FileListFilter filter, IVaultPrincipal principal)
         {
             results = QuickSort(quickSort, results, filter.ASC);
             // Create groups
@@ -1724,7 +1724,7 @@ namespace EPDMCompanionMVC.Services
         /// First page takes FIRST_PAGE_SIZE items, then PAGE_SIZE each. An empty input still gives
         /// one empty page.
         /// </summary>
-        private static void CreateResultPages<T>(FileListResponse response, IEnumerable<T> quicksorted, int FIRST_PAGE_SIZE, int PAGE_SIZE)
+        private static void CreateResultPages<T>(Models.FileListResponse response, IEnumerable<T> quicksorted, int FIRST_PAGE_SIZE, int PAGE_SIZE)
         {
             // First page with 60 values
             response.Pages.Add(CreatePage(quicksorted.Take(FIRST_PAGE_SIZE)));
@@ -1746,7 +1746,7 @@ namespace EPDMCompanionMVC.Services
         /// Same group packing as CreateGroupedPagesFromObjectInfo: whole groups only, a page closes
         /// once it overflows or the last group is added.
         /// </summary>
-        private static void CreateGroupedResultPages<T>(FileListResponse response, IEnumerable<IGrouping<object, T>> groups, Func<T, object> quickSort, bool direction, int FIRST_PAGE_SIZE, int PAGE_SIZE)
+        private static void CreateGroupedResultPages<T>(Models.FileListResponse response, IEnumerable<IGrouping<object, T>> groups, Func<T, object> quickSort, bool direction, int FIRST_PAGE_SIZE, int PAGE_SIZE)
         {
             int sizeLeft = FIRST_PAGE_SIZE;
 
@@ -1767,7 +1767,7 @@ namespace EPDMCompanionMVC.Services
                 if (sizeLeft < 0 || groups_cnt == 0)
                 {
                     // Take until sizeLeft
-                    FileListModelPage page = CreatePage(paged);
+                    Models.FileListModelPage page = CreatePage(paged);
                     page.Groups = groups_sty;
                     groups_sty = 0;
                     response.Pages.Add(page);                    
@@ -1781,9 +1781,9 @@ namespace EPDMCompanionMVC.Services
         /// Creates a pending page (Status 0) holding search results or vault objects depending on
         /// T, and registers it in the page cache so it can be filled and fetched by key later.
         /// </summary>
-        private static FileListModelPage CreatePage<T>(IEnumerable<T> paged)
+        private static Models.FileListModelPage CreatePage<T>(IEnumerable<T> paged)
         {
-            FileListModelPage page = new FileListModelPage();
+            Models.FileListModelPage page = new Models.FileListModelPage();
             page.Key = Guid.NewGuid().ToString();
             page.Status = 0;
             page.Count = paged.Count();
@@ -1801,7 +1801,7 @@ namespace EPDMCompanionMVC.Services
         /// Same paging as the generic CreateResultPages, for extended info rows that already carry
         /// their column data.
         /// </summary>
-        private static void CreateResultPages(FileListResponse response, IEnumerable<FileExtendedInfo> sorted, int FIRST_PAGE_SIZE, int PAGE_SIZE)
+        private static void CreateResultPages(Models.FileListResponse response, IEnumerable<Models.FileExtendedInfo> sorted, int FIRST_PAGE_SIZE, int PAGE_SIZE)
         {
             // First page with 60 values
             response.Pages.Add(CreatePage(sorted.Take(FIRST_PAGE_SIZE)));
@@ -1817,9 +1817,9 @@ namespace EPDMCompanionMVC.Services
             }
         }
 
-        private static FileListModelPage CreatePage(IEnumerable<FileExtendedInfo> paged)
+        private static Models.FileListModelPage CreatePage(IEnumerable<Models.FileExtendedInfo> paged)
         {
-            FileListModelPage page = new FileListModelPage();
+            Models.FileListModelPage page = new Models.FileListModelPage();
             page.Key = Guid.NewGuid().ToString();
             page.Status = 0;
             page.Count = paged.Count();
@@ -1835,7 +1835,7 @@ namespace EPDMCompanionMVC.Services
         /// that does not already have one. Errors are written to the console and otherwise ignored;
         /// folders, negative versions and ids of 0 or less are skipped.
         /// </summary>
-        private static void GetThumbnailbitmap(FileListModelPage page, IEdmVault8 vault)
+        private static void GetThumbnailbitmap(Models.FileListModelPage page, IEdmVault8 vault)
         {
             //figure out the full path to the cache vault folder
             string cachefolderpath = HostingEnvironment.MapPath("~");

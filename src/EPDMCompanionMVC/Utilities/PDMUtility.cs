@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using EPDMCompanionMVC.SolidWorks;
+using EPDMCompanionMVC.Models;
 
 namespace EPDMCompanionMVC.Utilities
 {

@@ -9,7 +9,6 @@ namespace EPDM.Interop.EPDMResultCode
 	/// a COMException whose HResult can be cast to this enum and compared against these members.
 	/// </summary>
 	[Guid("494798C4-000B-4A23-9214-DB387BAAB9C2")]
-	[TypeIdentifier("60D7A406-3BA3-4376-9AB8-6555F289827F", "EPDM.Interop.EPDMResultCode.EdmResultErrorCodes_e")]
 	public enum EdmResultErrorCodes_e
 	{
 		/// <summary>

@@ -10,7 +10,6 @@ namespace EPDM.Interop.EdmInternal
 	/// </summary>
 	[Guid("07EBF503-63F3-4AC5-BE1B-A1B466042B72")]
 	[StructLayout(LayoutKind.Sequential, Pack = 4)]
-	[TypeIdentifier("4FF62F1F-3196-4FF1-953A-CD54F927578F", "EPDM.Interop.EdmInternal.CardListValuesInfo")]
 	public struct CardListValuesInfo
 	{
 		/// <summary>

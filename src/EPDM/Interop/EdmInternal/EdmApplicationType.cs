@@ -8,7 +8,6 @@ namespace EPDM.Interop.EdmInternal
 	/// The members have no explicit values, so each one's position sets its number starting at
 	/// zero. Reordering them changes what the native side receives.
 	/// </summary>
-	[TypeIdentifier("4FF62F1F-3196-4FF1-953A-CD54F927578F", "EPDM.Interop.EdmInternal.EdmApplicationType")]
 	public enum EdmApplicationType
 	{
 		Edmat_None,

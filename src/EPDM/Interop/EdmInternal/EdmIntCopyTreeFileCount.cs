@@ -10,7 +10,6 @@ namespace EPDM.Interop.EdmInternal
 	/// </summary>
 	[Guid("DF86AE07-2042-4759-85EF-04C6576C6C98")]
 	[StructLayout(LayoutKind.Sequential, Pack = 4)]
-	[TypeIdentifier("4FF62F1F-3196-4FF1-953A-CD54F927578F", "EPDM.Interop.EdmInternal.EdmIntCopyTreeFileCount")]
 	public struct EdmIntCopyTreeFileCount
 	{
 		public int AsmCount;

@@ -10,7 +10,6 @@ namespace EPDM.Interop.EdmInternal
 	/// </summary>
 	[Guid("07D75822-6B42-41E5-B516-5414220F296E")]
 	[StructLayout(LayoutKind.Sequential, Pack = 2)]
-	[TypeIdentifier("4FF62F1F-3196-4FF1-953A-CD54F927578F", "EPDM.Interop.EdmInternal.EdmIntCopyTreeOptions")]
 	public struct EdmIntCopyTreeOptions
 	{
 		public short mbIncludeDrawings;

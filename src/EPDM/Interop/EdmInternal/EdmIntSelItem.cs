@@ -10,7 +10,6 @@ namespace EPDM.Interop.EdmInternal
 	/// </summary>
 	[Guid("831733BD-434C-4BBF-A4D2-8243D89DB37A")]
 	[StructLayout(LayoutKind.Sequential, Pack = 4)]
-	[TypeIdentifier("4FF62F1F-3196-4FF1-953A-CD54F927578F", "EPDM.Interop.EdmInternal.EdmIntSelItem")]
 	public struct EdmIntSelItem
 	{
 		public int mlDocID;

@@ -6,13 +6,12 @@ using System.Runtime.CompilerServices;
 namespace EPDM.Interop.EdmInternal
 {
 	/// <summary>
-	/// TypeIdentifier makes this an embedded interop type that is matched by its GUID. The members
+	/// The members
 	/// and their order must mirror the COM vtable.
 	/// </summary>
 	[ComImport()]
 	[Guid("5D5549B4-2DC4-47EC-8CD9-B306E730C620")]
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-	[TypeIdentifier]
 	public interface IEdmBatchListingInternal
 	{
 		[DispId(2)]

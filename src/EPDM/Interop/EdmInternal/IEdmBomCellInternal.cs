@@ -8,7 +8,6 @@ namespace EPDM.Interop.EdmInternal
 	[ComImport()]
 	[Guid("73F06D23-9DBE-4732-A4F3-82CE3C0FD807")]
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-	[TypeIdentifier]
 	public interface IEdmBomCellInternal
 	{
 		/// <summary>

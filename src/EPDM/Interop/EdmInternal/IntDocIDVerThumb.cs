@@ -8,7 +8,6 @@ namespace EPDM.Interop.EdmInternal
   /// all, to match the native struct.
   /// </summary>
   [Guid("8765DAD6-4FC1-4ED2-98AA-93BD582EE8E1")]
-  [TypeIdentifier("4FF62F1F-3196-4FF1-953A-CD54F927578F", "EPDM.Interop.EdmInternal.IntDocIDVerThumb")]
   [StructLayout(LayoutKind.Sequential, Pack=4)]
   public struct IntDocIDVerThumb
   {

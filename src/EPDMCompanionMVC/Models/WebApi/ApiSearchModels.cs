@@ -40,6 +40,7 @@ namespace EPDMCompanionMVC.Models.WebApi
   public enum SearchVersionCriteria
   {
     LatestVersion = 1,
-    AllVersions
+    AllVersions,
+    VersionsMatchingSearchCriteria
   }
 }

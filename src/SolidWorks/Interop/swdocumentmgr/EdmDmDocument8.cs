@@ -11,7 +11,6 @@ namespace SolidWorks.Interop.swdocumentmgr
     /// Values must match the native Document Manager codes, because they cross COM as ints.
     /// </summary>
     [Guid("B3373D34-0D7B-4E3B-8458-A84D54ECF47C")]
-    [TypeIdentifier("4F55C30F-4CFD-49E9-A1A2-00C161EF4395", "SolidWorks.Interop.swdocumentmgr.SwDmDocumentOpenError")]
     public enum SwDmDocumentOpenError
     {
         swDmDocumentOpenErrorNone = 0,
@@ -24,7 +23,6 @@ namespace SolidWorks.Interop.swdocumentmgr
     }
 
     [Guid("46AC2AEE-4EE9-4A29-9966-78300320C0F6")]
-    [TypeIdentifier("4F55C30F-4CFD-49E9-A1A2-00C161EF4395", "SolidWorks.Interop.swdocumentmgr.SwDmDocumentType")]
     public enum SwDmDocumentType
     {
         swDmDocumentUnknown = 0,
@@ -34,7 +32,6 @@ namespace SolidWorks.Interop.swdocumentmgr
     }
 
     [Guid("DFE025C8-3F62-4EBF-9DD9-7CE27AF2D2A9")]
-    [TypeIdentifier("4F55C30F-4CFD-49E9-A1A2-00C161EF4395", "SolidWorks.Interop.swdocumentmgr.SwDmPreviewError")]
     public enum SwDmPreviewError
     {
         swDmPreviewErrorNone = 0,

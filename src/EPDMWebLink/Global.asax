@@ -1,0 +1,1 @@
+<%@ Application Inherits="EPDMWebLink.MvcApplication" Language="C#" %>

@@ -1,0 +1,1 @@
+<%@ Application Inherits="WinAuth.MvcApplication" Language="C#" %>

@@ -1,0 +1,82 @@
+// Stand-in for the vault client API: the folder object. DB-backed: it keeps only the vault and its id.
+using System;
+
+namespace EPDM.Interop.epdm.Server
+{
+    internal class FolderObject : IEdmFolder5, IEdmFolder10
+    {
+        private readonly EdmVault5Class vault;
+        private readonly int id;
+
+        public FolderObject(EdmVault5Class vault, int id)
+        {
+            this.vault = vault;
+            this.id = id;
+        }
+
+        public int ID
+        {
+            get { return id; }
+        }
+
+        public string Name
+        {
+            get { throw Todo.NotDone(); }
+        }
+
+        public EdmObjectType ObjectType
+        {
+            get { return EdmObjectType.EdmObject_Folder; }
+        }
+
+        public IEdmVault5 Vault
+        {
+            get { return vault; }
+        }
+
+        public string LocalPath
+        {
+            get { throw Todo.NotDone(); }
+        }
+
+        public IEdmFolder5 ParentFolder
+        {
+            get { throw Todo.NotDone(); }
+        }
+
+        public int AddFile(int hParentWnd, string bsLocalPath, string bsNewName, int lEdmAddFlags)
+        {
+            throw Todo.NotDone();
+        }
+
+        public IEdmFolder5 CreateFolderPath(string bsPath, int hParentWnd)
+        {
+            throw Todo.NotDone();
+        }
+
+        public void DeleteFile(int hParentWnd, int lFileID, bool bDeleteLocalCopy)
+        {
+            throw Todo.NotDone();
+        }
+
+        public void DeleteFolder(int hParentWnd, int lFolderID, bool bDeleteLocalCopy)
+        {
+            throw Todo.NotDone();
+        }
+
+        public object GetCard(string bsExtension)
+        {
+            throw Todo.NotDone();
+        }
+
+        public int GetCardID(string bsExtension)
+        {
+            throw Todo.NotDone();
+        }
+
+        public bool HasRightsEx(int lEdmRightFlags, int lStateOrTransitionID)
+        {
+            throw Todo.NotDone();
+        }
+    }
+}

@@ -1,0 +1,99 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Collections.Generic;
+using System.Threading;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>
+    /// Starts the program with the README's start command (start.sh) on a free loopback port, with a fresh vault data
+    /// folder seeded from the sample vault, and stops it at the end.
+    /// </summary>
+    public class ServerFixture : IDisposable
+    {
+        private readonly Process _process;
+        public string BaseUrl { get; private set; }
+        public string DataPath { get; private set; }
+
+        public ServerFixture()
+        {
+            string root = FindRoot();
+            int port = FreePort();
+            string run = Path.Combine(Path.GetTempPath(), "backend-tests-" + port);
+            DataPath = Path.Combine(run, "vaultdata");
+            if (Directory.Exists(run)) { Directory.Delete(run, true); }
+            Directory.CreateDirectory(run);
+            var info = new ProcessStartInfo("bash", "start.sh " + port) { WorkingDirectory = root, UseShellExecute = false };
+            info.EnvironmentVariables["SKIP_BUILD"] = "1";
+            info.EnvironmentVariables["RUN_DIR"] = run;
+            info.EnvironmentVariables["VAULT_DATA_PATH"] = DataPath;
+            _process = Process.Start(info);
+            BaseUrl = "http://127.0.0.1:" + port;
+            using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(60) })
+            {
+                for (int i = 0; ; i++)
+                {
+                    try
+                    {
+                        if ((int)client.GetAsync(BaseUrl + "/Session/Login").Result.StatusCode < 500) { break; }
+                    }
+                    catch (Exception) { }
+                    if (i > 120) { throw new Exception("The program did not start"); }
+                    Thread.Sleep(500);
+                }
+            }
+        }
+
+        /// <summary>A client with its own cookies (one browser), not following redirects.</summary>
+        public Client NewClient()
+        {
+            return new Client(BaseUrl);
+        }
+
+        /// <summary>A client logged in to the sample vault.</summary>
+        public Client LoggedIn(string user = "admin", string password = "admin")
+        {
+            var client = NewClient();
+            var response = client.Post("/login/DemoVault", new Dictionary<string, string>
+            {
+                { "Vault", "DemoVault" }, { "Username", user }, { "Password", password }, { "License", "Web" }
+            });
+            Assert.Contains("\"user\"", response.Body);
+            return client;
+        }
+
+        private static string FindRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "start.sh"))) { dir = Path.GetDirectoryName(dir); }
+            return dir;
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Process.Start("kill", "-TERM " + _process.Id).WaitForExit();
+                _process.WaitForExit(10000);
+            }
+            catch (Exception) { }
+        }
+    }
+
+    [CollectionDefinition("server")]
+    public class ServerCollection : ICollectionFixture<ServerFixture> { }
+}

@@ -1,0 +1,89 @@
+using System.Collections.Generic;
+using System.Net;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>J1-J3: login page, log in, log out, through the started program.</summary>
+    [Collection("server")]
+    public class SessionTests
+    {
+        private readonly ServerFixture _server;
+
+        public SessionTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        private static Dictionary<string, string> LoginFields(string user, string password, bool rememberMe = false)
+        {
+            return new Dictionary<string, string>
+            {
+                { "Vault", "DemoVault" }, { "Username", user }, { "Password", password }, { "License", "Web" },
+                { "RememberMe", rememberMe ? "true" : "false" }
+            };
+        }
+
+        [Fact]
+        public void LoginPageListsVaultsAndShowsErrorCodeMessage()
+        {
+            var client = _server.NewClient();
+            foreach (string path in new[] { "/DemoVault", "/login/DemoVault" })
+            {
+                var page = client.Get(path);
+                Assert.Equal(HttpStatusCode.OK, page.Status);
+                Assert.Contains("name=\"Password\"", page.Body);
+                Assert.Contains("<option value=\"DemoVault\"", page.Body);
+            }
+            var cancelled = client.Get("/Session/Login?vault=DemoVault&error=WINAUTH_CANCELLED");
+            Assert.Equal(HttpStatusCode.OK, cancelled.Status);
+            Assert.Contains("Windows authentication was cancelled", cancelled.Body);
+            var unknown = client.Get("/Session/Login?vault=DemoVault&error=SOMETHING_ELSE");
+            Assert.Contains("Login failed.", unknown.Body);
+        }
+
+        [Fact]
+        public void LoginAnswersRightsAndKeepsTheSession()
+        {
+            var client = _server.NewClient();
+            Assert.Equal(HttpStatusCode.Unauthorized, client.Post("/FileList", new Dictionary<string, string> { { "Path", "" } }).Status);
+            var login = client.Post("/login/DemoVault", LoginFields("admin", "admin"));
+            Assert.StartsWith("{\"user\":", login.Body);
+            Assert.Contains("\"folder\":", login.Body);
+            Assert.Contains("\"rights\"", login.Body);
+            Assert.NotNull(client.Cookie(".EPDMAUTH"));
+            Assert.NotEqual(HttpStatusCode.Unauthorized, client.Post("/FileList", new Dictionary<string, string> { { "Path", "" } }).Status);
+        }
+
+        [Fact]
+        public void WrongPasswordAnswersTheVaultErrorText()
+        {
+            var client = _server.NewClient();
+            var login = client.Post("/login/DemoVault", LoginFields("admin", "wrong"));
+            Assert.Contains("\"ErrorMessage\":", login.Body);
+            Assert.DoesNotContain("\"user\"", login.Body);
+            Assert.Null(client.Cookie(".EPDMAUTH"));
+        }
+
+        [Fact]
+        public void RememberMePrefillsOnlyTheSameVault()
+        {
+            var client = _server.NewClient();
+            client.Post("/login/DemoVault", LoginFields("jdoe", "secret", true));
+            Assert.Contains("jdoe", System.Uri.UnescapeDataString(client.Cookie("rememberme")));
+            Assert.Contains("value=\"jdoe\"", client.Get("/login/DemoVault").Body);
+            Assert.DoesNotContain("value=\"jdoe\"", client.Get("/login/OtherVault").Body);
+        }
+
+        [Fact]
+        public void LogoutClearsTheSession()
+        {
+            var client = _server.LoggedIn();
+            var logout = client.Get("/logout");
+            Assert.Equal(HttpStatusCode.Found, logout.Status);
+            Assert.Contains("/Session/Login", logout.Location);
+            Assert.True(string.IsNullOrEmpty(client.Cookie(".EPDMAUTH")));
+            Assert.Equal(HttpStatusCode.Unauthorized, client.Post("/FileList", new Dictionary<string, string> { { "Path", "" } }).Status);
+        }
+    }
+}
