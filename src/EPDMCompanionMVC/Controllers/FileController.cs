@@ -368,6 +368,16 @@ namespace EPDMCompanionMVC.Controllers
                 }
             }
         }
+        #region List
+        [HttpGet]
+        [VerifyTokenFilter("File")]
+        [VerifyVaultFilter]
+        public ActionResult List(string path)
+        {
+            return GenerateFileListView(path, null);
+        }
+        #endregion
+
         #region Search
         [HttpGet]
         [VerifyTokenFilter("File")]

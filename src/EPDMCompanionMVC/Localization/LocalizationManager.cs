@@ -97,7 +97,7 @@ namespace EPDMCompanionMVC.Localization
                 DefaultName = LocalizationManager.GetLocalizedString("Locale.DefaultName", code);
                 NativeName = LocalizationManager.GetLocalizedString("Locale.NativeName", code);
                 FlagUrl = LocalizationManager.GetLocalizedString("Locale.FlagUrl", code);
-                HelpId = LocalizationManager.GetLocalizedString("Locale.helpId", code);
+                HelpId = LocalizationManager.GetLocalizedString("Locale.HelpId", code);
             }
         }
 
