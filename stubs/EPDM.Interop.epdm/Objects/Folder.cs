@@ -21,7 +21,7 @@ namespace EPDM.Interop.epdm.Server
 
         public string Name
         {
-            get { throw Todo.NotDone(); }
+            get { return vault.Read(d => d.FolderById(id).Name); }
         }
 
         public EdmObjectType ObjectType
@@ -36,12 +36,17 @@ namespace EPDM.Interop.epdm.Server
 
         public string LocalPath
         {
-            get { throw Todo.NotDone(); }
+            get { return vault.Read(d => d.FolderLocalPath(id)); }
         }
 
+        // The root folder has no parent.
         public IEdmFolder5 ParentFolder
         {
-            get { throw Todo.NotDone(); }
+            get
+            {
+                int parentId = vault.Read(d => d.FolderById(id).ParentId);
+                return parentId == 0 ? null : new FolderObject(vault, parentId);
+            }
         }
 
         public int AddFile(int hParentWnd, string bsLocalPath, string bsNewName, int lEdmAddFlags)
@@ -74,9 +79,10 @@ namespace EPDM.Interop.epdm.Server
             throw Todo.NotDone();
         }
 
+        // True when the logged-in user holds all the given folder rights, directly or through a group.
         public bool HasRightsEx(int lEdmRightFlags, int lStateOrTransitionID)
         {
-            throw Todo.NotDone();
+            return vault.Read(d => d.HasFolderRight(vault.UserId, id, lEdmRightFlags));
         }
     }
 }

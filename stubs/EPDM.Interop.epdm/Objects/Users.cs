@@ -1,5 +1,7 @@
 // Stand-in for the vault client API: users and groups. DB-backed: each keeps only the vault and its id.
 using System;
+using System.Linq;
+using EPDM.Interop.EPDMResultCode;
 
 namespace EPDM.Interop.epdm.Server
 {
@@ -21,7 +23,7 @@ namespace EPDM.Interop.epdm.Server
 
         public string Name
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(u => u.Name); }
         }
 
         public EdmObjectType ObjectType
@@ -34,14 +36,28 @@ namespace EPDM.Interop.epdm.Server
             get { return vault; }
         }
 
+        // The user's own system rights or those of one of his groups.
         public bool HasSysRightEx(EdmSysPerm eEdmSysPerm)
         {
-            throw Todo.NotDone();
+            return vault.Read(d => d.HasSysPerm(id, (int)eEdmSysPerm));
         }
 
         public void GetGroupMemberships(out object[] ppoGroups)
         {
-            throw Todo.NotDone();
+            ppoGroups = vault.Read(d => d.GroupsOf(id).Select(g => (object)new GroupObject(vault, g.Id)).ToArray());
+        }
+
+        private T Data<T>(Func<UserData, T> get)
+        {
+            return vault.Read(d =>
+            {
+                UserData u = d.FindUser(id);
+                if (u == null)
+                {
+                    throw Errors.Create(EdmResultErrorCodes_e.E_EDM_INVALID_ID);
+                }
+                return get(u);
+            });
         }
     }
 
@@ -63,7 +79,18 @@ namespace EPDM.Interop.epdm.Server
 
         public string Name
         {
-            get { throw Todo.NotDone(); }
+            get
+            {
+                return vault.Read(d =>
+                {
+                    GroupData g = d.FindGroup(id);
+                    if (g == null)
+                    {
+                        throw Errors.Create(EdmResultErrorCodes_e.E_EDM_GROUP_NOT_FOUND);
+                    }
+                    return g.Name;
+                });
+            }
         }
 
         public EdmObjectType ObjectType

@@ -1,7 +1,10 @@
 // Stand-in for the vault client API: the vault object (login, names, paths, lookups, utilities,
 // error texts). One object carries every vault interface the product code casts it to.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using EPDM.Interop.EdmInternal;
+using EPDM.Interop.EPDMResultCode;
 using EPDM.Interop.epdm.Server;
 
 namespace EPDM.Interop.epdm
@@ -10,125 +13,339 @@ namespace EPDM.Interop.epdm
         IEdmVault13, IEdmVault17, IEdmVault20, IEdmVault21, IEdmUserMgr5, IEdmUserMgr7, IEdmUserMgr9, IEdmUserMgr10,
         IEdmWorkflowMgr6, IEdmWorkflow5, IEdmVaultInternal, IEdmVaultInternal2, EdmVaultInternal
     {
+        // The session: the vault and user of the last successful login, and what the client told us.
+        private string vaultName;
+        private int userId;
+        private int licenseFlags;
+        private bool ignoreSecondaryDatabase;
+        private EdmApplicationType applicationType;
+        private string clientMachineIP;
+        private string clientMachineName;
+
         public EdmVault5Class()
         {
         }
 
+        /// <summary>The logged-in vault's name; throws E_EDM_NOT_LOGGED_IN before login.</summary>
+        internal string VaultName
+        {
+            get
+            {
+                if (vaultName == null)
+                {
+                    throw Errors.Create(EdmResultErrorCodes_e.E_EDM_NOT_LOGGED_IN, "Not logged in to a vault.");
+                }
+                return vaultName;
+            }
+        }
+
+        /// <summary>The logged-in user's id.</summary>
+        internal int UserId
+        {
+            get { return VaultName != null ? userId : 0; }
+        }
+
+        /// <summary>Runs a read-only query on the logged-in vault's data (see VaultStore.Read).</summary>
+        internal T Read<T>(Func<VaultData, T> query)
+        {
+            try
+            {
+                return VaultStore.Read(VaultName, query);
+            }
+            catch (VaultNotFoundException e)
+            {
+                throw Errors.Create(EdmResultErrorCodes_e.E_EDM_INVALID_VAULT_NAME, e.Message);
+            }
+        }
+
+        /// <summary>Runs a change on the logged-in vault's data and saves it (see VaultStore.Write).</summary>
+        internal T Write<T>(Func<VaultData, T> change)
+        {
+            try
+            {
+                return VaultStore.Write(VaultName, change);
+            }
+            catch (VaultNotFoundException e)
+            {
+                throw Errors.Create(EdmResultErrorCodes_e.E_EDM_INVALID_VAULT_NAME, e.Message);
+            }
+        }
+
+        internal void Write(Action<VaultData> change)
+        {
+            Write<bool>(d => { change(d); return true; });
+        }
+
         public string Name
         {
-            get { throw Todo.NotDone(); }
+            get { return VaultName; }
         }
 
         public bool IsLoggedIn
         {
-            get { throw Todo.NotDone(); }
+            get { return vaultName != null; }
         }
 
         public IEdmFolder5 RootFolder
         {
-            get { throw Todo.NotDone(); }
+            get { return new FolderObject(this, RootFolderID); }
         }
 
         public int RootFolderID
         {
-            get { throw Todo.NotDone(); }
+            get { return Read(d => d.RootFolderId); }
         }
 
         public string RootFolderPath
         {
-            get { throw Todo.NotDone(); }
+            get { return Read(d => d.RootPath); }
         }
 
         public void Login(string bsUserName, string bsPassword, string bsVaultName)
         {
-            throw Todo.NotDone();
+            LoginEx(bsUserName, bsPassword, bsVaultName, 0);
         }
 
+        // The user name is matched in any case, the password exactly. lFlags (the licence kind) is kept.
         public void LoginEx(string bsUserName, string bsPassword, string bsVaultName, int lFlags)
         {
-            throw Todo.NotDone();
+            string name = ExistingVault(bsVaultName);
+            UserData user = VaultStore.Read(name, d => d.Users.Find(u => VaultData.Same(u.Name, bsUserName ?? "")));
+            if (user == null || !string.Equals(user.Password ?? "", bsPassword ?? "", StringComparison.Ordinal))
+            {
+                throw Errors.Create(EdmResultErrorCodes_e.E_EDM_LOGIN_FAILED, "The user name or password is wrong.");
+            }
+            if (!user.Enabled)
+            {
+                throw Errors.Create(EdmResultErrorCodes_e.E_EDM_USER_BLOCKED, "The user account is disabled.");
+            }
+            vaultName = name;
+            userId = user.Id;
+            licenseFlags = lFlags;
         }
 
         public void IgnoreSecondaryDatabaseConnection(bool bIgnore)
         {
-            throw Todo.NotDone();
+            ignoreSecondaryDatabase = bIgnore;
         }
 
+        // All vaults in the data folder, or only the logged-in one.
         public void GetVaultViews(out EdmViewInfo[] ppoViews, bool bOnlyLoggedIn)
         {
-            throw Todo.NotDone();
+            IEnumerable<string> names = bOnlyLoggedIn
+                ? (vaultName == null ? new string[0] : new[] { vaultName })
+                : VaultStore.VaultNames();
+            ppoViews = names.Select(n => new EdmViewInfo { mbsVaultName = n }).ToArray();
         }
 
+        // The client version this stand-in reports (a current one: 32.5).
         public void GetVersion(ref int plMajorVersion, ref int plMinorVersion)
         {
-            throw Todo.NotDone();
+            plMajorVersion = 32;
+            plMinorVersion = 5;
         }
 
+        // Null when the path names no file of the vault.
         public IEdmFile5 GetFileFromPath(string bsFilePath, out IEdmFolder5 ppoRetParentFolder)
         {
-            throw Todo.NotDone();
+            int folderId = 0;
+            int fileId = Read(d =>
+            {
+                FolderData folder;
+                FileData file = d.FileByPath(bsFilePath, out folder);
+                folderId = folder == null ? 0 : folder.Id;
+                return file == null ? 0 : file.Id;
+            });
+            ppoRetParentFolder = fileId == 0 ? null : new FolderObject(this, folderId);
+            return fileId == 0 ? null : new FileObject(this, fileId);
         }
 
+        // Null when the path names no folder of the vault.
         public IEdmFolder5 GetFolderFromPath(string bsFolderPath)
         {
-            throw Todo.NotDone();
+            int folderId = Read(d => d.FolderByPath(bsFolderPath)?.Id ?? 0);
+            return folderId == 0 ? null : new FolderObject(this, folderId);
         }
 
+        // Throws the vault's "not found" code for an id that names no object of that type.
         public IEdmObject5 GetObject(EdmObjectType eType, int lObjectID)
         {
-            throw Todo.NotDone();
+            int id = lObjectID;
+            switch (eType)
+            {
+                case EdmObjectType.EdmObject_File:
+                    Found(Read(d => d.FileById(id) != null), EdmResultErrorCodes_e.E_EDM_INVALID_FILE_ID);
+                    return new FileObject(this, id);
+                case EdmObjectType.EdmObject_Folder:
+                    Found(Read(d => d.FolderById(id) != null), EdmResultErrorCodes_e.E_EDM_FOLDER_NOT_FOUND);
+                    return new FolderObject(this, id);
+                case EdmObjectType.EdmObject_User:
+                    Found(Read(d => d.FindUser(id) != null), EdmResultErrorCodes_e.E_EDM_INVALID_ID);
+                    return new UserObject(this, id);
+                case EdmObjectType.EdmObject_UserGroup:
+                    Found(Read(d => d.FindGroup(id) != null), EdmResultErrorCodes_e.E_EDM_GROUP_NOT_FOUND);
+                    return new GroupObject(this, id);
+                case EdmObjectType.EdmObject_BOM:
+                    Found(Read(d => d.Boms.Exists(b => b.Id == id)), EdmResultErrorCodes_e.E_EDM_BOM_NOT_FOUND);
+                    return new BomObject(this, id);
+                case EdmObjectType.EdmObject_Workflow:
+                    Found(Read(d => d.WorkflowById(id) != null), EdmResultErrorCodes_e.E_EDM_INVALID_WORKFLOW_ID);
+                    return new WorkflowObject(this, id);
+                case EdmObjectType.EdmObject_State:
+                    Found(Read(d => d.StateById(id) != null), EdmResultErrorCodes_e.E_EDM_INVALID_WORKFLOW_STATE_ID);
+                    return new StateObject(this, id);
+                case EdmObjectType.EdmObject_Transition:
+                    WorkflowData wf;
+                    Found(Read(d => d.TransitionById(id, out wf) != null), EdmResultErrorCodes_e.E_EDM_INVALID_WORKFLOW_TRANSITION_ID);
+                    return new TransitionObject(this, id);
+                default:
+                    throw Errors.Create(EdmResultErrorCodes_e.E_EDM_INVALID_TYPE);
+            }
         }
 
+        // A new utility object of the kind asked for; null for a kind the stand-in does not have.
         public object CreateUtility(EdmUtility eType)
         {
-            throw Todo.NotDone();
+            switch (eType)
+            {
+                case EdmUtility.EdmUtil_BatchUpdate: return new BatchUpdateObject(this);
+                case EdmUtility.EdmUtil_History: return new HistoryObject(this);
+                case EdmUtility.EdmUtil_BatchChangeState: return new BatchChangeStateObject(this);
+                case EdmUtility.EdmUtil_BomMgr: return new BomMgrObject(this);
+                case EdmUtility.EdmUtil_VariableMgr: return new VariableMgrObject(this);
+                case EdmUtility.EdmUtil_BatchUnlock: return new BatchUnlockObject(this);
+                case EdmUtility.EdmUtil_BatchList: return new BatchListingObject(this);
+                case EdmUtility.EdmUtil_BatchGet: return new BatchGetObject(this);
+                case EdmUtility.EdmUtil_BatchAdd: return new BatchAddObject(this);
+                case EdmUtility.EdmUtil_ClearLocalCache: return new ClearLocalCacheObject(this);
+                case EdmUtility.EdmUtil_BatchDelete: return new BatchDeleteObject(this);
+                default: return null;
+            }
         }
 
         public void GetErrorString(int lErrorCode, out string pbsErrorName, out string pbsErrorDescription)
         {
-            throw Todo.NotDone();
+            pbsErrorName = GetErrorName(lErrorCode);
+            pbsErrorDescription = GetErrorMessage(lErrorCode);
         }
 
+        // The EdmResultErrorCodes_e member name, or the code in hex when it names none.
         public string GetErrorName(int lErrorCode)
         {
-            throw Todo.NotDone();
+            return Enum.GetName(typeof(EdmResultErrorCodes_e), lErrorCode) ?? "0x" + lErrorCode.ToString("X8");
         }
 
         public string GetErrorMessage(int lErrorCode)
         {
-            throw Todo.NotDone();
+            string text;
+            if (lErrorCode == 0)
+            {
+                return "The operation completed successfully.";
+            }
+            return ErrorTexts.TryGetValue((EdmResultErrorCodes_e)lErrorCode, out text)
+                ? text
+                : "The vault reported the error " + GetErrorName(lErrorCode) + ".";
         }
 
+        // English only: the language code is not used.
         public string IntGetLocalizedErrorMessage(int lLangCode, int lHRESULT)
         {
-            throw Todo.NotDone();
+            return GetErrorMessage(lHRESULT);
         }
 
         // Internal login calls.
 
         public void SetApplicationType(EdmApplicationType eType)
         {
-            throw Todo.NotDone();
+            applicationType = eType;
         }
 
         public void SetClientMachineIP(string bsIP)
         {
-            throw Todo.NotDone();
+            clientMachineIP = bsIP;
         }
 
         public void SetClientMachineName(string bsName)
         {
-            throw Todo.NotDone();
+            clientMachineName = bsName;
         }
 
+        // As set in the vault's definition.
         public void VaultSupportsWindowsAuth(string bsVaultName, out bool pbSupportsWinLogin, out bool pbSupportsWinAutoLogin)
         {
-            throw Todo.NotDone();
+            bool[] flags = VaultStore.Read(ExistingVault(bsVaultName), d => new[] { d.SupportsWindowsAuth, d.SupportsWindowsAuth && d.SupportsWindowsAutoLogin });
+            pbSupportsWinLogin = flags[0];
+            pbSupportsWinAutoLogin = flags[1];
         }
 
+        // Sign-in by application key: no key is accepted (the stand-in has no key to check against).
         public void LoginSSO(string bsVaultName, string bsUserName, string bsAppKey, int lLicense)
         {
-            throw Todo.NotDone();
+            ExistingVault(bsVaultName);
+            throw Errors.Create(EdmResultErrorCodes_e.E_EDM_LOGIN_FAILED, "The application key was refused.");
         }
+
+        // ---- helpers ----
+
+        // The stored name of an existing vault; E_EDM_INVALID_VAULT_NAME when there is none.
+        private static string ExistingVault(string name)
+        {
+            string found = string.IsNullOrEmpty(name) ? null : VaultStore.VaultNames().FirstOrDefault(n => VaultData.Same(n, name));
+            if (found == null)
+            {
+                throw Errors.Create(EdmResultErrorCodes_e.E_EDM_INVALID_VAULT_NAME, "There is no vault named '" + name + "' on this computer.");
+            }
+            return found;
+        }
+
+        private static void Found(bool found, EdmResultErrorCodes_e code)
+        {
+            if (!found)
+            {
+                throw Errors.Create(code);
+            }
+        }
+
+        // Short English texts for the codes the stand-in raises; other codes get a generic text.
+        private static readonly Dictionary<EdmResultErrorCodes_e, string> ErrorTexts = new Dictionary<EdmResultErrorCodes_e, string>
+        {
+            { EdmResultErrorCodes_e.E_EDM_LOGIN_FAILED, "Login failed: the user name or password is wrong." },
+            { EdmResultErrorCodes_e.E_EDM_NOT_LOGGED_IN, "You are not logged in to the vault." },
+            { EdmResultErrorCodes_e.E_EDM_PERMISSION_DENIED, "You do not have permission to do this." },
+            { EdmResultErrorCodes_e.E_EDM_USER_BLOCKED, "The user account is disabled." },
+            { EdmResultErrorCodes_e.E_EDM_INVALID_VAULT_NAME, "There is no vault with that name on this computer." },
+            { EdmResultErrorCodes_e.E_EDM_INVALID_PASSWORD, "The password is wrong." },
+            { EdmResultErrorCodes_e.E_EDM_INVALID_ID, "The object does not exist." },
+            { EdmResultErrorCodes_e.E_EDM_INVALID_TYPE, "The object type is not supported." },
+            { EdmResultErrorCodes_e.E_EDM_INVALID_NAME, "The name is not valid." },
+            { EdmResultErrorCodes_e.E_EDM_NAME_ALREADY_EXISTS, "An item with that name already exists." },
+            { EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND, "The file was not found." },
+            { EdmResultErrorCodes_e.E_EDM_LOCAL_FILE_NOT_FOUND, "The local file was not found." },
+            { EdmResultErrorCodes_e.E_EDM_INVALID_FILE_ID, "The file does not exist in the vault." },
+            { EdmResultErrorCodes_e.E_EDM_FOLDER_NOT_FOUND, "The folder was not found." },
+            { EdmResultErrorCodes_e.E_EDM_FOLDER_NOT_EMPTY, "The folder is not empty." },
+            { EdmResultErrorCodes_e.E_EDM_GROUP_NOT_FOUND, "The group was not found." },
+            { EdmResultErrorCodes_e.E_EDM_VARIABLE_NOT_FOUND, "The variable was not found." },
+            { EdmResultErrorCodes_e.E_EDM_CARD_NOT_FOUND, "There is no data card for this file type." },
+            { EdmResultErrorCodes_e.E_EDM_BOM_NOT_FOUND, "The bill of materials was not found." },
+            { EdmResultErrorCodes_e.E_EDM_FILE_IS_LOCKED, "The file is checked out." },
+            { EdmResultErrorCodes_e.E_EDM_FILE_NOT_LOCKED_BY_YOU, "The file is not checked out by you." },
+            { EdmResultErrorCodes_e.E_EDM_LOCKED_BY_ANOTHER_USER, "The file is checked out by another user." },
+            { EdmResultErrorCodes_e.E_EDM_LOCKED_ON_OTHER_COMPUTER, "The file is checked out on another computer." },
+            { EdmResultErrorCodes_e.E_EDM_LOCKED_IN_OTHER_FOLDER, "The file is checked out in another folder." },
+            { EdmResultErrorCodes_e.E_EDM_FILE_IS_REFERENCED, "The file is referenced by other files." },
+            { EdmResultErrorCodes_e.E_EDM_STATE_NOT_FOUND, "The workflow state was not found." },
+            { EdmResultErrorCodes_e.E_EDM_INVALID_WORKFLOW_ID, "The workflow does not exist." },
+            { EdmResultErrorCodes_e.E_EDM_INVALID_WORKFLOW_STATE_ID, "The workflow state does not exist." },
+            { EdmResultErrorCodes_e.E_EDM_INVALID_WORKFLOW_TRANSITION_ID, "The workflow transition does not exist." },
+            { EdmResultErrorCodes_e.E_EDM_CONDITIONS_NOT_MET, "The conditions of the transition are not met." },
+            { EdmResultErrorCodes_e.E_EDM_MISSING_MANDATORY_VALUE, "A mandatory value is missing." },
+            { EdmResultErrorCodes_e.E_EDM_VALUE_NOT_UNIQUE, "The value must be unique." },
+            { EdmResultErrorCodes_e.E_EDM_CIRCULAR_XREF, "The references form a loop." },
+            { EdmResultErrorCodes_e.E_EDM_CANCELLED_BY_USER, "The operation was cancelled." },
+            { EdmResultErrorCodes_e.E_EDM_IO_ERROR, "The file could not be read or written." },
+            { EdmResultErrorCodes_e.E_EDM_HAS_NO_PREVIEW, "The file has no preview." },
+            { EdmResultErrorCodes_e.E_EDM_SWSEC_LICENSE_CHECKIN_FAILED, "The licence could not be released." }
+        };
     }
 }

@@ -23,9 +23,11 @@ namespace EPDM.Interop.epdm
             throw Todo.NotDone();
         }
 
+        // Licence release by key: no key is accepted (the stand-in has no key to check against),
+        // so plRetVal reports the refusal; the session itself is left as it is.
         public void IntLgf(string bsCk, out int plRetVal)
         {
-            throw Todo.NotDone();
+            plRetVal = (int)EPDM.Interop.EPDMResultCode.EdmResultErrorCodes_e.E_EDM_SWSEC_LICENSE_CHECKIN_FAILED;
         }
 
         public void IntRemoveFileFromSWCache(string bsFileName)

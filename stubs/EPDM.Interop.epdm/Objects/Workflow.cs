@@ -22,7 +22,7 @@ namespace EPDM.Interop.epdm.Server
 
         public string Name
         {
-            get { throw Todo.NotDone(); }
+            get { return vault.Read(d => d.WorkflowById(id).Name); }
         }
 
         public EdmObjectType ObjectType
@@ -59,7 +59,7 @@ namespace EPDM.Interop.epdm.Server
 
         public string Name
         {
-            get { throw Todo.NotDone(); }
+            get { return vault.Read(d => d.StateById(id).Name); }
         }
 
         public EdmObjectType ObjectType
@@ -74,12 +74,15 @@ namespace EPDM.Interop.epdm.Server
 
         public string IconName
         {
-            get { throw Todo.NotDone(); }
+            get { return vault.Read(d => d.StateById(id).IconName); }
         }
 
         public int WorkflowID
         {
-            get { throw Todo.NotDone(); }
+            get
+            {
+                return vault.Read(d => { WorkflowData w; d.StateById(id, out w); return w.Id; });
+            }
         }
 
         public IEdmPos5 GetFirstTransitionPosition(bool bIncludeRevoke)

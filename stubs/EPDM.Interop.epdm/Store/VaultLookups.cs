@@ -19,11 +19,6 @@ namespace EPDM.Interop.epdm.Server
                 return Users.Find(u => u.Id == (int)nameOrId);
             }
             string name = Convert.ToString(nameOrId);
-            int id;
-            if (int.TryParse(name, out id) && !Users.Exists(u => Same(u.Name, name)))
-            {
-                return Users.Find(u => u.Id == id);
-            }
             return Users.Find(u => Same(u.Name, name));
         }
 

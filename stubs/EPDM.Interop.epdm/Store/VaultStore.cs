@@ -42,14 +42,15 @@ namespace EPDM.Interop.epdm.Server
             ObjectCreationHandling = ObjectCreationHandling.Replace
         };
 
-        /// <summary>The data folder (settable, e.g. by tests; else from the settings).</summary>
+        /// <summary>The data folder (settable, e.g. by tests; else $VAULT_DATA_PATH, else the VaultDataPath setting).</summary>
         public static string DataPath
         {
             get
             {
                 if (_dataPath == null)
                 {
-                    string setting = ConfigurationManager.AppSettings["VaultDataPath"];
+                    // The start command hands both web apps one folder through VAULT_DATA_PATH.
+                    string setting = Environment.GetEnvironmentVariable("VAULT_DATA_PATH") ?? ConfigurationManager.AppSettings["VaultDataPath"];
                     _dataPath = ResolvePath(string.IsNullOrEmpty(setting) ? Path.Combine("App_Data", "vaultdata") : setting);
                 }
                 return _dataPath;
@@ -218,6 +219,15 @@ namespace EPDM.Interop.epdm.Server
 
         private static VaultData Load(string vaultName)
         {
+            CacheEntry entry;
+            if (vaultName != null && Cache.TryGetValue(vaultName, out entry))
+            {
+                FileInfo cached = new FileInfo(Path.Combine(VaultFolder(entry.Data.Name), "vault.json"));
+                if (cached.Exists && entry.Stamp == cached.LastWriteTimeUtc.Ticks && entry.Length == cached.Length)
+                {
+                    return entry.Data;
+                }
+            }
             string name = ListVaults().FirstOrDefault(n => VaultData.Same(n, vaultName));
             if (name == null && ListVaults().Count == 0)
             {
@@ -229,11 +239,6 @@ namespace EPDM.Interop.epdm.Server
                 throw new VaultNotFoundException(vaultName);
             }
             FileInfo info = new FileInfo(Path.Combine(VaultFolder(name), "vault.json"));
-            CacheEntry entry;
-            if (Cache.TryGetValue(name, out entry) && entry.Stamp == info.LastWriteTimeUtc.Ticks && entry.Length == info.Length)
-            {
-                return entry.Data;
-            }
             VaultData data = JsonConvert.DeserializeObject<VaultData>(File.ReadAllText(info.FullName, Encoding.UTF8), JsonSettings);
             data.Name = name;
             data.RootPath = LocalRoot(name);
