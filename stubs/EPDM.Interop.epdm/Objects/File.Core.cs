@@ -1,7 +1,10 @@
 // Stand-in for the vault client API: the file object (name, id, paths, folders, local copy, size
 // and date, versions). DB-backed: it keeps only the vault and its id.
 using System;
+using System.IO;
+using System.Linq;
 using EPDM.Interop.EdmInternal;
+using EPDM.Interop.EPDMResultCode;
 
 namespace EPDM.Interop.epdm.Server
 {
@@ -24,7 +27,7 @@ namespace EPDM.Interop.epdm.Server
 
         public string Name
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(f => f.Name); }
         }
 
         public EdmObjectType ObjectType
@@ -37,79 +40,95 @@ namespace EPDM.Interop.epdm.Server
             get { return vault; }
         }
 
+        // Drawings are told by their extension; the store holds no other file kinds.
         public EdmFileType FileType
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(f => f.Name.EndsWith(".slddrw", StringComparison.OrdinalIgnoreCase) ? EdmFileType.EdmFileType_SolidWorks_Drawing : EdmFileType.EdmFileType_Unknown); }
         }
 
+        // The store keeps no categories.
         public IEdmObject5 Category
         {
-            get { throw Todo.NotDone(); }
+            get { return null; }
         }
 
+        // The store keeps no toolbox parts.
         public bool ToolboxPart
         {
-            get { throw Todo.NotDone(); }
-            set { throw Todo.NotDone(); }
+            get { return false; }
+            set { }
         }
 
+        // The object reads the store on every call, so there is nothing to refresh.
         public void Refresh()
         {
-            throw Todo.NotDone();
         }
 
         public void Rename(int hParentWnd, string bsNewName, bool bEvenIfUnlocked)
         {
-            throw Todo.NotDone();
+            vault.Write(d =>
+            {
+                FileData file = d.FileById(id);
+                if (d.FileInFolder(file.FolderId, bsNewName) != null)
+                {
+                    Errors.Throw(EdmResultErrorCodes_e.E_EDM_NAME_ALREADY_EXISTS);
+                }
+                file.Name = bsNewName;
+            });
         }
 
         // Folders the file is in.
 
         public IEdmPos5 GetFirstFolderPosition()
         {
-            throw Todo.NotDone();
+            return new PosObject(Data(f => new[] { f.FolderId }.Concat(f.SharedFolderIds).Select(fid => (object)new FolderObject(vault, fid)).ToList()));
         }
 
         public IEdmFolder5 GetNextFolder(IEdmPos5 poPos)
         {
-            throw Todo.NotDone();
+            return (IEdmFolder5)PosObject.Next(poPos);
         }
 
         public int GetSharedCount(int lDocumentID)
         {
-            throw Todo.NotDone();
+            return vault.Read(d => 1 + d.FileById(lDocumentID).SharedFolderIds.Count);
         }
 
         // Local copy.
 
         public string GetLocalPath(int lFolderID)
         {
-            throw Todo.NotDone();
+            return vault.Read(d => d.FileLocalPath(d.FileById(id), lFolderID));
         }
 
+        // The local copy's date; null when there is none.
         public object GetLocalFileDate(ref object poFolderIDorPath)
         {
-            throw Todo.NotDone();
+            string local = LocalCopy(poFolderIDorPath);
+            return local == null ? null : (object)File.GetLastWriteTime(local);
         }
 
         public int GetLocalFileSize(ref object poFolderIDorPath)
         {
-            throw Todo.NotDone();
+            return (int)GetLocalFileSize2(ref poFolderIDorPath);
         }
 
         public long GetLocalFileSize2(ref object poFolderIDorPath)
         {
-            throw Todo.NotDone();
+            string local = LocalCopy(poFolderIDorPath);
+            return local == null ? 0 : new FileInfo(local).Length;
         }
 
+        // The version of the local copy; -1 when there is none.
         public int GetLocalVersionNo(ref object poFolderIDorPath)
         {
-            throw Todo.NotDone();
+            return LocalCopy(poFolderIDorPath) == null ? -1 : Data(f => f.LocalVersion);
         }
 
         public int GetLocalVersionNo2(ref object poFolderIDorPath, out bool pbOverwrittenLatestVersion)
         {
-            throw Todo.NotDone();
+            pbOverwrittenLatestVersion = false;
+            return GetLocalVersionNo(ref poFolderIDorPath);
         }
 
         public void GetFileCopy(int hParentWnd, ref object poVersionNoOrRevisionName, ref object poPathOrFolderID, int lEdmGetFlags, string bsNewName)
@@ -117,41 +136,74 @@ namespace EPDM.Interop.epdm.Server
             throw Todo.NotDone();
         }
 
+        // Size and date of the latest version in the vault.
         public void InternalGetFileSizeAndDate(out long plSize, out object poFileDate)
         {
-            throw Todo.NotDone();
+            VersionData latest = Data(f => f.GetVersion(0));
+            plSize = latest == null ? 0 : latest.Size;
+            poFileDate = latest == null ? (object)null : latest.Date.ToLocalTime();
         }
 
         // Versions.
 
         public int CurrentVersion
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(f => f.LatestVersionNo); }
         }
 
         public int HighestReadableVersion
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(f => f.LatestVersionNo); }
         }
 
         public int IntGetHighestAccessibleVersion(int lParentFolderID)
         {
-            throw Todo.NotDone();
+            return Data(f => f.LatestVersionNo);
         }
 
         public IEdmPos5 GetFirstVersionPosition()
         {
-            throw Todo.NotDone();
+            return new PosObject(Data(f => f.Versions.Select(v => (object)new VersionObject(vault, id, v.No)).ToList()));
         }
 
         public object GetNextVersion(IEdmPos5 poPos)
         {
-            throw Todo.NotDone();
+            return PosObject.Next(poPos);
         }
 
         public IEdmVersion5 GetVersion(int lVersionNo)
         {
-            throw Todo.NotDone();
+            if (Data(f => f.GetVersion(lVersionNo)) == null)
+            {
+                Errors.Throw(EdmResultErrorCodes_e.E_EDM_INVALID_REVISION_NUMBER);
+            }
+            return new VersionObject(vault, id, lVersionNo);
+        }
+
+        // Reads the file's record; a file deleted meanwhile is reported as not found.
+        internal T Data<T>(Func<FileData, T> query)
+        {
+            return vault.Read(d =>
+            {
+                FileData file = d.FileById(id);
+                if (file == null)
+                {
+                    Errors.Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND);
+                }
+                return query(file);
+            });
+        }
+
+        // The path of the local copy in a folder (id, path or 0 = the file's own folder); null when there is none.
+        private string LocalCopy(object folderIdOrPath)
+        {
+            return vault.Read(d =>
+            {
+                FileData file = d.FileById(id);
+                FolderData folder = folderIdOrPath is string ? d.FolderByPath((string)folderIdOrPath) : null;
+                string local = d.FileLocalPath(file, folder != null ? folder.Id : folderIdOrPath is int ? (int)folderIdOrPath : 0);
+                return file.LocalVersion > 0 && File.Exists(local) ? local : null;
+            });
         }
     }
 }

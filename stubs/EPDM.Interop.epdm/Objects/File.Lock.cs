@@ -7,27 +7,31 @@ namespace EPDM.Interop.epdm.Server
     {
         public bool IsLocked
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(f => f.IsLocked); }
         }
 
         public string LockPath
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(f => f.IsLocked ? f.LockPath : null); }
         }
 
         public IEdmUser5 LockedByUser
         {
-            get { throw Todo.NotDone(); }
+            get
+            {
+                int userId = Data(f => f.LockedByUserId);
+                return userId == 0 ? null : new UserObject(vault, userId);
+            }
         }
 
         public int LockedByUserID
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(f => f.LockedByUserId); }
         }
 
         public string LockedOnComputer
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(f => f.IsLocked ? f.LockedOnMachine : null); }
         }
 
         public void LockFile(int lParentFolderID, int hParentWnd, int lEdmLockFlags)

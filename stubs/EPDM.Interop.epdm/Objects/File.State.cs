@@ -5,9 +5,14 @@ namespace EPDM.Interop.epdm.Server
 {
     internal partial class FileObject
     {
+        // Null for a file outside any workflow.
         public IEdmState5 CurrentState
         {
-            get { throw Todo.NotDone(); }
+            get
+            {
+                int stateId = Data(f => f.StateId);
+                return stateId == 0 ? null : new StateObject(vault, stateId);
+            }
         }
 
         public bool PrivateStateFile
@@ -17,7 +22,7 @@ namespace EPDM.Interop.epdm.Server
 
         public DateTime LastTransitionDate
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(f => f.StateDate == DateTime.MinValue ? DateTime.MinValue : f.StateDate.ToLocalTime()); }
         }
 
         public void GetAvailableTransitions(int lDocID, int lFolderID, out object[] ppoTransitions)

@@ -1,5 +1,6 @@
 // Stand-in for the vault client API: reference-tree nodes and the result items of batch operations.
 using System;
+using System.Collections.Generic;
 using EPDM.Interop.EdmInternal;
 
 namespace EPDM.Interop.epdm.Server
@@ -70,32 +71,71 @@ namespace EPDM.Interop.epdm.Server
     }
 
     // One item (file) of a batch operation, with its result.
+    // One item of a batch's reference tree (check-in, get, change state, ...): a file (or an error)
+    // with its properties and its child items. Batches fill it as they build their trees.
     internal class RefItemObject : IEdmRefItem, IEdmRefItemInternal
     {
         private readonly EdmVault5Class vault;
         private readonly int fileId;
         private readonly int folderId;
+        private readonly Dictionary<int, object> properties = new Dictionary<int, object>();
+        private readonly Dictionary<int, object> internalProperties = new Dictionary<int, object>();
 
         public RefItemObject(EdmVault5Class vault, int fileId, int folderId)
         {
             this.vault = vault;
             this.fileId = fileId;
             this.folderId = folderId;
+            Children = new List<RefItemObject>();
+            Drawings = new List<RefItemObject>();
+        }
+
+        public int FileId
+        {
+            get { return fileId; }
+        }
+
+        public int FolderId
+        {
+            get { return folderId; }
+        }
+
+        // Child items: referenced files (EdmRef_File = 1) and drawings referencing this one (2).
+        public List<RefItemObject> Children { get; private set; }
+        public List<RefItemObject> Drawings { get; private set; }
+
+        public RefItemObject Set(EdmRefItemProperty property, object value)
+        {
+            properties[(int)property] = value;
+            return this;
+        }
+
+        public RefItemObject SetInternal(int key, object value)
+        {
+            internalProperties[key] = value;
+            return this;
+        }
+
+        public object Get(EdmRefItemProperty property)
+        {
+            object value;
+            return properties.TryGetValue((int)property, out value) ? value : null;
         }
 
         public void GetProperty(EdmRefItemProperty eProperty, out object poValue)
         {
-            throw Todo.NotDone();
+            poValue = Get(eProperty);
         }
 
         public void GetRefs(EdmRefType eType, out object[] ppoRefs)
         {
-            throw Todo.NotDone();
+            ppoRefs = ((int)eType == 2 ? Drawings : Children).ToArray();
         }
 
+        // Internal keys (1001 cut-list type, 1002 shared); null when not set.
         public void GetPropertyInternal(int lKey, out object poValue)
         {
-            throw Todo.NotDone();
+            internalProperties.TryGetValue(lKey, out poValue);
         }
     }
 }
