@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Net.Http;
 using Xunit;
 
 namespace Backend.Tests
@@ -68,11 +70,26 @@ namespace Backend.Tests
         [Fact]
         public void RememberMePrefillsOnlyTheSameVault()
         {
-            var client = _server.NewClient();
-            client.Post("/login/DemoVault", LoginFields("jdoe", "secret", true));
-            Assert.Contains("jdoe", System.Uri.UnescapeDataString(client.Cookie("rememberme")));
-            Assert.Contains("value=\"jdoe\"", client.Get("/login/DemoVault").Body);
-            Assert.DoesNotContain("value=\"jdoe\"", client.Get("/login/OtherVault").Body);
+            // The cookie holds raw JSON, which a browser keeps but CookieContainer can't parse: it is sent back by hand.
+            var login = _server.NewClient().Post("/login/DemoVault", LoginFields("jdoe", "secret", true));
+            string cookie = null;
+            foreach (string header in login.Message.Headers.GetValues("Set-Cookie"))
+            {
+                if (header.StartsWith("rememberme=")) { cookie = header.Split(';')[0]; }
+            }
+            Assert.Contains("\"Username\":\"jdoe\"", cookie);
+            Assert.DoesNotContain("secret", cookie);
+            using (var http = new HttpClient(new HttpClientHandler { UseCookies = false }))
+            {
+                Func<string, string> page = path =>
+                {
+                    var request = new HttpRequestMessage(HttpMethod.Get, _server.BaseUrl + path);
+                    request.Headers.Add("Cookie", cookie);
+                    return http.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+                };
+                Assert.Contains("value=\"jdoe\"", page("/login/DemoVault"));
+                Assert.DoesNotContain("value=\"jdoe\"", page("/login/OtherVault"));
+            }
         }
 
         [Fact]
