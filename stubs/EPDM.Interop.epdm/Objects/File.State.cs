@@ -1,5 +1,7 @@
 // Stand-in for the vault client API: a file's workflow state and transitions.
 using System;
+using System.Linq;
+using EPDM.Interop.EPDMResultCode;
 
 namespace EPDM.Interop.epdm.Server
 {
@@ -15,9 +17,10 @@ namespace EPDM.Interop.epdm.Server
             }
         }
 
+        // Files enter the vault in their workflow's first state: the stand-in has no private state.
         public bool PrivateStateFile
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(f => false); }
         }
 
         public DateTime LastTransitionDate
@@ -25,9 +28,18 @@ namespace EPDM.Interop.epdm.Server
             get { return Data(f => f.StateDate == DateTime.MinValue ? DateTime.MinValue : f.StateDate.ToLocalTime()); }
         }
 
+        // The transitions leaving the file's current state (the caller asks which the user may run).
         public void GetAvailableTransitions(int lDocID, int lFolderID, out object[] ppoTransitions)
         {
-            throw Todo.NotDone();
+            ppoTransitions = vault.Read(d =>
+            {
+                FileData file = d.FileById(lDocID == 0 ? id : lDocID);
+                if (file == null)
+                {
+                    Errors.Throw(EdmResultErrorCodes_e.E_EDM_INVALID_FILE_ID);
+                }
+                return d.TransitionsFrom(file.StateId).Select(t => (object)new TransitionObject(vault, t.Id)).ToArray();
+            });
         }
     }
 }

@@ -5,9 +5,11 @@ namespace EPDM.Interop.epdm.Server
 {
     internal partial class FileObject
     {
+        // The configuration is named on each read, so bsCfgName is not kept.
         public object GetEnumeratorVariable(string bsCfgName)
         {
-            throw Todo.NotDone();
+            Data(f => f.Id);
+            return new EnumeratorVariableObject(vault, id);
         }
     }
 }

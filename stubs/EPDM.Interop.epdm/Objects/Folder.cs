@@ -69,14 +69,17 @@ namespace EPDM.Interop.epdm.Server
             throw Todo.NotDone();
         }
 
+        // The card for files of that extension in this folder; null when there is none.
         public object GetCard(string bsExtension)
         {
-            throw Todo.NotDone();
+            int cardId = GetCardID(bsExtension);
+            return cardId == 0 ? null : new CardObject(vault, cardId);
         }
 
+        // 0 when no card is made for that extension here.
         public int GetCardID(string bsExtension)
         {
-            throw Todo.NotDone();
+            return vault.Read(d => d.CardFor(id, bsExtension)?.Id ?? 0);
         }
 
         // True when the logged-in user holds all the given folder rights, directly or through a group.

@@ -1,5 +1,9 @@
 // Stand-in for the vault client API: variables, their values per file, and the batch update.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using EPDM.Interop.EPDMResultCode;
 
 namespace EPDM.Interop.epdm.Server
 {
@@ -13,9 +17,12 @@ namespace EPDM.Interop.epdm.Server
             this.vault = vault;
         }
 
+        // By id (int) or name (string); null when no variable has it (e.g. id 0 of a control without one).
         public IEdmVariable5 GetVariable(ref object poIDorName)
         {
-            throw Todo.NotDone();
+            object key = poIDorName is string ? poIDorName : (object)Convert.ToInt32(poIDorName ?? 0);
+            int id = vault.Read(d => d.FindVariable(key)?.Id ?? 0);
+            return id == 0 ? null : new VariableObject(vault, id);
         }
     }
 
@@ -48,23 +55,47 @@ namespace EPDM.Interop.epdm.Server
 
         public string Name
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(v => v.Name); }
         }
 
+        // 1 unique, 2 mandatory, 4 version-free.
         public int Flags
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(v => v.Flags); }
         }
 
         public EdmVariableType VariableType
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(v => TypeOf(v)); }
+        }
+
+        internal static EdmVariableType TypeOf(VariableData v)
+        {
+            EdmVariableType type;
+            return Enum.TryParse("EdmVarType_" + v.Type, out type) ? type : EdmVariableType.EdmVarType_Text;
+        }
+
+        private T Data<T>(Func<VariableData, T> query)
+        {
+            return vault.Read(d =>
+            {
+                VariableData v = d.FindVariable(id);
+                if (v == null)
+                {
+                    Errors.Throw(EdmResultErrorCodes_e.E_EDM_VARIABLE_NOT_FOUND);
+                }
+                return query(v);
+            });
         }
     }
 
-    // The variable values of one file (IEdmFile5.GetEnumeratorVariable).
+    // The variable values of one file (IEdmFile5.GetEnumeratorVariable): those of its latest version
+    // per configuration ("" or "@" = the file itself), version-free ones from the file.
     internal class EnumeratorVariableObject : IEdmEnumeratorVariable9, IEdmEnumeratorVariable10
     {
+        // The date format code handed out by GetVersionVars: the stand-in keeps dates as yyyy-MM-dd.
+        private const int IsoDateFormat = 120;
+
         private readonly EdmVault5Class vault;
         private readonly int fileId;
 
@@ -74,36 +105,93 @@ namespace EPDM.Interop.epdm.Server
             this.fileId = fileId;
         }
 
+        // The value as its type (int, double, DateTime, bool, string); null when unset.
         public void GetVar(string bsVarName, string bsCfgName, out object poRetValue)
         {
-            throw Todo.NotDone();
+            poRetValue = Value(bsVarName, bsCfgName, (d, f, v) => d.GetVarValue(f, 0, bsCfgName, v));
         }
 
         public void GetVar2(string bsVarName, string bsCfgName, int lFolderID, out object poRetValue)
         {
-            throw Todo.NotDone();
+            GetVar(bsVarName, bsCfgName, out poRetValue);
         }
 
+        // The value as stored text (numbers invariant, dates yyyy-MM-dd, booleans 1/0); null when unset.
         public void GetVarAsText(string bsVarName, string bsCfgName, int lFolderID, out object poRetValue)
         {
-            throw Todo.NotDone();
+            poRetValue = Value(bsVarName, bsCfgName, (d, f, v) => d.GetVarText(f, 0, bsCfgName, v));
         }
 
+        // The names of the variables set in a version (0 = latest), its configurations and the date format.
         public void GetVersionVars(int lVersion, int lFolderID, out object[] ppoRetVars, out string[] ppoRetConfs, ref EdmGetVarData poRetDat)
         {
-            throw Todo.NotDone();
+            object[] names = null;
+            string[] configs = null;
+            vault.Read(d =>
+            {
+                FileData file = File(d);
+                VersionData version = file.GetVersion(lVersion);
+                if (version == null)
+                {
+                    Errors.Throw(EdmResultErrorCodes_e.E_EDM_INVALID_REVISION_NUMBER);
+                }
+                names = version.Variables.Values.SelectMany(m => m.Keys)
+                    .Concat(file.VersionFreeVariables.Values.SelectMany(m => m.Keys))
+                    .Distinct().Select(i => d.FindVariable(i)).Where(v => v != null).Select(v => (object)v.Name).ToArray();
+                configs = version.Configurations.ToArray();
+                return true;
+            });
+            ppoRetVars = names;
+            ppoRetConfs = configs;
+            poRetDat.mlDateFmt = IsoDateFormat;
         }
 
+        // Values are written by the batch update straight to the vault: nothing to flush.
         public void CloseFile(bool bFlush)
         {
-            throw Todo.NotDone();
+        }
+
+        private object Value(string name, string config, Func<VaultData, FileData, VariableData, object> get)
+        {
+            return vault.Read(d =>
+            {
+                FileData file = File(d);
+                VariableData v = d.FindVariable(name ?? "");
+                if (v == null)
+                {
+                    Errors.Throw(EdmResultErrorCodes_e.E_EDM_VARIABLE_NOT_FOUND);
+                }
+                return get(d, file, v);
+            });
+        }
+
+        private FileData File(VaultData d)
+        {
+            FileData file = d.FileById(fileId);
+            if (file == null)
+            {
+                Errors.Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND);
+            }
+            return file;
         }
     }
 
-    // EdmUtil_BatchUpdate.
+    // EdmUtil_BatchUpdate: SetVar queues values, CommitUpdate writes them in one go and answers an
+    // error per value it refused. A value of a version-free variable goes to the file; any other
+    // needs the file checked out by the user and goes to the version he works on (the latest,
+    // which the check-in carries into the new version).
     internal class BatchUpdateObject : IEdmBatchUpdate2
     {
         private readonly EdmVault5Class vault;
+        private readonly List<Update> updates = new List<Update>();
+
+        private class Update
+        {
+            public int FileId;
+            public int VariableId;
+            public object Value;
+            public string Configuration;
+        }
 
         public BatchUpdateObject(EdmVault5Class vault)
         {
@@ -112,12 +200,102 @@ namespace EPDM.Interop.epdm.Server
 
         public void SetVar(int lFileID, int lVariableID, ref object poValue, string bsConfiguration, int lEdmBatchFlags)
         {
-            throw Todo.NotDone();
+            updates.Add(new Update { FileId = lFileID, VariableId = lVariableID, Value = poValue, Configuration = bsConfiguration });
         }
 
+        // Returns the number of values written.
         public int CommitUpdate(out EdmBatchError2[] ppoErrors, object poCallback)
         {
-            throw Todo.NotDone();
+            List<EdmBatchError2> errors = new List<EdmBatchError2>();
+            int userId = vault.UserId;
+            int written = vault.Write(d =>
+            {
+                int count = 0;
+                foreach (Update u in updates)
+                {
+                    int code = Apply(d, u, userId);
+                    if (code != 0)
+                    {
+                        errors.Add(new EdmBatchError2 { mlErrorCode = code, mlVariableID = u.VariableId });
+                    }
+                    else
+                    {
+                        count++;
+                    }
+                }
+                return count;
+            });
+            updates.Clear();
+            ppoErrors = errors.ToArray();
+            return written;
+        }
+
+        // Writes one value; answers 0 or the error code.
+        private static int Apply(VaultData d, Update u, int userId)
+        {
+            FileData file = d.FileById(u.FileId);
+            VariableData v = d.FindVariable(u.VariableId);
+            if (file == null)
+            {
+                return (int)EdmResultErrorCodes_e.E_EDM_INVALID_FILE_ID;
+            }
+            if (v == null)
+            {
+                return (int)EdmResultErrorCodes_e.E_EDM_VARIABLE_NOT_FOUND;
+            }
+            if (v.VersionFree ? !d.HasFolderRight(userId, file.FolderId, RightEditVersionFree) : file.LockedByUserId != userId)
+            {
+                return (int)(v.VersionFree ? EdmResultErrorCodes_e.E_EDM_PERMISSION_DENIED : EdmResultErrorCodes_e.E_EDM_FILE_NOT_LOCKED_BY_YOU);
+            }
+            string text;
+            try
+            {
+                text = v.ToText(Normalize(v, u.Value));
+            }
+            catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException)
+            {
+                return (int)EdmResultErrorCodes_e.E_EDM_INVALID_TYPE;
+            }
+            if (text == null && v.Mandatory)
+            {
+                return (int)EdmResultErrorCodes_e.E_EDM_MISSING_MANDATORY_VALUE;
+            }
+            if (text != null && v.Unique && d.Files.Exists(f => f.Id != file.Id && HasValue(d, f, v, text)))
+            {
+                return (int)EdmResultErrorCodes_e.E_EDM_VALUE_NOT_UNIQUE;
+            }
+            d.SetVarValue(file, 0, u.Configuration, v, text);
+            return 0;
+        }
+
+        // Folder right to edit version-free variables.
+        private const int RightEditVersionFree = 1048576;
+
+        // Client values to what the store converts: dates given as text in the user's culture,
+        // single-precision numbers by their shortest text.
+        private static object Normalize(VariableData v, object value)
+        {
+            if (value is float)
+            {
+                return double.Parse(((float)value).ToString("R", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+            }
+            DateTime date;
+            if (v.Type == "Date" && value is string && !string.IsNullOrEmpty((string)value)
+                && DateTime.TryParse((string)value, CultureInfo.CurrentCulture, DateTimeStyles.None, out date))
+            {
+                return date;
+            }
+            return value;
+        }
+
+        private static bool HasValue(VaultData d, FileData f, VariableData v, string text)
+        {
+            VersionData latest = f.GetVersion(0);
+            IEnumerable<Dictionary<int, string>> maps = v.VersionFree
+                ? f.VersionFreeVariables.Values
+                : (latest == null ? Enumerable.Empty<Dictionary<int, string>>() : latest.Variables.Values);
+            string value;
+            return maps.Any(m => m.TryGetValue(v.Id, out value) && VaultData.Same(value, text));
         }
     }
 }

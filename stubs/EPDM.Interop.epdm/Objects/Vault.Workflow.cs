@@ -31,9 +31,26 @@ namespace EPDM.Interop.epdm
             return new StateObject(this, state.Id);
         }
 
+        // Row-major by file: [file * names + name] is true when the user must give a comment to run
+        // the transition of that name from the file's current state (false where the file has none).
         public bool[] GetTransitionCommentPermissions(int lUserID, int[] plFileIDs, string[] pbsTransitionNames)
         {
-            throw Todo.NotDone();
+            int[] files = plFileIDs ?? new int[0];
+            string[] names = pbsTransitionNames ?? new string[0];
+            return Read(d =>
+            {
+                bool[] result = new bool[files.Length * names.Length];
+                for (int f = 0; f < files.Length; f++)
+                {
+                    FileData file = d.FileById(files[f]);
+                    for (int n = 0; file != null && n < names.Length; n++)
+                    {
+                        TransitionData t = TransitionRules.Find(d, file, names[n]);
+                        result[f * names.Length + n] = t != null && TransitionRules.CommentRequired(d, t, lUserID);
+                    }
+                }
+                return result;
+            });
         }
     }
 }

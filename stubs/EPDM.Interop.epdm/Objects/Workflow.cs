@@ -1,6 +1,8 @@
 // Stand-in for the vault client API: workflows, states, transitions and the batch state change.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using EPDM.Interop.EPDMResultCode;
 
 namespace EPDM.Interop.epdm.Server
 {
@@ -35,9 +37,19 @@ namespace EPDM.Interop.epdm.Server
             get { return vault; }
         }
 
+        // A state of this workflow, by id or by name (any case).
         public IEdmState5 GetState(object oNameOrID)
         {
-            throw Todo.NotDone();
+            int stateId = vault.Read(d =>
+            {
+                StateData s = d.WorkflowById(id).States.Find(x => oNameOrID is int ? x.Id == (int)oNameOrID : VaultData.Same(x.Name, oNameOrID as string));
+                return s == null ? 0 : s.Id;
+            });
+            if (stateId == 0)
+            {
+                Errors.Throw(EdmResultErrorCodes_e.E_EDM_STATE_NOT_FOUND);
+            }
+            return new StateObject(vault, stateId);
         }
     }
 
@@ -85,17 +97,20 @@ namespace EPDM.Interop.epdm.Server
             }
         }
 
+        // The transitions leaving this state (a parallel one also stands for its revoke).
         public IEdmPos5 GetFirstTransitionPosition(bool bIncludeRevoke)
         {
-            throw Todo.NotDone();
+            return new PosObject(vault.Read(d => d.TransitionsFrom(id).ConvertAll(t => (object)new TransitionObject(vault, t.Id))));
         }
 
         public object GetNextTransition(IEdmPos5 poPos)
         {
-            throw Todo.NotDone();
+            return PosObject.Next(poPos);
         }
     }
 
+    // Its members are implemented explicitly, so that (like a COM object) it shows no properties
+    // to a serializer of the model holding it.
     internal class TransitionObject : IEdmTransition10
     {
         private readonly EdmVault5Class vault;
@@ -107,71 +122,218 @@ namespace EPDM.Interop.epdm.Server
             this.id = id;
         }
 
-        public int ID
+        int IEdmObject5.ID
         {
             get { return id; }
         }
 
-        public string Name
+        string IEdmObject5.Name
         {
-            get { throw Todo.NotDone(); }
+            get { return Data((d, t) => t.Name); }
         }
 
-        public EdmObjectType ObjectType
+        EdmObjectType IEdmObject5.ObjectType
         {
             get { return EdmObjectType.EdmObject_Transition; }
         }
 
-        public IEdmVault5 Vault
+        IEdmVault5 IEdmObject5.Vault
         {
             get { return vault; }
         }
 
-        public IEdmState5 FromState
+        IEdmState5 IEdmTransition10.FromState
         {
-            get { throw Todo.NotDone(); }
+            get { return new StateObject(vault, Data((d, t) => t.FromStateId)); }
         }
 
-        public IEdmState5 ToState
+        IEdmState5 IEdmTransition10.ToState
         {
-            get { throw Todo.NotDone(); }
+            get { return new StateObject(vault, Data((d, t) => t.ToStateId)); }
         }
 
-        public bool Authentication
+        // True when the user's password is asked again to run it.
+        bool IEdmTransition10.Authentication
         {
-            get { throw Todo.NotDone(); }
+            get { return Data((d, t) => t.AuthRequired); }
         }
 
-        public EdmTransitionType TransitionType
+        EdmTransitionType IEdmTransition10.TransitionType
         {
-            get { throw Todo.NotDone(); }
+            get { return Data((d, t) => t.Parallel ? EdmTransitionType.EdmTransType_Parallel : EdmTransitionType.EdmTransType_Normal); }
         }
 
-        public bool CheckPermission()
+        // True when the logged-in user (or one of his groups) may run it.
+        bool IEdmTransition10.CheckPermission()
         {
-            throw Todo.NotDone();
+            return Data((d, t) => d.MayUseTransition(t, vault.UserId));
         }
 
-        public bool CheckProjectPermission(int lProjectID)
+        // As CheckPermission, for files in the given folder: the user must also see the folder.
+        bool IEdmTransition10.CheckProjectPermission(int lProjectID)
         {
-            throw Todo.NotDone();
+            return Data((d, t) => d.MayUseTransition(t, vault.UserId) && d.FolderById(lProjectID) != null
+                && d.HasFolderRight(vault.UserId, lProjectID, (int)EdmRightFlags.EdmRight_See));
         }
 
-        public void GetParallelTransitionInfo(int lDocID, int lProjID, out int plRequired, out int plDone, out bool pbIsRevoke)
+        // Approvals needed and given so far for a file; the revoke flag is set when the logged-in user
+        // has already approved (running it again takes the approval back). -1/-1 when not parallel.
+        void IEdmTransition10.GetParallelTransitionInfo(int lDocID, int lProjID, out int plRequired, out int plDone, out bool pbIsRevoke)
         {
-            throw Todo.NotDone();
+            int[] info = Data((d, t) =>
+            {
+                if (!t.Parallel)
+                {
+                    return new[] { -1, -1, 0 };
+                }
+                FileData file = d.FileById(lDocID);
+                List<ApprovalData> votes = file == null ? new List<ApprovalData>() : file.Approvals.FindAll(a => a.TransitionId == t.Id);
+                return new[] { Math.Max(1, t.RequiredApprovals), votes.Count, votes.Exists(a => a.UserId == vault.UserId) ? 1 : 0 };
+            });
+            plRequired = info[0];
+            plDone = info[1];
+            pbIsRevoke = info[2] != 0;
         }
 
-        public void Refresh()
+        // Nothing is cached: every member reads the vault's data.
+        void IEdmTransition10.Refresh()
         {
-            throw Todo.NotDone();
+        }
+
+        private T Data<T>(Func<VaultData, TransitionData, T> query)
+        {
+            return vault.Read(d =>
+            {
+                WorkflowData w;
+                TransitionData t = d.TransitionById(id, out w);
+                if (t == null)
+                {
+                    Errors.Throw(EdmResultErrorCodes_e.E_EDM_INVALID_WORKFLOW_TRANSITION_ID);
+                }
+                return query(d, t);
+            });
         }
     }
 
-    // The batch state change utility (EdmUtil_BatchChangeState).
+    // The rules of running a transition, shared by the batch state change and the vault's queries.
+    internal static class TransitionRules
+    {
+        // State right: a comment is required to leave the state.
+        public const int RightCommentRequired = 0x4000000;
+
+        public static bool CommentRequired(VaultData d, TransitionData t, int userId)
+        {
+            return t.CommentRequired || (d.StateRightsOf(userId, t.FromStateId) & RightCommentRequired) != 0;
+        }
+
+        // The transition of that name leaving the file's current state; null if none.
+        public static TransitionData Find(VaultData d, FileData file, string name)
+        {
+            return d.TransitionsFrom(file.StateId).Find(t => VaultData.Same(t.Name, name));
+        }
+
+        // 0 when the user may run the transition on the file now, else the error code.
+        public static int Check(VaultData d, FileData file, TransitionData t, int userId, string comment, bool revoke)
+        {
+            if (file == null)
+            {
+                return (int)EdmResultErrorCodes_e.E_EDM_INVALID_FILE_ID;
+            }
+            if (file.IsLocked)
+            {
+                return (int)EdmResultErrorCodes_e.E_EDM_FILE_IS_LOCKED;
+            }
+            if (t == null || (revoke && !(t.Parallel && file.Approvals.Exists(a => a.TransitionId == t.Id && a.UserId == userId))))
+            {
+                return (int)EdmResultErrorCodes_e.E_EDM_INVALID_WORKFLOW_TRANSITION_ID;
+            }
+            if (!d.MayUseTransition(t, userId))
+            {
+                return (int)EdmResultErrorCodes_e.E_EDM_PERMISSION_DENIED;
+            }
+            if (!revoke && string.IsNullOrWhiteSpace(comment) && CommentRequired(d, t, userId))
+            {
+                return (int)EdmResultErrorCodes_e.E_EDM_COMMENT_NOT_ENTERED;
+            }
+            return 0;
+        }
+
+        // Moves the file along the transition: new state, revision if the transition gives one,
+        // history. A parallel transition first collects its approvals.
+        public static void Run(VaultData d, FileData file, TransitionData t, int userId, string comment)
+        {
+            DateTime now = DateTime.UtcNow;
+            if (t.Parallel)
+            {
+                if (!file.Approvals.Exists(a => a.TransitionId == t.Id && a.UserId == userId))
+                {
+                    file.Approvals.Add(new ApprovalData { TransitionId = t.Id, UserId = userId, Date = now });
+                }
+                if (file.Approvals.Count(a => a.TransitionId == t.Id) < Math.Max(1, t.RequiredApprovals))
+                {
+                    return;
+                }
+            }
+            int fromId = file.StateId;
+            file.StateId = t.ToStateId;
+            file.StateDate = now;
+            file.Approvals.Clear();
+            VersionData latest = file.GetVersion(0);
+            if (latest != null)
+            {
+                latest.StateId = t.ToStateId;
+            }
+            HistoryEvent e = d.AddHistory(file, "StateChanged", userId, comment);
+            e.StateFromId = fromId;
+            e.TransitionId = t.Id;
+            e.Date = now;
+            if (!string.IsNullOrEmpty(t.RevisionIncrement) && latest != null)
+            {
+                string last = file.Revisions.Count == 0 ? null : file.Revisions[file.Revisions.Count - 1].Name;
+                RevisionData revision = new RevisionData { Name = NextRevision(last), Version = latest.No, Date = now, UserId = userId };
+                file.Revisions.Add(revision);
+                d.AddHistory(file, "Revision", userId, comment).Details = revision.Name;
+            }
+        }
+
+        // A, B, ... Z, AA, AB, ...: the letter sequence after the last revision name.
+        public static string NextRevision(string last)
+        {
+            if (string.IsNullOrEmpty(last) || !last.All(c => c >= 'A' && c <= 'Z'))
+            {
+                return "A";
+            }
+            char[] chars = last.ToCharArray();
+            for (int i = chars.Length - 1; i >= 0; i--)
+            {
+                if (chars[i] != 'Z')
+                {
+                    chars[i]++;
+                    return new string(chars);
+                }
+                chars[i] = 'A';
+            }
+            return "A" + new string(chars);
+        }
+
+        // Takes the user's approval of a parallel transition back.
+        public static void Revoke(VaultData d, FileData file, TransitionData t, int userId)
+        {
+            file.Approvals.RemoveAll(a => a.TransitionId == t.Id && a.UserId == userId);
+        }
+    }
+
+    // The batch state change utility (EdmUtil_BatchChangeState): files are added, CreateTree checks
+    // each one against the named transition (its result is in the tree's items, 0 = passes) and
+    // ChangeState/ChangeState2 moves the files that passed.
     internal class BatchChangeStateObject : IEdmBatchChangeState3, IEdmBatchChangeState4, IEdmBatchChangeState5, IEdmRefItemContainer
     {
         private readonly EdmVault5Class vault;
+        private readonly List<EdmSelItem> files = new List<EdmSelItem>();
+        private readonly List<RefItemObject> items = new List<RefItemObject>();
+        private string comment;
+        private string transitionName;
+        private bool forRevoke;
 
         public BatchChangeStateObject(EdmVault5Class vault)
         {
@@ -180,42 +342,111 @@ namespace EPDM.Interop.epdm.Server
 
         public string Comment
         {
-            set { throw Todo.NotDone(); }
+            set { comment = value; }
         }
 
         public void AddFile(int lFileID, int lFolderID)
         {
-            throw Todo.NotDone();
+            if (!files.Exists(f => f.mlDocID == lFileID))
+            {
+                files.Add(new EdmSelItem { mlDocID = lFileID, mlProjID = lFolderID });
+            }
         }
 
         public bool CreateTree(string bsTransition)
         {
-            throw Todo.NotDone();
+            return BuildTree(bsTransition, false);
         }
 
         public bool CreateTreeForRevoke(string bsTransition)
         {
-            throw Todo.NotDone();
+            return BuildTree(bsTransition, true);
         }
 
+        // The stand-in has no parent files in a state change tree.
         public void IncludeParentsForRevokeTree(bool bInclude)
         {
-            throw Todo.NotDone();
         }
 
+        // Without a password: a transition that asks for one fails.
         public void ChangeState(int hParentWnd, EdmCallback poCallback)
         {
-            throw Todo.NotDone();
+            Run(null);
         }
 
         public void ChangeState2(int hParentWnd, string bsPasswd, EdmCallback poCallback)
         {
-            throw Todo.NotDone();
+            Run(bsPasswd ?? "");
         }
 
+        // Every item of the tree, with its result (EdmRefProp_ErrorCode 0 for a file that passes).
         public void GetItems(EdmRefItemType eType, out object[] ppoItems)
         {
-            throw Todo.NotDone();
+            ppoItems = items.Cast<object>().ToArray();
+        }
+
+        private bool BuildTree(string name, bool revoke)
+        {
+            transitionName = name;
+            forRevoke = revoke;
+            items.Clear();
+            int userId = vault.UserId;
+            vault.Read(d =>
+            {
+                foreach (EdmSelItem sel in files)
+                {
+                    FileData file = d.FileById(sel.mlDocID);
+                    TransitionData t = file == null ? null : TransitionRules.Find(d, file, name);
+                    int code = TransitionRules.Check(d, file, t, userId, comment, revoke);
+                    RefItemObject item = new RefItemObject(vault, sel.mlDocID, sel.mlProjID)
+                        .Set(EdmRefItemProperty.EdmRefProp_ID, sel.mlDocID)
+                        .Set(EdmRefItemProperty.EdmRefProp_Filename, file == null ? "" : file.Name)
+                        .Set(EdmRefItemProperty.EdmRefProp_Path, file == null ? "" : d.FileLocalPath(file, sel.mlProjID))
+                        .Set(EdmRefItemProperty.EdmRefProp_State, file == null ? "" : d.StateById(file.StateId)?.Name)
+                        .Set(EdmRefItemProperty.EdmRefProp_ErrorCode, code)
+                        .Set(EdmRefItemProperty.EdmRefProp_ErrorMessage, code == 0 ? "" : vault.GetErrorMessage(code))
+                        .Set(EdmRefItemProperty.EdmRefProp_IsApprovalWarning, false);
+                    items.Add(item);
+                }
+                return true;
+            });
+            return items.Count > 0;
+        }
+
+        // Runs the transition on the files that passed the tree's checks. A transition asking for
+        // the password fails as a whole (E_EDM_INVALID_PASSWORD) when it is wrong.
+        private void Run(string password)
+        {
+            if (transitionName == null)
+            {
+                Errors.Throw(EdmResultErrorCodes_e.E_EDM_INVALID_WORKFLOW_TRANSITION_ID, "The tree was not created.");
+            }
+            int userId = vault.UserId;
+            List<int> passed = items.Where(i => (int)i.Get(EdmRefItemProperty.EdmRefProp_ErrorCode) == 0).Select(i => i.FileId).ToList();
+            vault.Write(d =>
+            {
+                UserData user = d.FindUser(userId);
+                foreach (int fileId in passed)
+                {
+                    FileData file = d.FileById(fileId);
+                    TransitionData t = file == null ? null : TransitionRules.Find(d, file, transitionName);
+                    int code = TransitionRules.Check(d, file, t, userId, comment, forRevoke);
+                    if (code != 0)
+                    {
+                        throw Errors.Create((EdmResultErrorCodes_e)code);
+                    }
+                    if (forRevoke)
+                    {
+                        TransitionRules.Revoke(d, file, t, userId);
+                        continue;
+                    }
+                    if (t.AuthRequired && (password == null || !string.Equals(password, user.Password ?? "", StringComparison.Ordinal)))
+                    {
+                        throw Errors.Create(EdmResultErrorCodes_e.E_EDM_INVALID_PASSWORD);
+                    }
+                    TransitionRules.Run(d, file, t, userId, comment);
+                }
+            });
         }
     }
 }
