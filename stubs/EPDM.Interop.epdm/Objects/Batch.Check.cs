@@ -1,13 +1,20 @@
 // Stand-in for the vault client API: the batch utilities for check-in (unlock), get, add, delete
 // and clearing the local cache.
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using EPDM.Interop.EPDMResultCode;
 
 namespace EPDM.Interop.epdm.Server
 {
-    // EdmUtil_BatchUnlock (6).
+    // EdmUtil_BatchUnlock (6): the selected files checked out by the user become new versions
+    // (the local copy's bytes, the card values of the version they were checked out from).
     internal class BatchUnlockObject : IEdmBatchUnlock, IEdmRefItemContainer
     {
         private readonly EdmVault5Class vault;
+        private readonly List<EdmSelItem> selection = new List<EdmSelItem>();
+        private readonly List<RefItemObject> items = new List<RefItemObject>();
+        private string comment;
 
         public BatchUnlockObject(EdmVault5Class vault)
         {
@@ -16,27 +23,79 @@ namespace EPDM.Interop.epdm.Server
 
         public string Comment
         {
-            set { throw Todo.NotDone(); }
+            set { comment = value; }
         }
 
         public void AddSelection(EdmVault5 poVault, ref EdmSelItem[] ppoSelection)
         {
-            throw Todo.NotDone();
+            selection.AddRange(ppoSelection ?? new EdmSelItem[0]);
         }
 
+        // One item per selected file, with its result: 0, or why it cannot be checked in.
         public void CreateTree(int hParentWnd, int lEdmUnlockBuildTreeFlags, object poCallback)
         {
-            throw Todo.NotDone();
+            items.Clear();
+            int userId = vault.UserId;
+            vault.Read(d =>
+            {
+                foreach (EdmSelItem sel in selection)
+                {
+                    FileData file = d.FileById(sel.mlDocID);
+                    int code = file == null ? (int)EdmResultErrorCodes_e.E_EDM_INVALID_FILE_ID
+                        : file.LockedByUserId != userId ? (int)EdmResultErrorCodes_e.E_EDM_FILE_NOT_LOCKED_BY_YOU
+                        : 0;
+                    items.Add(new RefItemObject(vault, sel.mlDocID, sel.mlProjID)
+                        .Set(EdmRefItemProperty.EdmRefProp_ID, sel.mlDocID)
+                        .Set(EdmRefItemProperty.EdmRefProp_Filename, file == null ? "" : file.Name)
+                        .Set(EdmRefItemProperty.EdmRefProp_ErrorCode, code)
+                        .Set(EdmRefItemProperty.EdmRefProp_ErrorMessage, code == 0 ? "" : vault.GetErrorMessage(code)));
+                }
+                return true;
+            });
         }
 
         public void UnlockFiles(int hParentWnd, object poCallback)
         {
-            throw Todo.NotDone();
+            int userId = vault.UserId;
+            List<int> ids = items.Where(i => (int)i.Get(EdmRefItemProperty.EdmRefProp_ErrorCode) == 0).Select(i => i.FileId).ToList();
+            vault.Write(d =>
+            {
+                foreach (int fileId in ids)
+                {
+                    FileData file = d.FileById(fileId);
+                    if (file == null || file.LockedByUserId != userId)
+                    {
+                        Errors.Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_LOCKED_BY_YOU);
+                    }
+                    VersionData last = file.GetVersion(0);
+                    string local = d.FileLocalPath(file, file.LockedInFolderId);
+                    VersionData next = new VersionData
+                    {
+                        No = file.LatestVersionNo + 1,
+                        Date = DateTime.UtcNow,
+                        UserId = userId,
+                        Comment = comment,
+                        StateId = file.StateId,
+                        Configurations = last == null ? new List<string>() : new List<string>(last.Configurations),
+                        Variables = last == null ? new Dictionary<string, Dictionary<int, string>>()
+                            : last.Variables.ToDictionary(c => c.Key, c => new Dictionary<int, string>(c.Value)),
+                        References = last == null ? new List<ReferenceData>() : new List<ReferenceData>(last.References)
+                    };
+                    d.WriteContent(file, next, System.IO.File.Exists(local) ? System.IO.File.ReadAllBytes(local) : d.ReadContent(file, 0));
+                    file.Versions.Add(next);
+                    file.LocalVersion = next.No;
+                    file.LockedByUserId = 0;
+                    file.LockedOnMachine = null;
+                    file.LockedInFolderId = 0;
+                    file.LockPath = null;
+                    d.AddHistory(file, "CheckedIn", userId, comment);
+                }
+            });
         }
 
         public void GetItems(EdmRefItemType eType, out object[] ppoItems)
         {
-            throw Todo.NotDone();
+            ppoItems = items.Cast<object>().ToArray();
         }
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for the vault client API: check-out and check-in of a file.
 using System;
+using EPDM.Interop.EPDMResultCode;
 
 namespace EPDM.Interop.epdm.Server
 {
@@ -34,9 +35,29 @@ namespace EPDM.Interop.epdm.Server
             get { return Data(f => f.IsLocked ? f.LockedOnMachine : null); }
         }
 
+        // Checks the file out to the logged-in user on this computer, in the given folder's local
+        // view (its own folder for 0), with a local copy of the latest version.
         public void LockFile(int lParentFolderID, int hParentWnd, int lEdmLockFlags)
         {
-            throw Todo.NotDone();
+            vault.Write(d =>
+            {
+                FileData file = d.FileById(id);
+                if (file == null)
+                {
+                    Errors.Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND);
+                }
+                if (file.IsLocked)
+                {
+                    Errors.Throw(file.LockedByUserId == vault.UserId ? EdmResultErrorCodes_e.E_EDM_FILE_IS_LOCKED : EdmResultErrorCodes_e.E_EDM_LOCKED_BY_ANOTHER_USER);
+                }
+                int folderId = lParentFolderID == 0 ? file.FolderId : lParentFolderID;
+                file.LockedByUserId = vault.UserId;
+                file.LockedOnMachine = Environment.MachineName;
+                file.LockedInFolderId = folderId;
+                file.LockPath = d.FileLocalPath(file, folderId);
+                file.LockDate = DateTime.UtcNow;
+                d.CopyToLocal(file, 0, folderId);
+            });
         }
 
         public void UndoLockFile(int hParentWnd, bool bKeepLocalCopy)

@@ -592,7 +592,7 @@ namespace EPDMCompanionMVC.Services.DataCard
                     int variableID = control.VariableID;
                     // Without the user's own checkout, only version-free variables can be written,
                     // so the others are skipped.
-                    if (!fileStaysLocked && !control.Variable.VersionFree)
+                    if (!fileStaysLocked && !control.Variable.VersionFree && !values.ContainsKey(variableID))
                     {
                         continue;
                     }
