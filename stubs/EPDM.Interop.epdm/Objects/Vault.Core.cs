@@ -339,6 +339,7 @@ namespace EPDM.Interop.epdm
             { EdmResultErrorCodes_e.E_EDM_INVALID_WORKFLOW_STATE_ID, "The workflow state does not exist." },
             { EdmResultErrorCodes_e.E_EDM_INVALID_WORKFLOW_TRANSITION_ID, "The workflow transition does not exist." },
             { EdmResultErrorCodes_e.E_EDM_CONDITIONS_NOT_MET, "The conditions of the transition are not met." },
+            { EdmResultErrorCodes_e.E_EDM_COMMENT_NOT_ENTERED, "A comment is required for this transition." },
             { EdmResultErrorCodes_e.E_EDM_MISSING_MANDATORY_VALUE, "A mandatory value is missing." },
             { EdmResultErrorCodes_e.E_EDM_VALUE_NOT_UNIQUE, "The value must be unique." },
             { EdmResultErrorCodes_e.E_EDM_CIRCULAR_XREF, "The references form a loop." },

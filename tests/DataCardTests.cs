@@ -1,0 +1,130 @@
+using System.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>J27-J30: the data card page, its layout, its values and saving them, on the sample vault's .txt card.</summary>
+    [Collection("server")]
+    public class DataCardTests
+    {
+        private readonly ServerFixture _server;
+
+        public DataCardTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        // Dates stay text, as answered.
+        private static JObject Json(string body)
+        {
+            return JsonConvert.DeserializeObject<JObject>(body, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+        }
+
+        // The values as the client posts them: variable id -> text, as a list of Key/Value pairs.
+        private static Client.Response Save(Client client, string path, params object[] idsAndValues)
+        {
+            var values = new JArray();
+            for (int i = 0; i < idsAndValues.Length; i += 2)
+            {
+                values.Add(new JObject { { "Key", (int)idsAndValues[i] }, { "Value", (string)idsAndValues[i + 1] } });
+            }
+            var body = new JArray(new JObject { { "path", path }, { "configName", "@" }, { "values", values } });
+            return client.PostJson("/DataCardValues/DemoVault/" + path, body.ToString());
+        }
+
+        private static string Value(Client client, string path, int variableId)
+        {
+            var values = Json(client.Get("/DataCardValues/DemoVault/" + path + "?configName=@").Body);
+            return (string)values["valueList"].Single(v => (int)v["variableId"] == variableId)["displayValue"];
+        }
+
+        private static void CheckOut(Client client, string path)
+        {
+            Assert.Contains("\"Succeeded\":true", client.PostJson("/Service/CheckOut", "[{\"ItemPath\":\"" + path + "\"}]").Body);
+        }
+
+        [Fact]
+        public void DataCardPageShowsTheFile()
+        {
+            var page = _server.LoggedIn().Get("/DataCard/DemoVault/Workflow/plan.txt");
+            Assert.Equal(200, (int)page.Status);
+            Assert.Contains("<h1>plan.txt</h1>", page.Body);
+            Assert.Contains("Work in Progress", page.Body);
+        }
+
+        [Fact]
+        public void DataCardInfoAnswersTheLayoutOrThatThereIsNoCard()
+        {
+            var client = _server.LoggedIn();
+            var info = Json(client.Get("/DataCardInfo/DemoVault/Workflow/plan.txt").Body);
+            Assert.Equal(1, (int)info["webView"]);
+            Assert.Equal(new[] { "@" }, info["configurations"].Select(c => (string)c).ToArray());
+            Assert.True((bool)info["editable"]);
+            Assert.NotNull(info["rights"]["editVersionFreeVariable"]);
+            var controls = info["controls"];
+            Assert.Equal(new[] { 200, 201, 202, 203, 204, 205, 206 }, controls.Select(c => (int)c["VariableID"]).OrderBy(i => i).ToArray());
+            var material = controls.Single(c => (int)c["VariableID"] == 205);
+            Assert.Equal("combobox", (string)material["Type"]);
+            Assert.Contains("Brass", material["Options"].Select(o => (string)o));
+            Assert.Equal("date", (string)controls.Single(c => (int)c["VariableID"] == 204)["Type"]);
+            Assert.Equal(1000, (int)controls.Single(c => (int)c["VariableID"] == 202)["Attribs"]["max"]);
+
+            var none = client.Get("/DataCardInfo/DemoVault/Documents/logo.png").Body;
+            Assert.Equal("Data card for this file extension doesn't exist", (string)Json(none)["error"]);
+        }
+
+        [Fact]
+        public void DataCardValuesAnswerTheConfigurationsValues()
+        {
+            var values = Json(_server.LoggedIn().Get("/DataCardValues/DemoVault/Workflow/plan.txt?configName=@").Body);
+            Assert.Equal("@", (string)values["configName"]);
+            var list = values["valueList"];
+            Assert.Equal("WF-001", (string)list.Single(v => (int)v["variableId"] == 201)["value"]);
+            Assert.Equal("3", (string)list.Single(v => (int)v["variableId"] == 202)["value"]);
+            Assert.Equal("2024-05-31T00:00:00", (string)list.Single(v => (int)v["variableId"] == 204)["date"]);
+        }
+
+        [Fact]
+        public void SavingACheckedOutFilesCardStoresTheValuesAndChecksItIn()
+        {
+            var client = _server.LoggedIn();
+            CheckOut(client, "Workflow/card.txt");
+            var saved = Json(Save(client, "Workflow/card.txt", 200, "Edited card", 202, "42", 204, "2024-07-01", 205, "Steel").Body);
+            Assert.True((bool)saved["success"]);
+            Assert.False((bool)saved["model"]["Locked"]);
+            Assert.Equal(2, (int)saved["model"]["Version"]);
+            Assert.Equal("Edited card", Value(client, "Workflow/card.txt", 200));
+            Assert.Equal("42", Value(client, "Workflow/card.txt", 202));
+            Assert.Equal("2024-07-01", Value(client, "Workflow/card.txt", 204));
+        }
+
+        [Fact]
+        public void SavingAnswersTheValidationMessages()
+        {
+            var client = _server.LoggedIn();
+            CheckOut(client, "Workflow/checks.txt");
+            var result = Json(Save(client, "Workflow/checks.txt", 200, "", 202, "1000", 203, "heavy", 204, "someday").Body);
+            Assert.False((bool)result["success"]);
+            var messages = result["errors"].Single(e => (string)e["configName"] == "@")["messages"].ToDictionary(m => (int)m["id"], m => (string)m["message"]);
+            Assert.Equal("A value is required.", messages[200]);
+            Assert.Equal("The number must be between 0 and 1000.", messages[202]);
+            Assert.Equal("The value is not a number.", messages[203]);
+            Assert.Equal("The value is not a valid date.", messages[204]);
+            var notInteger = Json(Save(client, "Workflow/checks.txt", 202, "2.5").Body);
+            Assert.Equal("The value is not a whole number.", (string)notInteger["errors"][0]["messages"][0]["message"]);
+            Assert.Equal("Card checks", Value(client, "Workflow/checks.txt", 200));
+        }
+
+        [Fact]
+        public void SavingAVersionedValueNeedsTheFileCheckedOut()
+        {
+            var client = _server.LoggedIn();
+            var result = Json(Save(client, "Workflow/plan.txt", 201, "WF-999").Body);
+            Assert.False((bool)result["success"]);
+            Assert.Equal(new[] { "The file must be checked out." }, result["messages"].Select(m => (string)m).ToArray());
+            Assert.Equal("WF-001", Value(client, "Workflow/plan.txt", 201));
+        }
+    }
+}

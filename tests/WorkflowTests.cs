@@ -1,0 +1,128 @@
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>J10 transitions and J15 change of state, on the sample vault's Workflow folder (Release workflow).</summary>
+    [Collection("server")]
+    public class WorkflowTests
+    {
+        private readonly ServerFixture _server;
+
+        public WorkflowTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        private static JArray Transitions(Client client, string json)
+        {
+            var response = client.PostJson("/transitions/DemoVault", json);
+            Assert.Equal(200, (int)response.Status);
+            return JArray.Parse(response.Body);
+        }
+
+        private static JToken Model(JArray models, string name)
+        {
+            return models.First(m => (string)m["Name"] == name);
+        }
+
+        private static JToken Transition(JToken model, string name)
+        {
+            return model["AvailableTransitions"].SingleOrDefault(t => (string)t["Name"] == name);
+        }
+
+        private static JObject ChangeState(Client client, string name, int transitionId, string password = null, string comment = null)
+        {
+            var body = new JArray(new JObject
+            {
+                { "ItemPath", "Workflow/" + name }, { "ItemName", name }, { "NewStateID", transitionId },
+                { "Password", password }, { "Comment", comment }
+            });
+            return JObject.Parse(client.PostJson("/Service/ChangeState", body.ToString()).Body);
+        }
+
+        [Fact]
+        public void TransitionsListAFileAndTheFilesOfAFolder()
+        {
+            var models = Transitions(_server.LoggedIn(), "[{\"Path\":\"Workflow/plan.txt\",\"Type\":\"f\"},{\"Path\":\"Workflow\",\"Type\":\"d\"}]");
+            Assert.Equal(2, models.Count(m => (string)m["Name"] == "plan.txt"));
+            Assert.Contains(models, m => (string)m["Name"] == "review.txt");
+            var submit = Transition(Model(models, "plan.txt"), "Submit");
+            Assert.Equal(311, (int)submit["ID"]);
+            Assert.True((bool)submit["Allowed"]);
+            Assert.False((bool)submit["CommentRequired"]);
+            Assert.Equal("Pending Approval", (string)submit["To"]["Name"]);
+            var review = Model(models, "review.txt");
+            Assert.True((bool)Transition(review, "Approve")["AuthRequired"]);
+            Assert.True((bool)Transition(review, "Reject")["CommentRequired"]);
+        }
+
+        [Fact]
+        public void ChangeStateMovesTheFileAndAsksThePasswordWhereNeeded()
+        {
+            var client = _server.LoggedIn();
+            var submitted = ChangeState(client, "submit.txt", 311);
+            Assert.Equal(1, (int)submitted["succeeded"]);
+            var file = "[{\"Path\":\"Workflow/submit.txt\",\"Type\":\"f\"}]";
+            Assert.Equal("Pending Approval", (string)Transitions(client, file)[0]["State"]["Name"]);
+
+            var wrong = (JObject)ChangeState(client, "submit.txt", 312, "wrong", "Fine")["results"][0];
+            Assert.True((bool)wrong["AuthenticationError"]);
+            Assert.False((bool)wrong["Succeeded"]);
+            var approved = ChangeState(client, "submit.txt", 312, "admin", "Fine");
+            Assert.Equal(1, (int)approved["succeeded"]);
+            var model = Transitions(client, file)[0];
+            Assert.Equal("Released", (string)model["State"]["Name"]);
+            Assert.NotNull(Transition(model, "Revise"));
+        }
+
+        [Fact]
+        public void ChangeStateRefusesACheckedOutFileAndAnswersNothingForNothing()
+        {
+            var client = _server.LoggedIn();
+            Assert.Contains("\"Succeeded\":true", client.PostJson("/Service/CheckOut", "[{\"ItemPath\":\"Workflow/locked.txt\"}]").Body);
+            var result = (JObject)ChangeState(client, "locked.txt", 311)["results"][0];
+            Assert.False((bool)result["Succeeded"]);
+            Assert.Equal("admin", (string)result["LockedBy"]);
+            Assert.Equal("The file must be checked in.", (string)result["Error"]);
+            var none = JObject.Parse(client.PostJson("/Service/ChangeState", "[]").Body);
+            Assert.Equal(0, (int)none["succeeded"]);
+            Assert.Empty(none["results"]);
+        }
+
+        [Fact]
+        public void OnlyPermittedUsersMayRunATransition()
+        {
+            var review = "[{\"Path\":\"Workflow/review.txt\",\"Type\":\"f\"}]";
+            var admin = Transitions(_server.LoggedIn(), review)[0];
+            var engineer = Transitions(_server.LoggedIn("jdoe", "secret"), review)[0];
+            var viewer = Transitions(_server.LoggedIn("viewer", "viewer"), "[{\"Path\":\"Workflow/plan.txt\",\"Type\":\"f\"}]")[0];
+            Assert.True((bool)Transition(admin, "Approve")["Allowed"]);
+            Assert.False((bool)Transition(engineer, "Approve")["Allowed"]);
+            Assert.False((bool)Transition(engineer, "Reject")["Allowed"]);
+            Assert.False((bool)Transition(viewer, "Submit")["Allowed"]);
+
+            var refused = (JObject)ChangeState(_server.LoggedIn("jdoe", "secret"), "review.txt", 313, null, "No")["results"][0];
+            Assert.False((bool)refused["Succeeded"]);
+            Assert.Equal("You do not have permission to do this.", (string)refused["Error"]);
+        }
+
+        [Fact]
+        public void CommentsAreRequiredByTheTransitionOrByTheStateLeft()
+        {
+            // Reject asks for a comment itself; Approve because the user's group must comment to leave the state.
+            var client = _server.LoggedIn();
+            var review = Transitions(client, "[{\"Path\":\"Workflow/review.txt\",\"Type\":\"f\"}]")[0];
+            Assert.True((bool)Transition(review, "Approve")["CommentRequired"]);
+            var viewerReview = Transitions(_server.LoggedIn("viewer", "viewer"), "[{\"Path\":\"Workflow/review.txt\",\"Type\":\"f\"}]")[0];
+            Assert.True((bool)Transition(viewerReview, "Reject")["CommentRequired"]);
+            Assert.False((bool)Transition(viewerReview, "Approve")["CommentRequired"]);
+
+            var noComment = (JObject)ChangeState(client, "review.txt", 313)["results"][0];
+            Assert.False((bool)noComment["Succeeded"]);
+            Assert.Equal("A comment is required for this transition.", (string)noComment["Error"]);
+            Assert.Equal("Pending Approval", (string)Transitions(client, "[{\"Path\":\"Workflow/review.txt\",\"Type\":\"f\"}]")[0]["State"]["Name"]);
+        }
+    }
+}
