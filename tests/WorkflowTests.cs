@@ -109,6 +109,27 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void AParallelTransitionWaitsForItsApprovalsAndCanBeRevoked()
+        {
+            var file = "[{\"Path\":\"Workflow/signoff.txt\",\"Type\":\"f\"}]";
+            var admin = _server.LoggedIn();
+            var engineer = _server.LoggedIn("jdoe", "secret");
+            Assert.Equal(1, (int)ChangeState(admin, "signoff.txt", 371)["succeeded"]);
+            var mine = Transition(Transitions(admin, file)[0], "Sign off");
+            Assert.True((bool)mine["Revoke"]);
+            Assert.Equal("Revoke Sign off", (string)mine["ViewName"]);
+            var theirs = Transitions(engineer, file)[0];
+            Assert.Equal("In Review", (string)theirs["State"]["Name"]);
+            Assert.Equal("Sign off: approved 1 of 2 required", (string)Transition(theirs, "Sign off")["ViewName"]);
+
+            Assert.Equal(1, (int)ChangeState(admin, "signoff.txt", 371)["succeeded"]);
+            Assert.False((bool)Transition(Transitions(admin, file)[0], "Sign off")["Revoke"]);
+            Assert.Equal(1, (int)ChangeState(admin, "signoff.txt", 371)["succeeded"]);
+            Assert.Equal(1, (int)ChangeState(engineer, "signoff.txt", 371)["succeeded"]);
+            Assert.Equal("Reviewed", (string)Transitions(admin, file)[0]["State"]["Name"]);
+        }
+
+        [Fact]
         public void CommentsAreRequiredByTheTransitionOrByTheStateLeft()
         {
             // Reject asks for a comment itself; Approve because the user's group must comment to leave the state.
