@@ -32,7 +32,8 @@ namespace EPDMCompanionMVC.Utilities
                 // they came from.
                 foreach (object obj in this._objStack)
                 {
-                    if (obj != null)
+                    // Only COM wrappers have a reference count to release; other objects throw.
+                    if (obj != null && Marshal.IsComObject(obj))
                         Marshal.ReleaseComObject(obj);
                 }
                 this._objStack.Clear();

@@ -6,6 +6,7 @@ namespace EPDM.Interop.epdm
     [ComImport, Guid("88FAB4D1-A7BE-42BD-A3FC-4C8F9EED9D04"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IEdmBom
     {
+        IEdmBomView GetView(int lVersionNo);
     }
 
     [ComImport, Guid("DD01593B-03E8-4FCA-A44E-802B09C17B8F"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

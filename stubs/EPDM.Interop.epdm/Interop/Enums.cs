@@ -232,6 +232,11 @@ namespace EPDM.Interop.epdm
         EdmBomColumn_Date = 3
     }
 
+    public enum EdmBomFlag
+    {
+        EdmBf_AsBuilt = 1
+    }
+
     public enum EdmBomCellFlags
     {
         EBCF_DUMMY_COMP = 1

@@ -30,8 +30,14 @@ namespace EPDM.Interop.epdm
         void UnlockFile(int lParentWnd, string bsComment, int lEdmUnlockFlags, object poIEdmRefCallback);
     }
 
+    [ComImport, Guid("E3B3F0F0-AB9C-4159-824F-66533D863FF4"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IEdmFile7 : IEdmFile5
+    {
+        IEdmBomView GetComputedBOM(object oBomLayoutNameOrID, int lVersionNo, string bsConfiguration, int lEdmBomFlags);
+    }
+
     [ComImport, Guid("53430238-4CAD-4AD5-8DAA-314452A6D74B"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    public interface IEdmFile8 : IEdmFile5
+    public interface IEdmFile8 : IEdmFile7
     {
         EdmFileType FileType { get; }
     }
