@@ -94,7 +94,7 @@ namespace Backend.Tests
             var saved = Json(Save(client, "Workflow/card.txt", 200, "Edited card", 202, "42", 204, "2024-07-01", 205, "Steel").Body);
             Assert.True((bool)saved["success"]);
             Assert.False((bool)saved["model"]["Locked"]);
-            Assert.Equal(2, (int)saved["model"]["Version"]);
+            Assert.Equal("", (string)saved["model"]["LockedBy"]);
             Assert.Equal("Edited card", Value(client, "Workflow/card.txt", 200));
             Assert.Equal("42", Value(client, "Workflow/card.txt", 202));
             Assert.Equal("2024-07-01", Value(client, "Workflow/card.txt", 204));

@@ -7,8 +7,8 @@ using EPDM.Interop.EPDMResultCode;
 
 namespace EPDM.Interop.epdm.Server
 {
-    // EdmUtil_BatchUnlock (6): the selected files checked out by the user become new versions
-    // (the local copy's bytes, the card values of the version they were checked out from).
+    // EdmUtil_BatchUnlock (6): the selected files checked out by the user are checked in (a new
+    // version when the local copy changed, carrying the card values of the one before).
     internal class BatchUnlockObject : IEdmBatchUnlock, IEdmRefItemContainer
     {
         private readonly EdmVault5Class vault;
@@ -69,26 +69,32 @@ namespace EPDM.Interop.epdm.Server
                     }
                     VersionData last = file.GetVersion(0);
                     string local = d.FileLocalPath(file, file.LockedInFolderId);
-                    VersionData next = new VersionData
+                    byte[] bytes = System.IO.File.Exists(local) ? System.IO.File.ReadAllBytes(local) : d.ReadContent(file, 0);
+                    // A new version only when the local copy changed; the values written meanwhile
+                    // are already on the latest version.
+                    if (last == null || !bytes.SequenceEqual(d.ReadContent(file, 0)))
                     {
-                        No = file.LatestVersionNo + 1,
-                        Date = DateTime.UtcNow,
-                        UserId = userId,
-                        Comment = comment,
-                        StateId = file.StateId,
-                        Configurations = last == null ? new List<string>() : new List<string>(last.Configurations),
-                        Variables = last == null ? new Dictionary<string, Dictionary<int, string>>()
-                            : last.Variables.ToDictionary(c => c.Key, c => new Dictionary<int, string>(c.Value)),
-                        References = last == null ? new List<ReferenceData>() : new List<ReferenceData>(last.References)
-                    };
-                    d.WriteContent(file, next, System.IO.File.Exists(local) ? System.IO.File.ReadAllBytes(local) : d.ReadContent(file, 0));
-                    file.Versions.Add(next);
-                    file.LocalVersion = next.No;
+                        VersionData next = new VersionData
+                        {
+                            No = file.LatestVersionNo + 1,
+                            Date = DateTime.UtcNow,
+                            UserId = userId,
+                            Comment = comment,
+                            StateId = file.StateId,
+                            Configurations = last == null ? new List<string>() : new List<string>(last.Configurations),
+                            Variables = last == null ? new Dictionary<string, Dictionary<int, string>>()
+                                : last.Variables.ToDictionary(c => c.Key, c => new Dictionary<int, string>(c.Value)),
+                            References = last == null ? new List<ReferenceData>() : new List<ReferenceData>(last.References)
+                        };
+                        d.WriteContent(file, next, bytes);
+                        file.Versions.Add(next);
+                        d.AddHistory(file, "CheckedIn", userId, comment);
+                    }
+                    file.LocalVersion = file.LatestVersionNo;
                     file.LockedByUserId = 0;
                     file.LockedOnMachine = null;
                     file.LockedInFolderId = 0;
                     file.LockPath = null;
-                    d.AddHistory(file, "CheckedIn", userId, comment);
                 }
             });
         }
