@@ -292,7 +292,7 @@ namespace EPDM.Interop.epdm.Server
                 string last = file.Revisions.Count == 0 ? null : file.Revisions[file.Revisions.Count - 1].Name;
                 RevisionData revision = new RevisionData { Name = NextRevision(last), Version = latest.No, Date = now, UserId = userId };
                 file.Revisions.Add(revision);
-                d.AddHistory(file, "Revision", userId, comment).Details = revision.Name;
+                d.AddHistory(file, "Revision", userId, null).Details = revision.Name;
             }
         }
 
