@@ -455,7 +455,7 @@ namespace EPDMCompanionMVC.Controllers
 
             // Each session has its own subfolder, named by the session ID, so concurrent uploads
             // from different users stay apart.
-            uploadPath = Path.Combine(uploadPath, Session.SessionID);
+            uploadPath = Path.GetFullPath(Path.Combine(uploadPath, Session.SessionID));
             if (!Directory.Exists(uploadPath))
             {
                 //Must have been cleaned up

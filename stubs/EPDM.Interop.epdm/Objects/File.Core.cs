@@ -1,6 +1,7 @@
 // Stand-in for the vault client API: the file object (name, id, paths, folders, local copy, size
 // and date, versions). DB-backed: it keeps only the vault and its id.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using EPDM.Interop.EdmInternal;
@@ -131,9 +132,53 @@ namespace EPDM.Interop.epdm.Server
             return GetLocalVersionNo(ref poFolderIDorPath);
         }
 
+        // Copies a version (number, revision name, or null/0 = latest) to a path: a folder path
+        // ending with a separator (the file keeps its name, or takes bsNewName), a full file path,
+        // or a folder id / null for the local view (EdmGet_Refs also gets the references there).
+        // A copy checked out by the user in the local view is left as it is. On return
+        // poPathOrFolderID holds the path written.
         public void GetFileCopy(int hParentWnd, ref object poVersionNoOrRevisionName, ref object poPathOrFolderID, int lEdmGetFlags, string bsNewName)
         {
-            throw Todo.NotDone();
+            object versionArg = poVersionNoOrRevisionName;
+            object target = poPathOrFolderID;
+            int userId = vault.UserId;
+            poPathOrFolderID = vault.Write(d =>
+            {
+                FileData file = FileOps.Find(d, id);
+                RevisionData revision = versionArg is string ? file.Revisions.Find(r => VaultData.Same(r.Name, (string)versionArg)) : null;
+                int versionNo;
+                VersionData version = file.GetVersion(revision != null ? revision.Version
+                    : versionArg == null || (versionArg is string && !int.TryParse((string)versionArg, out versionNo)) ? 0 : Convert.ToInt32(versionArg));
+                if (version == null)
+                {
+                    FileOps.Throw(EdmResultErrorCodes_e.E_EDM_INVALID_REVISION_NUMBER);
+                }
+                string path = target as string;
+                if (string.IsNullOrEmpty(path))
+                {
+                    int folderId = target == null || path != null ? file.FolderId : Convert.ToInt32(target);
+                    string local = d.FileLocalPath(file, folderId);
+                    List<FileData> files = new List<FileData> { file };
+                    if ((lEdmGetFlags & (int)EdmGetFlag.EdmGet_Refs) != 0)
+                    {
+                        files.AddRange(version.References.Select(r => d.FileById(r.FileId)).Where(f => f != null && f.GetVersion(0) != null));
+                    }
+                    foreach (FileData f in files.Where(f => f.LockedByUserId != userId))
+                    {
+                        d.CopyToLocal(f, f == file ? version.No : 0, f == file ? folderId : 0);
+                    }
+                    return (object)local;
+                }
+                if (path.EndsWith("\\") || path.EndsWith("/") || Directory.Exists(path))
+                {
+                    path = Path.Combine(path, string.IsNullOrEmpty(bsNewName) ? file.Name : bsNewName);
+                }
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+                FileOps.DeleteLocal(path);
+                File.Copy(d.ContentFilePath(version), path);
+                File.SetLastWriteTimeUtc(path, version.Date);
+                return path;
+            });
         }
 
         // Size and date of the latest version in the vault.

@@ -1,5 +1,6 @@
 // Stand-in for the vault client API: check-out and check-in of a file.
 using System;
+using EPDM.Interop.EPDMResultCode;
 
 namespace EPDM.Interop.epdm.Server
 {
@@ -34,19 +35,77 @@ namespace EPDM.Interop.epdm.Server
             get { return Data(f => f.IsLocked ? f.LockedOnMachine : null); }
         }
 
+        // Checks the file out to the user on this computer, getting the latest version into the
+        // folder's local view first.
         public void LockFile(int lParentFolderID, int hParentWnd, int lEdmLockFlags)
         {
-            throw Todo.NotDone();
+            int userId = vault.UserId;
+            vault.Write(d =>
+            {
+                FileData file = FileOps.Find(d, id);
+                int folderId = lParentFolderID == 0 ? file.FolderId : lParentFolderID;
+                if (file.IsLocked)
+                {
+                    FileOps.Throw(file.LockedByUserId == userId ? EdmResultErrorCodes_e.E_EDM_FILE_IS_LOCKED : EdmResultErrorCodes_e.E_EDM_LOCKED_BY_ANOTHER_USER);
+                }
+                if (!d.HasFolderRight(userId, folderId, FileOps.RightCheckInOut))
+                {
+                    FileOps.Throw(EdmResultErrorCodes_e.E_EDM_PERMISSION_DENIED);
+                }
+                string local = d.FileLocalPath(file, folderId);
+                if (file.LocalVersion != file.LatestVersionNo || !System.IO.File.Exists(local))
+                {
+                    local = d.CopyToLocal(file, 0, folderId);
+                }
+                FileOps.Lock(file, userId, folderId, local);
+            });
         }
 
+        // Releases the user's check-out (a user with the right to undo others' check-outs may release
+        // any). Without bKeepLocalCopy the local copy goes back to the latest version; a file added
+        // but never checked in leaves the vault.
         public void UndoLockFile(int hParentWnd, bool bKeepLocalCopy)
         {
-            throw Todo.NotDone();
+            int userId = vault.UserId;
+            vault.Write(d =>
+            {
+                FileData file = FileOps.Find(d, id);
+                if (!file.IsLocked)
+                {
+                    FileOps.Throw(EdmResultErrorCodes_e.E_ITEM_NOT_LOCKED);
+                }
+                if (file.LockedByUserId != userId && !d.HasSysPerm(userId, (int)EdmSysPerm2.edmSysPerm_UnlockOthers))
+                {
+                    FileOps.Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_LOCKED_BY_YOU);
+                }
+                if (file.Versions.Count == 0)
+                {
+                    FileOps.DeleteFile(d, userId, file, file.FolderId, true);
+                    return;
+                }
+                int folderId = FileOps.LockFolder(file);
+                FileOps.Unlock(file);
+                if (!bKeepLocalCopy)
+                {
+                    d.CopyToLocal(file, 0, folderId);
+                }
+            });
         }
 
+        // Checks in this one file from its local copy.
         public void UnlockFile(int lParentWnd, string bsComment, int lEdmUnlockFlags, object poIEdmRefCallback)
         {
-            throw Todo.NotDone();
+            int userId = vault.UserId;
+            vault.Write(d =>
+            {
+                FileData file = FileOps.Find(d, id);
+                EdmResultErrorCodes_e code = FileOps.CheckInResult(d, userId, file, 0, 0, true);
+                if (code != 0)
+                {
+                    FileOps.Throw(code);
+                }
+                FileOps.CheckIn(d, userId, file, bsComment);
+            });
         }
     }
 }

@@ -49,24 +49,39 @@ namespace EPDM.Interop.epdm.Server
             }
         }
 
+        // Adds a file from disk; it stays checked out to the user until checked in.
         public int AddFile(int hParentWnd, string bsLocalPath, string bsNewName, int lEdmAddFlags)
         {
-            throw Todo.NotDone();
+            int userId = vault.UserId;
+            return vault.Write(d => FileOps.Add(d, userId, bsLocalPath, id, bsNewName).Id);
         }
 
+        // Makes the folders of a path below this one (existing ones are kept); returns the last.
         public IEdmFolder5 CreateFolderPath(string bsPath, int hParentWnd)
         {
-            throw Todo.NotDone();
+            int userId = vault.UserId;
+            return new FolderObject(vault, vault.Write(d => FileOps.CreateFolderPath(d, userId, id, bsPath).Id));
         }
 
         public void DeleteFile(int hParentWnd, int lFileID, bool bDeleteLocalCopy)
         {
-            throw Todo.NotDone();
+            int userId = vault.UserId;
+            vault.Write(d => FileOps.DeleteFile(d, userId, FileOps.Find(d, lFileID), id, bDeleteLocalCopy));
         }
 
+        // Deletes a sub-folder of this one with everything in it.
         public void DeleteFolder(int hParentWnd, int lFolderID, bool bDeleteLocalCopy)
         {
-            throw Todo.NotDone();
+            int userId = vault.UserId;
+            vault.Write(d =>
+            {
+                FolderData folder = d.FolderById(lFolderID);
+                if (folder == null || folder.ParentId != id)
+                {
+                    FileOps.Throw(EPDM.Interop.EPDMResultCode.EdmResultErrorCodes_e.E_EDM_FOLDER_NOT_FOUND);
+                }
+                FileOps.DeleteFolder(d, userId, folder, bDeleteLocalCopy);
+            });
         }
 
         public object GetCard(string bsExtension)

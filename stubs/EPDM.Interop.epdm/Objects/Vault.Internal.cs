@@ -1,7 +1,11 @@
 // Stand-in for the vault client API: the vault's internal interfaces (browse, copy tree, preview,
 // licence release, logs).
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using EPDM.Interop.EdmInternal;
+using EPDM.Interop.EPDMResultCode;
 using EPDM.Interop.epdm.Server;
 
 namespace EPDM.Interop.epdm
@@ -13,9 +17,114 @@ namespace EPDM.Interop.epdm
             throw Todo.NotDone();
         }
 
+        // Copies the selected files (mlVersion, 0 = latest) and folders with their references into a
+        // new folder under bsDestinationFolderPath, named after the first item; pbsOutFileToDownload
+        // is that folder. References come at the referenced version unless mbUseLatestVersion;
+        // drawings of the copied files only with mbIncludeDrawings, simulation results (.cwr) only
+        // when selected or with mbIncludeSimulation, sub-folders of a selected folder only with
+        // mbIncludeSubfolders. mbPreserveRelativePath keeps the vault's folders, else all files lie
+        // flat (the first of two equal names wins). Returns 0, or the error code (also in plErrCode).
         public int IntCopyTree(ref EdmIntSelItem[] ppoSelection, string bsDestinationFolderPath, EdmIntCopyTreeOptions oCopyTreeOptions, out string pbsOutFileToDownload, out int plErrCode)
         {
-            throw Todo.NotDone();
+            EdmIntSelItem[] selection = ppoSelection ?? new EdmIntSelItem[0];
+            EdmIntCopyTreeOptions options = oCopyTreeOptions;
+            string outPath = null;
+            int code = 0;
+            try
+            {
+                outPath = Read(d =>
+                {
+                    // file id -> (folder id, version), in the order met.
+                    List<int[]> files = new List<int[]>();
+                    Action<int, int, int> add = null;
+                    add = (fileId, folderId, versionNo) =>
+                    {
+                        FileData file = d.FileById(fileId);
+                        VersionData version = file == null ? null : file.GetVersion(versionNo);
+                        if (version == null || files.Exists(f => f[0] == fileId))
+                        {
+                            return;
+                        }
+                        files.Add(new[] { fileId, folderId == 0 ? file.FolderId : folderId, version.No });
+                        foreach (ReferenceData r in version.References)
+                        {
+                            FileData referenced = d.FileById(r.FileId);
+                            if (referenced != null && (options.mbIncludeSimulation != 0 || !referenced.Name.EndsWith(".cwr", StringComparison.OrdinalIgnoreCase)))
+                            {
+                                add(r.FileId, 0, options.mbUseLatestVersion != 0 ? 0 : r.Version);
+                            }
+                        }
+                    };
+                    string name = null;
+                    foreach (EdmIntSelItem item in selection)
+                    {
+                        if (item.mlDocID != 0)
+                        {
+                            FileData file = d.FileById(item.mlDocID);
+                            if (file == null || file.GetVersion(item.mlVersion) == null)
+                            {
+                                Errors.Throw(file == null ? EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND : EdmResultErrorCodes_e.E_EDM_INVALID_REVISION_NUMBER);
+                            }
+                            name = name ?? Path.GetFileNameWithoutExtension(file.Name);
+                            add(item.mlDocID, item.mlProjID, item.mlVersion);
+                            continue;
+                        }
+                        FolderData folder = d.FolderById(item.mlProjID);
+                        if (folder == null)
+                        {
+                            Errors.Throw(EdmResultErrorCodes_e.E_EDM_FOLDER_NOT_FOUND);
+                        }
+                        name = name ?? (folder.ParentId == 0 ? d.Name : folder.Name);
+                        foreach (FolderData sub in d.Folders.Where(f => f.Id == folder.Id || (options.mbIncludeSubfolders != 0 && d.IsInFolder(f.Id, folder.Id))))
+                        {
+                            foreach (FileData file in d.FilesIn(sub.Id).Where(f => options.mbIncludeSimulation != 0 || !f.Name.EndsWith(".cwr", StringComparison.OrdinalIgnoreCase)))
+                            {
+                                add(file.Id, sub.Id, 0);
+                            }
+                        }
+                    }
+                    if (options.mbIncludeDrawings != 0)
+                    {
+                        List<int> models = files.Select(f => f[0]).ToList();
+                        foreach (FileData drawing in d.Files.Where(f => f.Name.EndsWith(".slddrw", StringComparison.OrdinalIgnoreCase)
+                            && f.GetVersion(0) != null && f.GetVersion(0).References.Any(r => models.Contains(r.FileId))))
+                        {
+                            add(drawing.Id, 0, 0);
+                        }
+                    }
+                    if (files.Count == 0)
+                    {
+                        Errors.Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND);
+                    }
+
+                    string root = Path.Combine(bsDestinationFolderPath, name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+                    for (int n = 2; Directory.Exists(root) || File.Exists(root + ".zip"); n++)
+                    {
+                        root = Path.Combine(bsDestinationFolderPath, name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + n);
+                    }
+                    foreach (int[] f in files)
+                    {
+                        FileData file = d.FileById(f[0]);
+                        string folderRel = options.mbPreserveRelativePath != 0 ? d.FolderRelPath(f[1]).Replace('/', Path.DirectorySeparatorChar) : "";
+                        string target = Path.Combine(root, folderRel, file.Name);
+                        if (File.Exists(target))
+                        {
+                            continue;
+                        }
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
+                        File.Copy(d.ContentFilePath(file.GetVersion(f[2])), target);
+                        File.SetLastWriteTimeUtc(target, file.GetVersion(f[2]).Date);
+                    }
+                    return root;
+                });
+            }
+            catch (System.Runtime.InteropServices.COMException e)
+            {
+                code = e.ErrorCode;
+            }
+            pbsOutFileToDownload = outPath;
+            plErrCode = code;
+            return code;
         }
 
         public void SavePreviewBitmap(string bsFilePath, string bsBmpPath, bool bFlag)
@@ -30,9 +139,9 @@ namespace EPDM.Interop.epdm
             plRetVal = (int)EPDM.Interop.EPDMResultCode.EdmResultErrorCodes_e.E_EDM_SWSEC_LICENSE_CHECKIN_FAILED;
         }
 
+        // The stand-in keeps no CAD document cache, so there is nothing to drop.
         public void IntRemoveFileFromSWCache(string bsFileName)
         {
-            throw Todo.NotDone();
         }
 
         public void AddToGetLog(int lA, DateTime oDate, EdmApplicationType eApp, string s4, string s5, int lUserID, int lFileID, int lVersion, string bsName, string bsPath, string s11)
