@@ -82,7 +82,7 @@ namespace WinAuth.Controllers
                 {
                     HttpOnly = true,
                     Secure = Request.IsSecureConnection,
-                    SameSite = SameSiteMode.Lax,
+                    // SameSite=Lax is the browsers' default: Mono's HttpCookie has no SameSite member
                     Expires = DateTime.Now.AddMinutes(WINAUTH_TIMEOUT_MINUTES),
                     Path = "/"
                 };
