@@ -247,12 +247,11 @@ namespace EPDMCompanionMVC.Localization
 
         public static string GetLocaleCookie()
         {
-            // This reads a cookie named by LOCALE_QUERYSTRING, not the cookie that SetLocaleCookie
-            // writes.
-            var cookie = HttpContext.Current.Request.Cookies[LOCALE_QUERYSTRING];
+            // Reads the value that SetLocaleCookie stores inside the application cookie.
+            var cookie = HttpContext.Current.Request.Cookies[APP_COOKIE];
             if (cookie != null)
             {
-               return Convert.ToString(cookie.Value);
+               return Convert.ToString(cookie[LOCALE_COOKIE]);
             }
 
             return null;

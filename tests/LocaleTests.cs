@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Web;
+using EPDMCompanionMVC.Localization;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>J5: UI strings and the language switch, through the started program; the locale cookie rule in process.</summary>
+    [Collection("server")]
+    public class LocaleTests
+    {
+        private readonly ServerFixture _server;
+
+        public LocaleTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        [Fact]
+        public void StringsAndLanguageSwitchKeepTheLanguage()
+        {
+            var client = _server.NewClient();
+            var strings = client.Get("/loc/en");
+            Assert.Equal(HttpStatusCode.OK, strings.Status);
+            Assert.Contains("\"Name\":\"Name\"", strings.Body);
+
+            var change = client.Get("/login/DemoVault?lang=en");
+            Assert.Equal(HttpStatusCode.Found, change.Status);
+            Assert.Equal("/login/DemoVault?sort=Name", change.Location);
+            Assert.Equal("loc=en", client.Cookie("EPDM"));
+
+            Assert.Equal(HttpStatusCode.OK, client.Get(change.Location).Status);
+            Assert.Equal(strings.Body, client.Get("/loc/").Body);
+        }
+
+        [Fact]
+        public void LocaleCookieIsReadBackAndLocaleInfoFindsItsHelpId()
+        {
+            Assert.Equal("en", LocalizationManager.GetAvailableLanguages().Find(l => l.Code == "en").HelpId);
+            HttpContext saved = HttpContext.Current;
+            try
+            {
+                // The cookie as SetLocaleCookie writes it (its Set-Cookie is checked over HTTP above); made before
+                // HttpContext.Current is set, as Mono's HttpCookie reads the hosted config when there is a context.
+                HttpContext.Current = null;
+                var written = new HttpCookie(LocalizationManager.APP_COOKIE);
+                written[LocalizationManager.LOCALE_COOKIE] = "de";
+
+                HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null));
+                Assert.Null(LocalizationManager.GetLocaleCookie());
+                HttpContext.Current.Request.Cookies.Add(written);
+                Assert.Equal("de", LocalizationManager.GetLocaleCookie());
+                Assert.Equal("de", LocalizationManager.LanguageCode);
+
+                HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", "lang=fr"), new HttpResponse(TextWriter.Null));
+                HttpContext.Current.Request.Cookies.Add(written);
+                Assert.Equal("fr", LocalizationManager.LanguageCode);
+            }
+            finally
+            {
+                HttpContext.Current = saved;
+            }
+        }
+    }
+}
