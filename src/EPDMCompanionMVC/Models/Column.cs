@@ -49,7 +49,7 @@ namespace EPDMCompanionMVC.Models
         /// </summary>
         public static bool IsStandardColumn(EdmListCol col)
         {
-            throw new System.NotImplementedException();
+            return System.Enum.IsDefined(typeof(StandardColumns), (int)col.meColType);
         }
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace EPDMCompanionMVC.Models
         /// </summary>
         public static bool IsCustomStandardColumn(EdmListCol col)
         {
-            throw new System.NotImplementedException();
+            return System.Enum.IsDefined(typeof(CustomStandardColumns), (int)col.meColType);
         }
     }
 }

@@ -10,7 +10,7 @@ namespace EPDMCompanionMVC.Services
         /// </summary>
         private static bool IsStandardColumn(EdmListCol col)
         {
-            throw new NotImplementedException();
+            return Enum.IsDefined(typeof(Web2SupportedStandardColumns), (int)col.meColType);
         }
     }
 }

@@ -1665,7 +1665,7 @@ namespace EPDMCompanionMVC.Services
             {
                 // The browse key map has the IEdmObject5 signature; T is IEdmObject5 here, so the
                 // cast succeeds. A null map passes through as null.
-                columnFieldMap = (Func<T, object>)Convert.ChangeType(getFieldMap_edmObj(filter.GroupBy, filter.Path, pdm.Vault.GetFolderId(filter.Path)), typeof(object));
+                columnFieldMap = (Func<T, object>)(object)getFieldMap_edmObj(filter.GroupBy, filter.Path, pdm.Vault.GetFolderId(filter.Path));
             }
 
 

@@ -16,6 +16,10 @@ namespace EPDM.Interop.epdm
         int VersionLocal { get; }
         IEdmPos5 GetFirstChildPosition(ref string pbsProjectName, bool bIsTopLevel, bool bShowExtRefs, int lEdmRefFlags);
         object GetNextChild(IEdmPos5 poPos);
+        // "Where used" and the configuration a link names, for PDMFileLister.GetReferences.
+        IEdmPos5 GetFirstParentPosition(ref string pbsProjectName, bool bIsTopLevel, int lEdmRefFlags);
+        object GetNextParent(IEdmPos5 poPos);
+        string ReferencedConfiguration { get; }
     }
 
     [ComImport, Guid("8B798745-1C0C-43BE-A5BA-C0E77A4D16DB"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

@@ -15,9 +15,10 @@ namespace EPDM.Interop.epdm.Server
             }
         }
 
+        // A file without a checked-in version is in the private state.
         public bool PrivateStateFile
         {
-            get { throw Todo.NotDone(); }
+            get { return Data(f => f.Versions.Count == 0); }
         }
 
         public DateTime LastTransitionDate

@@ -1,22 +1,36 @@
 // Stand-in for the vault client API: reference-tree nodes and the result items of batch operations.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using EPDM.Interop.EdmInternal;
 
 namespace EPDM.Interop.epdm.Server
 {
-    // A node of IEdmFile5.GetReferenceTree; DB-backed by file and folder id.
+    // A node of IEdmFile5.GetReferenceTree; DB-backed by file and folder id. A node knows the
+    // version it shows (0 = the latest), the configuration its link names and the files above it
+    // (so a loop in the references ends).
     internal class ReferenceObject : IEdmReference10
     {
         private readonly EdmVault5Class vault;
         private readonly int fileId;
         private readonly int folderId;
+        private readonly int version;
+        private readonly string configuration;
+        private readonly HashSet<int> above;
 
-        public ReferenceObject(EdmVault5Class vault, int fileId, int folderId)
+        public ReferenceObject(EdmVault5Class vault, int fileId, int folderId, int version = 0)
+            : this(vault, fileId, folderId, version, "", new HashSet<int>())
+        {
+        }
+
+        private ReferenceObject(EdmVault5Class vault, int fileId, int folderId, int version, string configuration, HashSet<int> above)
         {
             this.vault = vault;
             this.fileId = fileId;
             this.folderId = folderId;
+            this.version = version;
+            this.configuration = configuration ?? "";
+            this.above = above;
         }
 
         public int FileID
@@ -24,49 +38,100 @@ namespace EPDM.Interop.epdm.Server
             get { return fileId; }
         }
 
+        // The store holds no internal components, so no node carries EdmRef_Item.
         public int EdmRefFlags
         {
-            get { throw Todo.NotDone(); }
+            get { return 0; }
         }
 
         public IEdmFile5 File
         {
-            get { throw Todo.NotDone(); }
+            get { return new FileObject(vault, fileId); }
         }
 
         public string FoundPath
         {
-            get { throw Todo.NotDone(); }
+            get { return vault.Read(d => d.FileLocalPath(d.FileById(fileId), folderId)); }
         }
 
         public bool IsLocked
         {
-            get { throw Todo.NotDone(); }
+            get { return vault.Read(d => d.FileById(fileId).IsLocked); }
         }
 
         public IEdmUser5 LockedByUser
         {
-            get { throw Todo.NotDone(); }
+            get
+            {
+                int userId = vault.Read(d => d.FileById(fileId).LockedByUserId);
+                return userId == 0 ? null : new UserObject(vault, userId);
+            }
         }
 
         public string Name
         {
-            get { throw Todo.NotDone(); }
+            get { return vault.Read(d => d.FileById(fileId).Name); }
         }
 
+        // The version the node shows.
         public int VersionLocal
         {
-            get { throw Todo.NotDone(); }
+            get { return vault.Read(d => d.FileById(fileId).GetVersion(version)?.No ?? 0); }
         }
 
+        public string ReferencedConfiguration
+        {
+            get { return configuration; }
+        }
+
+        // The files the node's version references, one node per reference.
         public IEdmPos5 GetFirstChildPosition(ref string pbsProjectName, bool bIsTopLevel, bool bShowExtRefs, int lEdmRefFlags)
         {
-            throw Todo.NotDone();
+            HashSet<int> path = new HashSet<int>(above) { fileId };
+            return new PosObject(vault.Read(d =>
+            {
+                VersionData v = d.FileById(fileId).GetVersion(version);
+                List<object> children = new List<object>();
+                foreach (ReferenceData r in v == null ? new List<ReferenceData>() : v.References)
+                {
+                    FileData child = d.FileById(r.FileId);
+                    if (child != null && !path.Contains(child.Id))
+                    {
+                        children.Add(new ReferenceObject(vault, child.Id, child.FolderId, r.Version, r.Configuration, path));
+                    }
+                }
+                return children;
+            }));
         }
 
         public object GetNextChild(IEdmPos5 poPos)
         {
-            throw Todo.NotDone();
+            return PosObject.Next(poPos);
+        }
+
+        // The files whose latest version references the node's file ("where used"), one node per
+        // reference; ReferencedConfiguration names the configuration of the node's file it uses.
+        public IEdmPos5 GetFirstParentPosition(ref string pbsProjectName, bool bIsTopLevel, int lEdmRefFlags)
+        {
+            HashSet<int> path = new HashSet<int>(above) { fileId };
+            return new PosObject(vault.Read(d =>
+            {
+                List<object> parents = new List<object>();
+                foreach (FileData parent in d.Files.Where(f => !path.Contains(f.Id)).OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase))
+                {
+                    VersionData latest = parent.GetVersion(0);
+                    foreach (ReferenceData r in latest == null ? new List<ReferenceData>() : latest.References.Where(x => x.FileId == fileId))
+                    {
+                        parents.Add(new ReferenceObject(vault, parent.Id, parent.FolderId, 0, r.Configuration, path));
+                    }
+                }
+                return parents;
+            }));
+        }
+
+        public object GetNextParent(IEdmPos5 poPos)
+        {
+            return PosObject.Next(poPos);
         }
     }
 

@@ -1,6 +1,8 @@
 // Stand-in for the vault client API: the vault's internal interfaces (browse, copy tree, preview,
 // licence release, logs).
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using EPDM.Interop.EdmInternal;
 using EPDM.Interop.epdm.Server;
 
@@ -8,9 +10,28 @@ namespace EPDM.Interop.epdm
 {
     public partial class EdmVault5Class
     {
+        // The sub-folders and files (shared ones included) of a folder that the user may see, folders
+        // first, each by name.
         public void BrowseFolder(int lFolderID, out object[] ppoResults)
         {
-            throw Todo.NotDone();
+            List<object> results = new List<object>();
+            Read(d =>
+            {
+                if (d.FolderById(lFolderID) == null)
+                {
+                    Errors.Throw(EPDM.Interop.EPDMResultCode.EdmResultErrorCodes_e.E_EDM_FOLDER_NOT_FOUND);
+                }
+                foreach (FolderData folder in d.SubFolders(lFolderID).Where(f => d.HasFolderRight(UserId, f.Id, (int)EdmRightFlags.EdmRight_See)))
+                {
+                    results.Add(new FolderObject(this, folder.Id));
+                }
+                if (d.HasFolderRight(UserId, lFolderID, (int)EdmRightFlags.EdmRight_See))
+                {
+                    results.AddRange(d.FilesIn(lFolderID).Select(f => (object)new FileObject(this, f.Id)));
+                }
+                return true;
+            });
+            ppoResults = results.ToArray();
         }
 
         public int IntCopyTree(ref EdmIntSelItem[] ppoSelection, string bsDestinationFolderPath, EdmIntCopyTreeOptions oCopyTreeOptions, out string pbsOutFileToDownload, out int plErrCode)

@@ -8,12 +8,12 @@ namespace EPDM.Interop.epdm
     {
         public IEdmSearch5 CreateSearch()
         {
-            throw Todo.NotDone();
+            return new SearchObject(this);
         }
 
         public IEdmSearch9 CreateSearch2()
         {
-            throw Todo.NotDone();
+            return new SearchObject(this);
         }
     }
 }
