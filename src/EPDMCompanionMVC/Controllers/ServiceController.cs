@@ -1329,7 +1329,7 @@ namespace EPDMCompanionMVC.Controllers
                         param.ItemType = ItemType.File;
                         param.Succeeded = true;
 
-                        string zipFilePath = tempPath.Substring(tempPath.LastIndexOf('\\') + 1);
+                        string zipFilePath = tempPath.Substring(tempPath.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                         string sourceFolder = tempPath;
                         if (!sourceFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
                         {

@@ -167,9 +167,10 @@ namespace EPDM.Interop.epdm
 
     public enum EdmRefItemType
     {
-        // 1 and 2 are the literals the product code uses (whole tree, items to check in).
-        EdmRefItem_Refs = 1,
-        EdmRefItemType_File = 2,
+        // 1 and 2 are the literals the product code uses (whole tree, items to check in). The named
+        // File items are walked as tree roots (ServiceController), so File = 1.
+        EdmRefItemType_File = 1,
+        EdmRefItem_Refs = 2,
         EdmRefItemType_Error = 3
     }
 

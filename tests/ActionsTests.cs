@@ -1,0 +1,365 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>
+    /// J12-J14, J16-J20: folder and file actions, upload, check-in and download, through the started program.
+    /// Each test works in its own folder under Library and deletes it at the end.
+    /// </summary>
+    [Collection("server")]
+    public class ActionsTests
+    {
+        private readonly ServerFixture _server;
+
+        public ActionsTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        // ---- helpers ----
+
+        private static JObject Json(Client client, string action, object body)
+        {
+            var response = client.PostJson("/Service/" + action, Newtonsoft.Json.JsonConvert.SerializeObject(body));
+            Assert.Equal(HttpStatusCode.OK, response.Status);
+            return JObject.Parse(response.Body);
+        }
+
+        private static JToken First(JObject json)
+        {
+            return json["results"][0];
+        }
+
+        // A new folder under Library for one test.
+        private static string NewFolder(Client client, string name)
+        {
+            Assert.Null((string)First(Json(client, "CreateFolder", new { ParentPath = "Library", NewFolder = name }))["Error"]);
+            return "Library/" + name;
+        }
+
+        private static void DeleteFolder(Client client, string path)
+        {
+            Json(client, "Delete", new[] { new { ItemPath = path } });
+        }
+
+        // Sends a file to the session's upload folder in two chunks, as the client does.
+        private static void SendFile(Client client, string name, byte[] bytes)
+        {
+            int cut = bytes.Length / 2;
+            Assert.Equal(HttpStatusCode.OK, client.PostBytes("/Service/UploadFile?name=" + name + "&chunk=0", bytes.Take(cut).ToArray()).Status);
+            Assert.Equal(HttpStatusCode.OK, client.PostBytes("/Service/UploadFile?name=" + name + "&chunk=1", bytes.Skip(cut).ToArray()).Status);
+        }
+
+        private static JToken Upload(Client client, string folder, string name, string text, string action, string comment = "")
+        {
+            SendFile(client, name, Encoding.UTF8.GetBytes(text));
+            return First(Json(client, "Upload", new[] { new { FileName = name, VaultPath = folder, Action = action, Comment = comment } }));
+        }
+
+        private static JToken Confirm(Client client, string folder, string name)
+        {
+            return First(Json(client, "ConfirmUploadActions", new[] { new { FileName = name, VaultPath = folder } }));
+        }
+
+        private static JToken CheckOut(Client client, string path, string action = "CheckOut")
+        {
+            return First(Json(client, action, new[] { new { ItemPath = path } }));
+        }
+
+        private static JToken Listed(Client client, string folder, string name)
+        {
+            var list = JObject.Parse(client.Post("/FileList", new Dictionary<string, string> { { "Path", folder } }).Body);
+            var pages = list["Pages"] as JArray ?? new JArray();   // an empty folder has no pages
+            return pages.SelectMany(p => p["Models"]).FirstOrDefault(m => (string)m["Name"] == name);
+        }
+
+        // The bytes behind a prepared download location.
+        private static byte[] Fetch(Client client, JToken result)
+        {
+            var response = client.Get("/Download" + (string)result["DownloadLocation"]);
+            Assert.Equal(HttpStatusCode.OK, response.Status);
+            return response.Message.Content.ReadAsByteArrayAsync().Result;
+        }
+
+        private static string Text(Client client, string path, string version = null)
+        {
+            return Encoding.UTF8.GetString(Fetch(client, First(Json(client, "Download", new[] { new { ItemPath = path, Ver = version } }))));
+        }
+
+        private static byte[] SampleFile(string path)
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "start.sh"))) { dir = Path.GetDirectoryName(dir); }
+            return File.ReadAllBytes(Path.Combine(dir, "stubs/EPDM.Interop.epdm/SampleVault/files", path));
+        }
+
+        // ---- one test per job ----
+
+        [Fact]
+        public void CreateFolderMakesItAndListsIt()
+        {
+            var client = _server.LoggedIn();
+            var made = First(Json(client, "CreateFolder", new { ParentPath = "Library", NewFolder = " J12 " }));
+            try
+            {
+                Assert.Equal("J12", (string)made["Name"]);
+                Assert.Equal("Library/J12", (string)made["Path"]);
+                Assert.NotNull(Listed(client, "Library", "J12"));
+            }
+            finally
+            {
+                DeleteFolder(client, "Library/J12");
+            }
+        }
+
+        [Fact]
+        public void DeleteRemovesAFileAndAFolder()
+        {
+            var client = _server.LoggedIn();
+            string folder = NewFolder(client, "J13");
+            NewFolder(client, "J13/inner");
+            Assert.True((bool)Upload(client, folder, "j13.txt", "delete me", "Add")["Succeeded"]);
+            var deleted = Json(client, "Delete", new[] { new { ItemPath = folder + "/j13.txt" }, new { ItemPath = folder + "/inner" } });
+            Assert.Equal(2, (int)deleted["succeeded"]);
+            Assert.Equal(new[] { "File", "Folder" }, deleted["results"].Select(r => (string)r["ItemType"]));
+            Assert.Null(Listed(client, folder, "j13.txt"));
+            Assert.Null(Listed(client, folder, "inner"));
+            var missing = First(Json(client, "Delete", new[] { new { ItemPath = folder + "/j13.txt" } }));
+            Assert.False((bool)missing["Succeeded"]);
+            Assert.Equal("The folder was not found in the vault.", (string)missing["Error"]);
+            DeleteFolder(client, folder);
+        }
+
+        [Fact]
+        public void CheckOutLocksAndUndoReleases()
+        {
+            var client = _server.LoggedIn();
+            string folder = NewFolder(client, "J14");
+            try
+            {
+                Upload(client, folder, "j14.txt", "lock me", "Add");
+                var locked = CheckOut(client, folder + "/j14.txt");
+                Assert.True((bool)locked["Succeeded"]);
+                Assert.EndsWith(") /Library/J14", (string)locked["LockPath"]);
+                Assert.Equal("admin", (string)Listed(client, folder, "j14.txt")["CheckedOutBy"]);
+                var again = CheckOut(client, folder + "/j14.txt");
+                Assert.Equal("The file is already checked out.", (string)again["Error"]);
+                Assert.Equal("admin", (string)again["LockedBy"]);
+
+                Assert.True((bool)CheckOut(client, folder + "/j14.txt", "UndoCheckOut")["Succeeded"]);
+                Assert.False((bool)Listed(client, folder, "j14.txt")["Locked"]);
+                Assert.Equal("The file must be checked out.", (string)CheckOut(client, folder + "/j14.txt", "UndoCheckOut")["Error"]);
+            }
+            finally
+            {
+                DeleteFolder(client, folder);
+            }
+        }
+
+        [Fact]
+        public void UploadAddsANewFile()
+        {
+            var client = _server.LoggedIn();
+            string folder = NewFolder(client, "J16");
+            try
+            {
+                var confirmed = Confirm(client, folder, "j16.txt");
+                Assert.Equal("Add", (string)confirmed["Action"]);
+                var added = Upload(client, folder, "j16.txt", "new file bytes", (string)confirmed["Action"], "first");
+                Assert.True((bool)added["Succeeded"]);
+                Assert.Null((string)added["Error"]);
+                var listed = Listed(client, folder, "j16.txt");
+                Assert.Equal(1, (int)listed["Version"]);
+                Assert.False((bool)listed["Locked"]);
+                Assert.Equal("new file bytes", Text(client, folder + "/j16.txt"));
+
+                Assert.Equal("The folder was not found in the vault.", (string)Confirm(client, "Library/NoSuchFolder", "x.txt")["Error"]);
+            }
+            finally
+            {
+                DeleteFolder(client, folder);
+            }
+        }
+
+        [Fact]
+        public void UploadChecksInANewVersion()
+        {
+            var client = _server.LoggedIn();
+            string folder = NewFolder(client, "J17");
+            try
+            {
+                Upload(client, folder, "j17.txt", "version one", "Add", "first");
+                CheckOut(client, folder + "/j17.txt");
+                Assert.Equal("CheckIn", (string)Confirm(client, folder, "j17.txt")["Action"]);
+                Assert.True((bool)Upload(client, folder, "j17.txt", "version two", "CheckIn", "second")["Succeeded"]);
+
+                var listed = Listed(client, folder, "j17.txt");
+                Assert.Equal(2, (int)listed["Version"]);
+                Assert.False((bool)listed["Locked"]);
+                Assert.Equal("version two", Text(client, folder + "/j17.txt"));
+                Assert.Equal("version one", Text(client, folder + "/j17.txt", "1"));
+                var history = JArray.Parse(client.Post("/FileList/History", new Dictionary<string, string> { { "Path", folder + "/j17.txt" } }).Body);
+                Assert.Equal(new[] { "second", "first" }, history.Select(h => (string)h["Comment"]));
+
+                // Not checked out (any more): the confirmation refuses, and a forced check-in leaves the file as it is.
+                Assert.Equal("The file cannot be checked in because it already is.", (string)Confirm(client, folder, "j17.txt")["Error"]);
+                var refused = Upload(client, folder, "j17.txt", "version three", "CheckIn");
+                Assert.False((bool)refused["Succeeded"]);
+                Assert.Contains("not checked out by you", (string)refused["Error"]);
+                Assert.Equal("version two", Text(client, folder + "/j17.txt"));
+            }
+            finally
+            {
+                DeleteFolder(client, folder);
+            }
+        }
+
+        [Fact]
+        public void FolderUploadCreatesTheTreeAndAddsItsFiles()
+        {
+            var client = _server.LoggedIn();
+            string folder = NewFolder(client, "J18");
+            try
+            {
+                SendFile(client, "j18a.txt", Encoding.UTF8.GetBytes("top file"));
+                SendFile(client, "j18b.txt", Encoding.UTF8.GetBytes("sub file"));
+                var request = new
+                {
+                    files = new[]
+                    {
+                        new { FileName = "j18a.txt", VaultPath = folder, RelativePath = "Drop/j18a.txt", FileSize = 8, Action = "Add", Comment = "dropped" },
+                        new { FileName = "j18b.txt", VaultPath = folder, RelativePath = "Drop/sub/j18b.txt", FileSize = 8, Action = "Add", Comment = "dropped" }
+                    },
+                    incTopLevelFolder = true,
+                    reCreateTree = false,
+                    topLevelFolderName = "Drop"
+                };
+                var preview = Json(client, "ConfirmUploadFolderActions", request);
+                Assert.False((bool)preview["errorInOperation"]);
+                Assert.Equal(new[] { "j18a.txt", "j18b.txt" }, preview["models"].Select(m => (string)m["Name"]));
+                Assert.All(preview["models"], m => Assert.Equal(1, (int)m["uploadAction"]));
+                Assert.Null(Listed(client, folder, "Drop"));
+
+                var uploaded = Json(client, "UploadFolder", request);
+                Assert.Equal(2, (int)uploaded["succeeded"]);
+                Assert.Equal("top file", Text(client, folder + "/Drop/j18a.txt"));
+                Assert.Equal("sub file", Text(client, folder + "/Drop/sub/j18b.txt"));
+            }
+            finally
+            {
+                DeleteFolder(client, folder);
+            }
+        }
+
+        [Fact]
+        public void DeleteTempUploadFilesDiscardsThem()
+        {
+            var client = _server.LoggedIn();
+            string folder = NewFolder(client, "J19");
+            try
+            {
+                SendFile(client, "j19.txt", Encoding.UTF8.GetBytes("discard me"));
+                Assert.Equal("{}", client.PostJson("/Service/DeleteTempUploadFiles", "{\"filesToDelete\":[\"j19.txt\"]}").Body);
+                var upload = First(Json(client, "Upload", new[] { new { FileName = "j19.txt", VaultPath = folder, Action = "Add" } }));
+                Assert.Equal("The uploaded file was not found.", (string)upload["Error"]);
+                Assert.Null(Listed(client, folder, "j19.txt"));
+            }
+            finally
+            {
+                DeleteFolder(client, folder);
+            }
+        }
+
+        [Fact]
+        public void DownloadAnswersALocationWithTheVersionsBytes()
+        {
+            var client = _server.LoggedIn();
+            var one = First(Json(client, "Download", new[] { new { ItemPath = "Documents/readme.txt", Ver = "1" } }));
+            Assert.True((bool)one["Succeeded"]);
+            Assert.Equal(SampleFile("Documents/readme.txt"), Fetch(client, one));
+            Assert.Equal(HttpStatusCode.NotFound, client.Get("/Download" + (string)one["DownloadLocation"]).Status);
+
+            var denied = JObject.Parse(_server.LoggedIn("viewer", "viewer").PostJson("/Service/Download", "[{\"ItemPath\":\"Documents/readme.txt\"}]").Body);
+            Assert.False((bool)denied["success"]);
+            Assert.Equal("You are not allowed to download files.", (string)denied["error"]);
+            Assert.Equal("The path is blank.", (string)First(Json(client, "Download", new[] { new { ItemPath = "" } }))["Error"]);
+        }
+
+        // ---- the rules these jobs rest on ----
+
+        [Fact]
+        public void FolderNamesAreValidated()
+        {
+            var client = _server.LoggedIn();
+            Func<string, string, string> error = (parent, name) => (string)First(Json(client, "CreateFolder", new { ParentPath = parent, NewFolder = name }))["Error"];
+            Assert.Equal("The folder name is blank.", error("Library", "  "));
+            Assert.Equal("The folder name contains invalid characters.", error("Library", "a\\b"));
+            Assert.Equal("The folder already exists in the vault.", error("", "Projects"));
+            Assert.Equal("A file with the chosen name already exists in the vault.", error("Library", "model.stl"));
+            Assert.Equal("The name is not valid.", error("Library", "a<b"));
+        }
+
+        [Fact]
+        public void CheckInAndOutKeepToTheLockHolder()
+        {
+            var admin = _server.LoggedIn();
+            var jdoe = _server.LoggedIn("jdoe", "secret");
+            string folder = NewFolder(admin, "Locks");
+            try
+            {
+                Upload(admin, folder, "lock.txt", "shared", "Add");
+                Assert.True((bool)CheckOut(jdoe, folder + "/lock.txt")["Succeeded"]);
+                var taken = CheckOut(admin, folder + "/lock.txt");
+                Assert.Equal("jdoe", (string)taken["LockedBy"]);
+                Assert.Equal("The file is already checked out.", (string)taken["Error"]);
+                Assert.Equal("The file is checked out by another user.", (string)Confirm(admin, folder, "lock.txt")["Error"]);
+                Assert.Equal("The file was not found in the vault.", (string)CheckOut(admin, folder + "/none.txt")["Error"]);
+                Assert.True((bool)CheckOut(jdoe, folder + "/lock.txt", "UndoCheckOut")["Succeeded"]);
+            }
+            finally
+            {
+                DeleteFolder(admin, folder);
+            }
+        }
+
+        [Fact]
+        public void UploadActionsFollowTheVaultState()
+        {
+            var client = _server.LoggedIn();
+            var actions = Json(client, "ConfirmUploadActions", new[]
+            {
+                new { FileName = "fresh.txt", VaultPath = "Documents" },
+                new { FileName = "readme.txt", VaultPath = "Documents" },
+                new { FileName = "fresh.txt", VaultPath = "Documents/Missing" }
+            })["results"];
+            Assert.Equal(new[] { "Add", "None", "None" }, actions.Select(a => (string)a["Action"]));
+            Assert.Equal(new[] { null, "The file cannot be checked in because it already is.", "The folder was not found in the vault." }, actions.Select(a => (string)a["Error"]));
+        }
+
+        [Fact]
+        public void DownloadOfSeveralFilesIsAZip()
+        {
+            var client = _server.LoggedIn();
+            var zip = First(Json(client, "Download", new[] { new { ItemPath = "Documents/readme.txt", Ver = (string)null }, new { ItemPath = "Projects/Widget/shaft.sldprt", Ver = "1" } }));
+            Assert.EndsWith(".zip", (string)zip["DownloadLocation"]);
+            using (var archive = new ZipArchive(new MemoryStream(Fetch(client, zip))))
+            {
+                Assert.Equal(new[] { "readme.txt", "shaft.sldprt" }, archive.Entries.Select(e => e.FullName).OrderBy(n => n));
+                var readme = new MemoryStream();
+                archive.GetEntry("readme.txt").Open().CopyTo(readme);
+                Assert.Equal(SampleFile("v2/Documents/readme.txt"), readme.ToArray());
+                var shaft = new MemoryStream();
+                archive.GetEntry("shaft.sldprt").Open().CopyTo(shaft);
+                Assert.Equal(SampleFile("Projects/Widget/shaft.sldprt"), shaft.ToArray());
+            }
+        }
+    }
+}
