@@ -33,7 +33,7 @@ namespace EPDMCompanionMVC.Extensions
             if (vault == null) { return parentPath; }
             if (string.IsNullOrEmpty(parentPath))
             {
-                return vault.RootFolderPath.Replace('/', '\\').TrimStart('\\');
+                return vault.RootFolderPath.Replace('/', '\\');
             }
             return Path.Combine(vault.RootFolderPath, parentPath.Replace('/', '\\').TrimStart('\\'));
         }

@@ -612,7 +612,7 @@ namespace EPDM.Interop.epdm.Server
                 .Set(EdmRefItemProperty.EdmRefProp_Filename, file == null ? "" : file.Name)
                 .Set(EdmRefItemProperty.EdmRefProp_LockedOnComputer, lockedBy == null ? "" : file.LockedOnMachine ?? "")
                 .Set(EdmRefItemProperty.EdmRefProp_LockedBy, lockedBy == null ? "" : lockedBy.Name)
-                .Set(EdmRefItemProperty.EdmRefProp_Path, d.FolderById(folderId) == null ? "" : d.FolderLocalPath(folderId))
+                .Set(EdmRefItemProperty.EdmRefProp_Path, d.FolderById(folderId) == null ? "" : d.FolderLocalPath(folderId).Replace('/', '\\'))   // the product splits it on backslashes
                 .Set(EdmRefItemProperty.EdmRefProp_LocalVersion, file != null && file.LocalVersion > 0 && File.Exists(local) ? file.LocalVersion : 0)
                 .Set(EdmRefItemProperty.EdmRefProp_LatestVersion, file == null ? 0 : file.LatestVersionNo)
                 .Set(EdmRefItemProperty.EdmRefProp_Version, v == null ? version : v.No)
