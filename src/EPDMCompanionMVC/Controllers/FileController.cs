@@ -326,7 +326,7 @@ namespace EPDMCompanionMVC.Controllers
             // A single-file download. The array form is what Download takes, and it is passed by
             // ref.
             DownloadParam[] downloadParams = { new DownloadParam(CleanPath(path)) };
-            ServiceController.Download(pdm, ref downloadParams, Server.MapPath("~" + cachePath), cachePath, fileHash, HttpContext.Session.SessionID);
+            ServiceController.Download(pdm, ref downloadParams, Server.MapPath("~" + cachePath.Replace('\\', '/')), cachePath, fileHash, HttpContext.Session.SessionID);
 
             // DownloadLocation is filled in by Download through the ref array, so it is read only
             // after the call.

@@ -1693,7 +1693,7 @@ namespace EPDMCompanionMVC.Controllers
                 IntDocIDVerThumb[] selListArr = selList.ToArray();
 
                 Type type = Type.GetTypeFromCLSID(new Guid("745DA01E-E5FF-457E-B3E4-1EAAD23CCC7E"));
-                EdmFVClientInt clientInt = (EdmFVClientInt)Activator.CreateInstance(type);
+                EdmFVClientInt clientInt = new EdmFVClientInt();
 
                 clientInt.GetThumbnailsInParallel(Vault, ref selListArr);
 
@@ -1708,7 +1708,7 @@ namespace EPDMCompanionMVC.Controllers
 
                             using (var bmp = Image.FromHbitmap(bmpThumbPtr))
                             {
-                                bmp.Save(path, ImageFormat.Png);
+                                bmp.Save(Path.GetFullPath(path), ImageFormat.Png);
                             }
                         }
                     });

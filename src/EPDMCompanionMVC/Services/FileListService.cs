@@ -1904,7 +1904,7 @@ namespace EPDMCompanionMVC.Services
                                 // the original handle.
                                 using (Image thumbimage = Image.FromHbitmap(bmp))
                                 {
-                                    thumbimage.Save(filepath, System.Drawing.Imaging.ImageFormat.Png);
+                                    thumbimage.Save(Path.GetFullPath(filepath), System.Drawing.Imaging.ImageFormat.Png);
                                 }
                             }
                         }

@@ -131,9 +131,29 @@ namespace EPDM.Interop.epdm.Server
             return GetLocalVersionNo(ref poFolderIDorPath);
         }
 
+        // Only the form the preview needs: a version (null or 0 = latest) copied into a folder given
+        // as a path ending with a separator (under its name, or bsNewName), dated as the version.
         public void GetFileCopy(int hParentWnd, ref object poVersionNoOrRevisionName, ref object poPathOrFolderID, int lEdmGetFlags, string bsNewName)
         {
-            throw Todo.NotDone();
+            string folder = poPathOrFolderID as string;
+            if (folder == null || !(folder.EndsWith("\\") || folder.EndsWith("/")))
+            {
+                throw Todo.NotDone();
+            }
+            int versionNo = poVersionNoOrRevisionName == null ? 0 : Convert.ToInt32(poVersionNoOrRevisionName);
+            VersionData version = Data(f => f.GetVersion(versionNo));
+            if (version == null)
+            {
+                Errors.Throw(EdmResultErrorCodes_e.E_EDM_INVALID_REVISION_NUMBER);
+            }
+            string target = Path.Combine(folder, string.IsNullOrEmpty(bsNewName) ? Name : bsNewName);
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            if (File.Exists(target))
+            {
+                File.SetAttributes(target, FileAttributes.Normal);
+            }
+            File.Copy(vault.Read(d => d.ContentFilePath(version)), target, true);
+            File.SetLastWriteTimeUtc(target, version.Date);
         }
 
         // Size and date of the latest version in the vault.

@@ -1,7 +1,11 @@
 // Stand-in for the vault client API: the vault's internal interfaces (browse, copy tree, preview,
 // licence release, logs).
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using EPDM.Interop.EdmInternal;
+using EPDM.Interop.EPDMResultCode;
 using EPDM.Interop.epdm.Server;
 
 namespace EPDM.Interop.epdm
@@ -18,9 +22,18 @@ namespace EPDM.Interop.epdm
             throw Todo.NotDone();
         }
 
+        // Writes the preview of a file on disk as a BMP: the picture itself for an image, else a
+        // blank one.
         public void SavePreviewBitmap(string bsFilePath, string bsBmpPath, bool bFlag)
         {
-            throw Todo.NotDone();
+            if (!File.Exists(bsFilePath))
+            {
+                Errors.Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND);
+            }
+            using (Bitmap bitmap = PreviewRenderer.Render(File.ReadAllBytes(bsFilePath)))
+            {
+                bitmap.Save(bsBmpPath, ImageFormat.Bmp);
+            }
         }
 
         // Licence release by key: no key is accepted (the stand-in has no key to check against),
@@ -35,9 +48,27 @@ namespace EPDM.Interop.epdm
             throw Todo.NotDone();
         }
 
+        // Records a get of a file version (e.g. a web download) in the vault's history as a "Get" event.
         public void AddToGetLog(int lA, DateTime oDate, EdmApplicationType eApp, string s4, string s5, int lUserID, int lFileID, int lVersion, string bsName, string bsPath, string s11)
         {
-            throw Todo.NotDone();
+            Write(d =>
+            {
+                FileData file = d.FileById(lFileID);
+                if (file == null)
+                {
+                    Errors.Throw(EdmResultErrorCodes_e.E_EDM_INVALID_FILE_ID);
+                }
+                d.History.Add(new HistoryEvent
+                {
+                    FileId = file.Id,
+                    FolderId = file.FolderId,
+                    Type = "Get",
+                    UserId = lUserID,
+                    Date = oDate.ToUniversalTime(),
+                    Version = lVersion,
+                    Details = eApp.ToString()
+                });
+            });
         }
     }
 }
