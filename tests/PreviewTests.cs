@@ -1,0 +1,276 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web.Hosting;
+using System.Web.Script.Serialization;
+using EPDMCompanionMVC.Models;
+using EPDMCompanionMVC.Services.File;
+using EPDMCompanionMVC.Services.File.Converters;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>J23-J26: preview pages, preview info and 3D conversion, HTML preview, thumbnails, through the started program.</summary>
+    [Collection("server")]
+    public class PreviewTests
+    {
+        private readonly ServerFixture _server;
+        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+
+        public PreviewTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        internal static string Sample(string path)
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "start.sh"))) { dir = Path.GetDirectoryName(dir); }
+            return Path.Combine(dir, path);
+        }
+
+        private static byte[] SampleFile(string path)
+        {
+            return File.ReadAllBytes(Sample("stubs/EPDM.Interop.epdm/SampleVault/files/" + path));
+        }
+
+        private static byte[] Bytes(Client client, string url, string contentType)
+        {
+            var response = client.Get(url);
+            Assert.Equal(HttpStatusCode.OK, response.Status);
+            Assert.StartsWith(contentType, response.Message.Content.Headers.ContentType.MediaType);
+            return response.Message.Content.ReadAsByteArrayAsync().Result;
+        }
+
+        private static Dictionary<string, object> GetJson(Client client, string url)
+        {
+            var response = client.Get(url, new Dictionary<string, string> { { "User-Agent", "Mozilla/5.0" } });
+            Assert.Equal(HttpStatusCode.OK, response.Status);
+            return Json.Deserialize<Dictionary<string, object>>(response.Body);
+        }
+
+        /// <summary>Polls a status URL until its Status is Complete (4).</summary>
+        private static Dictionary<string, object> UntilComplete(Client client, string url)
+        {
+            for (int i = 0; ; i++)
+            {
+                var status = GetJson(client, url);
+                if (Convert.ToInt32(status["Status"]) == 4 || i > 100) { return status; }
+                Thread.Sleep(200);
+            }
+        }
+
+        [Fact]
+        public void PreviewPageShowsImageTextAndConvertedPages()
+        {
+            var client = _server.LoggedIn();
+            string image = client.Get("/Preview/DemoVault/Documents/logo.png").Body;
+            string imageUrl = Regex.Match(image, "<img src=\"([^\"]+)\"").Groups[1].Value;
+            Assert.Equal(SampleFile("Documents/logo.png"), Bytes(client, imageUrl, "image/png"));
+
+            string text = client.Get("/Preview/DemoVault/Documents/readme.txt").Body;
+            string textUrl = Regex.Match(text, "<iframe src=\"([^\"]+)\"").Groups[1].Value;
+            Assert.Equal(SampleFile("v2/Documents/readme.txt"), Bytes(client, textUrl, "text/plain"));
+
+            // Another format: the page names the converter's HTML, which may still be converting.
+            string viewer = client.Get("/Preview/DemoVault/Documents/spec.pdf").Body;
+            string htmlUrl = Regex.Match(viewer, "(?:src|href)=\"(/Cache/[^\"]+\\.html)\"").Groups[1].Value;
+            Assert.NotEmpty(htmlUrl);
+            for (int i = 0; i < 50 && client.Get(htmlUrl).Status != HttpStatusCode.OK; i++) { Thread.Sleep(200); }
+            Assert.Contains("<p>spec.pdf (", client.Get(htmlUrl).Body);
+        }
+
+        [Fact]
+        public void PreviewInfoAnswersImagePathAndConvertsA3DModel()
+        {
+            var client = _server.LoggedIn();
+            var image = GetJson(client, "/PreviewInfo/DemoVault?path=Documents/logo.png");
+            Assert.Null(image["HWFInfo"]);
+            Assert.Equal(SampleFile("Documents/logo.png"), Bytes(client, WebUtility.UrlDecode((string)image["ImagePath"]), "image/png"));
+
+            var model = GetJson(client, "/PreviewInfo/DemoVault?path=Library/model.stl");
+            var info = (Dictionary<string, object>)model["HWFInfo"];
+            Assert.NotNull(model["ImagePath"]);
+            var done = UntilComplete(client, "/FileStatus?path=" + info["CachedName"]);
+            Assert.Equal(4, done["Status"]);
+            Assert.Equal(SampleFile("Library/model.stl"), Bytes(client, (string)model["SWPath"], "application/octet-stream"));
+
+            Assert.Equal("The file was not found in the vault.", GetJson(client, "/FileStatus?path=nothing.scs")["Message"]);
+        }
+
+        [Fact]
+        public void HtmlStatusConvertsAndServesTheHtml()
+        {
+            var client = _server.LoggedIn();
+            var done = UntilComplete(client, "/HtmlStatus?path=Documents/readme.txt");
+            Assert.Equal(4, done["Status"]);
+            Assert.Contains("This vault holds a small widget project", client.Get("/" + done["WebPath"]).Body);
+        }
+
+        [Fact]
+        public void ThumbsWritesThumbnailsIntoTheCache()
+        {
+            var client = _server.LoggedIn();
+            string image = Guid.NewGuid().ToString("N"), blank = Guid.NewGuid().ToString("N");
+            client.PostJson("/Service/Thumbs", "[{\"Version\":1,\"Id\":606,\"Type\":0,\"HashedModel\":\"" + image + "\"},"
+                + "{\"Version\":2,\"Id\":605,\"Type\":0,\"HashedModel\":\"" + blank + "\"}]");
+            using (var png = new Bitmap(new MemoryStream(Bytes(client, "/Cache/" + image + "/" + image + ".png", "image/png"))))
+            using (var logo = new Bitmap(new MemoryStream(SampleFile("Documents/logo.png"))))
+            {
+                Assert.Equal(logo.Size, png.Size);
+                Assert.Equal(logo.GetPixel(16, 16), png.GetPixel(16, 16));
+            }
+            Bytes(client, "/Cache/" + blank + "/" + blank + ".png", "image/png");
+
+            // The grid setting on: the listing writes its files' thumbnails in the background.
+            string list = client.Post("/FileList", new Dictionary<string, string> { { "Path", "Library" }, { "EnableGrid", "true" } }).Body;
+            string hash = Regex.Match(list, "\"HashedModel\":\"([0-9a-f]+)\"").Groups[1].Value;
+            Assert.NotEmpty(hash);
+            string url = "/Cache/" + hash + "/" + hash + ".png";
+            for (int i = 0; i < 50 && client.Get(url).Status != HttpStatusCode.OK; i++) { Thread.Sleep(200); }
+            Bytes(client, url, "image/png");
+        }
+    }
+
+    /// <summary>The rules the preview jobs rest on: format by extension, cache hash, conversion status.</summary>
+    public class PreviewRuleTests
+    {
+        /// <summary>Runs in an app domain whose appSettings hold one setting (Settings reads appSettings).</summary>
+        public class Probe : MarshalByRefObject
+        {
+            public Probe()
+            {
+                // Under Mono, System.Web used outside a web host swaps in its own configuration system, which sees no
+                // appSettings: the domain's own is put back.
+                FieldInfo system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+                object own = ConfigurationManager.AppSettings == null ? null : system.GetValue(null);
+                string unused = HostingEnvironment.ApplicationPhysicalPath;
+                system.SetValue(null, own);
+            }
+
+            public static Probe With(string key, string value)
+            {
+                string config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".config");
+                File.WriteAllText(config, "<configuration><appSettings><add key=\"" + key + "\" value=\"" + value + "\" /></appSettings></configuration>");
+                var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
+                AppDomain domain = AppDomain.CreateDomain(key + "=" + value, null, setup);
+                return (Probe)domain.CreateInstanceAndUnwrap(typeof(Probe).Assembly.FullName, typeof(Probe).FullName);
+            }
+
+            public string Hash(string extension, string session, string user)
+            {
+                return FileCache.CachedFile.GetHash("1", "Documents\\logo.png", "logo.png", extension, "DemoVault", new DateTime(2024, 1, 16, 15, 10, 0), session, user);
+            }
+
+            public string FolderHash(string session, string user)
+            {
+                return FileCache.CachedFile.HashVaultPath("DemoVault\\Documents", session, user);
+            }
+
+            public FileCache.CachedFile.ConversionStatus Convert(string program, string cache)
+            {
+                HwfConverter.converterPath = program;
+                return new HwfConverter().Convert(Source(cache), cache).Status;
+            }
+        }
+
+        [Fact]
+        public void FormatIsChosenByExtension()
+        {
+            Func<string, FileFormat> format = name => new FileListModel((EPDMCompanionMVC.Utilities.PDM)null) { Name = name }.Format;
+            Assert.Equal(FileFormat.Image, format("logo.PNG"));
+            Assert.Equal(FileFormat.Text, format("readme.txt"));
+            Assert.Equal(FileFormat.Html, format("page.htm"));
+            Assert.Equal(FileFormat.OutsideIn, format("spec.pdf"));
+            Assert.Equal(FileFormat.Undefined, format("notes.xyz"));
+            // Every 3D format, and only those, has the 3D converter.
+            foreach (string ext in FileService.webGLSupportedFormats)
+            {
+                Assert.Equal(FileFormat.WebGLSupported, format("m" + ext.ToUpper()));
+                Assert.IsType<HwfConverter>(FileService.WebGLConverterMap[ext]);
+            }
+            Assert.False(FileService.WebGLConverterMap.ContainsKey(".pdf"));
+        }
+
+        [Fact]
+        public void CacheHashFollowsCacheDependents()
+        {
+            // Shared by everyone (the extension is not part of it either).
+            var shared = Probe.With("CacheDependents", "");
+            Assert.Equal(16, shared.Hash("png", "s1", "u1").Length);
+            Assert.Equal(shared.Hash("png", "s1", "u1"), shared.Hash("html", "s2", "u2"));
+            Assert.Equal(shared.FolderHash("s1", "u1"), shared.FolderHash("s2", "u2"));
+            var session = Probe.With("CacheDependents", "Session");
+            Assert.NotEqual(session.Hash("png", "s1", "u1"), session.Hash("png", "s2", "u1"));
+            Assert.Equal(session.Hash("png", "s1", "u1"), session.Hash("png", "s1", "u2"));
+            Assert.NotEqual(session.FolderHash("s1", "u1"), session.FolderHash("s2", "u1"));
+            var user = Probe.With("CacheDependents", "user");
+            Assert.NotEqual(user.Hash("png", "s1", "u1"), user.Hash("png", "s1", "u2"));
+            Assert.Equal(user.Hash("png", "s1", "u1"), user.Hash("png", "s2", "u1"));
+        }
+
+        /// <summary>A model file in a cache folder.</summary>
+        private static FileCache.CachedFile Source(string cache)
+        {
+            var file = new FileCache.CachedFile { Vault = "DemoVault", Folder = "Library", Name = "model.stl", Path = "Library\\model.stl", Version = "1", LocalFileDate = DateTime.Now };
+            file.SetLocation(Path.Combine(cache, file.Hash));
+            Directory.CreateDirectory(file.LocationPath);
+            File.WriteAllText(file.Location, "solid model");
+            return file;
+        }
+
+        /// <summary>A converter program: a shell script taking the model and output paths.</summary>
+        private static string Script(string cache, string body)
+        {
+            string path = Path.Combine(cache, Guid.NewGuid().ToString("N") + ".sh");
+            File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+            Process.Start("chmod", "+x " + path).WaitForExit();
+            return path;
+        }
+
+        [Fact]
+        public void ConversionStatusFollowsTheConverterProgram()
+        {
+            string cache = Path.Combine(Path.GetTempPath(), "preview-rules-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(cache);
+            string program = HwfConverter.converterPath;
+            try
+            {
+                HwfConverter.converterPath = PreviewTests.Sample("src/EPDMWebLink/eDrawingsWebViewer/converter/bin/HWFConverter.exe");
+                var complete = new HwfConverter().Convert(Source(cache), cache);
+                Assert.Equal(FileCache.CachedFile.ConversionStatus.Complete, complete.Status);
+                Assert.Equal("solid model", File.ReadAllText(complete.Location));
+
+                HwfConverter.converterPath = Script(cache, "exit 3");
+                var failed = new HwfConverter().Convert(Source(cache), cache);
+                Assert.Equal(FileCache.CachedFile.ConversionStatus.Error, failed.Status);
+                Assert.Equal(3, failed.ExitCode);
+
+                // In the background: Converting at once, Complete when the program ends; the source is then removed.
+                HwfConverter.converterPath = Script(cache, "sleep 1; cp \"$1\" \"$2\"");
+                var source = Source(cache);
+                var background = new HwfConverter().ConvertAsync(source, cache);
+                Assert.Equal(FileCache.CachedFile.ConversionStatus.Converting, background.Status);
+                for (int i = 0; i < 100 && background.Status == FileCache.CachedFile.ConversionStatus.Converting; i++) { Thread.Sleep(100); }
+                Assert.Equal(FileCache.CachedFile.ConversionStatus.Complete, background.Status);
+                for (int i = 0; i < 20 && File.Exists(source.Location); i++) { Thread.Sleep(100); }
+                Assert.False(File.Exists(source.Location));
+
+                // PreviewGenerationTimeOut (ms) bounds the wait.
+                Assert.Equal(FileCache.CachedFile.ConversionStatus.TimedOut, Probe.With("PreviewGenerationTimeOut", "300").Convert(Script(cache, "sleep 5"), cache));
+            }
+            finally
+            {
+                HwfConverter.converterPath = program;
+                Directory.Delete(cache, true);
+            }
+        }
+    }
+}
