@@ -58,7 +58,7 @@ namespace Backend.Tests
         {
             var options = Parse(_server.LoggedIn().Get("/Options/DemoVault/" + Assembly).Body);
             Assert.Equal("500:0, 510:0, 520:4", Boms(options));
-            Assert.Equal(new[] { "Default", "Long" }, ((System.Collections.ArrayList)options["Configs"]).Cast<string>());
+            Assert.Equal(new[] { "@", "Default", "Long" }, ((System.Collections.ArrayList)options["Configs"]).Cast<string>());
             Assert.Equal("Default", options["ActiveConfig"]);
         }
 
