@@ -109,9 +109,10 @@ namespace Backend.Tests
         public void HtmlStatusConvertsAndServesTheHtml()
         {
             var client = _server.LoggedIn();
-            var done = UntilComplete(client, "/HtmlStatus?path=Documents/readme.txt");
+            // A cache hit records a get in the file's history, so the test keeps to its own sample file.
+            var done = UntilComplete(client, "/HtmlStatus?path=Documents/spec.pdf");
             Assert.Equal(4, done["Status"]);
-            Assert.Contains("This vault holds a small widget project", client.Get("/" + done["WebPath"]).Body);
+            Assert.Contains("<p>spec.pdf (", client.Get("/" + done["WebPath"]).Body);
         }
 
         [Fact]
