@@ -140,11 +140,10 @@ namespace EPDM.Interop.epdm.Server
         public void GetFileCopy(int hParentWnd, ref object poVersionNoOrRevisionName, ref object poPathOrFolderID, int lEdmGetFlags, string bsNewName)
         {
             object versionArg = poVersionNoOrRevisionName;
-            object target = poPathOrFolderID;
+            string path = poPathOrFolderID as string;
             int userId = vault.UserId;
-            poPathOrFolderID = vault.Write(d =>
+            Func<FileData, VersionData> pick = file =>
             {
-                FileData file = FileOps.Find(d, id);
                 RevisionData revision = versionArg is string ? file.Revisions.Find(r => VaultData.Same(r.Name, (string)versionArg)) : null;
                 int versionNo;
                 VersionData version = file.GetVersion(revision != null ? revision.Version
@@ -153,11 +152,16 @@ namespace EPDM.Interop.epdm.Server
                 {
                     FileOps.Throw(EdmResultErrorCodes_e.E_EDM_INVALID_REVISION_NUMBER);
                 }
-                string path = target as string;
-                if (string.IsNullOrEmpty(path))
+                return version;
+            };
+            if (string.IsNullOrEmpty(path))
+            {
+                // Into the local view (this changes the recorded local versions).
+                int folderId = poPathOrFolderID == null || path != null ? 0 : Convert.ToInt32(poPathOrFolderID);
+                poPathOrFolderID = vault.Write(d =>
                 {
-                    int folderId = target == null || path != null ? file.FolderId : Convert.ToInt32(target);
-                    string local = d.FileLocalPath(file, folderId);
+                    FileData file = FileOps.Find(d, id);
+                    VersionData version = pick(file);
                     List<FileData> files = new List<FileData> { file };
                     if ((lEdmGetFlags & (int)EdmGetFlag.EdmGet_Refs) != 0)
                     {
@@ -167,8 +171,14 @@ namespace EPDM.Interop.epdm.Server
                     {
                         d.CopyToLocal(f, f == file ? version.No : 0, f == file ? folderId : 0);
                     }
-                    return (object)local;
-                }
+                    return (object)d.FileLocalPath(file, folderId);
+                });
+                return;
+            }
+            poPathOrFolderID = vault.Read(d =>
+            {
+                FileData file = FileOps.Find(d, id);
+                VersionData version = pick(file);
                 if (path.EndsWith("\\") || path.EndsWith("/") || Directory.Exists(path))
                 {
                     path = Path.Combine(path, string.IsNullOrEmpty(bsNewName) ? file.Name : bsNewName);
