@@ -48,7 +48,7 @@ namespace Backend.Tests
         [Fact]
         public void DataCardPageShowsTheFile()
         {
-            var page = _server.LoggedIn().Get("/DataCard/DemoVault/Workflow/plan.txt");
+            var page = _server.LoggedIn().Get("/DataCard/DemoVault/Projects/Workflow/plan.txt");
             Assert.Equal(200, (int)page.Status);
             Assert.Contains("<h1>plan.txt</h1>", page.Body);
             Assert.Contains("Work in Progress", page.Body);
@@ -58,7 +58,7 @@ namespace Backend.Tests
         public void DataCardInfoAnswersTheLayoutOrThatThereIsNoCard()
         {
             var client = _server.LoggedIn();
-            var info = Json(client.Get("/DataCardInfo/DemoVault/Workflow/plan.txt").Body);
+            var info = Json(client.Get("/DataCardInfo/DemoVault/Projects/Workflow/plan.txt").Body);
             Assert.Equal(1, (int)info["webView"]);
             Assert.Equal(new[] { "@" }, info["configurations"].Select(c => (string)c).ToArray());
             Assert.True((bool)info["editable"]);
@@ -78,7 +78,7 @@ namespace Backend.Tests
         [Fact]
         public void DataCardValuesAnswerTheConfigurationsValues()
         {
-            var values = Json(_server.LoggedIn().Get("/DataCardValues/DemoVault/Workflow/plan.txt?configName=@").Body);
+            var values = Json(_server.LoggedIn().Get("/DataCardValues/DemoVault/Projects/Workflow/plan.txt?configName=@").Body);
             Assert.Equal("@", (string)values["configName"]);
             var list = values["valueList"];
             Assert.Equal("WF-001", (string)list.Single(v => (int)v["variableId"] == 201)["value"]);
@@ -90,41 +90,41 @@ namespace Backend.Tests
         public void SavingACheckedOutFilesCardStoresTheValuesAndChecksItIn()
         {
             var client = _server.LoggedIn();
-            CheckOut(client, "Workflow/card.txt");
-            var saved = Json(Save(client, "Workflow/card.txt", 200, "Edited card", 202, "42", 204, "2024-07-01", 205, "Steel").Body);
+            CheckOut(client, "Projects/Workflow/card.txt");
+            var saved = Json(Save(client, "Projects/Workflow/card.txt", 200, "Edited card", 202, "42", 204, "2024-07-01", 205, "Steel").Body);
             Assert.True((bool)saved["success"]);
             Assert.False((bool)saved["model"]["Locked"]);
             Assert.Equal("", (string)saved["model"]["LockedBy"]);
-            Assert.Equal("Edited card", Value(client, "Workflow/card.txt", 200));
-            Assert.Equal("42", Value(client, "Workflow/card.txt", 202));
-            Assert.Equal("2024-07-01", Value(client, "Workflow/card.txt", 204));
+            Assert.Equal("Edited card", Value(client, "Projects/Workflow/card.txt", 200));
+            Assert.Equal("42", Value(client, "Projects/Workflow/card.txt", 202));
+            Assert.Equal("2024-07-01", Value(client, "Projects/Workflow/card.txt", 204));
         }
 
         [Fact]
         public void SavingAnswersTheValidationMessages()
         {
             var client = _server.LoggedIn();
-            CheckOut(client, "Workflow/checks.txt");
-            var result = Json(Save(client, "Workflow/checks.txt", 200, "", 202, "1000", 203, "heavy", 204, "someday").Body);
+            CheckOut(client, "Projects/Workflow/checks.txt");
+            var result = Json(Save(client, "Projects/Workflow/checks.txt", 200, "", 202, "1000", 203, "heavy", 204, "someday").Body);
             Assert.False((bool)result["success"]);
             var messages = result["errors"].Single(e => (string)e["configName"] == "@")["messages"].ToDictionary(m => (int)m["id"], m => (string)m["message"]);
             Assert.Equal("A value is required.", messages[200]);
             Assert.Equal("The number must be between 0 and 1000.", messages[202]);
             Assert.Equal("The value is not a number.", messages[203]);
             Assert.Equal("The value is not a valid date.", messages[204]);
-            var notInteger = Json(Save(client, "Workflow/checks.txt", 202, "2.5").Body);
+            var notInteger = Json(Save(client, "Projects/Workflow/checks.txt", 202, "2.5").Body);
             Assert.Equal("The value is not a whole number.", (string)notInteger["errors"][0]["messages"][0]["message"]);
-            Assert.Equal("Card checks", Value(client, "Workflow/checks.txt", 200));
+            Assert.Equal("Card checks", Value(client, "Projects/Workflow/checks.txt", 200));
         }
 
         [Fact]
         public void SavingAVersionedValueNeedsTheFileCheckedOut()
         {
             var client = _server.LoggedIn();
-            var result = Json(Save(client, "Workflow/plan.txt", 201, "WF-999").Body);
+            var result = Json(Save(client, "Projects/Workflow/plan.txt", 201, "WF-999").Body);
             Assert.False((bool)result["success"]);
             Assert.Equal(new[] { "The file must be checked out." }, result["messages"].Select(m => (string)m).ToArray());
-            Assert.Equal("WF-001", Value(client, "Workflow/plan.txt", 201));
+            Assert.Equal("WF-001", Value(client, "Projects/Workflow/plan.txt", 201));
         }
     }
 }

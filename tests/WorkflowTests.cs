@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -36,7 +37,7 @@ namespace Backend.Tests
         {
             var body = new JArray(new JObject
             {
-                { "ItemPath", "Workflow/" + name }, { "ItemName", name }, { "NewStateID", transitionId },
+                { "ItemPath", "Projects/Workflow/" + name }, { "ItemName", name }, { "NewStateID", transitionId },
                 { "Password", password }, { "Comment", comment }
             });
             return JObject.Parse(client.PostJson("/Service/ChangeState", body.ToString()).Body);
@@ -45,7 +46,7 @@ namespace Backend.Tests
         [Fact]
         public void TransitionsListAFileAndTheFilesOfAFolder()
         {
-            var models = Transitions(_server.LoggedIn(), "[{\"Path\":\"Workflow/plan.txt\",\"Type\":\"f\"},{\"Path\":\"Workflow\",\"Type\":\"d\"}]");
+            var models = Transitions(_server.LoggedIn(), "[{\"Path\":\"Projects/Workflow/plan.txt\",\"Type\":\"f\"},{\"Path\":\"Projects/Workflow\",\"Type\":\"d\"}]");
             Assert.Equal(2, models.Count(m => (string)m["Name"] == "plan.txt"));
             Assert.Contains(models, m => (string)m["Name"] == "review.txt");
             var submit = Transition(Model(models, "plan.txt"), "Submit");
@@ -64,7 +65,7 @@ namespace Backend.Tests
             var client = _server.LoggedIn();
             var submitted = ChangeState(client, "submit.txt", 311);
             Assert.Equal(1, (int)submitted["succeeded"]);
-            var file = "[{\"Path\":\"Workflow/submit.txt\",\"Type\":\"f\"}]";
+            var file = "[{\"Path\":\"Projects/Workflow/submit.txt\",\"Type\":\"f\"}]";
             Assert.Equal("Pending Approval", (string)Transitions(client, file)[0]["State"]["Name"]);
 
             var wrong = (JObject)ChangeState(client, "submit.txt", 312, "wrong", "Fine")["results"][0];
@@ -75,13 +76,20 @@ namespace Backend.Tests
             var model = Transitions(client, file)[0];
             Assert.Equal("Released", (string)model["State"]["Name"]);
             Assert.NotNull(Transition(model, "Revise"));
+
+            var listing = JObject.Parse(client.Post("/FileList", new Dictionary<string, string> { { "Path", "Projects/Workflow" } }).Body);
+            Assert.Equal("Released", (string)listing["Pages"][0]["Models"].Single(m => (string)m["Name"] == "submit.txt")["State"]["Name"]);
+            var history = JArray.Parse(client.Post("/FileList/History", new Dictionary<string, string> { { "Path", "Projects/Workflow/submit.txt" } }).Body);
+            Assert.Contains(history, h => (string)h["Details"] == "Approve (Pending Approval -> Released)" && (string)h["Comment"] == "Fine");
+            Assert.Contains(history, h => (string)h["Details"] == "Submit (Work in Progress -> Pending Approval)");
+            Assert.Contains(history, h => (int)h["HistoryType"] == 4 && (string)h["Details"] == "A");
         }
 
         [Fact]
         public void ChangeStateRefusesACheckedOutFileAndAnswersNothingForNothing()
         {
             var client = _server.LoggedIn();
-            Assert.Contains("\"Succeeded\":true", client.PostJson("/Service/CheckOut", "[{\"ItemPath\":\"Workflow/locked.txt\"}]").Body);
+            Assert.Contains("\"Succeeded\":true", client.PostJson("/Service/CheckOut", "[{\"ItemPath\":\"Projects/Workflow/locked.txt\"}]").Body);
             var result = (JObject)ChangeState(client, "locked.txt", 311)["results"][0];
             Assert.False((bool)result["Succeeded"]);
             Assert.Equal("admin", (string)result["LockedBy"]);
@@ -94,10 +102,10 @@ namespace Backend.Tests
         [Fact]
         public void OnlyPermittedUsersMayRunATransition()
         {
-            var review = "[{\"Path\":\"Workflow/review.txt\",\"Type\":\"f\"}]";
+            var review = "[{\"Path\":\"Projects/Workflow/review.txt\",\"Type\":\"f\"}]";
             var admin = Transitions(_server.LoggedIn(), review)[0];
             var engineer = Transitions(_server.LoggedIn("jdoe", "secret"), review)[0];
-            var viewer = Transitions(_server.LoggedIn("viewer", "viewer"), "[{\"Path\":\"Workflow/plan.txt\",\"Type\":\"f\"}]")[0];
+            var viewer = Transitions(_server.LoggedIn("viewer", "viewer"), "[{\"Path\":\"Projects/Workflow/plan.txt\",\"Type\":\"f\"}]")[0];
             Assert.True((bool)Transition(admin, "Approve")["Allowed"]);
             Assert.False((bool)Transition(engineer, "Approve")["Allowed"]);
             Assert.False((bool)Transition(engineer, "Reject")["Allowed"]);
@@ -111,7 +119,7 @@ namespace Backend.Tests
         [Fact]
         public void AParallelTransitionWaitsForItsApprovalsAndCanBeRevoked()
         {
-            var file = "[{\"Path\":\"Workflow/signoff.txt\",\"Type\":\"f\"}]";
+            var file = "[{\"Path\":\"Projects/Workflow/signoff.txt\",\"Type\":\"f\"}]";
             var admin = _server.LoggedIn();
             var engineer = _server.LoggedIn("jdoe", "secret");
             Assert.Equal(1, (int)ChangeState(admin, "signoff.txt", 371)["succeeded"]);
@@ -134,16 +142,16 @@ namespace Backend.Tests
         {
             // Reject asks for a comment itself; Approve because the user's group must comment to leave the state.
             var client = _server.LoggedIn();
-            var review = Transitions(client, "[{\"Path\":\"Workflow/review.txt\",\"Type\":\"f\"}]")[0];
+            var review = Transitions(client, "[{\"Path\":\"Projects/Workflow/review.txt\",\"Type\":\"f\"}]")[0];
             Assert.True((bool)Transition(review, "Approve")["CommentRequired"]);
-            var viewerReview = Transitions(_server.LoggedIn("viewer", "viewer"), "[{\"Path\":\"Workflow/review.txt\",\"Type\":\"f\"}]")[0];
+            var viewerReview = Transitions(_server.LoggedIn("viewer", "viewer"), "[{\"Path\":\"Projects/Workflow/review.txt\",\"Type\":\"f\"}]")[0];
             Assert.True((bool)Transition(viewerReview, "Reject")["CommentRequired"]);
             Assert.False((bool)Transition(viewerReview, "Approve")["CommentRequired"]);
 
             var noComment = (JObject)ChangeState(client, "review.txt", 313)["results"][0];
             Assert.False((bool)noComment["Succeeded"]);
             Assert.Equal("A comment is required for this transition.", (string)noComment["Error"]);
-            Assert.Equal("Pending Approval", (string)Transitions(client, "[{\"Path\":\"Workflow/review.txt\",\"Type\":\"f\"}]")[0]["State"]["Name"]);
+            Assert.Equal("Pending Approval", (string)Transitions(client, "[{\"Path\":\"Projects/Workflow/review.txt\",\"Type\":\"f\"}]")[0]["State"]["Name"]);
         }
     }
 }

@@ -1665,7 +1665,7 @@ namespace EPDMCompanionMVC.Services
             {
                 // The browse key map has the IEdmObject5 signature; T is IEdmObject5 here, so the
                 // cast succeeds. A null map passes through as null.
-                columnFieldMap = (Func<T, object>)Convert.ChangeType(getFieldMap_edmObj(filter.GroupBy, filter.Path, pdm.Vault.GetFolderId(filter.Path)), typeof(object));
+                columnFieldMap = (Func<T, object>)(object)getFieldMap_edmObj(filter.GroupBy, filter.Path, pdm.Vault.GetFolderId(filter.Path));
             }
 
 
@@ -1904,7 +1904,7 @@ namespace EPDMCompanionMVC.Services
                                 // the original handle.
                                 using (Image thumbimage = Image.FromHbitmap(bmp))
                                 {
-                                    thumbimage.Save(filepath, System.Drawing.Imaging.ImageFormat.Png);
+                                    thumbimage.Save(Path.GetFullPath(filepath), System.Drawing.Imaging.ImageFormat.Png);
                                 }
                             }
                         }

@@ -35,39 +35,77 @@ namespace EPDM.Interop.epdm.Server
             get { return Data(f => f.IsLocked ? f.LockedOnMachine : null); }
         }
 
-        // Checks the file out to the logged-in user on this computer, in the given folder's local
-        // view (its own folder for 0), with a local copy of the latest version.
+        // Checks the file out to the user on this computer, getting the latest version into the
+        // folder's local view first.
         public void LockFile(int lParentFolderID, int hParentWnd, int lEdmLockFlags)
         {
+            int userId = vault.UserId;
             vault.Write(d =>
             {
-                FileData file = d.FileById(id);
-                if (file == null)
-                {
-                    Errors.Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND);
-                }
+                FileData file = FileOps.Find(d, id);
+                int folderId = lParentFolderID == 0 ? file.FolderId : lParentFolderID;
                 if (file.IsLocked)
                 {
-                    Errors.Throw(file.LockedByUserId == vault.UserId ? EdmResultErrorCodes_e.E_EDM_FILE_IS_LOCKED : EdmResultErrorCodes_e.E_EDM_LOCKED_BY_ANOTHER_USER);
+                    FileOps.Throw(file.LockedByUserId == userId ? EdmResultErrorCodes_e.E_EDM_FILE_IS_LOCKED : EdmResultErrorCodes_e.E_EDM_LOCKED_BY_ANOTHER_USER);
                 }
-                int folderId = lParentFolderID == 0 ? file.FolderId : lParentFolderID;
-                file.LockedByUserId = vault.UserId;
-                file.LockedOnMachine = Environment.MachineName;
-                file.LockedInFolderId = folderId;
-                file.LockPath = d.FileLocalPath(file, folderId);
-                file.LockDate = DateTime.UtcNow;
-                d.CopyToLocal(file, 0, folderId);
+                if (!d.HasFolderRight(userId, folderId, FileOps.RightCheckInOut))
+                {
+                    FileOps.Throw(EdmResultErrorCodes_e.E_EDM_PERMISSION_DENIED);
+                }
+                string local = d.FileLocalPath(file, folderId);
+                if (file.LocalVersion != file.LatestVersionNo || !System.IO.File.Exists(local))
+                {
+                    local = d.CopyToLocal(file, 0, folderId);
+                }
+                FileOps.Lock(file, userId, folderId, local);
             });
         }
 
+        // Releases the user's check-out (a user with the right to undo others' check-outs may release
+        // any). Without bKeepLocalCopy the local copy goes back to the latest version; a file added
+        // but never checked in leaves the vault.
         public void UndoLockFile(int hParentWnd, bool bKeepLocalCopy)
         {
-            throw Todo.NotDone();
+            int userId = vault.UserId;
+            vault.Write(d =>
+            {
+                FileData file = FileOps.Find(d, id);
+                if (!file.IsLocked)
+                {
+                    FileOps.Throw(EdmResultErrorCodes_e.E_ITEM_NOT_LOCKED);
+                }
+                if (file.LockedByUserId != userId && !d.HasSysPerm(userId, (int)EdmSysPerm2.edmSysPerm_UnlockOthers))
+                {
+                    FileOps.Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_LOCKED_BY_YOU);
+                }
+                if (file.Versions.Count == 0)
+                {
+                    FileOps.DeleteFile(d, userId, file, file.FolderId, true);
+                    return;
+                }
+                int folderId = FileOps.LockFolder(file);
+                FileOps.Unlock(file);
+                if (!bKeepLocalCopy)
+                {
+                    d.CopyToLocal(file, 0, folderId);
+                }
+            });
         }
 
+        // Checks in this one file from its local copy.
         public void UnlockFile(int lParentWnd, string bsComment, int lEdmUnlockFlags, object poIEdmRefCallback)
         {
-            throw Todo.NotDone();
+            int userId = vault.UserId;
+            vault.Write(d =>
+            {
+                FileData file = FileOps.Find(d, id);
+                EdmResultErrorCodes_e code = FileOps.CheckInResult(d, userId, file, 0, 0, true);
+                if (code != 0)
+                {
+                    FileOps.Throw(code);
+                }
+                FileOps.CheckIn(d, userId, file, bsComment);
+            });
         }
     }
 }

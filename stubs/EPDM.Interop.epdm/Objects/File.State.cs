@@ -17,10 +17,10 @@ namespace EPDM.Interop.epdm.Server
             }
         }
 
-        // Files enter the vault in their workflow's first state: the stand-in has no private state.
+        // A file without a checked-in version is in the private state.
         public bool PrivateStateFile
         {
-            get { return Data(f => false); }
+            get { return Data(f => f.Versions.Count == 0); }
         }
 
         public DateTime LastTransitionDate
