@@ -5,7 +5,7 @@ namespace EPDM.Interop.epdm.Server
 {
     internal partial class FileObject
     {
-        // The configuration is named on each read, so bsCfgName is not kept.
+        // The configuration is named on each read, so bsCfgName is not kept. A deleted file throws.
         public object GetEnumeratorVariable(string bsCfgName)
         {
             Data(f => f.Id);
