@@ -590,8 +590,9 @@ namespace EPDMCompanionMVC.Services.DataCard
                         continue;
                     }
                     int variableID = control.VariableID;
-                    // Without the user's own checkout, only version-free variables can be written,
-                    // so the others are skipped.
+                    // Without the user's own checkout, only version-free variables can be written:
+                    // the others are skipped unless a value was posted for them, which is refused
+                    // below as needing a checkout.
                     if (!fileStaysLocked && !control.Variable.VersionFree && !values.ContainsKey(variableID))
                     {
                         continue;
