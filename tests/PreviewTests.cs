@@ -135,7 +135,8 @@ namespace Backend.Tests
             string hash = Regex.Match(list, "\"HashedModel\":\"([0-9a-f]+)\"").Groups[1].Value;
             Assert.NotEmpty(hash);
             string url = "/Cache/" + hash + "/" + hash + ".png";
-            for (int i = 0; i < 150 && client.Get(url).Status != HttpStatusCode.OK; i++) { Thread.Sleep(200); }
+            // Until the file is there, the URL falls through to the login page.
+            for (int i = 0; i < 150 && client.Get(url).Message.Content.Headers.ContentType.MediaType != "image/png"; i++) { Thread.Sleep(200); }
             Bytes(client, url, "image/png");
         }
     }

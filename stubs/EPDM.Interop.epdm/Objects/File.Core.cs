@@ -90,9 +90,10 @@ namespace EPDM.Interop.epdm.Server
             return (IEdmFolder5)PosObject.Next(poPos);
         }
 
+        // The folders the file is shared into besides its own.
         public int GetSharedCount(int lDocumentID)
         {
-            return vault.Read(d => 1 + d.FileById(lDocumentID).SharedFolderIds.Count);
+            return vault.Read(d => d.FileById(lDocumentID).SharedFolderIds.Count);
         }
 
         // Local copy.
