@@ -28,6 +28,9 @@ namespace Backend.Tests
             DataPath = Path.Combine(run, "vaultdata");
             if (Directory.Exists(run)) { Directory.Delete(run, true); }
             Directory.CreateDirectory(run);
+            // The preview cache lives under the web root: the tests start from an empty one.
+            string cache = Path.Combine(root, "src", "EPDMWebLink", "Cache");
+            if (Directory.Exists(cache)) { Directory.Delete(cache, true); }
             var info = new ProcessStartInfo("bash", "start.sh " + port) { WorkingDirectory = root, UseShellExecute = false };
             info.EnvironmentVariables["SKIP_BUILD"] = "1";
             info.EnvironmentVariables["RUN_DIR"] = run;

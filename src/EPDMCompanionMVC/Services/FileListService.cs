@@ -1838,7 +1838,7 @@ namespace EPDMCompanionMVC.Services
         private static void GetThumbnailbitmap(Models.FileListModelPage page, IEdmVault8 vault)
         {
             //figure out the full path to the cache vault folder
-            string cachefolderpath = HostingEnvironment.MapPath("~");
+            string cachefolderpath = HostingEnvironment.ApplicationPhysicalPath;
             string db = vault.Name;
             // strip any existing terminating slashes
             cachefolderpath = cachefolderpath.TrimEnd('\\');
