@@ -77,13 +77,23 @@ namespace Backend.Tests
             return dir;
         }
 
+        // A port free for the web server whose fastcgi port (PORT+1000, see start.sh) is free too.
         private static int FreePort()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            for (int port = new Random().Next(20000, 40000); ; port++)
+            {
+                try
+                {
+                    foreach (int p in new[] { port, port + 1000 })
+                    {
+                        var listener = new TcpListener(IPAddress.Loopback, p);
+                        listener.Start();
+                        listener.Stop();
+                    }
+                    return port;
+                }
+                catch (SocketException) { }
+            }
         }
 
         public void Dispose()
@@ -92,6 +102,7 @@ namespace Backend.Tests
             {
                 Process.Start("kill", "-TERM " + _process.Id).WaitForExit();
                 _process.WaitForExit(10000);
+                Directory.Delete(Path.GetDirectoryName(DataPath), true);
             }
             catch (Exception) { }
         }

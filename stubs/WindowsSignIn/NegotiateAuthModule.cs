@@ -1,5 +1,5 @@
 // Stand-in for the Windows sign-in the web server does for /WinAuth (absent under Mono): takes the user from
-// the Authorization header ("Negotiate <base64 of DOMAIN\user>" or "Basic <base64 of user:password>") and
+// the Authorization header ("Negotiate <base64 of DOMAIN\user>") and
 // answers a 401 with "WWW-Authenticate: Negotiate", so the app's own challenge handling runs.
 // Configure in Web.config: <system.web><httpModules><add name="NegotiateAuth" type="WindowsSignIn.NegotiateAuthModule, WindowsSignIn"/>
 using System;
@@ -72,22 +72,12 @@ namespace WindowsSignIn
                 return null;
             }
 
-            string name;
-            if (parts[0].Equals("Negotiate", StringComparison.OrdinalIgnoreCase))
-            {
-                scheme = "Negotiate";
-                name = decoded;
-            }
-            else if (parts[0].Equals("Basic", StringComparison.OrdinalIgnoreCase))
-            {
-                scheme = "Basic";
-                int colon = decoded.IndexOf(':');
-                name = colon >= 0 ? decoded.Substring(0, colon) : decoded;
-            }
-            else
+            if (!parts[0].Equals("Negotiate", StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
+            scheme = "Negotiate";
+            string name = decoded;
 
             name = name.Trim();
             return name.Length > 0 ? name : null;

@@ -1,10 +1,11 @@
 // Stand-in for the vault server's storage: keeps each vault's data in a folder on disk.
 // Layout: <data>/<Vault>/vault.json (VaultData), <data>/<Vault>/content/<fileId>_<version> (file
 // bytes per version), <data>/<Vault>/local/<Vault>/ (the local view: real folders, local copies).
-// <data> comes from the appSettings key VaultDataPath (relative to the app base), else
-// App_Data/vaultdata under the app base. An empty data folder is seeded from SampleVault/.
-// Several app domains (and processes) may share the data folder: each transaction holds a lock
-// file, reloads vault.json when it changed on disk and writes it back atomically.
+// <data> comes from $VAULT_DATA_PATH, else the appSettings key VaultDataPath (relative to the app
+// base), else App_Data/vaultdata under the app base. An empty data folder is seeded from SampleVault/.
+// The app domains of one process (the two web apps) share the data folder: each transaction holds
+// a lock file, reloads vault.json when it changed on disk and writes it back atomically. (Mono
+// enforces the lock file's sharing mode within a process only.)
 namespace EPDM.Interop.epdm.Server
 {
     using System;
@@ -179,7 +180,7 @@ namespace EPDM.Interop.epdm.Server
             }
         }
 
-        // The lock file is held open without sharing; other app domains and processes wait for it.
+        // The lock file is held open without sharing; the process's other app domains wait for it.
         private static FileStream AcquireLockFile()
         {
             Directory.CreateDirectory(DataPath);

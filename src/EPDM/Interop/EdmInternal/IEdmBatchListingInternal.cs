@@ -6,8 +6,7 @@ using System.Runtime.CompilerServices;
 namespace EPDM.Interop.EdmInternal
 {
 	/// <summary>
-	/// The members
-	/// and their order must mirror the COM vtable.
+	/// The members and their order must mirror the COM vtable.
 	/// </summary>
 	[ComImport()]
 	[Guid("5D5549B4-2DC4-47EC-8CD9-B306E730C620")]
