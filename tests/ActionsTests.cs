@@ -11,7 +11,7 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>
-    /// J12-J14, J16-J20: folder and file actions, upload, check-in and download, through the started program.
+    /// J12-J14, J16-J22: folder and file actions, upload, check-in and download, through the started program.
     /// Each test works in its own folder under Library and deletes it at the end.
     /// </summary>
     [Collection("server")]
@@ -293,6 +293,33 @@ namespace Backend.Tests
             Assert.Equal("The path is blank.", (string)First(Json(client, "Download", new[] { new { ItemPath = "" } }))["Error"]);
         }
 
+        [Fact]
+        public void DownloadWithRefsCountsAndZipsTheAssemblyWithItsParts()
+        {
+            var client = _server.LoggedIn();
+            var request = new { files = new[] { new { ItemPath = "Projects/Widget/widget.sldasm" } }, versionToDownload = "Latest" };
+            var counts = Json(client, "DownloadWithRefsFileCount", request);
+            Assert.Equal(new[] { 1, 2, 0, 0 }, new[] { "AsmCount", "PrtCount", "DrwCount", "OthCount" }.Select(k => (int)counts[k]));
+            using (var archive = new ZipArchive(new MemoryStream(Fetch(client, First(Json(client, "DownloadWithRefs", request))))))
+            {
+                Assert.Equal(new[] { "bracket.sldprt", "shaft.sldprt", "widget.sldasm" }, archive.Entries.Select(e => e.FullName).OrderBy(n => n));
+                var assembly = new MemoryStream();
+                archive.GetEntry("widget.sldasm").Open().CopyTo(assembly);
+                Assert.Equal(SampleFile("v2/Projects/Widget/widget.sldasm"), assembly.ToArray());
+            }
+        }
+
+        [Fact]
+        public void GetReferencesInfoEchoesTheFirstFile()
+        {
+            // The code builds the check-in tree, reads its items and discards them: the answer is the
+            // first file back, with no location and not marked succeeded.
+            var info = First(Json(_server.LoggedIn(), "GetReferencesInfo", new[] { new { ItemPath = "Projects/Widget/widget.sldasm" } }));
+            Assert.Equal("Projects\\Widget\\widget.sldasm", (string)info["ItemPath"]);
+            Assert.Null((string)info["DownloadLocation"]);
+            Assert.False((bool)info["Succeeded"]);
+        }
+
         // ---- the rules these jobs rest on ----
 
         [Fact]
@@ -342,6 +369,27 @@ namespace Backend.Tests
             })["results"];
             Assert.Equal(new[] { "Add", "None", "None" }, actions.Select(a => (string)a["Action"]));
             Assert.Equal(new[] { null, "The file cannot be checked in because it already is.", "The folder was not found in the vault." }, actions.Select(a => (string)a["Error"]));
+            // Chunks are kept inside the session's upload folder.
+            Assert.Equal(HttpStatusCode.BadRequest, client.PostBytes("/Service/UploadFile?name=../x&chunk=0", new byte[] { 1 }).Status);
+        }
+
+        [Fact]
+        public void DeleteNeedsTheDeleteRight()
+        {
+            var admin = _server.LoggedIn();
+            string folder = NewFolder(admin, "NoDelete");
+            try
+            {
+                Upload(admin, folder, "keep.txt", "keep me", "Add");
+                var refused = Json(_server.LoggedIn("viewer", "viewer"), "Delete", new[] { new { ItemPath = folder + "/keep.txt" }, new { ItemPath = folder } });
+                Assert.Equal(0, (int)refused["succeeded"]);
+                Assert.All(refused["results"], r => Assert.Equal("You do not have permission to do this.", (string)r["Error"]));
+                Assert.NotNull(Listed(admin, folder, "keep.txt"));
+            }
+            finally
+            {
+                DeleteFolder(admin, folder);
+            }
         }
 
         [Fact]

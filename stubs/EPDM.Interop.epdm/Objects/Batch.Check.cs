@@ -224,7 +224,7 @@ namespace EPDM.Interop.epdm.Server
             folders.Add(bsFolderPath);
         }
 
-        // Rights are checked as each item is deleted.
+        // Rights are checked as each item is deleted (FileOps.DeleteFile / DeleteFolder).
         public void ComputePermissions(bool bShowDlg, object poCallback)
         {
         }
@@ -310,10 +310,14 @@ namespace EPDM.Interop.epdm.Server
         // Folder rights the vault checks here.
         public const int RightCheckInOut = 0x2;
         public const int RightAddFile = 0x8;
+        public const int RightDelete = 0x10;   // the store's delete right (the sample's Viewers lack it)
         public const int RightAddFolder = 0x1000000;
 
         // Reference-item type: a plain file (2, 5 and 6 are internal components, cut lists, toolbox parts).
         private const int ItemTypeFile = 1;
+
+        // Internal item key: the file is shared into other folders (1001, the cut-list type, stays unset).
+        private const int InternalPropShared = 1002;
 
         /// <summary>The computer whose local view this is (the web server).</summary>
         public static string ThisComputer
@@ -330,7 +334,7 @@ namespace EPDM.Interop.epdm.Server
 
         /// <summary>
         /// Adds a file from a path on disk to a folder: copies it into the local view and records
-        /// it checked out to the user on this computer, in the folder's workflow start state.
+        /// it checked out to the user on this computer, in the start state of the vault's first workflow.
         /// </summary>
         public static FileData Add(VaultData d, int userId, string sourcePath, int folderId, string newName)
         {
@@ -477,12 +481,14 @@ namespace EPDM.Interop.epdm.Server
             {
                 Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND);
             }
+            CheckDeleteRight(d, userId, folderId);
             DeleteFiles(d, userId, new List<FileData> { file }, folderId, deleteLocalCopy);
         }
 
         /// <summary>Deletes a folder with its sub-folders and files (all or nothing).</summary>
         public static void DeleteFolder(VaultData d, int userId, FolderData folder, bool deleteLocalCopy)
         {
+            CheckDeleteRight(d, userId, folder.Id);   // sub-folders hold at least the rights of this one
             List<FolderData> tree = d.Folders.Where(f => d.IsInFolder(f.Id, folder.Id)).ToList();
             List<int> ids = tree.Select(f => f.Id).ToList();
             List<FileData> files = d.Files.Where(f => ids.Contains(f.FolderId)).ToList();
@@ -530,6 +536,14 @@ namespace EPDM.Interop.epdm.Server
                 d.Files.Remove(file);
                 d.Boms.RemoveAll(b => b.FileId == file.Id);
                 d.History.RemoveAll(h => h.FileId == file.Id);
+            }
+        }
+
+        private static void CheckDeleteRight(VaultData d, int userId, int folderId)
+        {
+            if (!d.HasFolderRight(userId, folderId, RightDelete))
+            {
+                Throw(EdmResultErrorCodes_e.E_EDM_PERMISSION_DENIED);
             }
         }
 
@@ -622,7 +636,8 @@ namespace EPDM.Interop.epdm.Server
                 .Set(EdmRefItemProperty.EdmRefProp_IsApprovalWarning, blocking)
                 .Set(EdmRefItemProperty.EdmRefProp_ItemType, ItemTypeFile)
                 .Set(EdmRefItemProperty.EdmRefProp_SizeInBytes, v == null ? (file != null && File.Exists(local) ? new FileInfo(local).Length : 0L) : v.Size)
-                .Set(EdmRefItemProperty.EdmRefProp_CanGetLatest, file != null && d.HasFolderRight(userId, folderId, (int)EdmRightFlags.EdmRight_See));
+                .Set(EdmRefItemProperty.EdmRefProp_CanGetLatest, file != null && d.HasFolderRight(userId, folderId, (int)EdmRightFlags.EdmRight_See))
+                .SetInternal(InternalPropShared, file != null && file.SharedFolderIds.Count > 0 ? 1 : 0);
         }
 
         /// <summary>Why a file cannot be checked in (0 when it can); only selected files need to be.</summary>
