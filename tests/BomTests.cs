@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Script.Serialization;
-using EPDM.Interop.epdm.Server;
 using Xunit;
 
 namespace Backend.Tests
@@ -25,9 +24,9 @@ namespace Backend.Tests
             return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
         }
 
-        private static Dictionary<string, object> Bom(Client client, int id, int type, string path, string viewMode, bool bomFirst = false)
+        private static Dictionary<string, object> Bom(Client client, int id, int type, string path, string viewMode, bool bomFirst = false, string config = "Default")
         {
-            string filter = "{\"Bom\":{\"Id\":" + id + ",\"Type\":" + type + "},\"Mode\":0,\"Config\":\"Default\",\"Path\":\"" + path +
+            string filter = "{\"Bom\":{\"Id\":" + id + ",\"Type\":" + type + "},\"Mode\":0,\"Config\":\"" + config + "\",\"Path\":\"" + path +
                 "\",\"ViewMode\":\"" + viewMode + "\",\"BomFirst\":" + (bomFirst ? "true" : "false") + "}";
             return Parse(client.PostJson("/Bom", filter).Body);
         }
@@ -59,20 +58,27 @@ namespace Backend.Tests
             var options = Parse(_server.LoggedIn().Get("/Options/DemoVault/" + Assembly).Body);
             Assert.Equal("500:0, 510:0, 520:4", Boms(options));
             Assert.Equal(new[] { "@", "Default", "Long" }, ((System.Collections.ArrayList)options["Configs"]).Cast<string>());
-            Assert.Equal("Default", options["ActiveConfig"]);
+            Assert.Equal("Long", options["ActiveConfig"]);
         }
 
         [Fact]
-        public void BomAnswersColumnsAndRowsInEachViewMode()
+        public void BomAnswersColumnsAndRowsInEachViewModeAndConfiguration()
         {
             var client = _server.LoggedIn();
-            foreach (string mode in new[] { "indented", "parts", "topLevel", "flattened" })
-            {
-                var bom = Bom(client, 500, 0, Assembly, mode);
-                Assert.Equal("501 502 503 504 505", string.Join(" ", List(bom["Columns"]).Select(c => c["mlColumnID"])));
-                Assert.Equal("bracket.sldprt x2, shaft.sldprt x1", Rows(bom["Children"], "501", "504"));
-                Assert.Equal("WDG-101", ((Dictionary<string, object>)List(bom["Children"])[0]["Cells"])["502"]);
-            }
+            var indented = Bom(client, 500, 0, Drawing, "indented");
+            Assert.Equal("501 502 503 504 505", string.Join(" ", List(indented["Columns"]).Select(c => c["mlColumnID"])));
+            // Indented (and top level, for which the code sets no view flag) is a tree; the flat modes
+            // total each component, parts only keeping the parts.
+            string tree = "widget.sldasm x1 [bracket.sldprt x2, shaft.sldprt x1]";
+            Assert.Equal(tree, Rows(indented["Children"], "501", "504"));
+            Assert.Equal(tree, Rows(Bom(client, 500, 0, Drawing, "topLevel")["Children"], "501", "504"));
+            Assert.Equal("bracket.sldprt x2, shaft.sldprt x1", Rows(Bom(client, 500, 0, Drawing, "parts")["Children"], "501", "504"));
+            Assert.Equal("widget.sldasm x1, bracket.sldprt x2, shaft.sldprt x1", Rows(Bom(client, 500, 0, Drawing, "flattened")["Children"], "501", "504"));
+            // The assembly's configurations use the shaft's own configurations (part numbers).
+            Assert.Equal("WDG-101 x2, WDG-102 x1", Rows(Bom(client, 500, 0, Assembly, "indented")["Children"], "502", "504"));
+            Assert.Equal("WDG-101 x2, WDG-102-L x1", Rows(Bom(client, 500, 0, Assembly, "indented", config: "Long")["Children"], "502", "504"));
+            // A saved BOM is shown as a tree too.
+            Assert.Equal("bracket.sldprt x2, shaft.sldprt x1", Rows(Bom(client, 520, 4, Assembly, "indented")["Children"], "501", "504"));
             var missing = Bom(client, 500, 0, "Projects/Widget/nothere.sldasm", "indented");
             Assert.Equal("An unknown error occurred.", missing["error"]);
             Assert.False(missing.ContainsKey("Columns"));
@@ -85,19 +91,6 @@ namespace Backend.Tests
             string path = System.IO.Path.Combine(_server.DataPath, "DemoVault", "local", "DemoVault", "Projects", "Widget", "bracket.sldprt");
             var response = client.PostJson("/Thumbnails", "{\"rows\":[{\"Id\":602,\"Path\":\"" + path + "\"}]}");
             Assert.Equal("[]", response.Body);
-        }
-
-        [Fact]
-        public void IndentedBomsAreTreesAndFlatModesTotalEachComponent()
-        {
-            var client = _server.LoggedIn();
-            string tree = "widget.sldasm x1 [bracket.sldprt x2, shaft.sldprt x1]";
-            Assert.Equal(tree, Rows(Bom(client, 500, 0, Drawing, "indented")["Children"], "501", "504"));
-            Assert.Equal(tree, Rows(Bom(client, 500, 0, Drawing, "topLevel")["Children"], "501", "504"));
-            Assert.Equal("bracket.sldprt x2, shaft.sldprt x1", Rows(Bom(client, 500, 0, Drawing, "parts")["Children"], "501", "504"));
-            Assert.Equal("widget.sldasm x1, bracket.sldprt x2, shaft.sldprt x1", Rows(Bom(client, 500, 0, Drawing, "flattened")["Children"], "501", "504"));
-            // A saved BOM is shown as a tree too.
-            Assert.Equal("bracket.sldprt x2, shaft.sldprt x1", Rows(Bom(client, 520, 4, Assembly, "indented")["Children"], "501", "504"));
         }
 
         [Fact]
@@ -116,26 +109,13 @@ namespace Backend.Tests
         {
             var viewer = _server.LoggedIn("viewer", "viewer");
             Assert.Equal("500:0, 520:4", Boms(Parse(viewer.Get("/Options/DemoVault/" + Assembly).Body)));
-            // Without the folder right to view computed BOMs (the viewers' rights taken away for a while).
-            VaultStore.DataPath = _server.DataPath;
-            RightData rights = null;
-            VaultStore.Write("DemoVault", d =>
-            {
-                rights = d.RootFolder.Rights.Find(r => r.Id == d.FindGroup("Viewers").Id);
-                d.RootFolder.Rights.Remove(rights);
-            });
-            try
-            {
-                var options = Parse(viewer.Get("/Options/DemoVault/" + Assembly).Body);
-                Assert.Equal("", Boms(options));
-                Assert.Null(options["ActiveConfig"]);
-                var bom = Bom(viewer, 500, 0, Assembly, "indented");
-                Assert.Equal("This action is not allowed.", ((Dictionary<string, object>)bom["debug"])["exception"]);
-            }
-            finally
-            {
-                VaultStore.Write("DemoVault", d => d.RootFolder.Rights.Add(rights));
-            }
+            // The guest may only see the Archive folder, without the right to view computed BOMs.
+            var guest = _server.LoggedIn("guest", "guest");
+            var options = Parse(guest.Get("/Options/DemoVault/Archive/note-01.txt").Body);
+            Assert.Equal("", Boms(options));
+            Assert.Null(options["ActiveConfig"]);
+            var bom = Bom(guest, 500, 0, "Archive/note-01.txt", "indented");
+            Assert.Equal("This action is not allowed.", ((Dictionary<string, object>)bom["debug"])["exception"]);
         }
     }
 }

@@ -53,6 +53,9 @@ namespace Backend.Tests
             Assert.Equal("Released", (string)widget[0]["State"]["Name"]);
             Assert.Equal("Projects/Widget/shaft.sldprt", (string)widget[1]["Path"]);
             Assert.Equal(2, (int)widget[1]["Version"]);
+            // Without the "get latest version" permission a user gets the latest released version.
+            var shaft = List(_server.LoggedIn("jdoe", "secret"), "Path", "Projects/Widget", "Sort", "Name", "ASC", "true")["Pages"][0]["Models"][1];
+            Assert.Equal("1 of 2", shaft["Version"] + " of " + shaft["LatestVersion"]);
         }
 
         [Fact]
@@ -70,12 +73,15 @@ namespace Backend.Tests
         public void ReferencesAnswerChildrenParentsAndConfigurations()
         {
             var client = _server.LoggedIn();
-            var contains = JObject.Parse(client.Post("/FileList/Relations", new Dictionary<string, string> { { "Path", "Projects/Widget/widget.sldasm" }, { "Relationship", "contains" } }).Body);
-            Assert.Equal(new[] { "bracket.sldprt", "shaft.sldprt" }, contains["Models"].Select(m => (string)m["Name"]));
+            foreach (string config in new[] { "Default", "Long" })
+            {
+                var contains = JObject.Parse(client.Post("/FileList/Relations", new Dictionary<string, string> { { "Path", "Projects/Widget/widget.sldasm" }, { "Relationship", "contains" }, { "Config", config } }).Body);
+                Assert.Equal(new[] { "bracket.sldprt Default", "shaft.sldprt " + config }, contains["Models"].Select(m => m["Name"] + " " + m["Config"]));
+            }
             var whereUsed = JObject.Parse(client.Post("/FileList/Relations", new Dictionary<string, string> { { "Path", "Projects/Widget/widget.sldasm" }, { "Relationship", "whereused" } }).Body);
             Assert.Equal(new[] { "widget.slddrw" }, whereUsed["Models"].Select(m => (string)m["Name"]));
             var options = JObject.Parse(client.Get("/FileList/ContainsOptions/DemoVault/Projects/Widget/widget.sldasm").Body);
-            Assert.Equal("Default", (string)options["config"]);
+            Assert.Equal("Long", (string)options["config"]);
             Assert.Equal(new[] { "Default", "Long" }, options["tabs"].Select(t => (string)t));
         }
 
@@ -85,7 +91,8 @@ namespace Backend.Tests
             var client = _server.LoggedIn();
             string body = client.Post("/FileList/History", new Dictionary<string, string> { { "Path", "Documents/readme.txt" } }).Body;
             var history = JArray.Parse(body);
-            Assert.Equal(5, history.Count);
+            // The sample's entries, newest first (other tests may add later "got" entries).
+            Assert.Equal(new[] { "Approved", "", "Ready for review", "Listed the folders", "First draft" }, history.Skip(history.Count - 5).Select(h => (string)h["Comment"]));
             var added = history.Last;
             Assert.Equal("admin", (string)added["User"]);
             Assert.Equal("First draft", (string)added["Comment"]);

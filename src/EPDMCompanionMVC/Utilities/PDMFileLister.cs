@@ -101,7 +101,7 @@ namespace EPDMCompanionMVC.Utilities
             IEdmReference10 top = (IEdmReference10)file.GetReferenceTree(folder.ID, 0);
             string project = "";
             IEdmPos5 pos = type == ReferenceType.Children
-                ? top.GetFirstChildPosition(ref project, true, true, 0)
+                ? top.GetFirstChildPosition(ref project, true, true, 0, config ?? "")
                 : top.GetFirstParentPosition(ref project, true, 0);
             while (!pos.IsNull)
             {

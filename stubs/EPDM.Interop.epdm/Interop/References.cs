@@ -14,7 +14,8 @@ namespace EPDM.Interop.epdm
         IEdmUser5 LockedByUser { get; }
         string Name { get; }
         int VersionLocal { get; }
-        IEdmPos5 GetFirstChildPosition(ref string pbsProjectName, bool bIsTopLevel, bool bShowExtRefs, int lEdmRefFlags);
+        // bsConfigFilter: the configuration whose references are shown ("" = all), for PDMFileLister.GetReferences.
+        IEdmPos5 GetFirstChildPosition(ref string pbsProjectName, bool bIsTopLevel, bool bShowExtRefs, int lEdmRefFlags, string bsConfigFilter = "");
         object GetNextChild(IEdmPos5 poPos);
         // "Where used" and the configuration a link names, for PDMFileLister.GetReferences.
         IEdmPos5 GetFirstParentPosition(ref string pbsProjectName, bool bIsTopLevel, int lEdmRefFlags);

@@ -397,8 +397,9 @@ namespace EPDM.Interop.epdm.Server
                 {
                     // The new version carries on the configurations, values and references.
                     version.Configurations = new List<string>(latest.Configurations);
+                    version.ActiveConfiguration = latest.ActiveConfiguration;
                     version.Variables = latest.Variables.ToDictionary(c => c.Key, c => new Dictionary<int, string>(c.Value));
-                    version.References = latest.References.Select(r => new ReferenceData { FileId = r.FileId, Version = r.Version, Configuration = r.Configuration, Quantity = r.Quantity }).ToList();
+                    version.References = latest.References.Select(r => new ReferenceData { FileId = r.FileId, Version = r.Version, Configuration = r.Configuration, ParentConfiguration = r.ParentConfiguration, Quantity = r.Quantity }).ToList();
                 }
                 d.WriteContent(file, version, bytes);
                 file.Versions.Add(version);

@@ -87,7 +87,7 @@ namespace EPDM.Interop.epdm.Server
         }
 
         // A saved BOM keeps one version (0 or 1 names it): the as-built BOM of the file version
-        // it was saved from, with its layout's columns.
+        // it was saved from (all its configurations' references), with its layout's columns.
         public IEdmBomView GetView(int lVersionNo)
         {
             if (lVersionNo < 0 || lVersionNo > 1)
@@ -102,7 +102,7 @@ namespace EPDM.Interop.epdm.Server
                 {
                     Errors.Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND);
                 }
-                return BomViews.Build(d, BomViews.Layout(d, saved.LayoutId), file, saved.Version, true, false, false);
+                return BomViews.Build(d, BomViews.Layout(d, saved.LayoutId), file, saved.Version, "", true, false, false);
             });
         }
 
@@ -252,13 +252,13 @@ namespace EPDM.Interop.epdm.Server
         }
 
         /// <summary>
-        /// The BOM of a file version (0 = latest): its components in tree order with their levels, each child below its parent, the
-        /// quantity per parent. As built takes each child at the version its reference records
-        /// (latest when it records none), else at its latest version. Parts only lists each leaf
-        /// component once with its total quantity; flattened does so for every component.
+        /// The BOM of a file version (0 = latest) in a configuration ("" = all): its components in tree order with their levels,
+        /// each child below its parent (with the references of the child's configuration used), the quantity per parent. As
+        /// built takes each child at the version its reference records (latest when it records none), else at its latest version.
+        /// Parts only lists each leaf component once with its total quantity; flattened does so for every component.
         /// </summary>
         public static BomViewObject Build(VaultData d, BomLayoutData layout, FileData file, int versionNo,
-            bool asBuilt, bool partsOnly, bool flattened)
+            string configuration, bool asBuilt, bool partsOnly, bool flattened)
         {
             VersionData version = file.GetVersion(versionNo);
             if (version == null)
@@ -266,7 +266,7 @@ namespace EPDM.Interop.epdm.Server
                 Errors.Throw(EdmResultErrorCodes_e.E_EDM_INVALID_REVISION_NUMBER);
             }
             List<Row> rows = new List<Row>();
-            AddChildren(d, version, 0, 1, asBuilt, new List<int> { file.Id }, rows);
+            AddChildren(d, version, configuration, 0, 1, asBuilt, new List<int> { file.Id }, rows);
             if (partsOnly || flattened)
             {
                 rows = Merge(rows, partsOnly);
@@ -287,10 +287,10 @@ namespace EPDM.Interop.epdm.Server
         }
 
         // Depth first; a file already above in the tree is listed but not opened again.
-        private static void AddChildren(VaultData d, VersionData parent, int level, int parentTotal, bool asBuilt,
+        private static void AddChildren(VaultData d, VersionData parent, string configuration, int level, int parentTotal, bool asBuilt,
             List<int> ancestors, List<Row> rows)
         {
-            foreach (ReferenceData reference in parent.References)
+            foreach (ReferenceData reference in parent.ReferencesIn(configuration))
             {
                 FileData child = d.FileById(reference.FileId);
                 VersionData version = child == null ? null
@@ -303,13 +303,13 @@ namespace EPDM.Interop.epdm.Server
                     Quantity = reference.Quantity,
                     Total = parentTotal * reference.Quantity,
                     Level = level,
-                    Leaf = version == null || version.References.Count == 0
+                    Leaf = version == null || !version.ReferencesIn(reference.Configuration).Any()
                 };
                 rows.Add(row);
                 if (!row.Leaf && !ancestors.Contains(child.Id))
                 {
                     ancestors.Add(child.Id);
-                    AddChildren(d, version, level + 1, row.Total, asBuilt, ancestors, rows);
+                    AddChildren(d, version, reference.Configuration, level + 1, row.Total, asBuilt, ancestors, rows);
                     ancestors.RemoveAt(ancestors.Count - 1);
                 }
             }

@@ -39,13 +39,13 @@ namespace EPDM.Interop.epdm.Server
                 .Select(b => new EdmBomInfo { mbsBomName = b.Name, meType = (EdmBomType)b.Type, mlBomID = b.Id }).ToArray());
         }
 
-        // The computed BOM of a layout (id or name) for a version (0 = latest). The store's
-        // references are the same in every configuration of a version, so the BOM is too.
+        // The computed BOM of a layout (id or name) for a version (0 = latest) in a configuration
+        // ("" = the references of all configurations).
         public IEdmBomView GetComputedBOM(object oBomLayoutNameOrID, int lVersionNo, string bsConfiguration, int lEdmBomFlags)
         {
             bool asBuilt = (lEdmBomFlags & (int)EdmBomFlag.EdmBf_AsBuilt) != 0;
             return vault.Read(d => BomViews.Build(d, BomViews.Layout(d, oBomLayoutNameOrID), Data(f => f), lVersionNo,
-                asBuilt, bomPartsOnly, bomFlattened));
+                bsConfiguration, asBuilt, bomPartsOnly, bomFlattened));
         }
     }
 }

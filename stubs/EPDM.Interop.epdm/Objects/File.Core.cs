@@ -209,12 +209,17 @@ namespace EPDM.Interop.epdm.Server
 
         public int HighestReadableVersion
         {
-            get { return Data(f => f.LatestVersionNo); }
+            get { return IntGetHighestAccessibleVersion(0); }
         }
 
+        // The latest version for a user holding the "get latest version" vault permission (11);
+        // for others the latest released one (given a revision), or the latest when none was
+        // released. The store keeps no version rights per folder.
         public int IntGetHighestAccessibleVersion(int lParentFolderID)
         {
-            return Data(f => f.LatestVersionNo);
+            bool getLatest = vault.GetLoggedInUserSVPermission(11);
+            return Data(f => getLatest ? f.LatestVersionNo
+                : f.Revisions.Select(r => r.Version).Where(v => f.GetVersion(v) != null).DefaultIfEmpty(f.LatestVersionNo).Max());
         }
 
         public IEdmPos5 GetFirstVersionPosition()

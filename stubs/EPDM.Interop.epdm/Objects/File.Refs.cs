@@ -18,8 +18,8 @@ namespace EPDM.Interop.epdm.Server
             return new StrLstObject(names);
         }
 
-        // The store keeps no active configuration: the version's first one stands for it ("" for
-        // a file without configurations).
+        // The configuration active when the version was saved; the version's first one when the
+        // store names none ("" for a file without configurations).
         public string IntGetActiveConfiguration(int lVersion)
         {
             VersionData version = Data(f => f.GetVersion(lVersion));
@@ -27,7 +27,8 @@ namespace EPDM.Interop.epdm.Server
             {
                 Errors.Throw(EdmResultErrorCodes_e.E_EDM_INVALID_REVISION_NUMBER);
             }
-            return version.Configurations.FirstOrDefault(c => c != "@") ?? "";
+            return version.Configurations.FirstOrDefault(c => c != "@" && VaultData.Same(c, version.ActiveConfiguration))
+                ?? version.Configurations.FirstOrDefault(c => c != "@") ?? "";
         }
 
         // The top node of the file's reference tree, as found in a folder (its own folder for 0).

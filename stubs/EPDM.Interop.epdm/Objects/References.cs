@@ -84,15 +84,17 @@ namespace EPDM.Interop.epdm.Server
             get { return configuration; }
         }
 
-        // The files the node's version references, one node per reference.
-        public IEdmPos5 GetFirstChildPosition(ref string pbsProjectName, bool bIsTopLevel, bool bShowExtRefs, int lEdmRefFlags)
+        // The files the node's version references in a configuration, one node per reference: the
+        // filter given, else the configuration the node's link names ("" for the top node = all).
+        public IEdmPos5 GetFirstChildPosition(ref string pbsProjectName, bool bIsTopLevel, bool bShowExtRefs, int lEdmRefFlags, string bsConfigFilter = "")
         {
             HashSet<int> path = new HashSet<int>(above) { fileId };
+            string filter = string.IsNullOrEmpty(bsConfigFilter) ? configuration : bsConfigFilter;
             return new PosObject(vault.Read(d =>
             {
                 VersionData v = d.FileById(fileId).GetVersion(version);
                 List<object> children = new List<object>();
-                foreach (ReferenceData r in v == null ? new List<ReferenceData>() : v.References)
+                foreach (ReferenceData r in v == null ? new List<ReferenceData>() : v.ReferencesIn(filter))
                 {
                     FileData child = d.FileById(r.FileId);
                     if (child != null && !path.Contains(child.Id))
@@ -110,7 +112,7 @@ namespace EPDM.Interop.epdm.Server
         }
 
         // The files whose latest version references the node's file ("where used"), one node per
-        // reference; ReferencedConfiguration names the configuration of the node's file it uses.
+        // configuration of the node's file used (ReferencedConfiguration names it).
         public IEdmPos5 GetFirstParentPosition(ref string pbsProjectName, bool bIsTopLevel, int lEdmRefFlags)
         {
             HashSet<int> path = new HashSet<int>(above) { fileId };
@@ -120,9 +122,10 @@ namespace EPDM.Interop.epdm.Server
                 foreach (FileData parent in d.Files.Where(f => !path.Contains(f.Id)).OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase))
                 {
                     VersionData latest = parent.GetVersion(0);
-                    foreach (ReferenceData r in latest == null ? new List<ReferenceData>() : latest.References.Where(x => x.FileId == fileId))
+                    foreach (string used in latest == null ? new List<string>() : latest.References.Where(x => x.FileId == fileId)
+                        .Select(x => x.Configuration ?? "").Distinct(StringComparer.OrdinalIgnoreCase).ToList())
                     {
-                        parents.Add(new ReferenceObject(vault, parent.Id, parent.FolderId, 0, r.Configuration, path));
+                        parents.Add(new ReferenceObject(vault, parent.Id, parent.FolderId, 0, used, path));
                     }
                 }
                 return parents;

@@ -122,9 +122,17 @@ namespace EPDM.Interop.epdm.Server
         public long Size;
         public int StateId;
         public List<string> Configurations = new List<string>();
+        public string ActiveConfiguration;         // empty = the first configuration
         /// <summary>Configuration ("@" for files without configurations) -> variable id -> value (invariant text).</summary>
         public Dictionary<string, Dictionary<int, string>> Variables = new Dictionary<string, Dictionary<int, string>>();
         public List<ReferenceData> References = new List<ReferenceData>();
+
+        /// <summary>The references of one configuration (empty or "@" = all of them).</summary>
+        public IEnumerable<ReferenceData> ReferencesIn(string configuration)
+        {
+            return string.IsNullOrEmpty(configuration) || configuration == "@" ? References
+                : References.FindAll(r => string.IsNullOrEmpty(r.ParentConfiguration) || VaultData.Same(r.ParentConfiguration, configuration));
+        }
     }
 
     public class RevisionData
@@ -140,6 +148,7 @@ namespace EPDM.Interop.epdm.Server
         public int FileId;
         public int Version;                        // 0 = latest
         public string Configuration;
+        public string ParentConfiguration;         // the referencing file's configuration it belongs to; empty = all
         public int Quantity = 1;
     }
 
