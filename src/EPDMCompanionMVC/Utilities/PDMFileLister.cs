@@ -103,12 +103,15 @@ namespace EPDMCompanionMVC.Utilities
             IEdmPos5 pos = type == ReferenceType.Children
                 ? top.GetFirstChildPosition(ref project, true, true, 0, config ?? "")
                 : top.GetFirstParentPosition(ref project, true, 0);
+            HashSet<int> parents = new HashSet<int>();
             while (!pos.IsNull)
             {
                 IEdmReference10 node = (IEdmReference10)(type == ReferenceType.Children ? top.GetNextChild(pos) : top.GetNextParent(pos));
-                // Where used in a configuration: only the parents that use that configuration.
-                if (type == ReferenceType.Parents && !string.IsNullOrEmpty(config) && config != "@"
-                    && !string.IsNullOrEmpty(node.ReferencedConfiguration) && !string.Equals(node.ReferencedConfiguration, config, StringComparison.OrdinalIgnoreCase))
+                // Where used in a configuration: only the parents that use that configuration;
+                // without one, each parent once, whichever of its configurations uses the file.
+                if (type == ReferenceType.Parents && (!string.IsNullOrEmpty(config) && config != "@"
+                    && !string.IsNullOrEmpty(node.ReferencedConfiguration) && !string.Equals(node.ReferencedConfiguration, config, StringComparison.OrdinalIgnoreCase)
+                    || !parents.Add(node.File.ID)))
                 {
                     continue;
                 }
