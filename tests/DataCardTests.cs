@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -40,9 +41,15 @@ namespace Backend.Tests
             return (string)values["valueList"].Single(v => (int)v["variableId"] == variableId)["displayValue"];
         }
 
-        private static void CheckOut(Client client, string path)
+        private static void CheckOut(Client client, string path, string action = "CheckOut")
         {
-            Assert.Contains("\"Succeeded\":true", client.PostJson("/Service/CheckOut", "[{\"ItemPath\":\"" + path + "\"}]").Body);
+            Assert.Contains("\"Succeeded\":true", client.PostJson("/Service/" + action, "[{\"ItemPath\":\"" + path + "\"}]").Body);
+        }
+
+        // The controls of the card as the user sees them: control id -> its JSON.
+        private static Dictionary<int, JToken> Controls(Client client, string path)
+        {
+            return Json(client.Get("/DataCardInfo/DemoVault/" + path).Body)["controls"].ToDictionary(c => (int)c["ID"]);
         }
 
         [Fact]
@@ -64,7 +71,7 @@ namespace Backend.Tests
             Assert.True((bool)info["editable"]);
             Assert.NotNull(info["rights"]["editVersionFreeVariable"]);
             var controls = info["controls"];
-            Assert.Equal(new[] { 200, 201, 202, 203, 204, 205, 206 }, controls.Select(c => (int)c["VariableID"]).OrderBy(i => i).ToArray());
+            Assert.Equal(new[] { 200, 201, 202, 203, 204, 205, 206, 207, 208 }, controls.Select(c => (int)c["VariableID"]).OrderBy(i => i).ToArray());
             var material = controls.Single(c => (int)c["VariableID"] == 205);
             Assert.Equal("combobox", (string)material["Type"]);
             Assert.Contains("Brass", material["Options"].Select(o => (string)o));
@@ -93,6 +100,7 @@ namespace Backend.Tests
             CheckOut(client, "Projects/Workflow/card.txt");
             var saved = Json(Save(client, "Projects/Workflow/card.txt", 200, "Edited card", 202, "42", 204, "2024-07-01", 205, "Steel").Body);
             Assert.True((bool)saved["success"]);
+            Assert.Equal(2, (int)saved["model"]["Version"]);
             Assert.False((bool)saved["model"]["Locked"]);
             Assert.Equal("", (string)saved["model"]["LockedBy"]);
             Assert.Equal("Edited card", Value(client, "Projects/Workflow/card.txt", 200));
@@ -115,16 +123,39 @@ namespace Backend.Tests
             var notInteger = Json(Save(client, "Projects/Workflow/checks.txt", 202, "2.5").Body);
             Assert.Equal("The value is not a whole number.", (string)notInteger["errors"][0]["messages"][0]["message"]);
             Assert.Equal("Card checks", Value(client, "Projects/Workflow/checks.txt", 200));
+            CheckOut(client, "Projects/Workflow/checks.txt", "UndoCheckOut");
         }
 
         [Fact]
-        public void SavingAVersionedValueNeedsTheFileCheckedOut()
+        public void WithoutACheckOutOnlyVersionFreeValuesAreSaved()
         {
             var client = _server.LoggedIn();
-            var result = Json(Save(client, "Projects/Workflow/plan.txt", 201, "WF-999").Body);
+            var result = Json(Save(client, "Projects/Workflow/plan.txt", 207, "Gemini", 201, "WF-999").Body);
             Assert.False((bool)result["success"]);
             Assert.Equal(new[] { "The file must be checked out." }, result["messages"].Select(m => (string)m).ToArray());
             Assert.Equal("WF-001", Value(client, "Projects/Workflow/plan.txt", 201));
+            Assert.Equal("Apollo", Value(client, "Projects/Workflow/plan.txt", 207));
+
+            var saved = Json(Save(client, "Projects/Workflow/plan.txt", 207, "Gemini").Body);
+            Assert.True((bool)saved["success"]);
+            Assert.Equal(1, (int)saved["model"]["Version"]);
+            Assert.Equal("Gemini", Value(client, "Projects/Workflow/plan.txt", 207));
+            Assert.True((bool)Json(Save(client, "Projects/Workflow/plan.txt", 207, "Apollo").Body)["success"]);
+        }
+
+        [Fact]
+        public void ATabNamedAfterGroupsShowsEachUserThePagesOfHisGroups()
+        {
+            // Tab 409 has the pages Engineers and Admins; Project (410) is on the Admins page.
+            var admin = Controls(_server.LoggedIn(), "Projects/Workflow/plan.txt");
+            var engineer = Controls(_server.LoggedIn("jdoe", "secret"), "Projects/Workflow/plan.txt");
+            var viewer = Controls(_server.LoggedIn("viewer", "viewer"), "Projects/Workflow/plan.txt");
+            Assert.Equal("Engineers\nAdmins", (string)admin[409]["Name"]);
+            Assert.Equal(1, (int)admin[410]["PageIndex"]);
+            Assert.Equal("Engineers", (string)engineer[409]["Name"]);
+            Assert.False(engineer.ContainsKey(410));
+            Assert.Equal("Engineers", (string)viewer[409]["Name"]);
+            Assert.Equal(admin.Count - 1, engineer.Count);
         }
     }
 }

@@ -35,12 +35,27 @@ namespace Backend.Tests
 
         private static JObject ChangeState(Client client, string name, int transitionId, string password = null, string comment = null)
         {
-            var body = new JArray(new JObject
+            return ChangeState(client, Item(name, transitionId, password, comment));
+        }
+
+        private static JObject ChangeState(Client client, params JObject[] items)
+        {
+            return JObject.Parse(client.PostJson("/Service/ChangeState", new JArray(items).ToString()).Body);
+        }
+
+        private static JObject Item(string name, int transitionId, string password = null, string comment = null)
+        {
+            return new JObject
             {
                 { "ItemPath", "Projects/Workflow/" + name }, { "ItemName", name }, { "NewStateID", transitionId },
                 { "Password", password }, { "Comment", comment }
-            });
-            return JObject.Parse(client.PostJson("/Service/ChangeState", body.ToString()).Body);
+            };
+        }
+
+        private static string LastComment(Client client, string name)
+        {
+            var history = JArray.Parse(client.Post("/FileList/History", new Dictionary<string, string> { { "Path", "Projects/Workflow/" + name } }).Body);
+            return (string)history.First(h => ((string)h["Details"] ?? "").Contains("->"))["Comment"];
         }
 
         [Fact]
@@ -97,6 +112,22 @@ namespace Backend.Tests
             var none = JObject.Parse(client.PostJson("/Service/ChangeState", "[]").Body);
             Assert.Equal(0, (int)none["succeeded"]);
             Assert.Empty(none["results"]);
+            Assert.Contains("\"Succeeded\":true", client.PostJson("/Service/UndoCheckOut", "[{\"ItemPath\":\"Projects/Workflow/locked.txt\"}]").Body);
+        }
+
+        [Fact]
+        public void FilesTakingTheSameTransitionGoInOneBatch()
+        {
+            // batch-a and batch-b are submitted in one batch, which carries one comment (the last file's);
+            // batch-c is rejected in a batch of its own.
+            var client = _server.LoggedIn();
+            var result = ChangeState(client, Item("batch-a.txt", 311, null, "First"), Item("batch-b.txt", 311, null, "Second"), Item("batch-c.txt", 313, null, "Rework"));
+            Assert.Equal(3, (int)result["succeeded"]);
+            var models = Transitions(client, "[{\"Path\":\"Projects/Workflow\",\"Type\":\"d\"}]");
+            Assert.Equal("Pending Approval", (string)Model(models, "batch-a.txt")["State"]["Name"]);
+            Assert.Equal("Pending Approval", (string)Model(models, "batch-b.txt")["State"]["Name"]);
+            Assert.Equal("Work in Progress", (string)Model(models, "batch-c.txt")["State"]["Name"]);
+            Assert.Equal(new[] { "Second", "Second", "Rework" }, new[] { "batch-a.txt", "batch-b.txt", "batch-c.txt" }.Select(n => LastComment(client, n)).ToArray());
         }
 
         [Fact]

@@ -372,7 +372,8 @@ namespace EPDM.Interop.epdm.Server
 
         /// <summary>
         /// Checks a file in from its checked-out local copy: a new version when the copy differs
-        /// from the latest version (or the file has none yet), else only the lock is released.
+        /// from the latest version, its values were edited (or the file has none yet), else only
+        /// the lock is released.
         /// </summary>
         public static void CheckIn(VaultData d, int userId, FileData file, string comment)
         {
@@ -383,7 +384,7 @@ namespace EPDM.Interop.epdm.Server
             }
             byte[] bytes = File.ReadAllBytes(local);
             VersionData latest = file.GetVersion(0);
-            if (latest == null || !bytes.SequenceEqual(d.ReadContent(file, 0)))
+            if (latest == null || file.PendingVariables != null || !bytes.SequenceEqual(d.ReadContent(file, 0)))
             {
                 VersionData version = new VersionData
                 {
@@ -397,9 +398,9 @@ namespace EPDM.Interop.epdm.Server
                 {
                     // The new version carries on the configurations, values and references.
                     version.Configurations = new List<string>(latest.Configurations);
-                    version.Variables = latest.Variables.ToDictionary(c => c.Key, c => new Dictionary<int, string>(c.Value));
                     version.References = latest.References.Select(r => new ReferenceData { FileId = r.FileId, Version = r.Version, Configuration = r.Configuration, Quantity = r.Quantity }).ToList();
                 }
+                version.Variables = file.PendingVariables ?? VaultData.CopyVars(latest);
                 d.WriteContent(file, version, bytes);
                 file.Versions.Add(version);
                 d.AddHistory(file, latest == null ? "Added" : "CheckedIn", userId, comment);
@@ -432,6 +433,7 @@ namespace EPDM.Interop.epdm.Server
             file.LockedInFolderId = 0;
             file.LockPath = null;
             file.LockDate = DateTime.MinValue;
+            file.PendingVariables = null;
         }
 
         // ---- folders ----

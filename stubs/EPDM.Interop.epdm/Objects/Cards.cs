@@ -142,33 +142,34 @@ namespace EPDM.Interop.epdm.Server
             plPageNo = info[1];
         }
 
-        // IEdmCardControlInternal: the stand-in's cards have no controls driven by another variable,
-        // the user name or the group name.
+        // IEdmCardControlInternal: a control driven by a variable (its list per value of that
+        // variable), or a tab whose pages are named after users or groups.
 
         public bool ControlledByVariable
         {
-            get { return Data((d, c) => false); }
+            get { return Data((d, c) => c.ControlledByVariableId != 0 || c.TabControlledByUserName || c.TabControlledByGroupName); }
         }
 
         public int ControlledByVariableID
         {
-            get { return Data((d, c) => 0); }
+            get { return Data((d, c) => c.ControlledByVariableId); }
         }
 
+        // The values of the driving variable that have a list of their own; false when none.
         public bool ControlledByVariableList(out string[] pVariableValues)
         {
-            pVariableValues = new string[0];
-            return false;
+            pVariableValues = Data((d, c) => c.ListsByValue.Keys.ToArray());
+            return pVariableValues.Length > 0;
         }
 
         public bool TabControlledByUserName
         {
-            get { return Data((d, c) => false); }
+            get { return Data((d, c) => c.TabControlledByUserName); }
         }
 
         public bool TabControlledByGroupName
         {
-            get { return Data((d, c) => false); }
+            get { return Data((d, c) => c.TabControlledByGroupName); }
         }
 
         public bool ShowInWeb
@@ -176,10 +177,11 @@ namespace EPDM.Interop.epdm.Server
             get { return Data((d, c) => c.ShowInWeb); }
         }
 
-        // The list values (shown as they are: the stand-in's lists have no aliases); false when none.
+        // The list values (shown as they are: the stand-in's lists have no aliases), or those for a
+        // value of the driving variable (pVariableItems); false when none.
         public bool GetCardListValuesInfo(string pVariableItems, out CardListValuesInfo[] pCardListValues)
         {
-            pCardListValues = Data((d, c) => c.ListValues.Select(v => new CardListValuesInfo { mbsDisplayedValue = v, mbsAliasValue = "" }).ToArray());
+            pCardListValues = Data((d, c) => (pVariableItems != null && c.ListsByValue.ContainsKey(pVariableItems) ? c.ListsByValue[pVariableItems] : c.ListValues).Select(v => new CardListValuesInfo { mbsDisplayedValue = v, mbsAliasValue = "" }).ToArray());
             return pCardListValues.Length > 0;
         }
 

@@ -90,7 +90,8 @@ namespace EPDM.Interop.epdm.Server
     }
 
     // The variable values of one file (IEdmFile5.GetEnumeratorVariable): those of its latest version
-    // per configuration ("" or "@" = the file itself), version-free ones from the file.
+    // (as edited while checked out) per configuration ("" or "@" = the file itself), version-free
+    // ones from the file.
     internal class EnumeratorVariableObject : IEdmEnumeratorVariable9, IEdmEnumeratorVariable10
     {
         // The date format code handed out by GetVersionVars: the stand-in keeps dates as yyyy-MM-dd.
@@ -178,8 +179,8 @@ namespace EPDM.Interop.epdm.Server
 
     // EdmUtil_BatchUpdate: SetVar queues values, CommitUpdate writes them in one go and answers an
     // error per value it refused. A value of a version-free variable goes to the file; any other
-    // needs the file checked out by the user and goes to the version he works on (the latest,
-    // which the check-in carries into the new version).
+    // needs the file checked out by the user and goes to the file's pending values (the latest
+    // ones as edited), which its check-in makes the next version.
     internal class BatchUpdateObject : IEdmBatchUpdate2
     {
         private readonly EdmVault5Class vault;
@@ -263,6 +264,10 @@ namespace EPDM.Interop.epdm.Server
             if (text != null && v.Unique && d.Files.Exists(f => f.Id != file.Id && HasValue(d, f, v, text)))
             {
                 return (int)EdmResultErrorCodes_e.E_EDM_VALUE_NOT_UNIQUE;
+            }
+            if (!v.VersionFree && file.PendingVariables == null)
+            {
+                file.PendingVariables = VaultData.CopyVars(file.GetVersion(0));
             }
             d.SetVarValue(file, 0, u.Configuration, v, text);
             return 0;

@@ -6,6 +6,7 @@ namespace EPDM.Interop.epdm.Server
     using System;
     using System.Collections.Generic;
     using System.Globalization;
+    using System.Linq;
     using Newtonsoft.Json;
 
     public partial class VaultData
@@ -38,6 +39,13 @@ namespace EPDM.Interop.epdm.Server
         public int NewId()
         {
             return NextId++;
+        }
+
+        /// <summary>A copy of a version's values (empty for none).</summary>
+        public static Dictionary<string, Dictionary<int, string>> CopyVars(VersionData version)
+        {
+            return version == null ? new Dictionary<string, Dictionary<int, string>>()
+                : version.Variables.ToDictionary(c => c.Key, c => new Dictionary<int, string>(c.Value));
         }
     }
 
@@ -97,6 +105,9 @@ namespace EPDM.Interop.epdm.Server
         public List<RevisionData> Revisions = new List<RevisionData>();
         /// <summary>Version-free variable values: configuration -> variable id -> value.</summary>
         public Dictionary<string, Dictionary<int, string>> VersionFreeVariables = new Dictionary<string, Dictionary<int, string>>();
+        /// <summary>Versioned values set while the file is checked out (configuration -> variable id -> value): the
+        /// latest values as the user edits them, which the check-in makes the next version; null when none.</summary>
+        public Dictionary<string, Dictionary<int, string>> PendingVariables;
         public List<ApprovalData> Approvals = new List<ApprovalData>();   // parallel transition votes
 
         [JsonIgnore] public bool IsLocked { get { return LockedByUserId != 0; } }
@@ -247,6 +258,10 @@ namespace EPDM.Interop.epdm.Server
         public bool MultiLine;
         public bool UpdatesAllConfigurations;
         public bool ShowInWeb = true;
+        public int ControlledByVariableId;         // the variable whose value drives the control, 0 = none
+        public bool TabControlledByUserName;       // a tab whose pages are named after users: each sees his own
+        public bool TabControlledByGroupName;      // a tab whose pages are named after groups: each sees his groups'
+        public Dictionary<string, List<string>> ListsByValue = new Dictionary<string, List<string>>();   // list per value of the driving variable
         public string Min;                         // validation bounds, empty = none
         public string Max;
         public int X;
