@@ -73,13 +73,17 @@ namespace Backend.Tests
         public void ReferencesAnswerChildrenParentsAndConfigurations()
         {
             var client = _server.LoggedIn();
-            foreach (string config in new[] { "Default", "Long" })
+            // No configuration (or "@") stands for the active one, Long.
+            foreach (string config in new[] { "Default", "Long", "" })
             {
                 var contains = JObject.Parse(client.Post("/FileList/Relations", new Dictionary<string, string> { { "Path", "Projects/Widget/widget.sldasm" }, { "Relationship", "contains" }, { "Config", config } }).Body);
-                Assert.Equal(new[] { "bracket.sldprt Default", "shaft.sldprt " + config }, contains["Models"].Select(m => m["Name"] + " " + m["Config"]));
+                Assert.Equal(new[] { "bracket.sldprt Default", "shaft.sldprt " + (config == "" ? "Long" : config) }, contains["Models"].Select(m => m["Name"] + " " + m["Config"]));
             }
             var whereUsed = JObject.Parse(client.Post("/FileList/Relations", new Dictionary<string, string> { { "Path", "Projects/Widget/widget.sldasm" }, { "Relationship", "whereused" } }).Body);
             Assert.Equal(new[] { "widget.slddrw" }, whereUsed["Models"].Select(m => (string)m["Name"]));
+            // The shaft is used by both configurations of the assembly: the assembly is listed once.
+            var shaftUsedIn = JObject.Parse(client.Post("/FileList/Relations", new Dictionary<string, string> { { "Path", "Projects/Widget/shaft.sldprt" }, { "Relationship", "whereused" } }).Body);
+            Assert.Equal(new[] { "widget.sldasm" }, shaftUsedIn["Models"].Select(m => (string)m["Name"]));
             var options = JObject.Parse(client.Get("/FileList/ContainsOptions/DemoVault/Projects/Widget/widget.sldasm").Body);
             Assert.Equal("Long", (string)options["config"]);
             Assert.Equal(new[] { "Default", "Long" }, options["tabs"].Select(t => (string)t));

@@ -388,7 +388,7 @@ namespace EPDM.Interop.epdm.Server
             }
             byte[] bytes = File.ReadAllBytes(local);
             VersionData latest = file.GetVersion(0);
-            if (latest == null || file.PendingVariables != null || !bytes.SequenceEqual(d.ReadContent(file, 0)))
+            if (latest == null || file.PendingVariables != null && !VaultData.SameVars(file.PendingVariables, latest.Variables) || !bytes.SequenceEqual(d.ReadContent(file, 0)))
             {
                 VersionData version = new VersionData
                 {
@@ -478,13 +478,16 @@ namespace EPDM.Interop.epdm.Server
         /// the file goes with its versions, BOMs and history. Files checked out by another user, or
         /// referenced by other files, stay.
         /// </summary>
-        public static void DeleteFile(VaultData d, int userId, FileData file, int folderId, bool deleteLocalCopy)
+        public static void DeleteFile(VaultData d, int userId, FileData file, int folderId, bool deleteLocalCopy, bool checkRight = true)
         {
             if (file.FolderId != folderId && !file.SharedFolderIds.Contains(folderId))
             {
                 Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND);
             }
-            CheckDeleteRight(d, userId, folderId);
+            if (checkRight)
+            {
+                CheckDeleteRight(d, userId, folderId);
+            }
             DeleteFiles(d, userId, new List<FileData> { file }, folderId, deleteLocalCopy);
         }
 
@@ -603,7 +606,8 @@ namespace EPDM.Interop.epdm.Server
             }
             VersionData v = file.GetVersion(version);
             path.Add(fileId);
-            foreach (ReferenceData r in v == null ? new List<ReferenceData>() : v.References)
+            // One child per referenced file, whichever configurations use it.
+            foreach (ReferenceData r in v == null ? new List<ReferenceData>() : v.References.GroupBy(r => r.FileId).Select(g => g.First()))
             {
                 item.Children.Add(Node(vault, d, userId, r.FileId, 0, latestRefs ? 0 : r.Version, latestRefs, result, path, false));
             }

@@ -80,7 +80,8 @@ namespace EPDM.Interop.epdm.Server
                 }
                 if (file.Versions.Count == 0)
                 {
-                    FileOps.DeleteFile(d, userId, file, file.FolderId, true);
+                    // Undoing the add of a file never checked in needs no delete right.
+                    FileOps.DeleteFile(d, userId, file, file.FolderId, true, false);
                     return;
                 }
                 int folderId = FileOps.LockFolder(file);

@@ -42,6 +42,15 @@ namespace EPDM.Interop.epdm.Server
         }
 
         /// <summary>A copy of a version's values (empty for none).</summary>
+        /// <summary>True when two value maps hold the same values (a missing value counts as none).</summary>
+        public static bool SameVars(Dictionary<string, Dictionary<int, string>> a, Dictionary<string, Dictionary<int, string>> b)
+        {
+            Func<Dictionary<string, Dictionary<int, string>>, IEnumerable<string>> flat = maps => maps
+                .SelectMany(c => c.Value.Where(v => !string.IsNullOrEmpty(v.Value)).Select(v => c.Key.ToLowerInvariant() + "\n" + v.Key + "\n" + v.Value))
+                .OrderBy(x => x, StringComparer.Ordinal);
+            return flat(a).SequenceEqual(flat(b));
+        }
+
         public static Dictionary<string, Dictionary<int, string>> CopyVars(VersionData version)
         {
             return version == null ? new Dictionary<string, Dictionary<int, string>>()
@@ -138,11 +147,18 @@ namespace EPDM.Interop.epdm.Server
         public Dictionary<string, Dictionary<int, string>> Variables = new Dictionary<string, Dictionary<int, string>>();
         public List<ReferenceData> References = new List<ReferenceData>();
 
-        /// <summary>The references of one configuration (empty or "@" = all of them).</summary>
+        /// <summary>The references of one configuration (empty or "@" = the active one; all of them for a file without configurations).</summary>
         public IEnumerable<ReferenceData> ReferencesIn(string configuration)
         {
-            return string.IsNullOrEmpty(configuration) || configuration == "@" ? References
-                : References.FindAll(r => string.IsNullOrEmpty(r.ParentConfiguration) || VaultData.Same(r.ParentConfiguration, configuration));
+            if (string.IsNullOrEmpty(configuration) || configuration == "@")
+            {
+                configuration = string.IsNullOrEmpty(ActiveConfiguration) ? Configurations.FirstOrDefault(c => c != "@") : ActiveConfiguration;
+                if (configuration == null)
+                {
+                    return References;
+                }
+            }
+            return References.FindAll(r => string.IsNullOrEmpty(r.ParentConfiguration) || VaultData.Same(r.ParentConfiguration, configuration));
         }
     }
 

@@ -291,13 +291,13 @@ namespace EPDM.Interop.epdm.Server
             return Variables.Find(v => Same(v.Name, name));
         }
 
-        /// <summary>The value map of one configuration (version-free values live on the file, the latest values of a
-        /// file checked out with edited values are its pending ones); created when asked to.</summary>
+        /// <summary>The value map of one configuration (version-free values live on the file; edits of a checked-out
+        /// file go to its pending values until the check-in, while reads see the checked-in ones); created when asked to.</summary>
         public Dictionary<int, string> VarMap(FileData file, int versionNo, string config, bool versionFree, bool create)
         {
             Dictionary<string, Dictionary<int, string>> maps = versionFree
                 ? file.VersionFreeVariables
-                : (versionNo <= 0 && file.PendingVariables != null ? file.PendingVariables : file.GetVersion(versionNo)?.Variables);
+                : (create && versionNo <= 0 && file.PendingVariables != null ? file.PendingVariables : file.GetVersion(versionNo)?.Variables);
             if (maps == null)
             {
                 return null;
