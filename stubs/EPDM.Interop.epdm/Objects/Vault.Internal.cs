@@ -72,7 +72,8 @@ namespace EPDM.Interop.epdm
                             FileData referenced = d.FileById(r.FileId);
                             if (referenced != null && (options.mbIncludeSimulation != 0 || !referenced.Name.EndsWith(".cwr", StringComparison.OrdinalIgnoreCase)))
                             {
-                                add(r.FileId, 0, options.mbUseLatestVersion != 0 ? 0 : r.Version);
+                                // "Latest" is the latest the user may read.
+                                add(r.FileId, 0, options.mbUseLatestVersion != 0 ? new FileObject(this, r.FileId).IntGetHighestAccessibleVersion(0) : r.Version);
                             }
                         }
                     };
