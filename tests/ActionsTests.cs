@@ -94,13 +94,6 @@ namespace Backend.Tests
             return Encoding.UTF8.GetString(Fetch(client, First(Json(client, "Download", new[] { new { ItemPath = path, Ver = version } }))));
         }
 
-        private static byte[] SampleFile(string path)
-        {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "start.sh"))) { dir = Path.GetDirectoryName(dir); }
-            return File.ReadAllBytes(Path.Combine(dir, "stubs/EPDM.Interop.epdm/SampleVault/files", path));
-        }
-
         // ---- one test per job ----
 
         [Fact]
@@ -284,7 +277,7 @@ namespace Backend.Tests
             var client = _server.LoggedIn();
             var one = First(Json(client, "Download", new[] { new { ItemPath = "Documents/readme.txt", Ver = "1" } }));
             Assert.True((bool)one["Succeeded"]);
-            Assert.Equal(SampleFile("Documents/readme.txt"), Fetch(client, one));
+            Assert.Equal(ServerFixture.SampleFile("Documents/readme.txt"), Fetch(client, one));
             Assert.Equal(HttpStatusCode.NotFound, client.Get("/Download" + (string)one["DownloadLocation"]).Status);
 
             var denied = JObject.Parse(_server.LoggedIn("viewer", "viewer").PostJson("/Service/Download", "[{\"ItemPath\":\"Documents/readme.txt\"}]").Body);
@@ -305,7 +298,7 @@ namespace Backend.Tests
                 Assert.Equal(new[] { "bracket.sldprt", "shaft.sldprt", "widget.sldasm" }, archive.Entries.Select(e => e.FullName).OrderBy(n => n));
                 var assembly = new MemoryStream();
                 archive.GetEntry("widget.sldasm").Open().CopyTo(assembly);
-                Assert.Equal(SampleFile("v2/Projects/Widget/widget.sldasm"), assembly.ToArray());
+                Assert.Equal(ServerFixture.SampleFile("v2/Projects/Widget/widget.sldasm"), assembly.ToArray());
             }
         }
 
@@ -403,10 +396,10 @@ namespace Backend.Tests
                 Assert.Equal(new[] { "readme.txt", "shaft.sldprt" }, archive.Entries.Select(e => e.FullName).OrderBy(n => n));
                 var readme = new MemoryStream();
                 archive.GetEntry("readme.txt").Open().CopyTo(readme);
-                Assert.Equal(SampleFile("v2/Documents/readme.txt"), readme.ToArray());
+                Assert.Equal(ServerFixture.SampleFile("v2/Documents/readme.txt"), readme.ToArray());
                 var shaft = new MemoryStream();
                 archive.GetEntry("shaft.sldprt").Open().CopyTo(shaft);
-                Assert.Equal(SampleFile("Projects/Widget/shaft.sldprt"), shaft.ToArray());
+                Assert.Equal(ServerFixture.SampleFile("Projects/Widget/shaft.sldprt"), shaft.ToArray());
             }
         }
     }

@@ -28,18 +28,6 @@ namespace Backend.Tests
             _server = server;
         }
 
-        internal static string Sample(string path)
-        {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "start.sh"))) { dir = Path.GetDirectoryName(dir); }
-            return Path.Combine(dir, path);
-        }
-
-        private static byte[] SampleFile(string path)
-        {
-            return File.ReadAllBytes(Sample("stubs/EPDM.Interop.epdm/SampleVault/files/" + path));
-        }
-
         private static byte[] Bytes(Client client, string url, string contentType)
         {
             var response = client.Get(url);
@@ -72,11 +60,11 @@ namespace Backend.Tests
             var client = _server.LoggedIn();
             string image = client.Get("/Preview/DemoVault/Documents/logo.png").Body;
             string imageUrl = Regex.Match(image, "<img src=\"([^\"]+)\"").Groups[1].Value;
-            Assert.Equal(SampleFile("Documents/logo.png"), Bytes(client, imageUrl, "image/png"));
+            Assert.Equal(ServerFixture.SampleFile("Documents/logo.png"), Bytes(client, imageUrl, "image/png"));
 
             string text = client.Get("/Preview/DemoVault/Documents/readme.txt").Body;
             string textUrl = Regex.Match(text, "<iframe src=\"([^\"]+)\"").Groups[1].Value;
-            Assert.Equal(SampleFile("v2/Documents/readme.txt"), Bytes(client, textUrl, "text/plain"));
+            Assert.Equal(ServerFixture.SampleFile("v2/Documents/readme.txt"), Bytes(client, textUrl, "text/plain"));
 
             // Another format: the page names the converter's HTML, which may still be converting.
             string viewer = client.Get("/Preview/DemoVault/Documents/spec.pdf").Body;
@@ -92,7 +80,7 @@ namespace Backend.Tests
             var client = _server.LoggedIn();
             var image = GetJson(client, "/PreviewInfo/DemoVault?path=Documents/logo.png");
             Assert.Null(image["HWFInfo"]);
-            Assert.Equal(SampleFile("Documents/logo.png"), Bytes(client, WebUtility.UrlDecode((string)image["ImagePath"]), "image/png"));
+            Assert.Equal(ServerFixture.SampleFile("Documents/logo.png"), Bytes(client, WebUtility.UrlDecode((string)image["ImagePath"]), "image/png"));
 
             var model = GetJson(client, "/PreviewInfo/DemoVault?path=Library/model.stl");
             var info = (Dictionary<string, object>)model["HWFInfo"];

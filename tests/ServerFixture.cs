@@ -70,11 +70,18 @@ namespace Backend.Tests
             return client;
         }
 
-        private static string FindRoot()
+        /// <summary>The checkout's root folder (the one holding start.sh).</summary>
+        public static string FindRoot()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "start.sh"))) { dir = Path.GetDirectoryName(dir); }
             return dir;
+        }
+
+        /// <summary>The bytes of a file of the sample vault's definition (its first version; "v2/..." its second).</summary>
+        public static byte[] SampleFile(string path)
+        {
+            return File.ReadAllBytes(Path.Combine(FindRoot(), "stubs/EPDM.Interop.epdm/SampleVault/files", path));
         }
 
         // A port free for the web server whose fastcgi port (PORT+1000, see start.sh) is free too.
