@@ -148,7 +148,13 @@ namespace Backend.Tests
             Assert.Equal("note-01.txt", Names(pages[0])[0]);
 
             string key = (string)pages[1]["Key"];
-            var later = JObject.Parse(client.Post("/FileList/Pages", new Dictionary<string, string> { { "key", key } }).Body);
+            // A later page is filled in the background: it is answered (Status 0) until it is done.
+            JObject later = null;
+            for (int i = 0; i < 50 && (later == null || (int)later["Status"] == 0); i++)
+            {
+                if (later != null) { System.Threading.Thread.Sleep(100); }
+                later = JObject.Parse(client.Post("/FileList/Pages", new Dictionary<string, string> { { "key", key } }).Body);
+            }
             Assert.Equal(new[] { "note-61.txt", "note-62.txt", "note-63.txt", "note-64.txt" }, Names(later));
             Assert.Equal(-1, (int)JObject.Parse(client.Post("/FileList/Pages", new Dictionary<string, string> { { "key", key } }).Body)["code"]);
             Assert.Equal(-1, (int)JObject.Parse(client.Post("/FileList/Pages", new Dictionary<string, string> { { "key", "no-such-page" } }).Body)["code"]);
