@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace OutsideIn
@@ -115,7 +116,7 @@ namespace OutsideIn
             bool finished;
             try
             {
-                finished = exportTimeout > 0 ? export.Wait(exportTimeout) : WaitAll(export);
+                finished = export.Wait(exportTimeout > 0 ? exportTimeout : Timeout.Infinite);
             }
             catch (AggregateException e)
             {
@@ -135,12 +136,6 @@ namespace OutsideIn
         public void Dispose()
         {
             disposed = true;
-        }
-
-        private static bool WaitAll(Task task)
-        {
-            task.Wait();
-            return true;
         }
 
         private void WritePage(string source, string destination)

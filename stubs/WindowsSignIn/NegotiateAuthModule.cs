@@ -28,12 +28,11 @@ namespace WindowsSignIn
         private static void OnAuthenticateRequest(object sender, EventArgs e)
         {
             HttpContext context = ((HttpApplication)sender).Context;
-            string scheme;
-            string name = GetUserName(context.Request.Headers["Authorization"], out scheme);
+            string name = GetUserName(context.Request.Headers["Authorization"]);
             if (name == null)
                 return;
 
-            IPrincipal user = new GenericPrincipal(new GenericIdentity(name, scheme), new string[0]);
+            IPrincipal user = new GenericPrincipal(new GenericIdentity(name, "Negotiate"), new string[0]);
             context.User = user;
             Thread.CurrentPrincipal = user;
         }
@@ -52,14 +51,13 @@ namespace WindowsSignIn
         /// <summary>
         /// The user name in the header, or null when there is none or it cannot be read.
         /// </summary>
-        private static string GetUserName(string header, out string scheme)
+        private static string GetUserName(string header)
         {
-            scheme = null;
             if (string.IsNullOrWhiteSpace(header))
                 return null;
 
             string[] parts = header.Trim().Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length != 2)
+            if (parts.Length != 2 || !parts[0].Equals("Negotiate", StringComparison.OrdinalIgnoreCase))
                 return null;
 
             string decoded;
@@ -72,14 +70,7 @@ namespace WindowsSignIn
                 return null;
             }
 
-            if (!parts[0].Equals("Negotiate", StringComparison.OrdinalIgnoreCase))
-            {
-                return null;
-            }
-            scheme = "Negotiate";
-            string name = decoded;
-
-            name = name.Trim();
+            string name = decoded.Trim();
             return name.Length > 0 ? name : null;
         }
     }

@@ -101,7 +101,7 @@ namespace EPDM.Interop.epdm.Server
                     continue;
                 }
                 int folderId = s.mlProjID;
-                selection.AddRange(vault.Read(d => d.Folders.Where(f => d.IsInFolder(f.Id, folderId))
+                selection.AddRange(vault.Read(d => d.FoldersBelow(folderId)
                     .SelectMany(f => d.FilesIn(f.Id).Select(file => new[] { file.Id, f.Id, 0 })).ToList()));
             }
         }
@@ -239,11 +239,13 @@ namespace EPDM.Interop.epdm.Server
                 foreach (EdmSelItem s in files)
                 {
                     FileData file = d.FileById(s.mlDocID);
-                    first = file == null ? first : Try(() => FileOps.DeleteFile(d, userId, file, s.mlProjID == 0 ? file.FolderId : s.mlProjID, true)) ?? first;
+                    System.Runtime.InteropServices.COMException error = file == null ? null : Try(() => FileOps.DeleteFile(d, userId, file, s.mlProjID == 0 ? file.FolderId : s.mlProjID, true));
+                    first = first ?? error;
                 }
                 foreach (FolderData folder in folders.Select(p => d.FolderByPath(p)).Where(f => f != null && f.ParentId != 0).ToList())
                 {
-                    first = d.FolderById(folder.Id) == null ? first : Try(() => FileOps.DeleteFolder(d, userId, folder, true)) ?? first;
+                    System.Runtime.InteropServices.COMException error = d.FolderById(folder.Id) == null ? null : Try(() => FileOps.DeleteFolder(d, userId, folder, true));
+                    first = first ?? error;
                 }
             });
             files.Clear();
@@ -454,7 +456,7 @@ namespace EPDM.Interop.epdm.Server
             }
             foreach (string part in parts)
             {
-                FolderData existing = d.Folders.Find(f => f.ParentId == folder.Id && f.Id != folder.Id && VaultData.Same(f.Name, part));
+                FolderData existing = d.SubFolder(folder.Id, part);
                 if (existing == null)
                 {
                     if (!d.HasFolderRight(userId, folder.Id, RightAddFolder))
@@ -480,7 +482,7 @@ namespace EPDM.Interop.epdm.Server
         /// </summary>
         public static void DeleteFile(VaultData d, int userId, FileData file, int folderId, bool deleteLocalCopy, bool checkRight = true)
         {
-            if (file.FolderId != folderId && !file.SharedFolderIds.Contains(folderId))
+            if (!file.IsIn(folderId))
             {
                 Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND);
             }
@@ -495,16 +497,14 @@ namespace EPDM.Interop.epdm.Server
         public static void DeleteFolder(VaultData d, int userId, FolderData folder, bool deleteLocalCopy)
         {
             CheckDeleteRight(d, userId, folder.Id);   // sub-folders hold at least the rights of this one
-            List<FolderData> tree = d.Folders.Where(f => d.IsInFolder(f.Id, folder.Id)).ToList();
+            List<FolderData> tree = d.FoldersBelow(folder.Id);
             List<int> ids = tree.Select(f => f.Id).ToList();
-            List<FileData> files = d.Files.Where(f => ids.Contains(f.FolderId)).ToList();
-            CheckDeletable(d, userId, files);
+            DeleteFiles(d, userId, d.Files.Where(f => ids.Contains(f.FolderId)).ToList(), 0, deleteLocalCopy);
             // Files shared into the tree from outside only lose their shares.
             foreach (FileData shared in d.Files.Where(f => !ids.Contains(f.FolderId)))
             {
                 shared.SharedFolderIds.RemoveAll(ids.Contains);
             }
-            DeleteFiles(d, userId, files, 0, deleteLocalCopy);
             string local = d.FolderLocalPath(folder.Id);
             d.Folders.RemoveAll(f => ids.Contains(f.Id));
             if (deleteLocalCopy && Directory.Exists(local))
@@ -612,8 +612,7 @@ namespace EPDM.Interop.epdm.Server
                 item.Children.Add(Node(vault, d, userId, r.FileId, 0, latestRefs ? 0 : r.Version, latestRefs, result, path, false));
             }
             path.Remove(fileId);
-            foreach (FileData drawing in d.Files.Where(f => f.Id != fileId && f.Name.EndsWith(".slddrw", StringComparison.OrdinalIgnoreCase)
-                && f.GetVersion(0) != null && f.GetVersion(0).References.Any(r => r.FileId == fileId)))
+            foreach (FileData drawing in d.DrawingsOf(new[] { fileId }).Where(f => f.Id != fileId))
             {
                 RefItemObject drawingItem = new RefItemObject(vault, drawing.Id, drawing.FolderId);
                 Describe(vault, d, userId, drawingItem, drawing, drawing.FolderId, 0, 0, false);
@@ -634,7 +633,7 @@ namespace EPDM.Interop.epdm.Server
                 .Set(EdmRefItemProperty.EdmRefProp_LockedOnComputer, lockedBy == null ? "" : file.LockedOnMachine ?? "")
                 .Set(EdmRefItemProperty.EdmRefProp_LockedBy, lockedBy == null ? "" : lockedBy.Name)
                 .Set(EdmRefItemProperty.EdmRefProp_Path, d.FolderById(folderId) == null ? "" : d.FolderLocalPath(folderId).Replace('/', '\\'))   // the product splits it on backslashes
-                .Set(EdmRefItemProperty.EdmRefProp_LocalVersion, file != null && file.LocalVersion > 0 && File.Exists(local) ? file.LocalVersion : 0)
+                .Set(EdmRefItemProperty.EdmRefProp_LocalVersion, file != null && d.LocalCopyPath(file, folderId) != null ? file.LocalVersion : 0)
                 .Set(EdmRefItemProperty.EdmRefProp_LatestVersion, file == null ? 0 : file.LatestVersionNo)
                 .Set(EdmRefItemProperty.EdmRefProp_Version, v == null ? version : v.No)
                 .Set(EdmRefItemProperty.EdmRefProp_State, state == null ? "" : state.Name)
@@ -724,7 +723,7 @@ namespace EPDM.Interop.epdm.Server
             {
                 Throw(EdmResultErrorCodes_e.E_EDM_INVALID_NAME);
             }
-            if (d.FileInFolder(folderId, name) != null || d.Folders.Exists(f => f.ParentId == folderId && f.Id != folderId && VaultData.Same(f.Name, name)))
+            if (d.FileInFolder(folderId, name) != null || d.SubFolder(folderId, name) != null)
             {
                 Throw(EdmResultErrorCodes_e.E_EDM_NAME_ALREADY_EXISTS);
             }
@@ -744,7 +743,7 @@ namespace EPDM.Interop.epdm.Server
         /// <summary>Throws the vault's error with its text (the product shows the message).</summary>
         public static void Throw(EdmResultErrorCodes_e code)
         {
-            Errors.Throw(code, new EdmVault5Class().GetErrorMessage((int)code));
+            Errors.Throw(code, Errors.Text((int)code));
         }
 
         // The last part of a path with '\' or '/' separators.

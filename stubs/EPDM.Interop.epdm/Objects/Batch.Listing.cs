@@ -99,7 +99,7 @@ namespace EPDM.Interop.epdm.Server
                 {
                     mbsCaption = c.Name,
                     meColType = (EdmColType)c.ColType,
-                    meVarType = VarType(d.FindVariable(c.VariableId)),
+                    meVarType = VariableObject.TypeOf(d.FindVariable(c.VariableId)),
                     mlVariableID = c.VariableId,
                     mlWidth = c.Width
                 }).ToArray();
@@ -116,10 +116,14 @@ namespace EPDM.Interop.epdm.Server
         public void GetFiles2(out EdmListFile2[] ppoFiles)
         {
             List<ListColumnData> cols = Columns();
-            ppoFiles = vault.Read(d => files.Select(e => new EdmListFile2
+            ppoFiles = vault.Read(d => files.Select(e =>
             {
-                mlFileID = e.FileId,
-                moColumnData = cols.Select(c => (object)FileValue(d, d.FileById(e.FileId), e, c)).ToArray()
+                FileData file = d.FileById(e.FileId);
+                return new EdmListFile2
+                {
+                    mlFileID = e.FileId,
+                    moColumnData = cols.Select(c => (object)FileValue(d, file, e, c)).ToArray()
+                };
             }).ToArray());
         }
 
@@ -160,7 +164,7 @@ namespace EPDM.Interop.epdm.Server
                 case EdmColType.EdmColType_Date:
                     return latest == null ? "" : latest.Date.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", ci);
                 case EdmColType.EdmColType_Version:
-                    bool local = file.LocalVersion > 0 && File.Exists(d.FileLocalPath(file, entry.FolderId));
+                    bool local = d.LocalCopyPath(file, entry.FolderId) != null;
                     return (local ? file.LocalVersion.ToString(ci) : "-") + "/" + file.LatestVersionNo.ToString(ci);
                 case EdmColType.EdmColType_State:
                     return d.StateById(file.StateId)?.Name ?? "";
@@ -188,12 +192,6 @@ namespace EPDM.Interop.epdm.Server
                 default:
                     return "";
             }
-        }
-
-        private static EdmVariableType VarType(VariableData variable)
-        {
-            EdmVariableType type;
-            return variable != null && Enum.TryParse("EdmVarType_" + variable.Type, out type) ? type : EdmVariableType.EdmVarType_NoType;
         }
     }
 }

@@ -36,8 +36,7 @@ namespace EPDM.Interop.epdm.Server
             return vault.Read(d =>
             {
                 BomLayoutData layout = d.BomLayouts.Find(l => l.Id == lLayoutID);
-                return layout != null && (layout.VisibleToIds.Count == 0 ||
-                    d.HolderIds(lUserID).Exists(h => layout.VisibleToIds.Contains(h)));
+                return layout != null && d.IsOpenTo(layout.VisibleToIds, lUserID);
             });
         }
 
@@ -97,11 +96,7 @@ namespace EPDM.Interop.epdm.Server
             return vault.Read(d =>
             {
                 BomData saved = Saved(d);
-                FileData file = d.FileById(saved.FileId);
-                if (file == null)
-                {
-                    Errors.Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND);
-                }
+                FileData file = FileOps.Find(d, saved.FileId);
                 return BomViews.Build(d, BomViews.Layout(d, saved.LayoutId), file, saved.Version, "", true, false, false);
             });
         }
@@ -378,7 +373,7 @@ namespace EPDM.Interop.epdm.Server
                 }
             }
             // Drawings are told by their extension, as the file object does.
-            int fileType = row.File.Name.EndsWith(".slddrw", StringComparison.OrdinalIgnoreCase)
+            int fileType = row.File.IsDrawing
                 ? (int)EdmFileType.EdmFileType_SolidWorks_Drawing
                 : (int)EdmFileType.EdmFileType_Unknown;
             return new BomCellObject(d.FileLocalPath(row.File), row.Level, fileType, 0, row.Configuration, values, editable);

@@ -119,7 +119,7 @@ namespace EPDM.Interop.epdm.Server
             object[] result = Data((d, c) =>
             {
                 VariableData v = d.FindVariable(c.VariableId);
-                EdmVariableType type = v == null ? EdmVariableType.EdmVarType_NoType : VariableObject.TypeOf(v);
+                EdmVariableType type = VariableObject.TypeOf(v);
                 return new object[] { type, Bound(type, c.Min), Bound(type, c.Max) };
             });
             poMin = result[1];

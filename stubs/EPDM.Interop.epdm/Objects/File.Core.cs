@@ -12,7 +12,7 @@ namespace EPDM.Interop.epdm.Server
     internal partial class FileObject : IEdmFile5, IEdmFile8, IEdmFile9, IEdmFile10, IEdmFile11, IEdmFile12,
         IEdmFile13, IEdmFile15, IEdmFile17, IEdmEnumeratorVersion5, IEdmFileInternal
     {
-        private readonly EdmVault5Class vault;
+        protected readonly EdmVault5Class vault;
         private readonly int id;
 
         public FileObject(EdmVault5Class vault, int id)
@@ -44,7 +44,7 @@ namespace EPDM.Interop.epdm.Server
         // Drawings are told by their extension; the store holds no other file kinds.
         public EdmFileType FileType
         {
-            get { return Data(f => f.Name.EndsWith(".slddrw", StringComparison.OrdinalIgnoreCase) ? EdmFileType.EdmFileType_SolidWorks_Drawing : EdmFileType.EdmFileType_Unknown); }
+            get { return Data(f => f.IsDrawing ? EdmFileType.EdmFileType_SolidWorks_Drawing : EdmFileType.EdmFileType_Unknown); }
         }
 
         // The store keeps no categories.
@@ -184,10 +184,7 @@ namespace EPDM.Interop.epdm.Server
                 {
                     path = Path.Combine(path, string.IsNullOrEmpty(bsNewName) ? file.Name : bsNewName);
                 }
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-                FileOps.DeleteLocal(path);
-                File.Copy(d.ContentFilePath(version), path);
-                File.SetLastWriteTimeUtc(path, version.Date);
+                d.CopyVersionTo(version, path);
                 return path;
             });
         }
@@ -212,14 +209,12 @@ namespace EPDM.Interop.epdm.Server
             get { return IntGetHighestAccessibleVersion(0); }
         }
 
-        // The latest version for a user holding the "get latest version" vault permission (11);
-        // for others the latest released one (given a revision), or the latest when none was
-        // released. The store keeps no version rights per folder.
+        // The latest version the user may read (vault permission 11 = get latest version). The
+        // store keeps no version rights per folder.
         public int IntGetHighestAccessibleVersion(int lParentFolderID)
         {
             bool getLatest = vault.GetLoggedInUserSVPermission(11);
-            return Data(f => getLatest ? f.LatestVersionNo
-                : f.Revisions.Select(r => r.Version).Where(v => f.GetVersion(v) != null).DefaultIfEmpty(f.LatestVersionNo).Max());
+            return Data(f => f.HighestAccessibleVersion(getLatest));
         }
 
         public IEdmPos5 GetFirstVersionPosition()
@@ -244,15 +239,7 @@ namespace EPDM.Interop.epdm.Server
         // Reads the file's record; a file deleted meanwhile is reported as not found.
         internal T Data<T>(Func<FileData, T> query)
         {
-            return vault.Read(d =>
-            {
-                FileData file = d.FileById(id);
-                if (file == null)
-                {
-                    Errors.Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND);
-                }
-                return query(file);
-            });
+            return vault.Read(d => query(FileOps.Find(d, id)));
         }
 
         // The path of the local copy in a folder (id, path or 0 = the file's own folder); null when there is none.
@@ -262,8 +249,7 @@ namespace EPDM.Interop.epdm.Server
             {
                 FileData file = d.FileById(id);
                 FolderData folder = folderIdOrPath is string ? d.FolderByPath((string)folderIdOrPath) : null;
-                string local = d.FileLocalPath(file, folder != null ? folder.Id : folderIdOrPath is int ? (int)folderIdOrPath : 0);
-                return file.LocalVersion > 0 && File.Exists(local) ? local : null;
+                return d.LocalCopyPath(file, folder != null ? folder.Id : folderIdOrPath is int ? (int)folderIdOrPath : 0);
             });
         }
     }

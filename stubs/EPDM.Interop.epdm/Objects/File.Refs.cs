@@ -27,14 +27,13 @@ namespace EPDM.Interop.epdm.Server
             {
                 Errors.Throw(EdmResultErrorCodes_e.E_EDM_INVALID_REVISION_NUMBER);
             }
-            return version.Configurations.FirstOrDefault(c => c != "@" && VaultData.Same(c, version.ActiveConfiguration))
-                ?? version.Configurations.FirstOrDefault(c => c != "@") ?? "";
+            return version.ActiveConfigurationName ?? "";
         }
 
         // The top node of the file's reference tree, as found in a folder (its own folder for 0).
         public object GetReferenceTree(int lProjectID, int lVersion)
         {
-            int folderId = Data(f => lProjectID != 0 && (f.FolderId == lProjectID || f.SharedFolderIds.Contains(lProjectID)) ? lProjectID : f.FolderId);
+            int folderId = Data(f => lProjectID != 0 && f.IsIn(lProjectID) ? lProjectID : f.FolderId);
             return new ReferenceObject(vault, id, folderId, lVersion);
         }
     }

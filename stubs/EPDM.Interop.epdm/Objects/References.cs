@@ -51,26 +51,22 @@ namespace EPDM.Interop.epdm.Server
 
         public string FoundPath
         {
-            get { return vault.Read(d => d.FileLocalPath(d.FileById(fileId), folderId)); }
+            get { return File.GetLocalPath(folderId); }
         }
 
         public bool IsLocked
         {
-            get { return vault.Read(d => d.FileById(fileId).IsLocked); }
+            get { return File.IsLocked; }
         }
 
         public IEdmUser5 LockedByUser
         {
-            get
-            {
-                int userId = vault.Read(d => d.FileById(fileId).LockedByUserId);
-                return userId == 0 ? null : new UserObject(vault, userId);
-            }
+            get { return File.LockedByUser; }
         }
 
         public string Name
         {
-            get { return vault.Read(d => d.FileById(fileId).Name); }
+            get { return File.Name; }
         }
 
         // The version the node shows.

@@ -161,7 +161,7 @@ namespace EPDM.Interop.epdm.Server
                 {
                     foreach (FolderData folder in scope.Where(f => f.Id != startId && conditions.All(c => MatchesName(c, f.Name))))
                     {
-                        found.Add(new SearchResultObject(vault, EdmObjectType.EdmObject_Folder, folder.Id, folder.ParentId));
+                        found.Add(new SearchResultObject(vault, folder.Id, folder.ParentId));
                     }
                 }
                 if (findFiles)
@@ -261,18 +261,16 @@ namespace EPDM.Interop.epdm.Server
         }
     }
 
-    // A found folder; DB-backed by its type, id and parent folder.
+    // A found folder; DB-backed by its id and parent folder.
     internal class SearchResultObject : IEdmSearchResult5, IEdmSearchResult6
     {
         private readonly EdmVault5Class vault;
-        private readonly EdmObjectType type;
         private readonly int id;
         private readonly int parentFolderId;
 
-        public SearchResultObject(EdmVault5Class vault, EdmObjectType type, int id, int parentFolderId)
+        public SearchResultObject(EdmVault5Class vault, int id, int parentFolderId)
         {
             this.vault = vault;
-            this.type = type;
             this.id = id;
             this.parentFolderId = parentFolderId;
         }
@@ -284,7 +282,7 @@ namespace EPDM.Interop.epdm.Server
 
         public EdmObjectType ObjectType
         {
-            get { return type; }
+            get { return EdmObjectType.EdmObject_Folder; }
         }
 
         public int ParentFolderID
@@ -347,14 +345,12 @@ namespace EPDM.Interop.epdm.Server
     // in the folder it was found in and at the version that matched.
     internal class FileSearchResultObject : FileObject, IEdmSearchResult5, IEdmSearchResult6
     {
-        private readonly EdmVault5Class vault;
         private readonly int folderId;
         private readonly int versionNo;
 
         public FileSearchResultObject(EdmVault5Class vault, int id, int folderId, int versionNo)
             : base(vault, id)
         {
-            this.vault = vault;
             this.folderId = folderId;
             this.versionNo = versionNo;
         }
@@ -366,7 +362,7 @@ namespace EPDM.Interop.epdm.Server
 
         public string Path
         {
-            get { return vault.Read(d => d.FileLocalPath(d.FileById(ID), folderId)); }
+            get { return GetLocalPath(folderId); }
         }
 
         public object FileDate

@@ -26,7 +26,7 @@ namespace EPDM.Interop.EdmInternal
                 byte[] content = vault.Read(d =>
                 {
                     FileData file = d.FileById(thumb.mlDocID);
-                    return file == null || file.GetVersion(thumb.mlVersion) == null ? null : d.ReadContent(file, thumb.mlVersion);
+                    return file == null ? null : d.ReadContent(file, thumb.mlVersion);
                 });
                 if (content != null)
                 {

@@ -69,9 +69,14 @@ namespace EPDM.Interop.epdm.Server
             get { return Data(v => TypeOf(v)); }
         }
 
+        // NoType for no variable; a type the enum does not name is read as text.
         internal static EdmVariableType TypeOf(VariableData v)
         {
             EdmVariableType type;
+            if (v == null)
+            {
+                return EdmVariableType.EdmVarType_NoType;
+            }
             return Enum.TryParse("EdmVarType_" + v.Type, out type) ? type : EdmVariableType.EdmVarType_Text;
         }
 
@@ -130,7 +135,7 @@ namespace EPDM.Interop.epdm.Server
             string[] configs = null;
             vault.Read(d =>
             {
-                FileData file = File(d);
+                FileData file = FileOps.Find(d, fileId);
                 VersionData version = file.GetVersion(lVersion);
                 if (version == null)
                 {
@@ -156,7 +161,7 @@ namespace EPDM.Interop.epdm.Server
         {
             return vault.Read(d =>
             {
-                FileData file = File(d);
+                FileData file = FileOps.Find(d, fileId);
                 VariableData v = d.FindVariable(name ?? "");
                 if (v == null)
                 {
@@ -164,16 +169,6 @@ namespace EPDM.Interop.epdm.Server
                 }
                 return get(d, file, v);
             });
-        }
-
-        private FileData File(VaultData d)
-        {
-            FileData file = d.FileById(fileId);
-            if (file == null)
-            {
-                Errors.Throw(EdmResultErrorCodes_e.E_EDM_FILE_NOT_FOUND);
-            }
-            return file;
         }
     }
 
@@ -264,10 +259,6 @@ namespace EPDM.Interop.epdm.Server
             if (text != null && v.Unique && d.Files.Exists(f => f.Id != file.Id && HasValue(d, f, v, text)))
             {
                 return (int)EdmResultErrorCodes_e.E_EDM_VALUE_NOT_UNIQUE;
-            }
-            if (!v.VersionFree && file.PendingVariables == null)
-            {
-                file.PendingVariables = VaultData.CopyVars(file.GetVersion(0));
             }
             d.SetVarValue(file, 0, u.Configuration, v, text);
             return 0;

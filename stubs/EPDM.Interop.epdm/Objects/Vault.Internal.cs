@@ -51,6 +51,7 @@ namespace EPDM.Interop.epdm
             EdmIntCopyTreeOptions options = oCopyTreeOptions;
             string outPath = null;
             int code = 0;
+            bool getLatest = GetLoggedInUserSVPermission(11);
             try
             {
                 outPath = Read(d =>
@@ -73,7 +74,7 @@ namespace EPDM.Interop.epdm
                             if (referenced != null && (options.mbIncludeSimulation != 0 || !referenced.Name.EndsWith(".cwr", StringComparison.OrdinalIgnoreCase)))
                             {
                                 // "Latest" is the latest the user may read.
-                                add(r.FileId, 0, options.mbUseLatestVersion != 0 ? new FileObject(this, r.FileId).IntGetHighestAccessibleVersion(0) : r.Version);
+                                add(r.FileId, 0, options.mbUseLatestVersion != 0 ? referenced.HighestAccessibleVersion(getLatest) : r.Version);
                             }
                         }
                     };
@@ -97,7 +98,7 @@ namespace EPDM.Interop.epdm
                             Errors.Throw(EdmResultErrorCodes_e.E_EDM_FOLDER_NOT_FOUND);
                         }
                         name = name ?? (folder.ParentId == 0 ? d.Name : folder.Name);
-                        foreach (FolderData sub in d.Folders.Where(f => f.Id == folder.Id || (options.mbIncludeSubfolders != 0 && d.IsInFolder(f.Id, folder.Id))))
+                        foreach (FolderData sub in options.mbIncludeSubfolders != 0 ? d.FoldersBelow(folder.Id) : new List<FolderData> { folder })
                         {
                             foreach (FileData file in d.FilesIn(sub.Id).Where(f => options.mbIncludeSimulation != 0 || !f.Name.EndsWith(".cwr", StringComparison.OrdinalIgnoreCase)))
                             {
@@ -108,8 +109,7 @@ namespace EPDM.Interop.epdm
                     if (options.mbIncludeDrawings != 0)
                     {
                         List<int> models = files.Select(f => f[0]).ToList();
-                        foreach (FileData drawing in d.Files.Where(f => f.Name.EndsWith(".slddrw", StringComparison.OrdinalIgnoreCase)
-                            && f.GetVersion(0) != null && f.GetVersion(0).References.Any(r => models.Contains(r.FileId))))
+                        foreach (FileData drawing in d.DrawingsOf(models))
                         {
                             add(drawing.Id, 0, 0);
                         }
@@ -133,9 +133,7 @@ namespace EPDM.Interop.epdm
                         {
                             continue;
                         }
-                        Directory.CreateDirectory(Path.GetDirectoryName(target));
-                        File.Copy(d.ContentFilePath(file.GetVersion(f[2])), target);
-                        File.SetLastWriteTimeUtc(target, file.GetVersion(f[2]).Date);
+                        d.CopyVersionTo(file.GetVersion(f[2]), target);
                     }
                     return root;
                 });

@@ -21,9 +21,7 @@ namespace EPDM.Interop.epdm
         // IEdmWorkflow5 on the vault: looks a state up in any workflow, by id or by name.
         public IEdmState5 GetState(object oNameOrID)
         {
-            StateData state = Read(d => oNameOrID is int
-                ? d.StateById((int)oNameOrID)
-                : d.Workflows.SelectMany(w => w.States).FirstOrDefault(s => VaultData.Same(s.Name, oNameOrID as string)));
+            StateData state = Read(d => d.FindState(oNameOrID));
             if (state == null)
             {
                 Errors.Throw(EdmResultErrorCodes_e.E_EDM_STATE_NOT_FOUND);

@@ -40,16 +40,12 @@ namespace EPDM.Interop.epdm.Server
         // A state of this workflow, by id or by name (any case).
         public IEdmState5 GetState(object oNameOrID)
         {
-            int stateId = vault.Read(d =>
-            {
-                StateData s = d.WorkflowById(id).States.Find(x => oNameOrID is int ? x.Id == (int)oNameOrID : VaultData.Same(x.Name, oNameOrID as string));
-                return s == null ? 0 : s.Id;
-            });
-            if (stateId == 0)
+            StateData state = vault.Read(d => d.FindState(oNameOrID, d.WorkflowById(id)));
+            if (state == null)
             {
                 Errors.Throw(EdmResultErrorCodes_e.E_EDM_STATE_NOT_FOUND);
             }
-            return new StateObject(vault, stateId);
+            return new StateObject(vault, state.Id);
         }
     }
 
@@ -172,7 +168,7 @@ namespace EPDM.Interop.epdm.Server
         // As CheckPermission, for files in the given folder: the user must also see the folder.
         bool IEdmTransition10.CheckProjectPermission(int lProjectID)
         {
-            return Data((d, t) => d.MayUseTransition(t, vault.UserId) && d.FolderById(lProjectID) != null
+            return Data((d, t) => d.MayUseTransition(t, vault.UserId)
                 && d.HasFolderRight(vault.UserId, lProjectID, (int)EdmRightFlags.EdmRight_See));
         }
 
@@ -188,7 +184,7 @@ namespace EPDM.Interop.epdm.Server
                 }
                 FileData file = d.FileById(lDocID);
                 List<ApprovalData> votes = file == null ? new List<ApprovalData>() : file.Approvals.FindAll(a => a.TransitionId == t.Id);
-                return new[] { Math.Max(1, t.RequiredApprovals), votes.Count, votes.Exists(a => a.UserId == vault.UserId) ? 1 : 0 };
+                return new[] { TransitionRules.Required(t), votes.Count, file != null && TransitionRules.HasApproved(file, t, vault.UserId) ? 1 : 0 };
             });
             plRequired = info[0];
             plDone = info[1];
@@ -226,10 +222,21 @@ namespace EPDM.Interop.epdm.Server
             return t.CommentRequired || (d.StateRightsOf(userId, t.FromStateId) & RightCommentRequired) != 0;
         }
 
-        // The transition of that name leaving the file's current state; null if none.
+        // The transition of that name leaving the file's current state; null if none (or no file).
         public static TransitionData Find(VaultData d, FileData file, string name)
         {
-            return d.TransitionsFrom(file.StateId).Find(t => VaultData.Same(t.Name, name));
+            return file == null ? null : d.TransitionsFrom(file.StateId).Find(t => VaultData.Same(t.Name, name));
+        }
+
+        // Approvals a parallel transition needs.
+        public static int Required(TransitionData t)
+        {
+            return Math.Max(1, t.RequiredApprovals);
+        }
+
+        public static bool HasApproved(FileData file, TransitionData t, int userId)
+        {
+            return file.Approvals.Exists(a => a.TransitionId == t.Id && a.UserId == userId);
         }
 
         // 0 when the user may run the transition on the file now, else the error code.
@@ -243,7 +250,7 @@ namespace EPDM.Interop.epdm.Server
             {
                 return (int)EdmResultErrorCodes_e.E_EDM_FILE_IS_LOCKED;
             }
-            if (t == null || (revoke && !(t.Parallel && file.Approvals.Exists(a => a.TransitionId == t.Id && a.UserId == userId))))
+            if (t == null || (revoke && !(t.Parallel && HasApproved(file, t, userId))))
             {
                 return (int)EdmResultErrorCodes_e.E_EDM_INVALID_WORKFLOW_TRANSITION_ID;
             }
@@ -265,11 +272,11 @@ namespace EPDM.Interop.epdm.Server
             DateTime now = DateTime.UtcNow;
             if (t.Parallel)
             {
-                if (!file.Approvals.Exists(a => a.TransitionId == t.Id && a.UserId == userId))
+                if (!HasApproved(file, t, userId))
                 {
                     file.Approvals.Add(new ApprovalData { TransitionId = t.Id, UserId = userId, Date = now });
                 }
-                if (file.Approvals.Count(a => a.TransitionId == t.Id) < Math.Max(1, t.RequiredApprovals))
+                if (file.Approvals.Count(a => a.TransitionId == t.Id) < Required(t))
                 {
                     return;
                 }
@@ -317,7 +324,7 @@ namespace EPDM.Interop.epdm.Server
         }
 
         // Takes the user's approval of a parallel transition back.
-        public static void Revoke(VaultData d, FileData file, TransitionData t, int userId)
+        public static void Revoke(FileData file, TransitionData t, int userId)
         {
             file.Approvals.RemoveAll(a => a.TransitionId == t.Id && a.UserId == userId);
         }
@@ -396,7 +403,7 @@ namespace EPDM.Interop.epdm.Server
                 foreach (EdmSelItem sel in files)
                 {
                     FileData file = d.FileById(sel.mlDocID);
-                    TransitionData t = file == null ? null : TransitionRules.Find(d, file, name);
+                    TransitionData t = TransitionRules.Find(d, file, name);
                     int code = TransitionRules.Check(d, file, t, userId, comment, revoke);
                     RefItemObject item = new RefItemObject(vault, sel.mlDocID, sel.mlProjID)
                         .Set(EdmRefItemProperty.EdmRefProp_ID, sel.mlDocID)
@@ -429,7 +436,7 @@ namespace EPDM.Interop.epdm.Server
                 foreach (int fileId in passed)
                 {
                     FileData file = d.FileById(fileId);
-                    TransitionData t = file == null ? null : TransitionRules.Find(d, file, transitionName);
+                    TransitionData t = TransitionRules.Find(d, file, transitionName);
                     int code = TransitionRules.Check(d, file, t, userId, comment, forRevoke);
                     if (code != 0)
                     {
@@ -437,7 +444,7 @@ namespace EPDM.Interop.epdm.Server
                     }
                     if (forRevoke)
                     {
-                        TransitionRules.Revoke(d, file, t, userId);
+                        TransitionRules.Revoke(file, t, userId);
                         continue;
                     }
                     if (t.AuthRequired && (password == null || !string.Equals(password, user.Password ?? "", StringComparison.Ordinal)))

@@ -41,7 +41,6 @@ namespace EPDM.Interop.epdm.Server
             return NextId++;
         }
 
-        /// <summary>A copy of a version's values (empty for none).</summary>
         /// <summary>True when two value maps hold the same values (a missing value counts as none).</summary>
         public static bool SameVars(Dictionary<string, Dictionary<int, string>> a, Dictionary<string, Dictionary<int, string>> b)
         {
@@ -51,6 +50,7 @@ namespace EPDM.Interop.epdm.Server
             return flat(a).SequenceEqual(flat(b));
         }
 
+        /// <summary>A copy of a version's values (empty for none).</summary>
         public static Dictionary<string, Dictionary<int, string>> CopyVars(VersionData version)
         {
             return version == null ? new Dictionary<string, Dictionary<int, string>>()
@@ -121,6 +121,14 @@ namespace EPDM.Interop.epdm.Server
 
         [JsonIgnore] public bool IsLocked { get { return LockedByUserId != 0; } }
         [JsonIgnore] public int LatestVersionNo { get { return Versions.Count == 0 ? 0 : Versions[Versions.Count - 1].No; } }
+        /// <summary>True when the file lies in the folder or is shared into it.</summary>
+        public bool IsIn(int folderId)
+        {
+            return FolderId == folderId || SharedFolderIds.Contains(folderId);
+        }
+
+        /// <summary>Drawings are told by their extension.</summary>
+        [JsonIgnore] public bool IsDrawing { get { return Name.EndsWith(".slddrw", StringComparison.OrdinalIgnoreCase); } }
 
         public VersionData GetVersion(int no)
         {
@@ -129,6 +137,14 @@ namespace EPDM.Interop.epdm.Server
                 return Versions.Count == 0 ? null : Versions[Versions.Count - 1];
             }
             return Versions.Find(v => v.No == no);
+        }
+
+        /// <summary>The latest version for a user holding the "get latest version" permission; for others the latest
+        /// released one (given a revision), or the latest when none was released.</summary>
+        public int HighestAccessibleVersion(bool getLatest)
+        {
+            return getLatest ? LatestVersionNo
+                : Revisions.Select(r => r.Version).Where(v => GetVersion(v) != null).DefaultIfEmpty(LatestVersionNo).Max();
         }
     }
 
@@ -147,12 +163,23 @@ namespace EPDM.Interop.epdm.Server
         public Dictionary<string, Dictionary<int, string>> Variables = new Dictionary<string, Dictionary<int, string>>();
         public List<ReferenceData> References = new List<ReferenceData>();
 
+        /// <summary>The listed configuration ActiveConfiguration names, else the first one; null for a file without configurations.</summary>
+        [JsonIgnore]
+        public string ActiveConfigurationName
+        {
+            get
+            {
+                return Configurations.FirstOrDefault(c => c != "@" && VaultData.Same(c, ActiveConfiguration))
+                    ?? Configurations.FirstOrDefault(c => c != "@");
+            }
+        }
+
         /// <summary>The references of one configuration (empty or "@" = the active one; all of them for a file without configurations).</summary>
         public IEnumerable<ReferenceData> ReferencesIn(string configuration)
         {
             if (string.IsNullOrEmpty(configuration) || configuration == "@")
             {
-                configuration = string.IsNullOrEmpty(ActiveConfiguration) ? Configurations.FirstOrDefault(c => c != "@") : ActiveConfiguration;
+                configuration = ActiveConfigurationName;
                 if (configuration == null)
                 {
                     return References;

@@ -57,6 +57,12 @@ namespace EPDM.Interop.epdm.Server
             return perms;
         }
 
+        /// <summary>True when the list of users and groups names no one, or names the user or one of his groups.</summary>
+        public bool IsOpenTo(List<int> ids, int userId)
+        {
+            return ids.Count == 0 || HolderIds(userId).Exists(id => ids.Contains(id));
+        }
+
         public bool HasSysPerm(int userId, int perm)
         {
             return (SysPermsOf(userId) & perm) == perm;
@@ -79,35 +85,38 @@ namespace EPDM.Interop.epdm.Server
             return Folders.Where(f => f.ParentId == folderId && f.Id != folderId).OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
-        /// <summary>True if folderId is ancestorId or lies below it.</summary>
-        public bool IsInFolder(int folderId, int ancestorId)
+        /// <summary>The sub-folder of parentId with that name (any case); null if none.</summary>
+        public FolderData SubFolder(int parentId, string name)
+        {
+            return Folders.Find(f => f.ParentId == parentId && f.Id != parentId && Same(f.Name, name));
+        }
+
+        /// <summary>A folder and all folders below it, in the store's order.</summary>
+        public List<FolderData> FoldersBelow(int folderId)
+        {
+            return Folders.Where(f => IsInFolder(f.Id, folderId)).ToList();
+        }
+
+        /// <summary>The folder and the folders above it, up to the root.</summary>
+        public IEnumerable<FolderData> Ancestors(int folderId)
         {
             for (FolderData f = FolderById(folderId); f != null; f = f.ParentId == 0 ? null : FolderById(f.ParentId))
             {
-                if (f.Id == ancestorId)
-                {
-                    return true;
-                }
+                yield return f;
             }
-            return false;
+        }
+
+        /// <summary>True if folderId is ancestorId or lies below it.</summary>
+        public bool IsInFolder(int folderId, int ancestorId)
+        {
+            return Ancestors(folderId).Any(f => f.Id == ancestorId);
         }
 
         /// <summary>Rights of a user (with his groups) or a group on a folder, inherited from the folders above (OR).</summary>
         public int FolderRightsOf(int userOrGroupId, int folderId)
         {
             List<int> holders = HolderIds(userOrGroupId);
-            int rights = 0;
-            for (FolderData f = FolderById(folderId); f != null; f = f.ParentId == 0 ? null : FolderById(f.ParentId))
-            {
-                foreach (RightData r in f.Rights)
-                {
-                    if (holders.Contains(r.Id))
-                    {
-                        rights |= r.Flags;
-                    }
-                }
-            }
-            return rights;
+            return Ancestors(folderId).SelectMany(f => f.Rights).Where(r => holders.Contains(r.Id)).Aggregate(0, (a, r) => a | r.Flags);
         }
 
         public bool HasFolderRight(int userId, int folderId, int mask)
@@ -162,8 +171,7 @@ namespace EPDM.Interop.epdm.Server
             FolderData folder = RootFolder;
             foreach (string part in Norm(rel ?? "").Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                int parentId = folder.Id;
-                folder = Folders.Find(f => f.ParentId == parentId && f.Id != parentId && Same(f.Name, part));
+                folder = SubFolder(folder.Id, part);
                 if (folder == null)
                 {
                     return null;
@@ -182,7 +190,7 @@ namespace EPDM.Interop.epdm.Server
         /// <summary>The sub-folder of parentId with that name, made (data and directory) if missing.</summary>
         public FolderData EnsureFolder(int parentId, string name)
         {
-            FolderData folder = Folders.Find(f => f.ParentId == parentId && f.Id != parentId && Same(f.Name, name));
+            FolderData folder = SubFolder(parentId, name);
             if (folder == null)
             {
                 folder = new FolderData { Id = NewId(), ParentId = parentId, Name = name };
@@ -202,12 +210,18 @@ namespace EPDM.Interop.epdm.Server
         /// <summary>Files in a folder, those shared into it included.</summary>
         public List<FileData> FilesIn(int folderId)
         {
-            return Files.Where(f => f.FolderId == folderId || f.SharedFolderIds.Contains(folderId)).OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase).ToList();
+            return Files.Where(f => f.IsIn(folderId)).OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         public FileData FileInFolder(int folderId, string name)
         {
-            return Files.Find(f => (f.FolderId == folderId || f.SharedFolderIds.Contains(folderId)) && Same(f.Name, name));
+            return Files.Find(f => f.IsIn(folderId) && Same(f.Name, name));
+        }
+
+        /// <summary>The drawings whose latest version references one of the files.</summary>
+        public IEnumerable<FileData> DrawingsOf(ICollection<int> fileIds)
+        {
+            return Files.Where(f => f.IsDrawing && f.GetVersion(0) != null && f.GetVersion(0).References.Any(r => fileIds.Contains(r.FileId)));
         }
 
         /// <summary>A file by its local-view path, with the folder it was found in; null if none.</summary>
@@ -233,6 +247,13 @@ namespace EPDM.Interop.epdm.Server
         public string FileLocalPath(FileData file, int folderId = 0)
         {
             return Path.Combine(FolderLocalPath(folderId == 0 ? file.FolderId : folderId), file.Name);
+        }
+
+        /// <summary>The path of the file's local copy in a folder (0 = its own); null when there is none.</summary>
+        public string LocalCopyPath(FileData file, int folderId)
+        {
+            string local = FileLocalPath(file, folderId);
+            return file.LocalVersion > 0 && File.Exists(local) ? local : null;
         }
 
         /// <summary>The path of a version's content blob.</summary>
@@ -267,15 +288,21 @@ namespace EPDM.Interop.epdm.Server
         {
             VersionData v = file.GetVersion(versionNo);
             string target = FileLocalPath(file, folderId);
-            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            CopyVersionTo(v, target);
+            file.LocalVersion = v.No;
+            return target;
+        }
+
+        /// <summary>Copies a version's content to a file path (replacing a file there, read-only or not), dated as the version.</summary>
+        public void CopyVersionTo(VersionData version, string target)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(target)));
             if (File.Exists(target))
             {
                 File.SetAttributes(target, FileAttributes.Normal);
             }
-            File.Copy(ContentFilePath(v), target, true);
-            File.SetLastWriteTimeUtc(target, v.Date);
-            file.LocalVersion = v.No;
-            return target;
+            File.Copy(ContentFilePath(version), target, true);
+            File.SetLastWriteTimeUtc(target, version.Date);
         }
 
         // ---- variables ----
@@ -295,9 +322,13 @@ namespace EPDM.Interop.epdm.Server
         /// file go to its pending values until the check-in, while reads see the checked-in ones); created when asked to.</summary>
         public Dictionary<int, string> VarMap(FileData file, int versionNo, string config, bool versionFree, bool create)
         {
+            if (create && !versionFree && versionNo <= 0 && file.PendingVariables == null)
+            {
+                file.PendingVariables = CopyVars(file.GetVersion(0));
+            }
             Dictionary<string, Dictionary<int, string>> maps = versionFree
                 ? file.VersionFreeVariables
-                : (create && versionNo <= 0 && file.PendingVariables != null ? file.PendingVariables : file.GetVersion(versionNo)?.Variables);
+                : (create && versionNo <= 0 ? file.PendingVariables : file.GetVersion(versionNo)?.Variables);
             if (maps == null)
             {
                 return null;
@@ -357,15 +388,8 @@ namespace EPDM.Interop.epdm.Server
         {
             string ext = (extension ?? "").TrimStart('.').ToLowerInvariant();
             List<CardData> cards = Cards.Where(c => c.Extensions.Exists(e => Same(e.TrimStart('.'), ext))).ToList();
-            for (FolderData f = FolderById(folderId); f != null; f = f.ParentId == 0 ? null : FolderById(f.ParentId))
-            {
-                CardData own = cards.Find(c => c.FolderId == f.Id);
-                if (own != null)
-                {
-                    return own;
-                }
-            }
-            return cards.Find(c => c.FolderId == 0);
+            return Ancestors(folderId).Select(f => cards.Find(c => c.FolderId == f.Id)).FirstOrDefault(c => c != null)
+                ?? cards.Find(c => c.FolderId == 0);
         }
 
         // ---- workflows ----
@@ -396,6 +420,13 @@ namespace EPDM.Interop.epdm.Server
             return null;
         }
 
+        /// <summary>A state by id (int) or name (string, any case), in one workflow or (null) in any; null if none.</summary>
+        public StateData FindState(object idOrName, WorkflowData within = null)
+        {
+            IEnumerable<StateData> states = within == null ? Workflows.SelectMany(w => w.States) : within.States;
+            return states.FirstOrDefault(s => idOrName is int ? s.Id == (int)idOrName : Same(s.Name, idOrName as string));
+        }
+
         public TransitionData TransitionById(int id, out WorkflowData workflow)
         {
             workflow = Workflows.Find(w => w.Transitions.Exists(t => t.Id == id));
@@ -409,10 +440,9 @@ namespace EPDM.Interop.epdm.Server
             return state == null ? new List<TransitionData>() : wf.Transitions.Where(t => t.FromStateId == stateId).ToList();
         }
 
-        /// <summary>True when the transition lists no one, or lists the user or one of his groups.</summary>
         public bool MayUseTransition(TransitionData transition, int userId)
         {
-            return transition.PermittedIds.Count == 0 || HolderIds(userId).Exists(id => transition.PermittedIds.Contains(id));
+            return IsOpenTo(transition.PermittedIds, userId);
         }
 
         /// <summary>State rights of a user (with his groups) or a group on one state.</summary>

@@ -43,7 +43,7 @@ namespace EPDM.Interop.epdm.Server
             ObjectCreationHandling = ObjectCreationHandling.Replace
         };
 
-        /// <summary>The data folder (settable, e.g. by tests; else $VAULT_DATA_PATH, else the VaultDataPath setting).</summary>
+        /// <summary>The data folder ($VAULT_DATA_PATH, else the VaultDataPath setting), made when first asked for.</summary>
         public static string DataPath
         {
             get
@@ -52,17 +52,11 @@ namespace EPDM.Interop.epdm.Server
                 {
                     // The start command hands both web apps one folder through VAULT_DATA_PATH.
                     string setting = Environment.GetEnvironmentVariable("VAULT_DATA_PATH") ?? ConfigurationManager.AppSettings["VaultDataPath"];
-                    _dataPath = ResolvePath(string.IsNullOrEmpty(setting) ? Path.Combine("App_Data", "vaultdata") : setting);
+                    string path = ResolvePath(string.IsNullOrEmpty(setting) ? Path.Combine("App_Data", "vaultdata") : setting);
+                    Directory.CreateDirectory(path);
+                    _dataPath = path;
                 }
                 return _dataPath;
-            }
-            set
-            {
-                lock (Gate)
-                {
-                    _dataPath = value == null ? null : ResolvePath(value);
-                    Cache.Clear();
-                }
             }
         }
 
@@ -103,12 +97,6 @@ namespace EPDM.Interop.epdm.Server
             });
         }
 
-        /// <summary>True if a vault of that name exists (any case).</summary>
-        public static bool Exists(string vaultName)
-        {
-            return !string.IsNullOrEmpty(vaultName) && VaultNames().Exists(n => VaultData.Same(n, vaultName));
-        }
-
         /// <summary>Runs a read-only query on a vault's data. Don't change the data or keep it beyond the call.</summary>
         public static T Read<T>(string vaultName, Func<VaultData, T> query)
         {
@@ -134,11 +122,6 @@ namespace EPDM.Interop.epdm.Server
                 Save(data);
                 return result;
             });
-        }
-
-        public static void Write(string vaultName, Action<VaultData> change)
-        {
-            Write<bool>(vaultName, d => { change(d); return true; });
         }
 
         /// <summary>The folder holding one vault's files (vault.json, content/, local/).</summary>
@@ -183,7 +166,6 @@ namespace EPDM.Interop.epdm.Server
         // The lock file is held open without sharing; the process's other app domains wait for it.
         private static FileStream AcquireLockFile()
         {
-            Directory.CreateDirectory(DataPath);
             string path = Path.Combine(DataPath, ".lock");
             DateTime giveUp = DateTime.UtcNow.AddSeconds(30);
             while (true)
@@ -229,12 +211,7 @@ namespace EPDM.Interop.epdm.Server
                     return entry.Data;
                 }
             }
-            string name = ListVaults().FirstOrDefault(n => VaultData.Same(n, vaultName));
-            if (name == null && ListVaults().Count == 0)
-            {
-                Seed();
-                name = ListVaults().FirstOrDefault(n => VaultData.Same(n, vaultName));
-            }
+            string name = VaultNames().FirstOrDefault(n => VaultData.Same(n, vaultName));
             if (name == null)
             {
                 throw new VaultNotFoundException(vaultName);
