@@ -26,28 +26,16 @@ namespace Backend.Tests
 
         // ---- helpers ----
 
-        private static JObject Json(Client client, string action, object body)
-        {
-            var response = client.PostJson("/Service/" + action, Newtonsoft.Json.JsonConvert.SerializeObject(body));
-            Assert.Equal(HttpStatusCode.OK, response.Status);
-            return JObject.Parse(response.Body);
-        }
-
-        private static JToken First(JObject json)
-        {
-            return json["results"][0];
-        }
-
         // A new folder under Library for one test.
         private static string NewFolder(Client client, string name)
         {
-            Assert.Null((string)First(Json(client, "CreateFolder", new { ParentPath = "Library", NewFolder = name }))["Error"]);
+            Assert.Null((string)client.First("CreateFolder", new { ParentPath = "Library", NewFolder = name })["Error"]);
             return "Library/" + name;
         }
 
         private static void DeleteFolder(Client client, string path)
         {
-            Json(client, "Delete", new[] { new { ItemPath = path } });
+            client.Json("Delete", new[] { new { ItemPath = path } });
         }
 
         // Sends a file to the session's upload folder in two chunks, as the client does.
@@ -61,17 +49,12 @@ namespace Backend.Tests
         private static JToken Upload(Client client, string folder, string name, string text, string action, string comment = "")
         {
             SendFile(client, name, Encoding.UTF8.GetBytes(text));
-            return First(Json(client, "Upload", new[] { new { FileName = name, VaultPath = folder, Action = action, Comment = comment } }));
+            return client.First("Upload", new[] { new { FileName = name, VaultPath = folder, Action = action, Comment = comment } });
         }
 
         private static JToken Confirm(Client client, string folder, string name)
         {
-            return First(Json(client, "ConfirmUploadActions", new[] { new { FileName = name, VaultPath = folder } }));
-        }
-
-        private static JToken CheckOut(Client client, string path, string action = "CheckOut")
-        {
-            return First(Json(client, action, new[] { new { ItemPath = path } }));
+            return client.First("ConfirmUploadActions", new[] { new { FileName = name, VaultPath = folder } });
         }
 
         private static JToken Listed(Client client, string folder, string name)
@@ -84,14 +67,12 @@ namespace Backend.Tests
         // The bytes behind a prepared download location.
         private static byte[] Fetch(Client client, JToken result)
         {
-            var response = client.Get("/Download" + (string)result["DownloadLocation"]);
-            Assert.Equal(HttpStatusCode.OK, response.Status);
-            return response.Message.Content.ReadAsByteArrayAsync().Result;
+            return client.Bytes("/Download" + (string)result["DownloadLocation"]);
         }
 
         private static string Text(Client client, string path, string version = null)
         {
-            return Encoding.UTF8.GetString(Fetch(client, First(Json(client, "Download", new[] { new { ItemPath = path, Ver = version } }))));
+            return Encoding.UTF8.GetString(Fetch(client, client.First("Download", new[] { new { ItemPath = path, Ver = version } })));
         }
 
         // ---- one test per job ----
@@ -100,7 +81,7 @@ namespace Backend.Tests
         public void CreateFolderMakesItAndListsIt()
         {
             var client = _server.LoggedIn();
-            var made = First(Json(client, "CreateFolder", new { ParentPath = "Library", NewFolder = " J12 " }));
+            var made = client.First("CreateFolder", new { ParentPath = "Library", NewFolder = " J12 " });
             try
             {
                 Assert.Equal("J12", (string)made["Name"]);
@@ -120,12 +101,12 @@ namespace Backend.Tests
             string folder = NewFolder(client, "J13");
             NewFolder(client, "J13/inner");
             Assert.True((bool)Upload(client, folder, "j13.txt", "delete me", "Add")["Succeeded"]);
-            var deleted = Json(client, "Delete", new[] { new { ItemPath = folder + "/j13.txt" }, new { ItemPath = folder + "/inner" } });
+            var deleted = client.Json("Delete", new[] { new { ItemPath = folder + "/j13.txt" }, new { ItemPath = folder + "/inner" } });
             Assert.Equal(2, (int)deleted["succeeded"]);
             Assert.Equal(new[] { "File", "Folder" }, deleted["results"].Select(r => (string)r["ItemType"]));
             Assert.Null(Listed(client, folder, "j13.txt"));
             Assert.Null(Listed(client, folder, "inner"));
-            var missing = First(Json(client, "Delete", new[] { new { ItemPath = folder + "/j13.txt" } }));
+            var missing = client.First("Delete", new[] { new { ItemPath = folder + "/j13.txt" } });
             Assert.False((bool)missing["Succeeded"]);
             Assert.Equal("The folder was not found in the vault.", (string)missing["Error"]);
             DeleteFolder(client, folder);
@@ -139,17 +120,17 @@ namespace Backend.Tests
             try
             {
                 Upload(client, folder, "j14.txt", "lock me", "Add");
-                var locked = CheckOut(client, folder + "/j14.txt");
+                var locked = client.CheckOut(folder + "/j14.txt");
                 Assert.True((bool)locked["Succeeded"]);
                 Assert.EndsWith(") /Library/J14", (string)locked["LockPath"]);
                 Assert.Equal("admin", (string)Listed(client, folder, "j14.txt")["CheckedOutBy"]);
-                var again = CheckOut(client, folder + "/j14.txt");
+                var again = client.CheckOut(folder + "/j14.txt");
                 Assert.Equal("The file is already checked out.", (string)again["Error"]);
                 Assert.Equal("admin", (string)again["LockedBy"]);
 
-                Assert.True((bool)CheckOut(client, folder + "/j14.txt", "UndoCheckOut")["Succeeded"]);
+                Assert.True((bool)client.CheckOut(folder + "/j14.txt", "UndoCheckOut")["Succeeded"]);
                 Assert.False((bool)Listed(client, folder, "j14.txt")["Locked"]);
-                Assert.Equal("The file must be checked out.", (string)CheckOut(client, folder + "/j14.txt", "UndoCheckOut")["Error"]);
+                Assert.Equal("The file must be checked out.", (string)client.CheckOut(folder + "/j14.txt", "UndoCheckOut")["Error"]);
             }
             finally
             {
@@ -190,7 +171,7 @@ namespace Backend.Tests
             try
             {
                 Upload(client, folder, "j17.txt", "version one", "Add", "first");
-                CheckOut(client, folder + "/j17.txt");
+                client.CheckOut(folder + "/j17.txt");
                 Assert.Equal("CheckIn", (string)Confirm(client, folder, "j17.txt")["Action"]);
                 Assert.True((bool)Upload(client, folder, "j17.txt", "version two", "CheckIn", "second")["Succeeded"]);
 
@@ -235,13 +216,13 @@ namespace Backend.Tests
                     reCreateTree = false,
                     topLevelFolderName = "Drop"
                 };
-                var preview = Json(client, "ConfirmUploadFolderActions", request);
+                var preview = client.Json("ConfirmUploadFolderActions", request);
                 Assert.False((bool)preview["errorInOperation"]);
                 Assert.Equal(new[] { "j18a.txt", "j18b.txt" }, preview["models"].Select(m => (string)m["Name"]));
                 Assert.All(preview["models"], m => Assert.Equal(1, (int)m["uploadAction"]));
                 Assert.Null(Listed(client, folder, "Drop"));
 
-                var uploaded = Json(client, "UploadFolder", request);
+                var uploaded = client.Json("UploadFolder", request);
                 Assert.Equal(2, (int)uploaded["succeeded"]);
                 Assert.Equal("top file", Text(client, folder + "/Drop/j18a.txt"));
                 Assert.Equal("sub file", Text(client, folder + "/Drop/sub/j18b.txt"));
@@ -261,7 +242,7 @@ namespace Backend.Tests
             {
                 SendFile(client, "j19.txt", Encoding.UTF8.GetBytes("discard me"));
                 Assert.Equal("{}", client.PostJson("/Service/DeleteTempUploadFiles", "{\"filesToDelete\":[\"j19.txt\"]}").Body);
-                var upload = First(Json(client, "Upload", new[] { new { FileName = "j19.txt", VaultPath = folder, Action = "Add" } }));
+                var upload = client.First("Upload", new[] { new { FileName = "j19.txt", VaultPath = folder, Action = "Add" } });
                 Assert.Equal("The uploaded file was not found.", (string)upload["Error"]);
                 Assert.Null(Listed(client, folder, "j19.txt"));
             }
@@ -275,15 +256,15 @@ namespace Backend.Tests
         public void DownloadAnswersALocationWithTheVersionsBytes()
         {
             var client = _server.LoggedIn();
-            var one = First(Json(client, "Download", new[] { new { ItemPath = "Documents/readme.txt", Ver = "1" } }));
+            var one = client.First("Download", new[] { new { ItemPath = "Documents/readme.txt", Ver = "1" } });
             Assert.True((bool)one["Succeeded"]);
             Assert.Equal(ServerFixture.SampleFile("Documents/readme.txt"), Fetch(client, one));
             Assert.Equal(HttpStatusCode.NotFound, client.Get("/Download" + (string)one["DownloadLocation"]).Status);
 
-            var denied = JObject.Parse(_server.LoggedIn("viewer", "viewer").PostJson("/Service/Download", "[{\"ItemPath\":\"Documents/readme.txt\"}]").Body);
+            var denied = _server.LoggedIn("viewer", "viewer").Json("Download", new[] { new { ItemPath = "Documents/readme.txt" } });
             Assert.False((bool)denied["success"]);
             Assert.Equal("You are not allowed to download files.", (string)denied["error"]);
-            Assert.Equal("The path is blank.", (string)First(Json(client, "Download", new[] { new { ItemPath = "" } }))["Error"]);
+            Assert.Equal("The path is blank.", (string)client.First("Download", new[] { new { ItemPath = "" } })["Error"]);
         }
 
         [Fact]
@@ -291,9 +272,9 @@ namespace Backend.Tests
         {
             var client = _server.LoggedIn();
             var request = new { files = new[] { new { ItemPath = "Projects/Widget/widget.sldasm" } }, versionToDownload = "Latest" };
-            var counts = Json(client, "DownloadWithRefsFileCount", request);
+            var counts = client.Json("DownloadWithRefsFileCount", request);
             Assert.Equal(new[] { 1, 2, 0, 0 }, new[] { "AsmCount", "PrtCount", "DrwCount", "OthCount" }.Select(k => (int)counts[k]));
-            using (var archive = new ZipArchive(new MemoryStream(Fetch(client, First(Json(client, "DownloadWithRefs", request))))))
+            using (var archive = new ZipArchive(new MemoryStream(Fetch(client, client.First("DownloadWithRefs", request)))))
             {
                 Assert.Equal(new[] { "bracket.sldprt", "shaft.sldprt", "widget.sldasm" }, archive.Entries.Select(e => e.FullName).OrderBy(n => n));
                 var assembly = new MemoryStream();
@@ -307,7 +288,7 @@ namespace Backend.Tests
         {
             // The code builds the check-in tree, reads its items and discards them: the answer is the
             // first file back, with no location and not marked succeeded.
-            var info = First(Json(_server.LoggedIn(), "GetReferencesInfo", new[] { new { ItemPath = "Projects/Widget/widget.sldasm" } }));
+            var info = _server.LoggedIn().First("GetReferencesInfo", new[] { new { ItemPath = "Projects/Widget/widget.sldasm" } });
             Assert.Equal("Projects\\Widget\\widget.sldasm", (string)info["ItemPath"]);
             Assert.Null((string)info["DownloadLocation"]);
             Assert.False((bool)info["Succeeded"]);
@@ -319,7 +300,7 @@ namespace Backend.Tests
         public void FolderNamesAreValidated()
         {
             var client = _server.LoggedIn();
-            Func<string, string, string> error = (parent, name) => (string)First(Json(client, "CreateFolder", new { ParentPath = parent, NewFolder = name }))["Error"];
+            Func<string, string, string> error = (parent, name) => (string)client.First("CreateFolder", new { ParentPath = parent, NewFolder = name })["Error"];
             Assert.Equal("The folder name is blank.", error("Library", "  "));
             Assert.Equal("The folder name contains invalid characters.", error("Library", "a\\b"));
             Assert.Equal("The folder already exists in the vault.", error("", "Projects"));
@@ -336,13 +317,13 @@ namespace Backend.Tests
             try
             {
                 Upload(admin, folder, "lock.txt", "shared", "Add");
-                Assert.True((bool)CheckOut(jdoe, folder + "/lock.txt")["Succeeded"]);
-                var taken = CheckOut(admin, folder + "/lock.txt");
+                Assert.True((bool)jdoe.CheckOut(folder + "/lock.txt")["Succeeded"]);
+                var taken = admin.CheckOut(folder + "/lock.txt");
                 Assert.Equal("jdoe", (string)taken["LockedBy"]);
                 Assert.Equal("The file is already checked out.", (string)taken["Error"]);
                 Assert.Equal("The file is checked out by another user.", (string)Confirm(admin, folder, "lock.txt")["Error"]);
-                Assert.Equal("The file was not found in the vault.", (string)CheckOut(admin, folder + "/none.txt")["Error"]);
-                Assert.True((bool)CheckOut(jdoe, folder + "/lock.txt", "UndoCheckOut")["Succeeded"]);
+                Assert.Equal("The file was not found in the vault.", (string)admin.CheckOut(folder + "/none.txt")["Error"]);
+                Assert.True((bool)jdoe.CheckOut(folder + "/lock.txt", "UndoCheckOut")["Succeeded"]);
             }
             finally
             {
@@ -354,7 +335,7 @@ namespace Backend.Tests
         public void UploadActionsFollowTheVaultState()
         {
             var client = _server.LoggedIn();
-            var actions = Json(client, "ConfirmUploadActions", new[]
+            var actions = client.Json("ConfirmUploadActions", new[]
             {
                 new { FileName = "fresh.txt", VaultPath = "Documents" },
                 new { FileName = "readme.txt", VaultPath = "Documents" },
@@ -374,7 +355,7 @@ namespace Backend.Tests
             try
             {
                 Upload(admin, folder, "keep.txt", "keep me", "Add");
-                var refused = Json(_server.LoggedIn("viewer", "viewer"), "Delete", new[] { new { ItemPath = folder + "/keep.txt" }, new { ItemPath = folder } });
+                var refused = _server.LoggedIn("viewer", "viewer").Json("Delete", new[] { new { ItemPath = folder + "/keep.txt" }, new { ItemPath = folder } });
                 Assert.Equal(0, (int)refused["succeeded"]);
                 Assert.All(refused["results"], r => Assert.Equal("You do not have permission to do this.", (string)r["Error"]));
                 Assert.NotNull(Listed(admin, folder, "keep.txt"));
@@ -389,7 +370,7 @@ namespace Backend.Tests
         public void DownloadOfSeveralFilesIsAZip()
         {
             var client = _server.LoggedIn();
-            var zip = First(Json(client, "Download", new[] { new { ItemPath = "Documents/readme.txt", Ver = (string)null }, new { ItemPath = "Projects/Widget/shaft.sldprt", Ver = "1" } }));
+            var zip = client.First("Download", new[] { new { ItemPath = "Documents/readme.txt", Ver = (string)null }, new { ItemPath = "Projects/Widget/shaft.sldprt", Ver = "1" } });
             Assert.EndsWith(".zip", (string)zip["DownloadLocation"]);
             using (var archive = new ZipArchive(new MemoryStream(Fetch(client, zip))))
             {

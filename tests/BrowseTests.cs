@@ -150,11 +150,11 @@ namespace Backend.Tests
             string key = (string)pages[1]["Key"];
             // A later page is filled in the background: it is answered (Status 0) until it is done.
             JObject later = null;
-            for (int i = 0; i < 50 && (later == null || (int)later["Status"] == 0); i++)
+            ServerFixture.Until(() =>
             {
-                if (later != null) { System.Threading.Thread.Sleep(100); }
                 later = JObject.Parse(client.Post("/FileList/Pages", new Dictionary<string, string> { { "key", key } }).Body);
-            }
+                return (int)later["Status"] != 0;
+            }, 50, 100);
             Assert.Equal(new[] { "note-61.txt", "note-62.txt", "note-63.txt", "note-64.txt" }, Names(later));
             Assert.Equal(-1, (int)JObject.Parse(client.Post("/FileList/Pages", new Dictionary<string, string> { { "key", key } }).Body)["code"]);
             Assert.Equal(-1, (int)JObject.Parse(client.Post("/FileList/Pages", new Dictionary<string, string> { { "key", "no-such-page" } }).Body)["code"]);

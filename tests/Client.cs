@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
 
 namespace Backend.Tests
 {
@@ -55,9 +58,46 @@ namespace Backend.Tests
             return Send(new HttpRequestMessage(HttpMethod.Post, _base + path) { Content = new ByteArrayContent(bytes) });
         }
 
-        public string Cookie(string name)
+        /// <summary>Logs in to the sample vault; RememberMe is sent only when given.</summary>
+        public Response Login(string user, string password, bool? rememberMe = null)
         {
-            var cookie = Cookies.GetCookies(new Uri(_base + "/"))[name];
+            var form = new Dictionary<string, string> { { "Vault", "DemoVault" }, { "Username", user }, { "Password", password }, { "License", "Web" } };
+            if (rememberMe.HasValue) { form["RememberMe"] = rememberMe.Value ? "true" : "false"; }
+            return Post("/login/DemoVault", form);
+        }
+
+        /// <summary>Posts the body as JSON to /Service/{action}; the answer must be OK.</summary>
+        public JObject Json(string action, object body)
+        {
+            var response = PostJson("/Service/" + action, JsonConvert.SerializeObject(body));
+            Assert.Equal(HttpStatusCode.OK, response.Status);
+            return JObject.Parse(response.Body);
+        }
+
+        /// <summary>The first of the results of Json.</summary>
+        public JToken First(string action, object body)
+        {
+            return Json(action, body)["results"][0];
+        }
+
+        /// <summary>Checks out one item (or runs another such action on it, as UndoCheckOut): its result.</summary>
+        public JToken CheckOut(string path, string action = "CheckOut")
+        {
+            return First(action, new[] { new { ItemPath = path } });
+        }
+
+        /// <summary>The bytes answered for a GET, which must be OK (and of the content type, if given).</summary>
+        public byte[] Bytes(string path, string contentType = null)
+        {
+            var response = Get(path);
+            Assert.Equal(HttpStatusCode.OK, response.Status);
+            if (contentType != null) { Assert.StartsWith(contentType, response.Message.Content.Headers.ContentType.MediaType); }
+            return response.Message.Content.ReadAsByteArrayAsync().Result;
+        }
+
+        public string Cookie(string name, string path = "/")
+        {
+            var cookie = Cookies.GetCookies(new Uri(_base + path))[name];
             return cookie == null ? null : cookie.Value;
         }
     }

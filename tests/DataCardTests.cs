@@ -41,11 +41,6 @@ namespace Backend.Tests
             return (string)values["valueList"].Single(v => (int)v["variableId"] == variableId)["displayValue"];
         }
 
-        private static void CheckOut(Client client, string path, string action = "CheckOut")
-        {
-            Assert.Contains("\"Succeeded\":true", client.PostJson("/Service/" + action, "[{\"ItemPath\":\"" + path + "\"}]").Body);
-        }
-
         // The controls of the card as the user sees them: control id -> its JSON.
         private static Dictionary<int, JToken> Controls(Client client, string path)
         {
@@ -97,7 +92,7 @@ namespace Backend.Tests
         public void SavingACheckedOutFilesCardStoresTheValuesAndChecksItIn()
         {
             var client = _server.LoggedIn();
-            CheckOut(client, "Projects/Workflow/card.txt");
+            Assert.True((bool)client.CheckOut("Projects/Workflow/card.txt")["Succeeded"]);
             var saved = Json(Save(client, "Projects/Workflow/card.txt", 200, "Edited card", 202, "42", 204, "2024-07-01", 205, "Steel").Body);
             Assert.True((bool)saved["success"]);
             Assert.Equal(2, (int)saved["model"]["Version"]);
@@ -112,7 +107,7 @@ namespace Backend.Tests
         public void SavingAnswersTheValidationMessages()
         {
             var client = _server.LoggedIn();
-            CheckOut(client, "Projects/Workflow/checks.txt");
+            Assert.True((bool)client.CheckOut("Projects/Workflow/checks.txt")["Succeeded"]);
             var result = Json(Save(client, "Projects/Workflow/checks.txt", 200, "", 202, "1000", 203, "heavy", 204, "someday").Body);
             Assert.False((bool)result["success"]);
             var messages = result["errors"].Single(e => (string)e["configName"] == "@")["messages"].ToDictionary(m => (int)m["id"], m => (string)m["message"]);
@@ -123,7 +118,7 @@ namespace Backend.Tests
             var notInteger = Json(Save(client, "Projects/Workflow/checks.txt", 202, "2.5").Body);
             Assert.Equal("The value is not a whole number.", (string)notInteger["errors"][0]["messages"][0]["message"]);
             Assert.Equal("Card checks", Value(client, "Projects/Workflow/checks.txt", 200));
-            CheckOut(client, "Projects/Workflow/checks.txt", "UndoCheckOut");
+            Assert.True((bool)client.CheckOut("Projects/Workflow/checks.txt", "UndoCheckOut")["Succeeded"]);
         }
 
         [Fact]

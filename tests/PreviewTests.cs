@@ -6,7 +6,6 @@ using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Web.Hosting;
 using System.Web.Script.Serialization;
 using EPDMCompanionMVC.Models;
@@ -28,14 +27,6 @@ namespace Backend.Tests
             _server = server;
         }
 
-        private static byte[] Bytes(Client client, string url, string contentType)
-        {
-            var response = client.Get(url);
-            Assert.Equal(HttpStatusCode.OK, response.Status);
-            Assert.StartsWith(contentType, response.Message.Content.Headers.ContentType.MediaType);
-            return response.Message.Content.ReadAsByteArrayAsync().Result;
-        }
-
         private static Dictionary<string, object> GetJson(Client client, string url)
         {
             var response = client.Get(url, new Dictionary<string, string> { { "User-Agent", "Mozilla/5.0" } });
@@ -46,12 +37,13 @@ namespace Backend.Tests
         /// <summary>Polls a status URL until its Status is Complete (4).</summary>
         private static Dictionary<string, object> UntilComplete(Client client, string url)
         {
-            for (int i = 0; ; i++)
+            Dictionary<string, object> status = null;
+            ServerFixture.Until(() =>
             {
-                var status = GetJson(client, url);
-                if (Convert.ToInt32(status["Status"]) == 4 || i > 100) { return status; }
-                Thread.Sleep(200);
-            }
+                status = GetJson(client, url);
+                return Convert.ToInt32(status["Status"]) == 4;
+            }, 102, 200);
+            return status;
         }
 
         [Fact]
@@ -60,17 +52,17 @@ namespace Backend.Tests
             var client = _server.LoggedIn();
             string image = client.Get("/Preview/DemoVault/Documents/logo.png").Body;
             string imageUrl = Regex.Match(image, "<img src=\"([^\"]+)\"").Groups[1].Value;
-            Assert.Equal(ServerFixture.SampleFile("Documents/logo.png"), Bytes(client, imageUrl, "image/png"));
+            Assert.Equal(ServerFixture.SampleFile("Documents/logo.png"), client.Bytes(imageUrl, "image/png"));
 
             string text = client.Get("/Preview/DemoVault/Documents/readme.txt").Body;
             string textUrl = Regex.Match(text, "<iframe src=\"([^\"]+)\"").Groups[1].Value;
-            Assert.Equal(ServerFixture.SampleFile("v2/Documents/readme.txt"), Bytes(client, textUrl, "text/plain"));
+            Assert.Equal(ServerFixture.SampleFile("v2/Documents/readme.txt"), client.Bytes(textUrl, "text/plain"));
 
             // Another format: the page names the converter's HTML, which may still be converting.
             string viewer = client.Get("/Preview/DemoVault/Documents/spec.pdf").Body;
             string htmlUrl = Regex.Match(viewer, "(?:src|href)=\"(/Cache/[^\"]+\\.html)\"").Groups[1].Value;
             Assert.NotEmpty(htmlUrl);
-            for (int i = 0; i < 50 && client.Get(htmlUrl).Status != HttpStatusCode.OK; i++) { Thread.Sleep(200); }
+            ServerFixture.Until(() => client.Get(htmlUrl).Status == HttpStatusCode.OK, 50, 200);
             Assert.Contains("<p>spec.pdf (", client.Get(htmlUrl).Body);
         }
 
@@ -80,14 +72,14 @@ namespace Backend.Tests
             var client = _server.LoggedIn();
             var image = GetJson(client, "/PreviewInfo/DemoVault?path=Documents/logo.png");
             Assert.Null(image["HWFInfo"]);
-            Assert.Equal(ServerFixture.SampleFile("Documents/logo.png"), Bytes(client, WebUtility.UrlDecode((string)image["ImagePath"]), "image/png"));
+            Assert.Equal(ServerFixture.SampleFile("Documents/logo.png"), client.Bytes(WebUtility.UrlDecode((string)image["ImagePath"]), "image/png"));
 
             var model = GetJson(client, "/PreviewInfo/DemoVault?path=Library/model.stl");
             var info = (Dictionary<string, object>)model["HWFInfo"];
             Assert.NotNull(model["ImagePath"]);
             var done = UntilComplete(client, "/FileStatus?path=" + info["CachedName"]);
             Assert.Equal(4, done["Status"]);
-            Assert.NotEmpty(Bytes(client, (string)model["SWPath"], "application/octet-stream"));
+            Assert.NotEmpty(client.Bytes((string)model["SWPath"], "application/octet-stream"));
 
             Assert.Equal("The file was not found in the vault.", GetJson(client, "/FileStatus?path=nothing.scs")["Message"]);
         }
@@ -109,8 +101,8 @@ namespace Backend.Tests
             string image = Guid.NewGuid().ToString("N"), blank = Guid.NewGuid().ToString("N");
             client.PostJson("/Service/Thumbs", "[{\"Version\":1,\"Id\":606,\"Type\":0,\"HashedModel\":\"" + image + "\"},"
                 + "{\"Version\":2,\"Id\":605,\"Type\":0,\"HashedModel\":\"" + blank + "\"}]");
-            Bytes(client, "/Cache/" + image + "/" + image + ".png", "image/png");
-            Bytes(client, "/Cache/" + blank + "/" + blank + ".png", "image/png");
+            client.Bytes("/Cache/" + image + "/" + image + ".png", "image/png");
+            client.Bytes("/Cache/" + blank + "/" + blank + ".png", "image/png");
 
             // The grid setting on: the listing writes its files' thumbnails in the background.
             string list = client.Post("/FileList", new Dictionary<string, string> { { "Path", "Library" }, { "EnableGrid", "true" } }).Body;
@@ -118,8 +110,8 @@ namespace Backend.Tests
             Assert.NotEmpty(hash);
             string url = "/Cache/" + hash + "/" + hash + ".png";
             // Until the file is there, the URL falls through to the login page.
-            for (int i = 0; i < 150 && client.Get(url).Message.Content.Headers.ContentType.MediaType != "image/png"; i++) { Thread.Sleep(200); }
-            Bytes(client, url, "image/png");
+            ServerFixture.Until(() => client.Get(url).Message.Content.Headers.ContentType.MediaType == "image/png", 150, 200);
+            client.Bytes(url, "image/png");
         }
     }
 
@@ -242,9 +234,9 @@ namespace Backend.Tests
                 var source = Source(cache);
                 var background = new HwfConverter().ConvertAsync(source, cache);
                 Assert.Equal(FileCache.CachedFile.ConversionStatus.Converting, background.Status);
-                for (int i = 0; i < 100 && background.Status == FileCache.CachedFile.ConversionStatus.Converting; i++) { Thread.Sleep(100); }
+                ServerFixture.Until(() => background.Status != FileCache.CachedFile.ConversionStatus.Converting, 100, 100);
                 Assert.Equal(FileCache.CachedFile.ConversionStatus.Complete, background.Status);
-                for (int i = 0; i < 20 && File.Exists(source.Location); i++) { Thread.Sleep(100); }
+                ServerFixture.Until(() => !File.Exists(source.Location), 20, 100);
                 Assert.False(File.Exists(source.Location));
 
                 // PreviewGenerationTimeOut (ms) bounds the wait.

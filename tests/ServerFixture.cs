@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Collections.Generic;
 using System.Threading;
 using Xunit;
 
@@ -39,16 +38,15 @@ namespace Backend.Tests
             BaseUrl = "http://127.0.0.1:" + port;
             using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(60) })
             {
-                for (int i = 0; ; i++)
+                Func<bool> up = () =>
                 {
                     try
                     {
-                        if ((int)client.GetAsync(BaseUrl + "/Session/Login").Result.StatusCode < 500) { break; }
+                        return (int)client.GetAsync(BaseUrl + "/Session/Login").Result.StatusCode < 500;
                     }
-                    catch (Exception) { }
-                    if (i > 120) { throw new Exception("The program did not start"); }
-                    Thread.Sleep(500);
-                }
+                    catch (Exception) { return false; }
+                };
+                if (!Until(up, 122, 500)) { throw new Exception("The program did not start"); }
             }
         }
 
@@ -62,12 +60,19 @@ namespace Backend.Tests
         public Client LoggedIn(string user = "admin", string password = "admin")
         {
             var client = NewClient();
-            var response = client.Post("/login/DemoVault", new Dictionary<string, string>
-            {
-                { "Vault", "DemoVault" }, { "Username", user }, { "Password", password }, { "License", "Web" }
-            });
-            Assert.Contains("\"user\"", response.Body);
+            Assert.Contains("\"user\"", client.Login(user, password).Body);
             return client;
+        }
+
+        /// <summary>Tries done up to tries times, delayMs apart, until it holds: whether it did.</summary>
+        public static bool Until(Func<bool> done, int tries, int delayMs)
+        {
+            for (int i = 0; ; i++)
+            {
+                if (done()) { return true; }
+                if (i + 1 >= tries) { return false; }
+                Thread.Sleep(delayMs);
+            }
         }
 
         /// <summary>The checkout's root folder (the one holding start.sh).</summary>

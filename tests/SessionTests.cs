@@ -17,15 +17,6 @@ namespace Backend.Tests
             _server = server;
         }
 
-        private static Dictionary<string, string> LoginFields(string user, string password, bool rememberMe = false)
-        {
-            return new Dictionary<string, string>
-            {
-                { "Vault", "DemoVault" }, { "Username", user }, { "Password", password }, { "License", "Web" },
-                { "RememberMe", rememberMe ? "true" : "false" }
-            };
-        }
-
         [Fact]
         public void LoginPageListsVaultsAndShowsErrorCodeMessage()
         {
@@ -49,7 +40,7 @@ namespace Backend.Tests
         {
             var client = _server.NewClient();
             Assert.Equal(HttpStatusCode.Unauthorized, client.Post("/FileList", new Dictionary<string, string> { { "Path", "" } }).Status);
-            var login = client.Post("/login/DemoVault", LoginFields("admin", "admin"));
+            var login = client.Login("admin", "admin", false);
             Assert.StartsWith("{\"user\":", login.Body);
             Assert.Contains("\"folder\":", login.Body);
             Assert.Contains("\"rights\"", login.Body);
@@ -61,7 +52,7 @@ namespace Backend.Tests
         public void WrongPasswordAnswersTheVaultErrorText()
         {
             var client = _server.NewClient();
-            var login = client.Post("/login/DemoVault", LoginFields("admin", "wrong"));
+            var login = client.Login("admin", "wrong", false);
             Assert.Contains("\"ErrorMessage\":", login.Body);
             Assert.DoesNotContain("\"user\"", login.Body);
             Assert.Null(client.Cookie(".EPDMAUTH"));
@@ -71,7 +62,7 @@ namespace Backend.Tests
         public void RememberMePrefillsOnlyTheSameVault()
         {
             // The cookie holds raw JSON, which a browser keeps but CookieContainer can't parse: it is sent back by hand.
-            var login = _server.NewClient().Post("/login/DemoVault", LoginFields("jdoe", "secret", true));
+            var login = _server.NewClient().Login("jdoe", "secret", true);
             string cookie = null;
             foreach (string header in login.Message.Headers.GetValues("Set-Cookie"))
             {

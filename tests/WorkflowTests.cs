@@ -40,7 +40,7 @@ namespace Backend.Tests
 
         private static JObject ChangeState(Client client, params JObject[] items)
         {
-            return JObject.Parse(client.PostJson("/Service/ChangeState", new JArray(items).ToString()).Body);
+            return client.Json("ChangeState", new JArray(items));
         }
 
         private static JObject Item(string name, int transitionId, string password = null, string comment = null)
@@ -83,7 +83,7 @@ namespace Backend.Tests
             var file = "[{\"Path\":\"Projects/Workflow/submit.txt\",\"Type\":\"f\"}]";
             Assert.Equal("Pending Approval", (string)Transitions(client, file)[0]["State"]["Name"]);
 
-            var wrong = (JObject)ChangeState(client, "submit.txt", 312, "wrong", "Fine")["results"][0];
+            var wrong = client.First("ChangeState", new[] { Item("submit.txt", 312, "wrong", "Fine") });
             Assert.True((bool)wrong["AuthenticationError"]);
             Assert.False((bool)wrong["Succeeded"]);
             var approved = ChangeState(client, "submit.txt", 312, "admin", "Fine");
@@ -104,15 +104,15 @@ namespace Backend.Tests
         public void ChangeStateRefusesACheckedOutFileAndAnswersNothingForNothing()
         {
             var client = _server.LoggedIn();
-            Assert.Contains("\"Succeeded\":true", client.PostJson("/Service/CheckOut", "[{\"ItemPath\":\"Projects/Workflow/locked.txt\"}]").Body);
-            var result = (JObject)ChangeState(client, "locked.txt", 311)["results"][0];
+            Assert.True((bool)client.CheckOut("Projects/Workflow/locked.txt")["Succeeded"]);
+            var result = client.First("ChangeState", new[] { Item("locked.txt", 311) });
             Assert.False((bool)result["Succeeded"]);
             Assert.Equal("admin", (string)result["LockedBy"]);
             Assert.Equal("The file must be checked in.", (string)result["Error"]);
-            var none = JObject.Parse(client.PostJson("/Service/ChangeState", "[]").Body);
+            var none = ChangeState(client);
             Assert.Equal(0, (int)none["succeeded"]);
             Assert.Empty(none["results"]);
-            Assert.Contains("\"Succeeded\":true", client.PostJson("/Service/UndoCheckOut", "[{\"ItemPath\":\"Projects/Workflow/locked.txt\"}]").Body);
+            Assert.True((bool)client.CheckOut("Projects/Workflow/locked.txt", "UndoCheckOut")["Succeeded"]);
         }
 
         [Fact]
@@ -142,7 +142,7 @@ namespace Backend.Tests
             Assert.False((bool)Transition(engineer, "Reject")["Allowed"]);
             Assert.False((bool)Transition(viewer, "Submit")["Allowed"]);
 
-            var refused = (JObject)ChangeState(_server.LoggedIn("jdoe", "secret"), "review.txt", 313, null, "No")["results"][0];
+            var refused = _server.LoggedIn("jdoe", "secret").First("ChangeState", new[] { Item("review.txt", 313, null, "No") });
             Assert.False((bool)refused["Succeeded"]);
             Assert.Equal("You do not have permission to do this.", (string)refused["Error"]);
         }
@@ -179,7 +179,7 @@ namespace Backend.Tests
             Assert.True((bool)Transition(viewerReview, "Reject")["CommentRequired"]);
             Assert.False((bool)Transition(viewerReview, "Approve")["CommentRequired"]);
 
-            var noComment = (JObject)ChangeState(client, "review.txt", 313)["results"][0];
+            var noComment = client.First("ChangeState", new[] { Item("review.txt", 313) });
             Assert.False((bool)noComment["Succeeded"]);
             Assert.Equal("A comment is required for this transition.", (string)noComment["Error"]);
             Assert.Equal("Pending Approval", (string)Transitions(client, "[{\"Path\":\"Projects/Workflow/review.txt\",\"Type\":\"f\"}]")[0]["State"]["Name"]);
