@@ -270,41 +270,6 @@ namespace EPDM.Interop.epdm.Server
         }
     }
 
-    // EdmUtil_ClearLocalCache (19): removes local copies of files not checked out.
-    internal class ClearLocalCacheObject : IEdmClearLocalCache
-    {
-        private readonly EdmVault5Class vault;
-        private readonly List<string> paths = new List<string>();
-
-        public ClearLocalCacheObject(EdmVault5Class vault)
-        {
-            this.vault = vault;
-        }
-
-        public void AddFileByPath(string bsFilePath)
-        {
-            paths.Add(bsFilePath);
-        }
-
-        public void CommitClear(object poCallback)
-        {
-            vault.Write(d =>
-            {
-                foreach (string path in paths)
-                {
-                    FolderData folder;
-                    FileData file = d.FileByPath(path, out folder);
-                    if (file != null && !file.IsLocked)
-                    {
-                        FileOps.DeleteLocal(d.FileLocalPath(file, folder.Id));
-                        file.LocalVersion = 0;
-                    }
-                }
-            });
-            paths.Clear();
-        }
-    }
-
     // The store operations of add, check-in, delete and the reference-item trees; they run inside
     // a VaultStore transaction and signal errors as the vault does (COMException with its code).
     internal static class FileOps

@@ -217,7 +217,6 @@ namespace EPDM.Interop.epdm
                 case EdmUtility.EdmUtil_BatchList: return new BatchListingObject(this);
                 case EdmUtility.EdmUtil_BatchGet: return new BatchGetObject(this);
                 case EdmUtility.EdmUtil_BatchAdd: return new BatchAddObject(this);
-                case EdmUtility.EdmUtil_ClearLocalCache: return new ClearLocalCacheObject(this);
                 case EdmUtility.EdmUtil_BatchDelete: return new BatchDeleteObject(this);
                 default: return null;
             }
