@@ -50,13 +50,14 @@ namespace Backend.Tests
         [Fact]
         public void DataCardPageShowsTheFileOrTheErrorView()
         {
-            var page = _server.LoggedIn().Get("/DataCard/DemoVault/Projects/Workflow/plan.txt");
+            var client = _server.LoggedIn();
+            var page = client.Get("/DataCard/DemoVault/Projects/Workflow/plan.txt");
             Assert.Equal(200, (int)page.Status);
             Assert.Contains("<h1>plan.txt</h1>", page.Body);
             Assert.Contains("Work in Progress", page.Body);
 
             // A file not in the vault: the error filter renders the Error view.
-            var missing = _server.LoggedIn().Get("/DataCard/DemoVault/Documents/nothing.txt");
+            var missing = client.Get("/DataCard/DemoVault/Documents/nothing.txt");
             Assert.Equal(500, (int)missing.Status);
             Assert.Contains("<title>Error</title>", missing.Body);
             Assert.Contains("An error has occurred and was logged.", missing.Body);
