@@ -281,6 +281,17 @@ namespace Backend.Tests
                 archive.GetEntry("widget.sldasm").Open().CopyTo(assembly);
                 Assert.Equal(ServerFixture.SampleFile("v2/Projects/Widget/widget.sldasm"), assembly.ToArray());
             }
+
+            // A folder after a file counts the folder's files; each item is copied in its own version.
+            var both = client.Json("DownloadWithRefsFileCount", new { files = new[] { new { ItemPath = "Projects/Widget/widget.sldasm" }, new { ItemPath = "Documents" } }, versionToDownload = "Latest" });
+            Assert.Equal(new[] { 1, 2, 0, 3 }, new[] { "AsmCount", "PrtCount", "DrwCount", "OthCount" }.Select(k => (int)both[k]));
+            var versions = new { files = new[] { new { ItemPath = "Projects/Widget/widget.sldasm", Ver = "2" }, new { ItemPath = "Documents/readme.txt", Ver = "1" } } };
+            using (var archive = new ZipArchive(new MemoryStream(Fetch(client, client.First("DownloadWithRefs", versions)))))
+            {
+                var readme = new MemoryStream();
+                archive.GetEntry("readme.txt").Open().CopyTo(readme);
+                Assert.Equal(ServerFixture.SampleFile("Documents/readme.txt"), readme.ToArray());
+            }
         }
 
         [Fact]

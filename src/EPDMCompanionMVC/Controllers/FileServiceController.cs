@@ -221,24 +221,30 @@ namespace EPDMCompanionMVC.Controllers
 			}
 		}
 
+		private static readonly object thumbnailPathsLock = new object();
+
 		/// <summary>
 		/// Sets static paths on Thumbnail that the per-row helpers read, so they must be assigned
-		/// before the loop.
+		/// before the loop. They are shared by all requests, so they are held under a lock until
+		/// the loop ends.
 		/// </summary>
 		private static List<Thumbnail> CreateThumbnails(List<Thumbnail> paths, string webPath, string contentPath, string localVaultPath)
 		{
 			var result = new List<Thumbnail>();
-			Thumbnail.WebPath = webPath;
-			Thumbnail.ContentPath = contentPath;
-			Thumbnail.LocalVaultPath = localVaultPath;
-			foreach(Thumbnail row in paths)
+			lock(thumbnailPathsLock)
 			{
-				// Rows whose thumbnail could not be rendered are left out, so the result may be
-				// shorter than the input.
-				string path = CreateThumbnail(row.Path);
-				if(path != null)
+				Thumbnail.WebPath = webPath;
+				Thumbnail.ContentPath = contentPath;
+				Thumbnail.LocalVaultPath = localVaultPath;
+				foreach(Thumbnail row in paths)
 				{
-					result.Add(new Thumbnail { Id = row.Id, Path = path });
+					// Rows whose thumbnail could not be rendered are left out, so the result may be
+					// shorter than the input.
+					string path = CreateThumbnail(row.Path);
+					if(path != null)
+					{
+						result.Add(new Thumbnail { Id = row.Id, Path = path });
+					}
 				}
 			}
 			return result;

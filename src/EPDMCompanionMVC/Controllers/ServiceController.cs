@@ -773,7 +773,7 @@ namespace EPDMCompanionMVC.Controllers
                             }
                             if (b != null)
                             {
-                                ChangeStateParam p = Array.Find(files, (f => string.Compare(f.ItemName, param.ItemName, true) == 0));
+                                ChangeStateParam p = param;
                                 b.AddFileToBatch(file.ID, folder.ID, ref p);
                             }
                         }
@@ -1028,8 +1028,8 @@ namespace EPDMCompanionMVC.Controllers
                 // Safe check
                 if (string.IsNullOrEmpty(p.Error))
                 {
-                    string filehash = BaseController.HashVaultPath(Path.Combine(pdm.Vault.Name, Path.GetDirectoryName(p.ItemPath)), sessionid, pdm.User.ID.ToString());
-                    string filepath = Path.Combine(serverRoot, filehash, p.ItemName);
+                    // The copy lies where Download put it: virtualRoot + "/" + hash + "/" + name.
+                    string filepath = Path.Combine(serverRoot, p.DownloadLocation.Substring(virtualRoot.Length).TrimStart('/'));
                     try
                     {
                         FileInfo finfo = new FileInfo(filepath);
@@ -1102,6 +1102,7 @@ namespace EPDMCompanionMVC.Controllers
                             allowedPaths.Add(pdm.Vault.GetLocalVaultPath(p.ItemPath));
                         }
 
+                        fileid = 0;
                         folderid = folder.ID;
                     }
                     else
@@ -1286,7 +1287,7 @@ namespace EPDMCompanionMVC.Controllers
                     item.mlProjID = folderid;
 
                     int selVer;
-                    item.mlVersion = int.TryParse(downloadParams.files[0].Ver, out selVer) ? selVer : 0;
+                    item.mlVersion = int.TryParse(p.Ver, out selVer) ? selVer : 0;
 
                     selItems.Add(item);
                 }
@@ -1429,7 +1430,12 @@ namespace EPDMCompanionMVC.Controllers
                     string relativePath = Path.Combine(pdm.Vault.Name, vaultPath);
 
                     string filehash = string.IsNullOrEmpty(fileHash) ? BaseController.HashVaultPath(relativePath, sessionid, pdm.User.ID.ToString()) : fileHash;
-                    string testepathfile = Path.Combine(serverRoot, filehash);
+                    string testepathfile = Path.GetFullPath(Path.Combine(serverRoot, filehash));
+                    if (!testepathfile.StartsWith(Path.GetFullPath(serverRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+                    {
+                        p.Error = LocalizationManager.GetLocalizedString("Errors.Unknown");
+                        continue;
+                    }
                     DirectoryInfo finfo = new DirectoryInfo(testepathfile);
                     if (!finfo.Exists)
                     {
@@ -1664,6 +1670,13 @@ namespace EPDMCompanionMVC.Controllers
                             var rootPath = System.Web.Hosting.HostingEnvironment.MapPath("~").TrimEnd('\\');
 
                             var imgPath = rootPath + cachePath + "\\" + details["HashedModel"].ToString() + ".png";
+
+                            // The hashed model names a folder and a file inside the cache folder.
+                            var cacheFolder = Path.GetFullPath(rootPath + "\\" + Settings.GlobalCachePath) + Path.DirectorySeparatorChar;
+                            if (!Path.GetFullPath(rootPath + cachePath).StartsWith(cacheFolder) || !Path.GetFullPath(imgPath).StartsWith(cacheFolder))
+                            {
+                                continue;
+                            }
 
                             if (!System.IO.File.Exists(imgPath))
                             {
