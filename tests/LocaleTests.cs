@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Web;
 using EPDMCompanionMVC.Localization;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Backend.Tests
@@ -62,6 +64,15 @@ namespace Backend.Tests
             {
                 HttpContext.Current = saved;
             }
+        }
+
+        [Fact]
+        public void LocaleJsonValuesKeepBackslashesAndQuotes()
+        {
+            var locale = new LocalizationManager.LocaleInfo { Code = "en", ISOCode = "en-US", FlagUrl = "Images\\Flags\\en.png", DefaultName = "English", NativeName = "English \"US\"" };
+            JObject json = JObject.Parse(locale.ToJSON(new StringBuilder()).ToString());
+            Assert.Equal("Images\\Flags\\en.png", (string)json["flag"]);
+            Assert.Equal("English \"US\"", (string)json["native"]);
         }
     }
 }

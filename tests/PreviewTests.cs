@@ -6,8 +6,12 @@ using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Web;
 using System.Web.Hosting;
+using System.Web.Mvc;
+using System.Web.Routing;
 using System.Web.Script.Serialization;
+using EPDMCompanionMVC.Controllers;
 using EPDMCompanionMVC.Models;
 using EPDMCompanionMVC.Services.File;
 using EPDMCompanionMVC.Services.File.Converters;
@@ -173,6 +177,17 @@ namespace Backend.Tests
                 Assert.IsType<HwfConverter>(FileService.WebGLConverterMap[ext]);
             }
             Assert.False(FileService.WebGLConverterMap.ContainsKey(".pdf"));
+        }
+
+        [Fact]
+        public void APreviewViewGetsItsModelsPathEncoded()
+        {
+            var model = new FileListModel((EPDMCompanionMVC.Utilities.PDM)null) { Name = "my logo.png", Path = "Documents/my logo.png" };
+            var http = new HttpContextWrapper(new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null)));
+            var controller = new FileController { Url = new UrlHelper(new RequestContext(http, new RouteData())) };
+            var context = new ControllerContext(http, new RouteData(), controller);
+            ((IResultFilter)controller).OnResultExecuting(new ResultExecutingContext(context, new ViewResult { ViewData = new ViewDataDictionary(model) }));
+            Assert.Equal("Documents/my%20logo.png", model.Path);
         }
 
         [Fact]

@@ -1,7 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text;
+using EPDM.Interop.epdm;
+using EPDM.Interop.epdm.Server;
+using EPDMCompanionMVC.Helpers;
+using EPDMCompanionMVC.Models;
+using EPDMCompanionMVC.Utilities;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Backend.Tests
@@ -49,6 +58,17 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void LoginAsAnotherUserReplacesTheFormsCookie()
+        {
+            // Without logging out first: the browser still sends admin's forms cookie.
+            var client = _server.LoggedIn();
+            string adminTicket = client.Cookie(".EPDMAUTH");
+            Assert.Contains("\"name\": \"jdoe\"", client.Login("jdoe", "secret").Body);
+            Assert.NotEqual(adminTicket, client.Cookie(".EPDMAUTH"));
+            Assert.Contains("\"name\": \"admin\"", client.Login("admin", "admin").Body);
+        }
+
+        [Fact]
         public void WrongPasswordAnswersTheVaultErrorText()
         {
             var client = _server.NewClient();
@@ -92,6 +112,32 @@ namespace Backend.Tests
             Assert.Contains("/Session/Login", logout.Location);
             Assert.True(string.IsNullOrEmpty(client.Cookie(".EPDMAUTH")));
             Assert.Equal(HttpStatusCode.Unauthorized, client.Post("/FileList", new Dictionary<string, string> { { "Path", "" } }).Status);
+        }
+    }
+
+    /// <summary>The rights JSON the login answers, built in process on a vault of its own.</summary>
+    public class SessionRuleTests
+    {
+        [Fact]
+        public void EachCommentRequiredStateIsListedOnce()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "session-rules-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("VAULT_DATA_PATH", data);
+            try
+            {
+                PDM pdm = PDM.Login(new VaultPrincipalBase { Vault = "DemoVault", Username = "admin", Password = "admin" }, false);
+                // Two states must be commented on leaving: "Pending Approval" and "Approval".
+                VaultStore.Write("DemoVault", d => d.FindState(303).Name = "Approval");
+                var perms = new[] { 302, 303, 302 }.Select(id => new EdmStatePermission { mlStateID = id, mlEdmRightFlag = 0x4000000 }).ToArray();
+                var output = new StringBuilder("[");
+                bool addComma = false;
+                FileListModelHelper.ReadAndAddStatePermissions(pdm, perms, ref output, ref addComma);
+                Assert.Equal(new[] { "Pending Approval", "Approval" }, JArray.Parse(output.Append("]").ToString()).Select(s => (string)s));
+            }
+            finally
+            {
+                Directory.Delete(data, true);
+            }
         }
     }
 }

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using EPDMCompanionMVC.Helpers;
+using EPDMCompanionMVC.Models;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -183,6 +185,16 @@ namespace Backend.Tests
             Assert.False((bool)noComment["Succeeded"]);
             Assert.Equal("A comment is required for this transition.", (string)noComment["Error"]);
             Assert.Equal("Pending Approval", (string)Transitions(client, "[{\"Path\":\"Projects/Workflow/review.txt\",\"Type\":\"f\"}]")[0]["State"]["Name"]);
+        }
+    }
+
+    /// <summary>The selected items' script the change-state actions are built with.</summary>
+    public class WorkflowRuleTests
+    {
+        [Fact]
+        public void NoSelectedItemsGiveAnEmptyArray()
+        {
+            Assert.Empty(JArray.Parse(FileListModelHelper.GenerateJS(new List<FileListModel>(), null)));
         }
     }
 }

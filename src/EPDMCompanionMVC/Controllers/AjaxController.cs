@@ -82,13 +82,15 @@ namespace EPDMCompanionMVC.Controllers
 		private static void AddModelToInfoRequests(IEdmBatchListing2 batchListing, IEdmHistory history, List<string> addedIds, Dictionary<string, FileExtendedInfo> fileInfo, FileListModel model)
 		{
 			string key = FileExtendedInfo.GenerateKey(model);
-			if (!fileInfo.ContainsKey(key))
+			bool added = !fileInfo.ContainsKey(key);
+			if (added)
 			{
 				fileInfo.Add(key, new FileExtendedInfo { Id = model.Id, Model = model });
 			}
-			if (model.Type != FileModelType.Folder)
+			if (added && model.Type != FileModelType.Folder)
 			{
-				// Folders have no file history, so only files are added to the history utility.
+				// Folders have no file history, so only files are added to the history utility,
+				// each once.
 				history.AddFile(model.Id);
 			}
 			// Models that already carry custom fields skip the batch listing, and addedIds keeps a

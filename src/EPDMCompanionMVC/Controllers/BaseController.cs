@@ -48,6 +48,8 @@ namespace EPDMCompanionMVC.Controllers
 
         public void EncodeModel(object model, System.Web.Mvc.ControllerBase controller)
         {
+            if (model is FileListModel)
+                EncodeModel((FileListModel)model, (Controller)controller);
         }
 
          public void EncodeModel(FileListModel fileList, Controller controller)

@@ -227,8 +227,8 @@ namespace EPDMCompanionMVC.Controllers
                 int lastSlash = changeState.ItemPath.LastIndexOf('/');
                 if (lastSlash != -1)
                 {
-                    itemName = changeState.ItemPath.Substring(lastSlash);
-                    itemPath = changeState.ItemPath.Substring(0, lastSlash + 1);
+                    itemName = changeState.ItemPath.Substring(lastSlash + 1);
+                    itemPath = changeState.ItemPath.Substring(0, lastSlash);
                 }
                 else
                 {

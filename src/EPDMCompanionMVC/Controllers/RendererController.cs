@@ -123,7 +123,7 @@ namespace EPDMCompanionMVC.Controllers
             ViewBag.VideoPath = CleanUrl(Url.Content("~" + path));
             ViewBag.VideoType = "video/mpeg";
             ViewBag.Name = Path.GetFileName(filepath);
-            return View("Error");
+            return View("Video");
         }
 
         [HandleError(ExceptionType = typeof(Exception), View = "Error")]

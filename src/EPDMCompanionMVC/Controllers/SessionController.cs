@@ -153,8 +153,8 @@ namespace EPDMCompanionMVC.Controllers
 			try
 			{
 				// The existing forms ticket is reused only when it decrypts and names the same
-				// vault as the form, and the session still holds a vault with a logged-in user.
-				// Otherwise the code falls through to a fresh PDM.Login.
+				// vault as the form, and the session still holds a vault with the form's user
+				// logged in. Otherwise the code falls through to a fresh PDM.Login.
 				if (httpCookie != null && string.CompareOrdinal(httpCookie.Name, FormsAuthentication.FormsCookieName) == 0 && !string.IsNullOrEmpty(httpCookie.Value))
 				{
 					FormsAuthenticationTicket formsAuthenticationTicket = FormsAuthentication.Decrypt(httpCookie.Value);
@@ -164,7 +164,7 @@ namespace EPDMCompanionMVC.Controllers
 						if (((pdm != null) ? pdm.Vault : null) != null)
 						{
 							IEdmUserMgr5 userMgr = pdm.Vault as IEdmUserMgr5;
-							if (userMgr != null && userMgr.GetLoggedInUser() != null)
+							if (userMgr != null && userMgr.GetLoggedInUser() != null && string.Compare(userMgr.GetLoggedInUser().Name, login.Username, true) == 0)
 							{
 								me.SetPDM(pdm);
 								return true;
@@ -172,10 +172,7 @@ namespace EPDMCompanionMVC.Controllers
 						}
 					}
 				}
-				if (pdm == null)
-				{
-					pdm = PDM.Login(login);
-				}
+				pdm = PDM.Login(login);
 			}
 			catch (Exception ex)
 			{
@@ -207,21 +204,17 @@ namespace EPDMCompanionMVC.Controllers
 					};
 					me.Response.Cookies.Add(cookie);
 				}
-				// A new forms ticket is issued only when the request carried no forms cookie. If a
-				// stale cookie for another vault was sent, it is left in place while the session
-				// gets the new PDM.
-				if (httpCookie == null)
+				// A fresh login always issues a new forms ticket, replacing any stale cookie the
+				// request carried (expired, or for another vault or user).
+				string userData = new JavaScriptSerializer().Serialize(vaultPrincipalBase);
+				FormsAuthenticationTicket ticket = new FormsAuthenticationTicket(1, vaultPrincipalBase.Vault, DateTime.Now, DateTime.Now.AddHours(1.0), false, userData);
+				HttpCookie cookie2 = new HttpCookie(FormsAuthentication.FormsCookieName, FormsAuthentication.Encrypt(ticket))
 				{
-					string userData = new JavaScriptSerializer().Serialize(vaultPrincipalBase);
-					FormsAuthenticationTicket ticket = new FormsAuthenticationTicket(1, vaultPrincipalBase.Vault, DateTime.Now, DateTime.Now.AddHours(1.0), false, userData);
-					HttpCookie cookie2 = new HttpCookie(FormsAuthentication.FormsCookieName, FormsAuthentication.Encrypt(ticket))
-					{
-						HttpOnly = true,
-						Secure = me.Request.IsSecureConnection
-					};
-					me.Response.Cookies.Add(cookie2);
-					me.HttpContext.User = new VaultPrincipal(ticket.Name, vaultPrincipalBase);
-				}
+					HttpOnly = true,
+					Secure = me.Request.IsSecureConnection
+				};
+				me.Response.Cookies.Add(cookie2);
+				me.HttpContext.User = new VaultPrincipal(ticket.Name, vaultPrincipalBase);
 				me.SetPDM(pdm);
 				return true;
 			}

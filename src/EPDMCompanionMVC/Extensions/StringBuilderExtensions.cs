@@ -7,12 +7,12 @@ namespace EPDMCompanionMVC.Extensions
     public static class StringBuilderExtensions {
         public static StringBuilder AppendJSONValue(this StringBuilder sb, int index, string value)
         {
-            sb.AppendFormat("\"{0}\": \"{1}\"", index, value);
+            sb.AppendFormat("\"{0}\": \"{1}\"", index, HttpUtility.JavaScriptStringEncode(value));
             return sb;
         }
         public static StringBuilder AppendJSONValue(this StringBuilder sb, string name, string value)
         {
-            sb.AppendFormat("\"{0}\": \"{1}\"", name, value);
+            sb.AppendFormat("\"{0}\": \"{1}\"", name, HttpUtility.JavaScriptStringEncode(value));
             return sb;
         }
         public static StringBuilder AppendJSONValue(this StringBuilder sb, string name, int value)

@@ -118,8 +118,7 @@ namespace EPDMCompanionMVC.Helpers
             }
             else
             {
-                // This markup is never copied into menuElement, so with no selection the caller
-                // receives an empty menu.
+                // With no selection the menu holds only this disabled entry.
                 menuActionSub = new TagBuilder("li");
                 menuActionSub.AddCssClass("disabled");
 
@@ -128,6 +127,7 @@ namespace EPDMCompanionMVC.Helpers
                 menuActionSubButton.SetInnerText(LocalizationManager.GetLocalizedString("Dialogs.ChangeState.NoSelectionMade"));
 
                 menuActionSub.InnerHtml += menuActionSubButton;
+                menuElement = MvcHtmlString.Create(menuActionSub.ToString());
             }
 
 

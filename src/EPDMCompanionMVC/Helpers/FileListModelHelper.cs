@@ -57,9 +57,9 @@ namespace EPDMCompanionMVC.Helpers
                             // The name is HTML-encoded and backslashes are doubled to fit inside a
                             // JSON string.
                             string reviewedStateName = System.Web.HttpUtility.HtmlEncode(state.Name).Replace("\\", "\\\\");
-                            // The duplicate check searches the whole output, so a name that
-                            // already appears anywhere in it is also skipped.
-                            if (state.Name != null && state.Name != "." && !outString.ToString().Contains(reviewedStateName))
+                            // The duplicate check looks for the whole quoted entry, which ends its
+                            // own line, so only a name already in the list is skipped.
+                            if (state.Name != null && state.Name != "." && !outString.ToString().Contains("\"" + reviewedStateName + "\"" + Environment.NewLine))
                             {
                                 outString.AppendLine((addComma ? ",\"" : "\"") + reviewedStateName + "\"" );
 
@@ -216,7 +216,7 @@ namespace EPDMCompanionMVC.Helpers
 				output.AppendLine("\t\t}");
             }
 
-            output.AppendLine("\t}");
+            output.AppendLine(user != null ? "\t}" : "\t{ }");
 
             return new MvcHtmlString(output.ToString());
         }
@@ -363,7 +363,7 @@ namespace EPDMCompanionMVC.Helpers
                 }
             }
 
-            markup.AppendLine("]");
+            markup.AppendLine(markup.Length == 0 ? "[]" : "]");
 
             addedItems.Clear();
 

@@ -19,7 +19,7 @@ namespace EPDMCompanionMVC.Helpers
             FileListModel model = modelData.Model;
 
             relativePath += model.Path.Replace('/', '\\');
-            relativePath = relativePath.Remove(relativePath.IndexOf(model.Name));
+            relativePath = relativePath.Remove(relativePath.LastIndexOf('\\') + 1);
 
             string labelState = LocalizationManager.GetLocalizedString("Columns.State");
 
