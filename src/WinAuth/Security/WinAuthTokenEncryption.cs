@@ -11,25 +11,21 @@ namespace WinAuth.Security
     /// </summary>
     public static class WinAuthTokenEncryption
     {
-        private const string FALLBACK_ENCRYPTION_KEY = "0000000000000000000000000000000000000000000000000000000000000000";
-        private const string FALLBACK_SIGNING_KEY = "00000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000";
-
         private static readonly byte[] EncryptionKey;
         private static readonly byte[] SigningKey;
 
         /// <summary>
-        /// Indicates whether keys were loaded from web.config or fell back to hardcoded defaults
+        /// Where the keys were loaded from: web.config, as there are no built-in keys
         /// </summary>
         private static string _keySource;
 
         static WinAuthTokenEncryption()
         {
-            _keySource = "hardcoded"; // Default assumption
-            EncryptionKey = GetConfiguredKey("EncryptionKey", FALLBACK_ENCRYPTION_KEY, 32);
-            SigningKey = GetConfiguredKey("SigningKey", FALLBACK_SIGNING_KEY, 64);
+            EncryptionKey = GetConfiguredKey("EncryptionKey", 32);
+            SigningKey = GetConfiguredKey("SigningKey", 64);
         }
 
-        private static byte[] GetConfiguredKey(string keyName, string fallbackHex, int expectedLength)
+        private static byte[] GetConfiguredKey(string keyName, int expectedLength)
         {
             byte[] key = null;
             var configured = ConfigurationManager.AppSettings["WinAuth" + keyName];
@@ -46,12 +42,11 @@ namespace WinAuth.Security
                 }
                 catch
                 {
-                    // Fall through to defaults.
+                    // Fall through to the error below.
                 }
             }
 
-            _keySource = "hardcoded";
-            return HexToBytes(fallbackHex);
+            throw new ConfigurationErrorsException("WinAuth" + keyName + " must be set to " + expectedLength + " bytes in hex");
         }
 
         /// <summary>
