@@ -64,11 +64,12 @@ namespace SolidWorks.Interop.swdocumentmgr
 		}
 
 		/// <summary>
-		/// Inherits ISwDMConfiguration8, so the base slots come first and this method follows them.
+		/// Inherits ISwDMConfiguration8, but COM interop lays out no base slots in the vtable, so the
+		/// method is called through IDispatch, by name.
 		/// </summary>
 		[ComImport()]
 		[Guid("278F0A29-F6C5-4D13-AF66-450299BCA3E8")]
-		[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+		[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
 		public interface ISwDMConfiguration9 : ISwDMConfiguration8
 		{
       [MethodImpl(MethodImplOptions.InternalCall)]
