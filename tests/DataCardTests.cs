@@ -100,7 +100,8 @@ namespace Backend.Tests
         {
             var client = _server.LoggedIn();
             Assert.True((bool)client.CheckOut("Projects/Workflow/card.txt")["Succeeded"]);
-            var saved = Json(Save(client, "Projects/Workflow/card.txt", 200, "Edited card", 202, "42", 204, "2024-07-01", 205, "Steel").Body);
+            // Text that is no boolean is not stored as false.
+            var saved = Json(Save(client, "Projects/Workflow/card.txt", 200, "Edited card", 202, "42", 204, "2024-07-01", 205, "Steel", 206, "maybe").Body);
             Assert.True((bool)saved["success"]);
             Assert.Equal(2, (int)saved["model"]["Version"]);
             Assert.False((bool)saved["model"]["Locked"]);
@@ -108,6 +109,18 @@ namespace Backend.Tests
             Assert.Equal("Edited card", Value(client, "Projects/Workflow/card.txt", 200));
             Assert.Equal("42", Value(client, "Projects/Workflow/card.txt", 202));
             Assert.Equal("2024-07-01", Value(client, "Projects/Workflow/card.txt", 204));
+            Assert.Equal("", Value(client, "Projects/Workflow/card.txt", 206));
+        }
+
+        [Fact]
+        public void AUniqueValueIsSavedWithoutAConfigurationName()
+        {
+            var client = _server.LoggedIn();
+            Assert.True((bool)client.CheckOut("Projects/Workflow/batch-c.txt")["Succeeded"]);
+            var values = new JArray(new JObject { { "Key", 208 }, { "Value", "Sales" } });
+            var body = new JArray(new JObject { { "path", "Projects/Workflow/batch-c.txt" }, { "values", values } });
+            Assert.True((bool)Json(client.PostJson("/DataCardValues/DemoVault/Projects/Workflow/batch-c.txt", body.ToString()).Body)["success"]);
+            Assert.Equal("Sales", Value(client, "Projects/Workflow/batch-c.txt", 208));
         }
 
         [Fact]

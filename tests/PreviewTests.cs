@@ -229,15 +229,22 @@ namespace Backend.Tests
                 Assert.Equal(FileCache.CachedFile.ConversionStatus.Error, failed.Status);
                 Assert.Equal(3, failed.ExitCode);
 
-                // In the background: Converting at once, Complete when the program ends; the source is then removed.
+                // In the background: Converting at once, Complete when the program ends; the source is then removed
+                // and the AfterConversion subscribers run. The same converter then converts in the foreground.
                 HwfConverter.converterPath = Script(cache, "sleep 1; cp \"$1\" \"$2\"");
                 var source = Source(cache);
-                var background = new HwfConverter().ConvertAsync(source, cache);
+                var converter = new HwfConverter();
+                bool after = false;
+                converter.AfterConversion += result => after = true;
+                var background = converter.ConvertAsync(source, cache);
                 Assert.Equal(FileCache.CachedFile.ConversionStatus.Converting, background.Status);
                 ServerFixture.Until(() => background.Status != FileCache.CachedFile.ConversionStatus.Converting, 100, 100);
                 Assert.Equal(FileCache.CachedFile.ConversionStatus.Complete, background.Status);
                 ServerFixture.Until(() => !File.Exists(source.Location), 20, 100);
                 Assert.False(File.Exists(source.Location));
+                ServerFixture.Until(() => after, 20, 100);
+                Assert.True(after);
+                Assert.Equal(FileCache.CachedFile.ConversionStatus.Complete, converter.Convert(Source(cache), cache).Status);
 
                 // PreviewGenerationTimeOut (ms) bounds the wait.
                 Assert.Equal(FileCache.CachedFile.ConversionStatus.TimedOut, Probe.With("PreviewGenerationTimeOut", "300").Convert(Script(cache, "sleep 5"), cache));
@@ -245,6 +252,28 @@ namespace Backend.Tests
             finally
             {
                 HwfConverter.converterPath = program;
+                Directory.Delete(cache, true);
+            }
+        }
+
+        [Fact]
+        public void ADocumentConversionWhoseSourceIsLockedIsComplete()
+        {
+            string cache = Path.Combine(Path.GetTempPath(), "preview-rules-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(cache);
+            var source = Source(cache);
+            // Locked (immutable), so the source cannot be deleted after the export.
+            Process.Start("chattr", "+i " + source.Location).WaitForExit();
+            try
+            {
+                var converted = new OutsideInConverter().Convert(source, cache);
+                Assert.Equal(FileCache.CachedFile.ConversionStatus.Complete, converted.Status);
+                Assert.Contains("solid model", File.ReadAllText(converted.Location));
+                Assert.True(File.Exists(source.Location));
+            }
+            finally
+            {
+                Process.Start("chattr", "-i " + source.Location).WaitForExit();
                 Directory.Delete(cache, true);
             }
         }

@@ -329,8 +329,8 @@ namespace EPDMCompanionMVC.Services
                     if (itm.ObjectType != EdmObjectType.EdmObject_Folder)
                     {
                         IEdmFile5 file = itm as IEdmFile5;
-                        // depdata starts as null. It is filled only when the file exposes
-                        // IEdmFileInternal; otherwise ToString on the next lines throws.
+                        // depdata is filled only when the file exposes IEdmFileInternal; otherwise
+                        // the file is listed with the minimum date.
                         long size; object depdata = null;
                         (file as IEdmFileInternal)?.InternalGetFileSizeAndDate(out size, out depdata);
 
@@ -338,7 +338,7 @@ namespace EPDMCompanionMVC.Services
 
                         // This listing is keyed by id, not by path as in the search-result
                         // overload.
-                        listing.AddFile(itm.ID, DateTime.Parse(depdata.ToString()));
+                        listing.AddFile(itm.ID, depdata == null ? DateTime.MinValue : DateTime.Parse(depdata.ToString()));
                     }
                     else
                         listingFolders.AddFolder(itm.ID, 0, 1);
@@ -450,11 +450,11 @@ namespace EPDMCompanionMVC.Services
                     }
                     break;
                 case EdmColType.EdmColType_Type:
-                    if (file.ObjectType == EdmObjectType.EdmObject_File)
-                        return Path.GetExtension(file.Name).ToUpper().Replace('.', ' ') + " File";
                     IEdmFileInternal itf = file as IEdmFileInternal;
                     if (itf != null && itf.ToolboxPart)
                         return "Toolbox Part Document";
+                    if (file.ObjectType == EdmObjectType.EdmObject_File)
+                        return Path.GetExtension(file.Name).ToUpper().Replace('.', ' ') + " File";
                     break;
             }
             return val;

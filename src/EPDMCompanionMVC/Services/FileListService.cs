@@ -649,7 +649,7 @@ namespace EPDMCompanionMVC.Services
 
         /// <summary>
         /// Builds the whole listing from the web service. Returns null whenever any step fails,
-        /// which makes GetList fall back to the client API.
+        /// which makes GetList fall back to the client API; a timeout throws instead.
         /// </summary>
         private static Models.FileListResponse GetFullWebApiResponse(IVaultPrincipal principal, Models.FileListFilter filter)
         {
@@ -891,12 +891,12 @@ namespace EPDMCompanionMVC.Services
                     using (var request = createRequest())
                     {
                         // Blocking on .Result wraps failures such as a client timeout in
-                        // AggregateException, which the catch below turns into a disabled web
-                        // service.
+                        // AggregateException. The catch below turns them into a disabled web
+                        // service, except a client timeout, which goes to the caller.
                         response = client.SendAsync(request).Result;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is AggregateException && ex.InnerException is TaskCanceledException))
                 {
                     WebApiAuthenticationService.DisableWebApi($"WebAPI Execute data call failed: {ex.Message}");
                     return null;
@@ -968,8 +968,8 @@ namespace EPDMCompanionMVC.Services
             IVaultPrincipal principal,
             ref int userId)
         {
-            // ExecuteDataCall itself catches send exceptions, so the AggregateException filter
-            // below only sees exceptions raised outside that inner catch.
+            // ExecuteDataCall catches other send exceptions but lets a client timeout through to
+            // the AggregateException filter below.
             System.Net.Http.HttpResponseMessage response;
             try
             {
@@ -1171,14 +1171,17 @@ namespace EPDMCompanionMVC.Services
                 else if (item.Type == ObjectType.File && fileColValues != null)
                     fileColValues.TryGetValue(item.Id, out values);
 
+                // A predefined column's value is not in the list; it is taken as the page shows it.
+                if (columnsToSend[columnIndex].ColType != 0)
+                    return GetCustomFieldsForObject(item, fileColValues, folderColValues, columnsToSend)[columnIndex];
+
                 if (values == null)
                     return string.Empty;
 
                 // Map column index to PI variable value index
                 int valueIndex = 0;
                 // Example: columns [PI, predefined, PI] and columnIndex 2 give valueIndex 1, the
-                // second value. A predefined column sorts on values[] of a different column, since
-                // its own value is not in the list.
+                // second value.
                 for (int i = 0; i < columnIndex && i < columnsToSend.Count; i++)
                 {
                     if (columnsToSend[i].ColType == 0) // PI variable

@@ -81,13 +81,10 @@ namespace EPDMCompanionMVC.Services.BOM
             bool isBomPartsOnly = IsBomPartsOnly(filter.ViewMode);
             if (edmInternalFile != null)
             {
-                // Set on every request, so a parts-only view from an earlier call does not carry
-                // over; the flattened flag is only ever set to true here.
+                // Both set on every request, so a parts-only or flattened view from an earlier
+                // call does not carry over.
                 edmInternalFile.SetBOMViewPartsOnly = isBomPartsOnly;
-                if (String.Equals(filter.ViewMode, "flattened"))
-                {
-                    edmInternalFile.SetBOMViewFlattened = true;
-                }
+                edmInternalFile.SetBOMViewFlattened = String.Equals(filter.ViewMode, "flattened");
             }
 
 

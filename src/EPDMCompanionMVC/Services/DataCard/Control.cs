@@ -125,6 +125,7 @@ namespace EPDMCompanionMVC.Services.DataCard
 		private Control(IEdmCardControl7 c, int documentID)
 		{
 			this.control = c;
+			this._docId = documentID;
 			this.ID = c.ID;
 			this.Name = c.Name;
 			this.ObjectType = c.ObjectType;
@@ -373,7 +374,7 @@ namespace EPDMCompanionMVC.Services.DataCard
 						{
 							return alias;
 						}
-						else if (control.GetControlVariableList(0, out list))
+						else if (control.GetControlVariableList(_docId, out list))
 						{
 							List<object> values = new List<object>();
 							foreach (string l in list)

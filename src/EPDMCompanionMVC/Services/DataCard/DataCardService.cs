@@ -387,8 +387,11 @@ namespace EPDMCompanionMVC.Services.DataCard
                             EdmGetVarData versionVars;
                             versionVars = new EdmGetVarData();
                             IEdmEnumeratorVariable10 varEnum = file.File.GetEnumeratorVariable("") as IEdmEnumeratorVariable10;
-                            varEnum.GetVar2(variableName, confName, file.Folder.ID, out date);
-                            varEnum.GetVersionVars(file.Version, file.Folder.ID, out lst, out str, ref versionVars);
+                            if (varEnum != null)
+                            {
+                                varEnum.GetVar2(variableName, confName, file.Folder.ID, out date);
+                                varEnum.GetVersionVars(file.Version, file.Folder.ID, out lst, out str, ref versionVars);
+                            }
                             LocalizedValidator validator = new LocalizedValidator(file.File.Vault.Name, versionVars.mlDateFmt, dbDateFormat);
                             vv = new DateVariableValue(control.Variable, validator);
                             vv.value = date;
@@ -667,7 +670,7 @@ namespace EPDMCompanionMVC.Services.DataCard
                 }
                 if (uniqueVariablesUpdatesTmp.Count > 0)
                 {
-                    updateVarDependsOnConfs.Add(config, uniqueVariablesUpdatesTmp);
+                    updateVarDependsOnConfs.Add(config ?? String.Empty, uniqueVariablesUpdatesTmp);
                 }
             }
             // A change to any non-version-free variable requires the file to be checked out by
@@ -794,10 +797,9 @@ namespace EPDMCompanionMVC.Services.DataCard
                 int versionMajor = 0;
                 int versionMinor = 0;
                 pdm.Vault.GetVersion(ref versionMajor, ref versionMinor);
-                // This check needs a minor version above 3 as well, so a higher major version with
-                // a low minor version takes the older branch. The older branch gets the latest
+                // Versions after 15.3 take the newer branch. The older branch gets the latest
                 // version first and uses different CreateTree flags.
-                if (versionMajor >= 15 && versionMinor > 3)
+                if (versionMajor > 15 || (versionMajor == 15 && versionMinor > 3))
                 {
                     unlockTask.CreateTree(0, 4097, null);
                 }

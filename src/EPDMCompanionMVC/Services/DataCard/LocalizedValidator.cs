@@ -130,7 +130,7 @@ namespace EPDMCompanionMVC.Services.DataCard
         /// <summary>
         /// Returns true when the value is acceptable. validValue gets the converted form: a short
         /// date string, "1"/"0", a float, an int or the raw string. It stays null for blank date
-        /// and numeric input.
+        /// and numeric input, and for boolean text that is not true/false, 1/0 or yes/no.
         /// </summary>
         public bool ConvertAndValidate(string value, Control control, out object validValue)
         {
@@ -273,7 +273,7 @@ namespace EPDMCompanionMVC.Services.DataCard
                     boolValue = false;
                     return true;
                 }
-                
+                return false;
             }
             return true;
         }

@@ -70,7 +70,7 @@ namespace EPDMCompanionMVC.Services.DataCard
 
                 if (this._date.HasValue)
                 {
-                    return this._date.Value.ToString("yyyy-MM-ddTHH:mm:ss");
+                    return this._date.Value.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                 }
                 return null;
             }

@@ -41,11 +41,10 @@ namespace EPDMCompanionMVC.Services.File
             public string sessionid;
             public string userid;
             /// <summary>
-            /// Lower-case "mm" is minutes, not month, so the date part of the hash key uses day,
-            /// minutes and year. Changing it changes every hash and orphans the existing cache
-            /// folders.
+            /// The date part of the hash key: day, month, year and time. Changing it changes every
+            /// hash and orphans the existing cache folders.
             /// </summary>
-            private const string HashDateFormat = "dd-mm-yyyy HH:mm:ss";
+            private const string HashDateFormat = "dd-MM-yyyy HH:mm:ss";
 
             public CachedFile()
             {

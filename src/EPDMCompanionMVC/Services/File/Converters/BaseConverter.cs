@@ -96,12 +96,12 @@ namespace EPDMCompanionMVC.Services.File.Converters
                 return convertedFile;
 
             ConversionDelegate async = Converter;
-            // Overwrites any AfterConversion subscribers with the converter's own completion
-            // callback for this source path.
-            AfterConversion = AsyncCompletedOp(targetSourcePath);
+            // The converter's own completion callback for this source path, then any
+            // AfterConversion subscribers; kept per call, so concurrent calls do not share it.
+            AsyncCallback completed = AsyncCompletedOp(targetSourcePath) + AfterConversion;
             // Runs Converter on a thread-pool delegate and returns at once, with Status still
             // Converting. The callers must poll the returned object.
-            async.BeginInvoke(convertedFile, targetSourcePath, AfterConversion, null);
+            async.BeginInvoke(convertedFile, targetSourcePath, completed, null);
 
             return convertedFile;
         }

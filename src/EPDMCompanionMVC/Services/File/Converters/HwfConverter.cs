@@ -89,11 +89,12 @@ namespace EPDMCompanionMVC.Services.File.Converters
             {
                 process = Process.Start(pi);
                 // PreviewGenerationTimeOut is read as milliseconds here. On timeout the process is
-                // left running and only the status changes.
+                // killed and the status changes.
                 completed = process.WaitForExit(eDrawingsTimeout);
 
                 if (!completed)
                 {
+                    process.Kill();
                     convert.Status = FileCache.CachedFile.ConversionStatus.TimedOut;
                 }
                 else if (process.ExitCode != 0)

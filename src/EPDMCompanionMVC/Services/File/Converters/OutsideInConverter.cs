@@ -57,7 +57,7 @@ namespace EPDMCompanionMVC.Services.File.Converters
                 (a) =>
                 {
                     // Deletes every reference downloaded for the drawing, clearing read-only
-                    // first. A missing file throws.
+                    // first, then forgets them. A missing file throws.
                     foreach (String path in FileReferences)
                     {
                         FileAttributes attributes = System.IO.File.GetAttributes(path);
@@ -68,14 +68,15 @@ namespace EPDMCompanionMVC.Services.File.Converters
                         }
                         System.IO.File.Delete(path);
                     }
+                    FileReferences.Clear();
                 }
             );
         }
 
         /// <summary>
         /// Recursively copies referenced drawings into target.LocationPath so the exporter can
-        /// resolve them, and records each path for cleanup. A reference cycle would recurse without
-        /// end.
+        /// resolve them, and records each path for cleanup. A drawing already recorded is skipped,
+        /// so a reference cycle ends.
         /// </summary>
         public void DownloadReferences(IEdmFile5 file, FileCache.CachedFile target, ref List<string> outDownloadedReferences)
         {
@@ -112,6 +113,10 @@ namespace EPDMCompanionMVC.Services.File.Converters
                                         if (!folderPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                                         {
                                             folderPath = folderPath + System.IO.Path.DirectorySeparatorChar;
+                                        }
+                                        if (outDownloadedReferences.Contains(folderPath + depFile.Name))
+                                        {
+                                            continue;
                                         }
                                         object ppoutFolderPathID = null;
                                         object ppoutFolderPath = folderPath;
@@ -210,9 +215,10 @@ namespace EPDMCompanionMVC.Services.File.Converters
                                     System.IO.File.SetAttributes(sourcePath, FileAttributes.Normal);
                                     System.IO.File.Delete(sourcePath);
                                 }
-                                catch (Exception exc)
+                                catch (Exception)
                                 {
-                                    throw exc;
+                                    // The export is complete; a source that cannot be deleted
+                                    // stays in the cache folder.
                                 }
                             }
                         }
@@ -236,9 +242,10 @@ namespace EPDMCompanionMVC.Services.File.Converters
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 convert.Status = FileCache.CachedFile.ConversionStatus.Error;
+                convert.ConversionStatusReason = e.Message;
             }
         }
     }
