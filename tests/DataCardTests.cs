@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using EPDM.Interop.epdm;
+using EPDMCompanionMVC.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -143,6 +146,52 @@ namespace Backend.Tests
             Assert.Equal(1, (int)saved["model"]["Version"]);
             Assert.Equal("Gemini", Value(client, "Projects/Workflow/plan.txt", 207));
             Assert.True((bool)Json(Save(client, "Projects/Workflow/plan.txt", 207, "Apollo").Body)["success"]);
+        }
+
+        // A card variable and its edit control, with the control's bounds.
+        private class CardVariable : IEdmVariable5, IEdmCardControl6
+        {
+            public EdmVariableType Type;
+            public object Min, Max;
+            public int Flags { get { return 0; } }
+            public int ID { get { return 1; } }
+            public string Name { get { return "Field"; } }
+            public EdmObjectType ObjectType { get { return EdmObjectType.EdmObject_Variable; } }
+            public EdmVariableType VariableType { get { return Type; } }
+            public IEdmVault5 Vault { get { return null; } }
+            public EdmCardControlType ControlType { get { return EdmCardControlType.EdmCtrl_Edit; } }
+            public bool IsReadOnly { get { return false; } }
+            public bool UpdatesAllConfigurations { get { return false; } }
+            public int VariableID { get { return 1; } }
+            public EdmVariableType GetValidation(out object poMin, out object poMax) { poMin = Min; poMax = Max; return Type; }
+        }
+
+        [Fact]
+        public void SizeValidationTakesTheBoundsAsInclusive()
+        {
+            Func<EdmVariableType, string, object, object, bool> valid = (type, value, min, max) =>
+            {
+                var card = new CardVariable { Type = type, Min = min, Max = max };
+                string message;
+                return new DataCardControl(new DataCardConf(""), card, card, value).ValidateSize(out message);
+            };
+            EdmVariableType number = EdmVariableType.EdmVarType_Int, real = EdmVariableType.EdmVarType_Float, text = EdmVariableType.EdmVarType_Text;
+            Assert.True(valid(number, "7", null, null));
+            Assert.True(valid(number, "5", 5, null));
+            Assert.False(valid(number, "4", 5, null));
+            Assert.True(valid(number, "10", null, 10));
+            Assert.False(valid(number, "11", null, 10));
+            Assert.True(valid(number, "5", 5, 10));
+            Assert.True(valid(number, "10", 5, 10));
+            Assert.False(valid(number, "11", 5, 10));
+            Assert.True(valid(real, "0.1", 0.1f, 7.5f));
+            Assert.True(valid(real, "7.5", 0.1f, 7.5f));
+            Assert.False(valid(real, "8", 0.1f, 7.5f));
+            Assert.True(valid(text, "abc", 3, null));
+            Assert.False(valid(text, "ab", 3, null));
+            Assert.True(valid(text, "abc", null, 3));
+            Assert.False(valid(text, "abcd", null, 3));
+            Assert.True(valid(text, "abc", 3, 3));
         }
 
         [Fact]

@@ -3,6 +3,8 @@ using System.IO;
 using System.Net;
 using System.Web;
 using EPDMCompanionMVC.Localization;
+using EPDMCompanionMVC.Models;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Backend.Tests
@@ -33,6 +35,31 @@ namespace Backend.Tests
 
             Assert.Equal(HttpStatusCode.OK, client.Get(change.Location).Status);
             Assert.Equal(strings.Body, client.Get("/loc/").Body);
+        }
+
+        [Fact]
+        public void ALanguageWithNoStringsFallsBackToTheDefault()
+        {
+            var client = _server.NewClient();
+            var change = client.Get("/Session/Login?lang=de-DE");
+            Assert.Equal(HttpStatusCode.Found, change.Status);
+            Assert.Equal("loc=de-DE", client.Cookie("EPDM"));
+            var page = client.Get(change.Location);
+            Assert.Equal(HttpStatusCode.OK, page.Status);
+            Assert.Contains("Log in", page.Body);
+            Assert.Equal("Name", LocalizationManager.GetLocalizedString("Columns.Name", "de-DE"));
+        }
+
+        [Fact]
+        public void StringTreesMergeAndWriteJsonAndColumnsSort()
+        {
+            var master = ResourceTreeNode.CreateTree("en", "Dialogs.Open", "Open \"file\" in C:\\Vault\nnow");
+            var tree = new ResourceTreeNode("de", null);
+            tree.Merge(master);
+            Assert.Equal("Open \"file\" in C:\\Vault\nnow", (string)JObject.Parse(ResourceTreeNode.ChildrenToJSON(tree))["Dialogs"]["Open"]);
+
+            Assert.NotNull(LocalizationManager.GetColumnSort("Name"));
+            Assert.Equal(4, LocalizationManager.GetColumnSort("Days in State")(new FileListModel((EPDMCompanionMVC.Utilities.PDM)null) { DaysInState = 4 }));
         }
 
         [Fact]

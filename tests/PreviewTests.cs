@@ -192,6 +192,16 @@ namespace Backend.Tests
             Assert.Equal(user.Hash("png", "s1", "u1"), user.Hash("png", "s2", "u1"));
         }
 
+        [Fact]
+        public void ThumbnailPathStaysInTheContentFolder()
+        {
+            // A vault path with no trailing separator leaves the rest of the file path starting with one.
+            Thumbnail.ContentPath = "/srv/web/Cache/thumbs";
+            Thumbnail.LocalVaultPath = "/vaults/demovault";
+            Assert.Equal("/srv/web/Cache/thumbs/Projects/Web2SolidWorksThumbnailRenders_sldprt/widget.png",
+                Thumbnail.GetThumbnailLocalPath("/vaults/demovault/Projects/widget.sldprt"));
+        }
+
         /// <summary>A model file in a cache folder.</summary>
         private static FileCache.CachedFile Source(string cache)
         {

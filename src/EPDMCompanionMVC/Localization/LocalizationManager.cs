@@ -274,9 +274,16 @@ namespace EPDMCompanionMVC.Localization
                     List<LocaleInfo> locales = GetAvailableLanguages();
                     foreach (string lang in langs)
                     {
-                        // An unknown culture name throws and ends the whole loop, so later
-                        // languages in the list are not tried.
-                        ci = new System.Globalization.CultureInfo(lang);
+                        // An unknown culture name is skipped, so later languages in the list are
+                        // still tried.
+                        try
+                        {
+                            ci = new System.Globalization.CultureInfo(lang);
+                        }
+                        catch (System.Globalization.CultureNotFoundException)
+                        {
+                            continue;
+                        }
                         if (locales.Find(l => l.Code == ci.TwoLetterISOLanguageName) != null)
                         {
                             return ci.TwoLetterISOLanguageName;
@@ -307,7 +314,8 @@ namespace EPDMCompanionMVC.Localization
             string STRING_CONTAINS = GetResourceNamespace() + ".Locale.";
             string STRING_POST = ".config.xml";
 
-            _languages = new List<LocaleInfo>();
+            // The list is filled before it is shared, so no caller sees it part built.
+            List<LocaleInfo> languages = new List<LocaleInfo>();
             Assembly asmbly = Assembly.GetAssembly(typeof(LocalizationManager));
             foreach (string n in asmbly.GetManifestResourceNames())
             {
@@ -325,9 +333,10 @@ namespace EPDMCompanionMVC.Localization
                     info.ISOCode = n;
                     Dictionary<string, string> values = GetResourceDictionary(info.Code);
                     info.loadFromResource(values, info.Code);
-                    _languages.Add(info);
+                    languages.Add(info);
                 }
             }
+            _languages = languages;
             return _languages;
         }
 
@@ -367,7 +376,7 @@ namespace EPDMCompanionMVC.Localization
             // dictionary yields a pair with a null Value.
             ColumnConfig col = GetColumnConfig(key, LanguageCode);
             if (col != null)
-                return col.QuickSort == null ? (Func<object, object>)(object)col.Sort : (Func<object, object>)(object)col.QuickSort;
+                return col.QuickSort == null ? (Func<object, object>)(m => col.Sort((FileListModel)m)) : (m => col.QuickSort((IEdmSearchResult5)m));
             return null;
         }
 
@@ -615,6 +624,13 @@ namespace EPDMCompanionMVC.Localization
             {
                 throw new Exception("Load failed for locale " + locale, ex);
             }
+            finally
+            {
+                if (stream != null)
+                {
+                    stream.Dispose();
+                }
+            }
 
             XmlNode root = doc.SelectSingleNode("config");
             return new LocalizedConfig(doc.DocumentElement);
@@ -697,6 +713,12 @@ namespace EPDMCompanionMVC.Localization
             };
 
             ParseResourceFile(locale, createDelegate);
+            // Nothing is cached for a locale with no strings, so its lookups fall back to the
+            // default language.
+            if (localeTree == null)
+            {
+                return;
+            }
             LocalizedConfig config = ParseLanguageConfig(locale);
             // The config values are added after parsing. Add throws if values.xml already defines
             // Locale.Code, Locale.FlagUrl or Locale.HelpId.
@@ -726,6 +748,11 @@ namespace EPDMCompanionMVC.Localization
         protected static void ParseResourceFile(string locale, ParseResource createDelegate)
         {
             Stream stream = LoadLanguageResourceFile(locale);
+            // A locale with no embedded resource parses nothing.
+            if (stream == null)
+            {
+                return;
+            }
 
             using (XmlReader reader = new XmlTextReader(stream) { XmlResolver = null })
             {
@@ -738,9 +765,9 @@ namespace EPDMCompanionMVC.Localization
                             {
                                 // Get the attributes
                                 string key = reader.GetAttribute(LOCALE_STRING_ELEMENT_KEY_ATTRIB);
-                                // Move to the element value in the xml doc
-                                reader.Read();
-                                createDelegate(key, reader.Value);
+                                // Move to the element value in the xml doc; an empty element has
+                                // none and is not read past
+                                createDelegate(key, reader.IsEmptyElement || !reader.Read() ? string.Empty : reader.Value);
                             }
                             break;
                     }

@@ -241,10 +241,9 @@ namespace EPDMCompanionMVC.Localization
 
         public static string EncodeJSONString(string value)
         {
-			// Only double quotes are replaced, with an HTML entity rather than a JSON escape;
-			// backslashes and control characters pass through unchanged, and names are written
+			// Quotes, backslashes and control characters take JSON escapes; names are written
 			// with no escaping at all.
-			return value.Replace ("\"", "&quot;");			
+			return System.Web.HttpUtility.JavaScriptStringEncode(value);
         }
 
         /// <summary>
@@ -256,6 +255,11 @@ namespace EPDMCompanionMVC.Localization
         {
             if(master.children != null)
             {
+                if(children == null)
+                {
+                    children = new List<ResourceTreeNode>();
+                }
+
                 foreach(ResourceTreeNode masterItem in master.children)
                 {
                     //Find if a child with the same name exists

@@ -568,12 +568,12 @@ namespace EPDMCompanionMVC.Models
 			{
 				if (min != null && max != null)
 				{
-					if (localizableValue.ToInt32().CompareTo((int)max) >= 0 || localizableValue.ToInt32().CompareTo((int)min) <= 0)
+					if (localizableValue.ToInt32().CompareTo((int)max) > 0 || localizableValue.ToInt32().CompareTo((int)min) < 0)
 					{
 						sizeResult = DataCardControl.SizeResult.OutsideRange;
 					}
 				}
-				else if ((int)obj < (int)obj2)
+				else if (Convert.ToInt32(obj) < Convert.ToInt32(obj2))
 				{
 					sizeResult = sizeResult2;
 				}
@@ -582,15 +582,15 @@ namespace EPDMCompanionMVC.Models
 			{
 				if (min != null && max != null)
 				{
-					// Bounds are cast directly to double, so they must be boxed doubles for a
-					// Float variable.
-					double num = localizableValue.ToDouble();
-					if (num.CompareTo((double)max) >= 0 || num.CompareTo((double)min) <= 0)
+					// Bounds are compared as the card boxes them, as floats, so a value equal to a
+					// bound matches it.
+					float num = localizableValue.ToSingle();
+					if (num.CompareTo(Convert.ToSingle(max)) > 0 || num.CompareTo(Convert.ToSingle(min)) < 0)
 					{
 						sizeResult = DataCardControl.SizeResult.OutsideRange;
 					}
 				}
-				else if (!(Convert.ToDouble(obj) >= Convert.ToDouble(obj2)))
+				else if (!(Convert.ToSingle(obj) >= Convert.ToSingle(obj2)))
 				{
 					sizeResult = sizeResult2;
 				}
@@ -632,19 +632,19 @@ namespace EPDMCompanionMVC.Models
 			// both bounds are null.
 			if (max == null)
 			{
-				if (num.CompareTo(min) <= 0)
+				if (num.CompareTo(min) < 0)
 				{
 					sizeResult = DataCardControl.SizeResult.BelowMin;
 				}
 			}
 			else if (min == null)
 			{
-				if (num.CompareTo(max) >= 0)
+				if (num.CompareTo(max) > 0)
 				{
 					sizeResult = DataCardControl.SizeResult.OverMax;
 				}
 			}
-			else if (num.CompareTo(max) >= 0 || num.CompareTo(min) <= 0)
+			else if (num.CompareTo(max) > 0 || num.CompareTo(min) < 0)
 			{
 				sizeResult = DataCardControl.SizeResult.OutsideRange;
 			}

@@ -359,8 +359,7 @@ namespace EPDMCompanionMVC.Models
                 ifile.InternalGetFileSizeAndDate(out fileSize, out fileDate);
                 Modified = DateTime.Parse(fileDate.ToString());
                 LocalModifiedDate = Modified;
-                // The size is cast to int, so values above int.MaxValue would wrap.
-                Size = (int)fileSize;
+                Size = fileSize;
             }
 
             IEdmFile11 file11 = file as IEdmFile11;

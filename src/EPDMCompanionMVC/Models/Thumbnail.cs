@@ -52,7 +52,8 @@ namespace EPDMCompanionMVC.Models
         /// <returns></returns>
         private static string GetVaultPath(string path)
         {
-            return path.Substring(LocalVaultPath.Length);
+            // The separator left after the vault path is dropped, so the rest stays relative.
+            return path.Substring(LocalVaultPath.Length).TrimStart('\\', '/');
         }
 
         /// <summary>
