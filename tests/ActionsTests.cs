@@ -189,6 +189,17 @@ namespace Backend.Tests
                 Assert.False((bool)refused["Succeeded"]);
                 Assert.Contains("not checked out by you", (string)refused["Error"]);
                 Assert.Equal("version two", Text(client, folder + "/j17.txt"));
+
+                // Refused with a new file in the batch: it keeps its own message and the new file is taken out again.
+                SendFile(client, "j17new.txt", Encoding.UTF8.GetBytes("new file"));
+                SendFile(client, "j17.txt", Encoding.UTF8.GetBytes("version four"));
+                var batch = client.Json("Upload", new[]
+                {
+                    new { FileName = "j17new.txt", VaultPath = folder, Action = "Add" },
+                    new { FileName = "j17.txt", VaultPath = folder, Action = "CheckIn" }
+                })["results"];
+                Assert.Contains("not checked out by you", (string)batch[1]["Error"]);
+                Assert.Null(Listed(client, folder, "j17new.txt"));
             }
             finally
             {
@@ -226,6 +237,23 @@ namespace Backend.Tests
                 Assert.Equal(2, (int)uploaded["succeeded"]);
                 Assert.Equal("top file", Text(client, folder + "/Drop/j18a.txt"));
                 Assert.Equal("sub file", Text(client, folder + "/Drop/sub/j18b.txt"));
+
+                // One name in two subfolders, and digit runs longer than a long (sorted by value): the preview lists all
+                // and removes the folders it made.
+                string big = "j18-100000000000000000000.txt", small = "j18-99999999999999999999.txt";
+                SendFile(client, big, Encoding.UTF8.GetBytes("big"));
+                SendFile(client, small, Encoding.UTF8.GetBytes("small"));
+                var twins = client.Json("ConfirmUploadFolderActions", new
+                {
+                    files = new[] { "Twins/" + big, "Twins/one/" + big, "Twins/one/" + small }
+                        .Select(p => new { FileName = p.Substring(p.LastIndexOf('/') + 1), VaultPath = folder, RelativePath = p, FileSize = 3, Action = "Add", Comment = "" }),
+                    incTopLevelFolder = true,
+                    reCreateTree = false,
+                    topLevelFolderName = "Twins"
+                });
+                Assert.False((bool)twins["errorInOperation"]);
+                Assert.Equal(new[] { small, big, big }, twins["models"].Select(m => (string)m["Name"]));
+                Assert.Null(Listed(client, folder, "Twins"));
             }
             finally
             {
@@ -324,6 +352,12 @@ namespace Backend.Tests
                 Assert.Equal("The file is checked out by another user.", (string)Confirm(admin, folder, "lock.txt")["Error"]);
                 Assert.Equal("The file was not found in the vault.", (string)admin.CheckOut(folder + "/none.txt")["Error"]);
                 Assert.True((bool)jdoe.CheckOut(folder + "/lock.txt", "UndoCheckOut")["Succeeded"]);
+
+                // The admin may check in for others: his upload checks in the file jdoe has checked out.
+                jdoe.CheckOut(folder + "/lock.txt");
+                Assert.True((bool)Upload(admin, folder, "lock.txt", "checked in for jdoe", "CheckIn")["Succeeded"]);
+                Assert.Equal("checked in for jdoe", Text(admin, folder + "/lock.txt"));
+                Assert.False((bool)Listed(admin, folder, "lock.txt")["Locked"]);
             }
             finally
             {

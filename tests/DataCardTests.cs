@@ -1,5 +1,11 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Principal;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using EPDMCompanionMVC.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -61,6 +67,34 @@ namespace Backend.Tests
             Assert.Equal(500, (int)missing.Status);
             Assert.Contains("<title>Error</title>", missing.Body);
             Assert.Contains("An error has occurred and was logged.", missing.Body);
+        }
+
+        // A request with an empty session, a signed-in user and custom errors off, for the error filter.
+        private class Session : HttpSessionStateBase
+        {
+            public override object this[string name] { get { return null; } set { } }
+            public override string SessionID { get { return "session"; } }
+        }
+
+        private class Context : HttpContextBase
+        {
+            private readonly Session _session = new Session();
+            public override HttpSessionStateBase Session { get { return _session; } }
+            public override IPrincipal User { get { return new GenericPrincipal(new GenericIdentity("admin"), new string[0]); } set { } }
+            public override bool IsCustomErrorEnabled { get { return false; } }
+        }
+
+        private class FailingController : Controller
+        {
+        }
+
+        [Fact]
+        public void ErrorFilterHandlesAnErrorWithoutTargetSite()
+        {
+            // An exception that was never thrown has no TargetSite, as after some dynamic code.
+            var error = new InvalidOperationException("no target site");
+            new EpdmHandleErrorAttribute().OnException(new ExceptionContext(new ControllerContext(new Context(), new RouteData(), new FailingController()), error));
+            Assert.Equal("An error has occurred and was logged. Please try again.", error.Data[EpdmHandleErrorAttribute.ERROR_MESSAGE_KEY]);
         }
 
         [Fact]

@@ -11,6 +11,7 @@ using System.Web.Script.Serialization;
 using EPDMCompanionMVC.Models;
 using EPDMCompanionMVC.Services.File;
 using EPDMCompanionMVC.Services.File.Converters;
+using EPDMCompanionMVC.Utilities;
 using Xunit;
 
 namespace Backend.Tests
@@ -155,6 +156,18 @@ namespace Backend.Tests
                 HwfConverter.converterPath = program;
                 return new HwfConverter().Convert(Source(cache), cache).Status;
             }
+        }
+
+        [Fact]
+        public void SandboxSupportFollowsTheAgentsBrowserVersion()
+        {
+            // Built from a bare agent string: the Firefox and IE versions decide.
+            Assert.True(new BrowserCapabilities("Mozilla/5.0 (X11; Linux x86_64; rv:120.0) Gecko/20100101 Firefox/120.0").SupportsSandbox);
+            Assert.False(new BrowserCapabilities("Mozilla/5.0 (Windows; U; Windows NT 6.1; rv:1.9.2) Gecko/20100115 Firefox/3.6").SupportsSandbox);
+            var ie8 = new BrowserCapabilities("Mozilla/4.0 (compatible; MSIE 8.0; Windows NT 6.1; Trident/4.0)");
+            Assert.True(ie8.IsIE);
+            Assert.False(ie8.SupportsSandbox);
+            Assert.True(new BrowserCapabilities("Mozilla/5.0 (compatible; MSIE 10.0; Windows NT 6.1; Trident/6.0)").SupportsSandbox);
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 namespace EPDMCompanionMVC.Utilities
 {
+    using System.Collections;
+    using System.Text.RegularExpressions;
     using System.Web;
 
     /// <summary>
@@ -9,12 +11,15 @@ namespace EPDMCompanionMVC.Utilities
     public class BrowserCapabilities
     {
         /// <summary>
-        /// This path leaves Browser and browserLower unset, so any check that reads
-        /// Browser.MajorVersion (Firefox, IE) throws if its token matches.
+        /// This path builds Browser from the agent's own Firefox or MSIE version token (0 when
+        /// there is none) and leaves browserLower unset.
         /// </summary>
         public BrowserCapabilities(string userAgent)
         {
             this.Agent = userAgent;
+            var version = Regex.Match(this.Agent, @"(firefox|msie)[/ ](\d+)");
+            var capabilities = new Hashtable() { { "browser", version.Groups[1].Value }, { "majorversion", version.Success ? version.Groups[2].Value : "0" } };
+            this.Browser = new HttpBrowserCapabilitiesWrapper(new HttpBrowserCapabilities() { Capabilities = capabilities });
             // Must run after Agent is set, because every check reads the lowered agent.
             this.assessBrowser();
         }
@@ -32,9 +37,9 @@ namespace EPDMCompanionMVC.Utilities
         public string Agent
         {
             get => this._agent;
-            // Stored lower-cased so the lower-case constants below match; a null value throws
-            // here.
-            set => this._agent = value.ToLower();
+            // Stored lower-cased so the lower-case constants below match; a missing agent is
+            // stored empty.
+            set => this._agent = (value ?? "").ToLower();
         }
 
         public bool IsAndroid
@@ -278,7 +283,8 @@ namespace EPDMCompanionMVC.Utilities
         private bool? _isIOSMobile;
 
         /// <summary>
-        /// Includes Browser, so it throws when built from a bare agent string.
+        /// Built from a bare agent string, the browser is the lower-case token that gave the
+        /// version.
         /// </summary>
         public string GetBrowserString()
         {

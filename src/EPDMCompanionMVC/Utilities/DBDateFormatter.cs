@@ -122,6 +122,10 @@ namespace EPDMCompanionMVC.Utilities
                 catch (Exception)
                 {
                 }
+                finally
+                {
+                    vaultKey.Close();
+                }
             }
 
             return dBDateFormatNumber;

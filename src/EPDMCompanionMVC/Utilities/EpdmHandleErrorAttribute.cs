@@ -64,9 +64,9 @@ namespace EPDMCompanionMVC.Utilities
             }
 
             var controllerName = filterContext.Controller.GetType().ToString();
-            // TargetSite can be null, for example on exceptions rethrown from some dynamic code,
-            // which would throw here.
-            var source = string.Format("{0}.{1}", controllerName, filterContext.Exception.TargetSite.Name);
+            // TargetSite can be null, for example on exceptions rethrown from some dynamic code; the
+            // source then ends with the controller name and a dot.
+            var source = string.Format("{0}.{1}", controllerName, filterContext.Exception.TargetSite?.Name);
             var message = filterContext.Exception.Message;
 
             Logger.WriteLog(new Logger.LogMessage(Logger.MessageSeverity.Error, source, message)

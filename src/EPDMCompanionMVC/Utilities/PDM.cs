@@ -181,8 +181,9 @@ namespace EPDMCompanionMVC.Utilities
             catch (System.Runtime.InteropServices.COMException ex)
             {
                 // Only COM errors are translated into a localized message. Any other exception
-                // propagates as it is.
-                IEdmVault11 v11 = pdm.Vault as IEdmVault11;
+                // propagates as it is. When the vault object itself could not be created, the
+                // generic login failure is reported.
+                IEdmVault11 v11 = pdm?.Vault as IEdmVault11;
                 if (v11 != null)
                 {
                     IEdmVaultInternal v2 = pdm.Vault as IEdmVaultInternal;

@@ -510,10 +510,11 @@ namespace EPDMCompanionMVC.Utilities
             try
             {
                 // AddFiles appends the newly added files to selectedItems, so they are checked in
-                // together with the existing ones. Renaming runs last, on the checked-in files.
+                // together with the existing ones. Renaming runs last, on the checked-in files, and
+                // only when the check-in was not rolled back.
                 AddFiles(batchAdd, ref selectedItems, ref uploads);
-                CheckInFiles(pdm, batchUnlock, selectedItems, ref uploads);
-                RenameDangerousFileExtensions(pdm, selectedItems, ref uploads);
+                if (CheckInFiles(pdm, batchUnlock, selectedItems, ref uploads))
+                    RenameDangerousFileExtensions(pdm, selectedItems, ref uploads);
             }
             catch (COMException e)
             {
@@ -805,10 +806,9 @@ namespace EPDMCompanionMVC.Utilities
                         u.Succeeded = false;
                         u.Type = ItemType.File;
 
-                        // The key is the bare file name, so two uploads with the same name in
-                        // different subfolders make Add throw ArgumentException. That exception is
-                        // not caught by the COMException handler around it.
-                        informList.SizeMap.Add(u.FileName, u.FileSize);
+                        // The key is the bare file name, so of two uploads with the same name in
+                        // different subfolders the later one's size is kept.
+                        informList.SizeMap[u.FileName] = u.FileSize;
 
                         // Get the folder that has the local path ..
                         string folderPath = pdm.Vault.GetLocalVaultPath(u.VaultPath);
@@ -864,9 +864,9 @@ namespace EPDMCompanionMVC.Utilities
                         }
 
                         bool startsWithVaultFolder = false;
-                        // The folder at folderPath must exist, because the rights check is called
-                        // on the result without a null test.
-                        bool hasRightsToCreateNewFolder = pdm.Vault.GetFolderFromPath(folderPath).HasRightsEx(RightCreateFolder, 0);
+                        // A missing folder at folderPath grants no right here; the folder check below
+                        // reports it.
+                        bool hasRightsToCreateNewFolder = pdm.Vault.GetFolderFromPath(folderPath)?.HasRightsEx(RightCreateFolder, 0) == true;
                         if (!upFolderRefsData.canCreateTopLevelFolder)
                         {
                             // This flag is sticky. Once any upload grants the right to create
@@ -1161,9 +1161,10 @@ namespace EPDMCompanionMVC.Utilities
                     upFolderRefsData.errorString = msg;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                //not managed
+                upFolderRefsData.errorInOperation = true;
+                upFolderRefsData.errorString = e.Message;
             }
 
             
@@ -1853,9 +1854,9 @@ namespace EPDMCompanionMVC.Utilities
                 int result;
                 if (char.IsDigit(space1[0]) && char.IsDigit(space2[0]))
                 {
-                    // A digit run too long for long makes Parse throw OverflowException.
-                    long thisNumericChunk = long.Parse(str1);
-                    long thatNumericChunk = long.Parse(str2);
+                    // BigInteger takes digit runs of any length.
+                    System.Numerics.BigInteger thisNumericChunk = System.Numerics.BigInteger.Parse(str1);
+                    System.Numerics.BigInteger thatNumericChunk = System.Numerics.BigInteger.Parse(str2);
                     result = thisNumericChunk.CompareTo(thatNumericChunk);
                 }
                 else
@@ -1885,8 +1886,8 @@ namespace EPDMCompanionMVC.Utilities
                 foreach (IEdmRefItem childItem in found_outChildItems)
                 {
                     // The cycle list starts fresh below each root or drawing, so the same pair may
-                    // appear under different roots.
-                    if (parentModel.IsRootModel || parentModel.IsDrawing)
+                    // appear under different roots, and below a parent that was given none.
+                    if (refsList == null || parentModel.IsRootModel || parentModel.IsDrawing)
                     {
                         refsList = new List<KeyValuePair<int, int>>();
                     }
@@ -1949,6 +1950,10 @@ namespace EPDMCompanionMVC.Utilities
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.Write(ex);              
+                // The parent's references may be incomplete, so it carries the error as a warning.
+                parentModel.StatusString = ex.Message;
+                parentModel.FileStatus = StatusType.Warning;
+                outData.hasWarningOrError = true;
             }
         }
 
@@ -2031,6 +2036,7 @@ namespace EPDMCompanionMVC.Utilities
                         if (
                             (0 != (int)foundResult) &&
                             ((EdmResultErrorCodes_e.E_EDM_FILE_NOT_REGENERATED != (EdmResultErrorCodes_e)foundResult) && 
+                            (EdmResultErrorCodes_e.E_EDM_FILE_NOT_LOCKED_BY_YOU != (EdmResultErrorCodes_e)foundResult) && 
                             (EdmResultErrorCodes_e.E_EDM_TOOLBOX_FILE_LOCATED_IN_NONTOOLBOX_FOLDER != (EdmResultErrorCodes_e)foundResult) && 
                             (EdmResultErrorCodes_e.E_EDM_SWDRW_SETTO_USE_INDEPENDENT_REV_TABLE != (EdmResultErrorCodes_e)foundResult) &&
                             (EdmResultErrorCodes_e.E_EDM_ASSEMBLY_IN_LDR_MODE != (EdmResultErrorCodes_e)foundResult) &&

@@ -564,7 +564,10 @@ namespace EPDM.Interop.epdm.Server
             }
             RefItemObject item = new RefItemObject(vault, fileId, folderId);
             EdmResultErrorCodes_e code = path.Contains(fileId) ? EdmResultErrorCodes_e.E_EDM_CIRCULAR_XREF : result(d, userId, file, folderId, version, selected);
-            Describe(vault, d, userId, item, file, folderId, version, code, selected && code != 0 && code != EdmResultErrorCodes_e.E_EDM_CIRCULAR_XREF);
+            // Another user's check-out does not block a user with the right to check in for others.
+            bool forOthers = code == EdmResultErrorCodes_e.E_EDM_FILE_NOT_LOCKED_BY_YOU && file.IsLocked
+                && d.HasSysPerm(userId, (int)(EdmSysPerm2.edmSysPerm_UnlockOthers | EdmSysPerm2.edmSysPerm_TakeOthersCheckout));
+            Describe(vault, d, userId, item, file, folderId, version, code, selected && code != 0 && code != EdmResultErrorCodes_e.E_EDM_CIRCULAR_XREF && !forOthers);
             if (file == null || code == EdmResultErrorCodes_e.E_EDM_CIRCULAR_XREF)
             {
                 return item;
