@@ -373,11 +373,9 @@ namespace EPDMCompanionMVC.Services
                 }
                 else
                 {
-                    // The name is inverted: the value is true when all versions should be
-                    // searched.
-                    bool onlyLatestVersion = !Settings.OnlySearchLatestVersion;
+                    bool searchAllVersions = !Settings.OnlySearchLatestVersion;
                     search.SetToken(EdmSearchToken.Edmstk_ContentWord, searchFilter.Search);
-                    search.SetToken(EdmSearchToken.Edmstk_AllVersions, onlyLatestVersion);
+                    search.SetToken(EdmSearchToken.Edmstk_AllVersions, searchAllVersions);
                 }
             }
             // AllFolders starts at the vault root; every other search type starts at the folder
@@ -418,7 +416,7 @@ namespace EPDMCompanionMVC.Services
                     // "C:\V". Folders keep their own path.
                     return m => m.ObjectType == EdmObjectType.EdmObject_Folder ?
                         m.Path :
-                        ((m.Path) as string).Remove(((m.Path) as string).Length - 1 - m.Name.Length);
+                        m.Path.Remove(m.Path.Length - 1 - m.Name.Length);
                 case "Version": return m => m.Version;
                 case "State": return m => m.StateName;
                 default: return null;
@@ -536,7 +534,7 @@ namespace EPDMCompanionMVC.Services
         public static void IncludeSearchResults(PDM pdm, Models.FileListFilter searchFilter, int folderId, IEdmSearch6 search, List<IEdmSearchResult5> results, HashSet<Tuple<int, EdmObjectType>> collectedIds)
         {
             // Additional Settings: Collect all versions setting
-            bool onlyLatestVersion = !Settings.OnlySearchLatestVersion;
+            bool searchAllVersions = !Settings.OnlySearchLatestVersion;
             // Each search variable gets its own search run, all feeding the same results list;
             // collectedIds keeps a result found by several variables from being added twice.
             if (Settings.FreeSearch)
@@ -546,7 +544,7 @@ namespace EPDMCompanionMVC.Services
                 search.Recursive = searchFilter.Recursive;
                 search.StartFolderID = folderId;
                 search.SetToken(EdmSearchToken.Edmstk_ContentWord, searchFilter.Search);
-                search.SetToken(EdmSearchToken.Edmstk_AllVersions, onlyLatestVersion);
+                search.SetToken(EdmSearchToken.Edmstk_AllVersions, searchAllVersions);
                 GetSearchResults(pdm, search, results, collectedIds, searchFilter);
             }
             else
@@ -568,7 +566,7 @@ namespace EPDMCompanionMVC.Services
                     object fileVarName = variableName;
                     object value = searchFilter.Search;
                     search.AddVariable(ref fileVarName, ref value);
-                    search.SetToken(EdmSearchToken.Edmstk_AllVersions, onlyLatestVersion);
+                    search.SetToken(EdmSearchToken.Edmstk_AllVersions, searchAllVersions);
                     GetSearchResults(pdm, search, results, collectedIds, searchFilter);
                 }
             }
@@ -1404,8 +1402,8 @@ namespace EPDMCompanionMVC.Services
                 {
                     // The hash is built from the same version, path, name, extension, vault and
                     // date used by the thumbnail cache, so equal inputs give the same cache entry.
-                    var cachedFile = File.FileCache.CachedFile.GetHash(Convert.ToString(objInfo.Version), path, objInfo.Name, Path.GetExtension(objInfo.Name)?.TrimStart('.') ?? "", principal.Vault, objInfo.ModifiedDate);
-                    hashField.SetValue(model, cachedFile);
+                    var hash = File.FileCache.CachedFile.GetHash(Convert.ToString(objInfo.Version), path, objInfo.Name, Path.GetExtension(objInfo.Name)?.TrimStart('.') ?? "", principal.Vault, objInfo.ModifiedDate);
+                    hashField.SetValue(model, hash);
                 }
 
                 page.Models.Add(model);
@@ -1755,14 +1753,14 @@ namespace EPDMCompanionMVC.Services
 
             var paged = new List<T>();
 
-            int groups_sty = 0;
+            int groupsOnPage = 0;
             int groups_cnt = groups.Count();
 
             foreach (var group in groups)
             {
                 var groupsorted = QuickSort(quickSort, group, direction);
                 paged.AddRange(groupsorted);
-                groups_sty = groups_sty + 1;
+                groupsOnPage = groupsOnPage + 1;
                 groups_cnt--;
 
                 sizeLeft = sizeLeft - group.Count();      
@@ -1771,8 +1769,8 @@ namespace EPDMCompanionMVC.Services
                 {
                     // Take until sizeLeft
                     Models.FileListModelPage page = CreatePage(paged);
-                    page.Groups = groups_sty;
-                    groups_sty = 0;
+                    page.Groups = groupsOnPage;
+                    groupsOnPage = 0;
                     response.Pages.Add(page);                    
                     paged = new List<T>();
                     sizeLeft = PAGE_SIZE;                    
