@@ -479,7 +479,7 @@ namespace EPDMCompanionMVC.Services
             FileListModel model = null;
             int local_count = page.Count;
             int local_position = 0;
-            int _index;
+            int objectId;
             int local_size = batch_size;
             while (local_count > 0)
             {
@@ -576,9 +576,9 @@ namespace EPDMCompanionMVC.Services
                         for (int index = 0; index < lfiles.Count(); index++)
                         {
                             EdmListFile2 file = lfiles[index];
-                            _index = file.mlFileID;
-                            if (modelReferenceId.ContainsKey(_index))
-                                modelReferenceId.TryGetValue(_index, out model);
+                            objectId = file.mlFileID;
+                            if (modelReferenceId.ContainsKey(objectId))
+                                modelReferenceId.TryGetValue(objectId, out model);
                             object[] data = file.moColumnData as object[];
                             LoadCustomColumnValues(pdm, new Models.FileExtendedInfo() { Model = model }, ref data, response.CustomColumnSet);
                         }
@@ -599,9 +599,9 @@ namespace EPDMCompanionMVC.Services
                         for (int index = 0; index < lfolders.Count(); index++)
                         {
                             EdmListFolder folder = lfolders[index];
-                            _index = folder.mlFolderID;
-                            if (modelReferenceFolderId.ContainsKey(_index))
-                                modelReferenceFolderId.TryGetValue(_index, out model);
+                            objectId = folder.mlFolderID;
+                            if (modelReferenceFolderId.ContainsKey(objectId))
+                                modelReferenceFolderId.TryGetValue(objectId, out model);
                             object[] data = folder.moColumnData as object[];
                             LoadCustomColumnValues(pdm, new Models.FileExtendedInfo() { Model = model }, ref data, response.CustomColumnSet);
                         }
@@ -647,7 +647,7 @@ namespace EPDMCompanionMVC.Services
             FileListModel model = null;
             int local_count = page.Count;
             int local_position = 0;
-            int _index;
+            int objectId;
             int local_size = batch_size;
             while (local_count > 0)
             {
@@ -750,9 +750,9 @@ namespace EPDMCompanionMVC.Services
                         for (int index = 0; index < lfiles.Count(); index++)
                         {
                             EdmListFile2 file = lfiles[index];
-                            _index = file.mlFileID;
-                            if (modelFileReferenceId.ContainsKey(_index))
-                                modelFileReferenceId.TryGetValue(_index, out model);
+                            objectId = file.mlFileID;
+                            if (modelFileReferenceId.ContainsKey(objectId))
+                                modelFileReferenceId.TryGetValue(objectId, out model);
                             object[] data = file.moColumnData as object[];
                             LoadCustomColumnValues(pdm, new Models.FileExtendedInfo() { Model = model }, ref data, response.CustomColumnSet);
                         }
@@ -773,9 +773,9 @@ namespace EPDMCompanionMVC.Services
                         for (int index = 0; index < lfolders.Count(); index++)
                         {
                             EdmListFolder folder = lfolders[index];
-                            _index = folder.mlFolderID;
-                            if (modelFolderReferenceId.ContainsKey(_index))
-                                modelFolderReferenceId.TryGetValue(_index, out model);
+                            objectId = folder.mlFolderID;
+                            if (modelFolderReferenceId.ContainsKey(objectId))
+                                modelFolderReferenceId.TryGetValue(objectId, out model);
                             object[] data = folder.moColumnData as object[];
                             LoadCustomColumnValues(pdm, new Models.FileExtendedInfo() { Model = model }, ref data, response.CustomColumnSet);
                         }
@@ -805,11 +805,11 @@ namespace EPDMCompanionMVC.Services
                     // caught below and replaces the earlier message.
                     foreach (EdmHistoryItem item in items)
                     {
-                        _index = item.mlFileID;
-                        if (model == null || model.Id != _index)
+                        objectId = item.mlFileID;
+                        if (model == null || model.Id != objectId)
                         {
-                            if (modelFileReferenceId.ContainsKey(_index))
-                                modelFileReferenceId.TryGetValue(_index, out model);
+                            if (modelFileReferenceId.ContainsKey(objectId))
+                                modelFileReferenceId.TryGetValue(objectId, out model);
                         }
                         // An item whose id was never registered leaves model on the previous file,
                         // or null, which throws.
