@@ -30,8 +30,8 @@ namespace EPDMCompanionMVC.Services.DataCard
         public static List<string> GetConfigurations(IEdmFile5 file)
         {
             List<string> result = new List<string>();
-            Object file_state = null;
-            IEdmStrLst5 configNames = file.GetConfigurations(ref file_state);
+            Object version = null;
+            IEdmStrLst5 configNames = file.GetConfigurations(ref version);
             IEdmPos5 posConfigs = configNames.GetHeadPosition();
             while (!posConfigs.IsNull)
             {
@@ -211,7 +211,7 @@ namespace EPDMCompanionMVC.Services.DataCard
             object[] groups = new object[0];
             int[] nameIndexes = new int[tabNames.Length];
             string[] tabLabels = new string[tabNames.Length];
-            Dictionary<int, List<Control>> controlsByParentId2 = new Dictionary<int, List<Control>>();
+            Dictionary<int, List<Control>> childrenByParentId = new Dictionary<int, List<Control>>();
             if (tab.IsUserSpecific)
             {
                 // The user match is case-sensitive, but the group match below ignores case.
@@ -278,14 +278,14 @@ namespace EPDMCompanionMVC.Services.DataCard
                 if (control.ParentID != 0)
                 {
                     List<Control> children;
-                    if (!controlsByParentId2.ContainsKey(control.ParentID))
+                    if (!childrenByParentId.ContainsKey(control.ParentID))
                     {
                         children = new List<Control>();
-                        controlsByParentId2.Add(control.ParentID, children);
+                        childrenByParentId.Add(control.ParentID, children);
                     }
                     else
                     {
-                        children = controlsByParentId2[control.ParentID];
+                        children = childrenByParentId[control.ParentID];
                     }
                     children.Add(control);
                     if (control.ParentID == tab.ID)
@@ -304,7 +304,7 @@ namespace EPDMCompanionMVC.Services.DataCard
             {
                 foreach (var control in controlsToRemove)
                 {
-                    removeControl(control, controls, controlsByParentId2);
+                    removeControl(control, controls, childrenByParentId);
                 }
             }
             tab.Name = visibleNamesBuilder.ToString();
@@ -361,11 +361,11 @@ namespace EPDMCompanionMVC.Services.DataCard
                         IEdmVariableMgr7 varMgr = ((IEdmVault8)file.File.Vault).CreateUtility(EdmUtility.EdmUtil_Var) as IEdmVariableMgr7;
                         object variableIDObj = variableID;
                         IEdmVariable5 edmVar = varMgr.GetVariable(ref variableIDObj);
-                        VariableValue riv = new VariableValue(new Variable(edmVar));
-                        riv.value = GetConfigurationValue(file, confName, edmVar.Name);
+                        VariableValue controllingValue = new VariableValue(new Variable(edmVar));
+                        controllingValue.value = GetConfigurationValue(file, confName, edmVar.Name);
                         if (!addedVariables.Contains(edmVar.Name))
                         {
-                            result.Add(riv);
+                            result.Add(controllingValue);
                             addedVariables.Add(edmVar.Name);
                         }
                     }
@@ -382,15 +382,15 @@ namespace EPDMCompanionMVC.Services.DataCard
                         if (control.Variable.VariableType == EdmVariableType.EdmVar_Date)
                         {
                             object date = null;
-                            object[] lst;
-                            string[] str;
+                            object[] varValues;
+                            string[] configNames;
                             EdmGetVarData versionVars;
                             versionVars = new EdmGetVarData();
                             IEdmEnumeratorVariable10 varEnum = file.File.GetEnumeratorVariable("") as IEdmEnumeratorVariable10;
                             if (varEnum != null)
                             {
                                 varEnum.GetVar2(variableName, confName, file.Folder.ID, out date);
-                                varEnum.GetVersionVars(file.Version, file.Folder.ID, out lst, out str, ref versionVars);
+                                varEnum.GetVersionVars(file.Version, file.Folder.ID, out varValues, out configNames, ref versionVars);
                             }
                             LocalizedValidator validator = new LocalizedValidator(file.File.Vault.Name, versionVars.mlDateFmt, dbDateFormat);
                             vv = new DateVariableValue(control.Variable, validator);

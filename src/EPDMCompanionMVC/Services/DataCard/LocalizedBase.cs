@@ -31,14 +31,14 @@ namespace EPDMCompanionMVC.Services.DataCard
         /// </summary>
         public string GetString(string key)
         {
-            string str;
-            if (cache.TryGetValue(key, out str))
+            string localized;
+            if (cache.TryGetValue(key, out localized))
             {
-                return str;
+                return localized;
             }
-            str = LocalizationManager.GetLocalizedString(key);
-            cache.Add(key, str);
-            return str;
+            localized = LocalizationManager.GetLocalizedString(key);
+            cache.Add(key, localized);
+            return localized;
         }
     }
 }
