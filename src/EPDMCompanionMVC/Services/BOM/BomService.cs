@@ -519,20 +519,20 @@ namespace EPDMCompanionMVC.Services.BOM
 
         private static string GetExtension(string path)
         {
-            string r = "";
+            string extension = "";
             try
             {
-                r = Path.GetExtension(path);
+                extension = Path.GetExtension(path);
             }
             catch (ArgumentException)
             {
                 // Path.GetExtension throws on invalid characters here, so those characters are
                 // removed and the call is tried again.
-                r = Path.GetExtension(RemoveInvalidChars(path));
+                extension = Path.GetExtension(RemoveInvalidChars(path));
             }
             // The extension is returned without its dot and in lower case, e.g. "Part.SLDPRT"
             // gives "sldprt".
-            return r.Replace(".", "").ToLower();
+            return extension.Replace(".", "").ToLower();
         }
 
         private static string RemoveInvalidChars(string path)

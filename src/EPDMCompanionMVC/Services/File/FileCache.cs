@@ -277,9 +277,9 @@ namespace EPDMCompanionMVC.Services.File
             public string Uncloak()
             {
                 System.IO.FileInfo file = new System.IO.FileInfo(Location);
-                string msodName = System.IO.Path.Combine(LocationPath, Name);
-                SetReadOnly(msodName, false);
-                file.CopyTo(msodName, true);
+                string namedCopyPath = System.IO.Path.Combine(LocationPath, Name);
+                SetReadOnly(namedCopyPath, false);
+                file.CopyTo(namedCopyPath, true);
                 return ContentPath;
             }
 
