@@ -18,21 +18,21 @@ namespace EPDMCompanionMVC.Models
 
 			// The version 10 enumerator is preferred. The version 9 one is fetched only when that
 			// cast fails, and later code reads and closes whichever of the two is set.
-			IEdmEnumeratorVariable10 iEdmEnumeratorVariable = file.File.GetEnumeratorVariable("") as IEdmEnumeratorVariable10;
-			IEdmEnumeratorVariable9 iEdmEnumeratorVariable2 = null;
-			if (iEdmEnumeratorVariable == null)
+			IEdmEnumeratorVariable10 varEnum10 = file.File.GetEnumeratorVariable("") as IEdmEnumeratorVariable10;
+			IEdmEnumeratorVariable9 varEnum9 = null;
+			if (varEnum10 == null)
 			{
-				iEdmEnumeratorVariable2 = (file.File.GetEnumeratorVariable("") as IEdmEnumeratorVariable9);
+				varEnum9 = (file.File.GetEnumeratorVariable("") as IEdmEnumeratorVariable9);
 			}
 			IEdmVariableMgr7 variableMgr = vault8.CreateUtility(EdmUtility.EdmUtil_VariableMgr) as IEdmVariableMgr7;
-			StringBuilder stringBuilder = new StringBuilder();
+			StringBuilder dateColumnNames = new StringBuilder();
 			EdmListCol[] variables = null;
 			EdmListFile[] variableValues = null;
 			string configuration = file.Configurations[0];
 			IEdmBatchListing2 batchListing = vault8.CreateUtility(EdmUtility.EdmUtil_BatchList) as IEdmBatchListing2;
 			Tabs = new List<DataCardConf>();
 			IEdmPos5 controlPosition = card.GetFirstControlPosition();
-			List<Tuple<IEdmCardControl6, IEdmVariable5>> list = new List<Tuple<IEdmCardControl6, IEdmVariable5>>();
+			List<Tuple<IEdmCardControl6, IEdmVariable5>> cardControls = new List<Tuple<IEdmCardControl6, IEdmVariable5>>();
 			while (!controlPosition.IsNull)
 			{
 				IEdmCardControl6 edmCardControl = (IEdmCardControl6)card.GetNextControl(controlPosition);
@@ -41,78 +41,78 @@ namespace EPDMCompanionMVC.Models
 				{
 					continue;
 				}
-				object Var = variableID;
-				IEdmVariable5 variable = variableMgr.GetVariable(ref Var);
-				list.Add(new Tuple<IEdmCardControl6, IEdmVariable5>(edmCardControl, variable));
+				object id = variableID;
+				IEdmVariable5 variable = variableMgr.GetVariable(ref id);
+				cardControls.Add(new Tuple<IEdmCardControl6, IEdmVariable5>(edmCardControl, variable));
 				if (variable.VariableType == EdmVariableType.EdmVarType_Date)
 				{
 					// Each date variable adds a newline-prefixed column name, so the batch listing
 					// returns date columns in the same order that date controls appear in the
 					// list.
-					stringBuilder.Append(string.Format("\n{0}", variable.Name));
+					dateColumnNames.Append(string.Format("\n{0}", variable.Name));
 				}
 			}
 			// The batch listing covers only the first configuration. The date values it returns
 			// are therefore applied to every configuration tab.
 			batchListing.AddFileCfg(file.File.ID, file.Modified, 0, configuration, 0);
-			batchListing.CreateListEx(stringBuilder.ToString(), 0, ref variables, null);
+			batchListing.CreateListEx(dateColumnNames.ToString(), 0, ref variables, null);
 			batchListing.GetFiles(ref variableValues);
-			// The column data is indexed by num below. That index advances once per date control
+			// The column data is indexed by dateColumn below. That index advances once per date control
 			// that creates a new entry, matching the column order built above.
 			string[] fileVars = (string[])variableValues[0].moColumnData;
-			foreach (string configuration2 in file.Configurations)
+			foreach (string configName in file.Configurations)
 			{
-				DataCardConf dataCardConf = new DataCardConf(configuration2);
+				DataCardConf dataCardConf = new DataCardConf(configName);
 				// Reset per tab so each configuration reads the date columns from the first one
 				// again.
-				int num = 0;
-				foreach (var tuple in list)
+				int dateColumn = 0;
+				foreach (var tuple in cardControls)
 				{
 					IEdmCardControl6 cardControl = tuple.Item1;
-					IEdmVariable5 variable2 = tuple.Item2;
+					IEdmVariable5 variable = tuple.Item2;
 					int variableID = cardControl.VariableID;
 					// Several card controls can share one variable, such as a radio button group.
 					// Only the first creates an entry; later radio buttons just add their names as
 					// choices.
-					DataCardControl dataCardControl = dataCardConf.Controls.Find((DataCardControl v) => v.VariableID == variableID);
-					if (dataCardControl != null)
+					DataCardControl existingControl = dataCardConf.Controls.Find((DataCardControl v) => v.VariableID == variableID);
+					if (existingControl != null)
 					{
 						if (cardControl.ControlType == EdmCardControlType.EdmCtrl_RadioButton)
 						{
-							dataCardControl.Choices.Add(cardControl.Name);
+							existingControl.Choices.Add(cardControl.Name);
 						}
 					}
 					else
 					{
 						// Stays null if the read throws a COMException. The control is still
 						// added, with no value.
-						object Val = null;
+						object value = null;
 						try
 						{
-							if (iEdmEnumeratorVariable != null)
+							if (varEnum10 != null)
 							{
-								iEdmEnumeratorVariable.GetVarAsText(variable2.Name, configuration2, file.Folder.ID, out Val);
+								varEnum10.GetVarAsText(variable.Name, configName, file.Folder.ID, out value);
 							}
 							else
 							{
-								iEdmEnumeratorVariable2.GetVar(variable2.Name, configuration2, out Val);
+								varEnum9.GetVar(variable.Name, configName, out value);
 							}
 						}
 						catch (COMException)
 						{
 						}
-						DataCardControl dataCardControl2 = new DataCardControl(dataCardConf, variable2, cardControl, Val);
-						if (dataCardControl2.VersionFreeVariable)
+						DataCardControl newControl = new DataCardControl(dataCardConf, variable, cardControl, value);
+						if (newControl.VersionFreeVariable)
 						{
 							HasVersionFreeVariable = true;
 						}
-						dataCardConf.Controls.Add(dataCardControl2);
-						if (variable2.VariableType == EdmVariableType.EdmVarType_Date)
+						dataCardConf.Controls.Add(newControl);
+						if (variable.VariableType == EdmVariableType.EdmVarType_Date)
 						{
 							// Date values come from the batch listing text and replace the value
 							// read through the enumerator.
-							dataCardControl2.SetInitialValue(fileVars[num]);
-							num++;
+							newControl.SetInitialValue(fileVars[dateColumn]);
+							dateColumn++;
 						}
 					}
 				}
@@ -122,12 +122,12 @@ namespace EPDMCompanionMVC.Models
 			}
 			Tabs.Sort();
 			// Closes whichever enumerator was used to read the variables.
-			if (iEdmEnumeratorVariable != null)
+			if (varEnum10 != null)
 			{
-				iEdmEnumeratorVariable.CloseFile(true);
+				varEnum10.CloseFile(true);
 				return;
 			}
-			iEdmEnumeratorVariable2.CloseFile(true);
+			varEnum9.CloseFile(true);
 		}
 
 		public List<DataCardConf> Tabs { get; private set; }
@@ -151,7 +151,7 @@ namespace EPDMCompanionMVC.Models
 				if (!_CanEditVersionFreeVariable.HasValue)
 				{
 					// Looked up once per instance and then cached.
-					_CanEditVersionFreeVariable = new bool?(file.Folder.HasRightsEx(1048576, 0));
+					_CanEditVersionFreeVariable = file.Folder.HasRightsEx(1048576, 0);
 				}
 				return _CanEditVersionFreeVariable.Value;
 			}
@@ -327,11 +327,11 @@ namespace EPDMCompanionMVC.Models
 		{
 			get
 			{
-				bool flag = control.IsReadOnly;
-				bool flag2 = Settings.DataCardCanEdit(VariableName);
+				bool controlReadOnly = control.IsReadOnly;
+				bool settingsAllowEdit = Settings.DataCardCanEdit(VariableName);
 				// A field is read-only if the card control is, if the settings forbid editing it,
 				// or if its control type is not supported here.
-				return flag || !flag2 || Type == ControlType.Other;
+				return controlReadOnly || !settingsAllowEdit || Type == ControlType.Other;
 			}
 		}
 
@@ -403,18 +403,18 @@ namespace EPDMCompanionMVC.Models
 					{
 						return "";
 					}
-					DateTime value2;
+					DateTime date;
 					string text = value.ToString();
 					if (value is DateTime)
 					{
-						value2 = (DateTime)value;
+						date = (DateTime)value;
 					}
-					else if (!DateTime.TryParseExact(text, Settings.DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out value2) && !DateTime.TryParseExact(text, DBDateFormatter.GetDBDateFormat(variable.Vault.Name), CultureInfo.InvariantCulture, DateTimeStyles.None, out value2) && !DateTime.TryParse(text, out value2))
+					else if (!DateTime.TryParseExact(text, Settings.DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out date) && !DateTime.TryParseExact(text, DBDateFormatter.GetDBDateFormat(variable.Vault.Name), CultureInfo.InvariantCulture, DateTimeStyles.None, out date) && !DateTime.TryParse(text, out date))
 					{
 						return text;
 					}
 					// Parsed dates are always returned in the configured format.
-					return value2.ToString(Settings.DateFormat, CultureInfo.InvariantCulture);
+					return date.ToString(Settings.DateFormat, CultureInfo.InvariantCulture);
 				}
 				default:
 					return value;
@@ -450,29 +450,29 @@ namespace EPDMCompanionMVC.Models
 			get
 			{
 				int flags = variable.Flags;
-				int num = flags & 4;
-				int num2 = flags & 8;
+				int bit4 = flags & 4;
+				int bit8 = flags & 8;
 				// True if either of the two flag bits is set.
-				return num == 4 || num2 == 8;
+				return bit4 == 4 || bit8 == 8;
 			}
 		}
 
 		public bool ValidateSize(out string message)
 		{
 			message = null;
-			object obj;
-			object obj2;
+			object min;
+			object max;
 			// The validation type comes from the card control, not from the variable, and
 			// determines whether bounds mean length or magnitude.
-			EdmVariableType validation = control.GetValidation(out obj, out obj2);
+			EdmVariableType validation = control.GetValidation(out min, out max);
 			switch (validation)
 			{
 			case EdmVariableType.EdmVarType_Text:
 				// Both bounds may be null, meaning no limit on that side.
-				return ValidateStringLength(obj, obj2, out message);
+				return ValidateStringLength(min, max, out message);
 			case EdmVariableType.EdmVarType_Int:
 			case EdmVariableType.EdmVarType_Float:
-				return ValidateNumericSize(obj, obj2, out message);
+				return ValidateNumericSize(min, max, out message);
 			default:
 				return true;
 			}
@@ -543,24 +543,24 @@ namespace EPDMCompanionMVC.Models
 		private bool ValidateNumericSize(object min, object max, out string message)
 		{
 			DataCardControl.SizeResult sizeResult = DataCardControl.SizeResult.NoConstraints;
-			object obj = null;
-			object obj2 = null;
-			DataCardControl.SizeResult sizeResult2 = DataCardControl.SizeResult.Valid;
+			object upper = null;
+			object lower = null;
+			DataCardControl.SizeResult failedResult = DataCardControl.SizeResult.Valid;
 			if (min == null && max == null)
 			{
 				sizeResult = DataCardControl.SizeResult.NoConstraints;
 			}
 			else if (max == null)
 			{
-				obj = value;
-				obj2 = min;
-				sizeResult2 = DataCardControl.SizeResult.BelowMin;
+				upper = value;
+				lower = min;
+				failedResult = DataCardControl.SizeResult.BelowMin;
 			}
 			else if (min == null)
 			{
-				obj = max;
-				obj2 = value;
-				sizeResult2 = DataCardControl.SizeResult.OverMax;
+				upper = max;
+				lower = value;
+				failedResult = DataCardControl.SizeResult.OverMax;
 			}
 			// Uses the raw stored value, not the normalised Value getter.
 			LocalizableValue localizableValue = new LocalizableValue(value);
@@ -573,9 +573,9 @@ namespace EPDMCompanionMVC.Models
 						sizeResult = DataCardControl.SizeResult.OutsideRange;
 					}
 				}
-				else if (Convert.ToInt32(obj) < Convert.ToInt32(obj2))
+				else if (Convert.ToInt32(upper) < Convert.ToInt32(lower))
 				{
-					sizeResult = sizeResult2;
+					sizeResult = failedResult;
 				}
 			}
 			else if (variable.VariableType == EdmVariableType.EdmVarType_Float)
@@ -584,15 +584,15 @@ namespace EPDMCompanionMVC.Models
 				{
 					// Bounds are compared as the card boxes them, as floats, so a value equal to a
 					// bound matches it.
-					float num = localizableValue.ToSingle();
-					if (num.CompareTo(Convert.ToSingle(max)) > 0 || num.CompareTo(Convert.ToSingle(min)) < 0)
+					float number = localizableValue.ToSingle();
+					if (number.CompareTo(Convert.ToSingle(max)) > 0 || number.CompareTo(Convert.ToSingle(min)) < 0)
 					{
 						sizeResult = DataCardControl.SizeResult.OutsideRange;
 					}
 				}
-				else if (!(Convert.ToSingle(obj) >= Convert.ToSingle(obj2)))
+				else if (!(Convert.ToSingle(upper) >= Convert.ToSingle(lower)))
 				{
-					sizeResult = sizeResult2;
+					sizeResult = failedResult;
 				}
 			}
 			message = null;
@@ -618,10 +618,10 @@ namespace EPDMCompanionMVC.Models
 		{
 			// Uses the normalised Value, so a non-string value such as a bool counts as length 0.
 			string text = Value as string;
-			int num = 0;
+			int length = 0;
 			if (!string.IsNullOrEmpty(text))
 			{
-				num = text.Length;
+				length = text.Length;
 			}
 			DataCardControl.SizeResult sizeResult = DataCardControl.SizeResult.Valid;
 			if (min == null && max == null)
@@ -632,19 +632,19 @@ namespace EPDMCompanionMVC.Models
 			// both bounds are null.
 			if (max == null)
 			{
-				if (num.CompareTo(min) < 0)
+				if (length.CompareTo(min) < 0)
 				{
 					sizeResult = DataCardControl.SizeResult.BelowMin;
 				}
 			}
 			else if (min == null)
 			{
-				if (num.CompareTo(max) > 0)
+				if (length.CompareTo(max) > 0)
 				{
 					sizeResult = DataCardControl.SizeResult.OverMax;
 				}
 			}
-			else if (num.CompareTo(max) > 0 || num.CompareTo(min) < 0)
+			else if (length.CompareTo(max) > 0 || length.CompareTo(min) < 0)
 			{
 				sizeResult = DataCardControl.SizeResult.OutsideRange;
 			}
