@@ -596,16 +596,14 @@ namespace EPDMCompanionMVC.Localization
             // looks for "...Locale.pt_BR.values.xml".
             string fileName = GetResourceNamespace() + ".Locale." + locale.Replace('-', '_') + "." + LOCALE_FILE_NAME;
             // Returns null when there is no resource with that name.
-            Stream stream = asmbly.GetManifestResourceStream(fileName);
-            return stream;
+            return asmbly.GetManifestResourceStream(fileName);
         }
 
         protected static Stream LoadLanguageConfigFile(string locale)
         {
             Assembly asmbly = Assembly.GetExecutingAssembly();
             string fileName = GetResourceNamespace() + ".Locale." + locale.Replace('-', '_') + "." + CONFIG_FILE_NAME;
-            Stream stream = asmbly.GetManifestResourceStream(fileName);
-            return stream;
+            return asmbly.GetManifestResourceStream(fileName);
         }
 
         protected static LocalizedConfig ParseLanguageConfig(string locale)
@@ -632,7 +630,6 @@ namespace EPDMCompanionMVC.Localization
                 }
             }
 
-            XmlNode root = doc.SelectSingleNode("config");
             return new LocalizedConfig(doc.DocumentElement);
         }
 
