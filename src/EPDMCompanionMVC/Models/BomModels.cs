@@ -142,12 +142,12 @@ namespace EPDMCompanionMVC.Models
                         column.meType != EPDM.Interop.epdm.
                         EdmBomColumnType.EdmBomColumn_FileName)
                 {
-                    var varMgr5 = vault.CreateUtility(
+                    var varMgr = vault.CreateUtility(
                     EPDM.Interop.epdm.EdmUtility.EdmUtil_Var) as
                     EPDM.Interop.epdm.IEdmVariableMgr7;
                     object id = column.mlVariableID;
                     EPDM.Interop.epdm.EdmVariableType varType =
-                        varMgr5.GetVariable(ref id).VariableType;
+                        varMgr.GetVariable(ref id).VariableType;
                     switch (varType)
                     {
                         case EPDM.Interop.epdm.EdmVariableType.EdmVariable_Integer:

@@ -28,13 +28,13 @@ namespace EPDMCompanionMVC.Models
             FilterColumns(columns);
         }
 
-        private void FilterColumns(EdmListCol[] colunns)
+        private void FilterColumns(EdmListCol[] columns)
         {
             var result = new List<EdmListCol>();
             var standardColumnOnly = new List<EdmListCol>();
             var columnSet = new List<VisibleColumn>();
             int columnIndex = 0;
-            foreach (var column in colunns)
+            foreach (var column in columns)
             {
                 if (Column.IsStandardColumn(column))
                 {
