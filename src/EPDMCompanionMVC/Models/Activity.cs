@@ -1,5 +1,0 @@
-using System.Web;
-
-namespace EPDMCompanionMVC.Models
-{
-}

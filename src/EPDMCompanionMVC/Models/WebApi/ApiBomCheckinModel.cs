@@ -1,6 +1,0 @@
-using EPDMCompanionMVC.Utilities;
-using System.Web;
-
-namespace EPDMCompanionMVC.Models.WebApi
-{
-}
