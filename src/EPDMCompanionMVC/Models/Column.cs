@@ -31,7 +31,7 @@ namespace EPDMCompanionMVC.Models
         /// </summary>
         public static string LocalizeColumnName(EdmListCol col)
         {
-            switch ((EdmColType)col.meColType)
+            switch (col.meColType)
             {
                 case (EdmColType)CustomStandardColumns.FileType:
                     return LocalizationManager.GetLocalizedString("Columns.FileType");
