@@ -38,8 +38,8 @@ namespace EPDMCompanionMVC.Utilities
         private const int RightCreateFolder = 16777216;
 
         // Vault utilities:
-        private const EdmUtility UtilityBatchUnlock = (EdmUtility)6;
-        private const EdmUtility UtilityBatchGet = (EdmUtility)12;
+        private const EdmUtility UtilityBatchUnlock = EdmUtility.EdmUtil_BatchUnlock;
+        private const EdmUtility UtilityBatchGet = EdmUtility.EdmUtil_BatchGet;
         private const EdmUtility UtilityBatchAdd = (EdmUtility)16;
         private const EdmUtility UtilityClearLocalCache = (EdmUtility)19;
         private const EdmUtility UtilityBatchDelete = (EdmUtility)20;
@@ -53,7 +53,7 @@ namespace EPDMCompanionMVC.Utilities
 
         // Reference item properties:
         private const EdmRefItemProperty RefPropId = (EdmRefItemProperty)0;
-        private const EdmRefItemProperty RefPropName = (EdmRefItemProperty)2;
+        private const EdmRefItemProperty RefPropName = EdmRefItemProperty.EdmRefProp_Filename;
         private const EdmRefItemProperty RefPropLockedOnComputer = (EdmRefItemProperty)4;
         private const EdmRefItemProperty RefPropCheckedOutBy = (EdmRefItemProperty)5;
         private const EdmRefItemProperty RefPropPath = (EdmRefItemProperty)7;
@@ -61,18 +61,18 @@ namespace EPDMCompanionMVC.Utilities
         private const EdmRefItemProperty RefPropLatestVersion = (EdmRefItemProperty)9;
         private const EdmRefItemProperty RefPropVersion = (EdmRefItemProperty)11;
         private const EdmRefItemProperty RefPropState = (EdmRefItemProperty)13;
-        private const EdmRefItemProperty RefPropResult = (EdmRefItemProperty)25;
-        private const EdmRefItemProperty RefPropResultMessage = (EdmRefItemProperty)26;
-        private const EdmRefItemProperty RefPropBlockingError = (EdmRefItemProperty)30;
+        private const EdmRefItemProperty RefPropResult = EdmRefItemProperty.EdmRefItemProperty_Result;
+        private const EdmRefItemProperty RefPropResultMessage = EdmRefItemProperty.EdmRefItemProperty_ResultMessage;
+        private const EdmRefItemProperty RefPropBlockingError = EdmRefItemProperty.EdmRefProp_IsApprovalWarning;
         private const EdmRefItemProperty RefPropItemType = (EdmRefItemProperty)32;
         private const EdmRefItemProperty RefPropSizeInBytes = (EdmRefItemProperty)33;
         private const EdmRefItemProperty RefPropCanGetLatest = (EdmRefItemProperty)35;
 
         // Reference kinds:
-        private const EdmRefType RefTypeFiles = (EdmRefType)1;
+        private const EdmRefType RefTypeFiles = EdmRefType.EdmRef_File;
         private const EdmRefType RefTypeDrawings = (EdmRefType)2;
-        private const EdmRefItemType RefItemsForTree = (EdmRefItemType)1;
-        private const EdmRefItemType RefItemsForCheckIn = (EdmRefItemType)2;
+        private const EdmRefItemType RefItemsForTree = EdmRefItemType.EdmRefItemType_File;
+        private const EdmRefItemType RefItemsForCheckIn = EdmRefItemType.EdmRefItem_Refs;
 
         private const EdmSysPerm SysPermUndoOrCheckInForOthers = (EdmSysPerm)1028;
 
@@ -491,7 +491,7 @@ namespace EPDMCompanionMVC.Utilities
                     catch (COMException e)
                     {
                         // Mandatory card value missing:
-                        if (e.ErrorCode == -2147220938)
+                        if (e.ErrorCode == (int)EdmResultErrorCodes_e.E_EDM_MISSING_MANDATORY_VALUE)
                         {
                             // This replaces the API error with a localized message. The outer
                             // catch handles only COMException, so this plain Exception leaves
@@ -2112,11 +2112,11 @@ namespace EPDMCompanionMVC.Utilities
                     u.Succeeded = false;
                 }
                 // File format not recognized:
-                if (e.ErrorCode == -2147220951)
+                if (e.ErrorCode == (int)EdmResultErrorCodes_e.E_EDM_INVALID_FILE)
                 {
                     uploads[0].Error = Localization.LocalizationManager.GetLocalizedString("Errors.File.FormatNotRecognized");
                 }
-                else if (e.ErrorCode == -2147220899)
+                else if (e.ErrorCode == (int)EdmResultErrorCodes_e.E_EDM_NO_WORKFLOW)
                 {
                     uploads[0].Error = e.Message;
                 }
