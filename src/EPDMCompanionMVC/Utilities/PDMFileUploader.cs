@@ -116,7 +116,7 @@ namespace EPDMCompanionMVC.Utilities
                 Download = 1,
             }
 
-            private OperationType treeType;
+            private OperationType operation;
             private bool incSimulation;
             private bool incSubfolders;
             private bool incDrawings;
@@ -128,7 +128,7 @@ namespace EPDMCompanionMVC.Utilities
             private string relativeUploadFolder = "";
             private Dictionary<string, int> sizeMap = new Dictionary<string, int>();
             private Dictionary<string, string> newlyCreatedPaths = new Dictionary<string, string>();
-            private List<int> selected = new List<int>();
+            private List<int> roots = new List<int>();
 
             public InData()
             {
@@ -160,7 +160,7 @@ namespace EPDMCompanionMVC.Utilities
 
             public List<int> Roots
             {
-                get { return selected; }
+                get { return roots; }
             }
 
             public Dictionary<string, int> SizeMap
@@ -181,8 +181,8 @@ namespace EPDMCompanionMVC.Utilities
 
             public OperationType Operation
             {
-                get { return treeType; }
-                set { treeType = value; }
+                get { return operation; }
+                set { operation = value; }
             }
 
             public bool IncludeSimulation
@@ -523,10 +523,10 @@ namespace EPDMCompanionMVC.Utilities
                 IEdmVault11 vault = pdm.Vault as IEdmVault11;
                 if (vault != null)
                 {
-                    IEdmVaultInternal oIdmVaultInternal = pdm.Vault as IEdmVaultInternal;
+                    IEdmVaultInternal vaultInternal = pdm.Vault as IEdmVaultInternal;
                     string msg = PDMUtility.GetPDMErrorMessage(
                         vault.GetErrorName(e.ErrorCode),
-                        oIdmVaultInternal.IntGetLocalizedErrorMessage((int)Localization.LocalizationManager.PDMLanguageCode, e.ErrorCode)
+                        vaultInternal.IntGetLocalizedErrorMessage((int)Localization.LocalizationManager.PDMLanguageCode, e.ErrorCode)
                     );
                     foreach (UploadParam u in uploads)
                     {
@@ -730,10 +730,10 @@ namespace EPDMCompanionMVC.Utilities
                 IEdmVault11 vault = pdm.Vault as IEdmVault11;
                 if (vault != null)
                 {
-                    IEdmVaultInternal oIdmVaultInternal = pdm.Vault as IEdmVaultInternal;
+                    IEdmVaultInternal vaultInternal = pdm.Vault as IEdmVaultInternal;
                     string msg = PDMUtility.GetPDMErrorMessage(
                         vault.GetErrorName(e.ErrorCode),
-                        oIdmVaultInternal.IntGetLocalizedErrorMessage((int)Localization.LocalizationManager.PDMLanguageCode, e.ErrorCode)
+                        vaultInternal.IntGetLocalizedErrorMessage((int)Localization.LocalizationManager.PDMLanguageCode, e.ErrorCode)
                     );
                     foreach (UploadParam u in uploads)
                     {
@@ -978,14 +978,14 @@ namespace EPDMCompanionMVC.Utilities
                         }
 
                         // Try to load this as a file in the Vault database:
-                        IEdmFolder5 loaded_outFolder = null;
-                        IEdmFile5 file = pdm.Vault.GetFileFromPath(filePath, out loaded_outFolder);
+                        IEdmFolder5 fileFolder = null;
+                        IEdmFile5 file = pdm.Vault.GetFileFromPath(filePath, out fileFolder);
                         if (file != null)
                         {
                             EdmSelItem selected_item = new EdmSelItem()
                             {
                                 mlDocID = file.ID,
-                                mlProjID = loaded_outFolder.ID
+                                mlProjID = fileFolder.ID
                             };
                             informList.AlreadyAvailableFiles.Add(selected_item);
                         }
@@ -1093,15 +1093,15 @@ namespace EPDMCompanionMVC.Utilities
                     // No file is checked in by this method.
                     batchUnlock.CreateTree(0, uiEdmUnlockFlag, cb);
                     
-                    object[] found_outItems;
-                    (batchUnlock as IEdmRefItemContainer).GetItems(RefItemsForTree, out found_outItems);
-                    if (found_outItems != null && 0 < found_outItems.Length)
+                    object[] refItems;
+                    (batchUnlock as IEdmRefItemContainer).GetItems(RefItemsForTree, out refItems);
+                    if (refItems != null && 0 < refItems.Length)
                     {
                         OutData outputData = new OutData() { 
                             hasBlockingWarning = false,
                             hasWarningOrError = false
                         };
-                        foreach (IEdmRefItem refItem in found_outItems)
+                        foreach (IEdmRefItem refItem in refItems)
                         {
                             // Core element (model at index 0, followed by its children, and then drawings):
                             FileListModel refTree = new FileListModel(pdm);
@@ -1152,10 +1152,10 @@ namespace EPDMCompanionMVC.Utilities
                 IEdmVault11 vault = pdm.Vault as IEdmVault11;
                 if (vault != null)
                 {
-                    IEdmVaultInternal oIdmVaultInternal = pdm.Vault as IEdmVaultInternal;
+                    IEdmVaultInternal vaultInternal = pdm.Vault as IEdmVaultInternal;
                     string msg = PDMUtility.GetPDMErrorMessage(
                         vault.GetErrorName(e.ErrorCode),
-                        oIdmVaultInternal.IntGetLocalizedErrorMessage((int)Localization.LocalizationManager.PDMLanguageCode, e.ErrorCode)
+                        vaultInternal.IntGetLocalizedErrorMessage((int)Localization.LocalizationManager.PDMLanguageCode, e.ErrorCode)
                     );
                     upFolderRefsData.errorInOperation = true;
                     upFolderRefsData.errorString = msg;
@@ -1242,11 +1242,11 @@ namespace EPDMCompanionMVC.Utilities
         }
 
         // Convert native item type into the model type:
-        private static FileModelType GetModelType(int  fileExtensionType)
+        private static FileModelType GetModelType(int  itemType)
         {
             // Unlisted item types default to File.
             FileModelType edmType = FileModelType.File;
-            switch (fileExtensionType)
+            switch (itemType)
             {
                 case ItemTypeToolbox:
                     {
@@ -1486,10 +1486,10 @@ namespace EPDMCompanionMVC.Utilities
                              
                 string name = pdm.Vault.Name;
 
-                string tempSubString = dataUsed.RelativeUploadFolder.CompareTo("") != 0 ? dataUsed.RelativeUploadFolder : pdm.Vault.Name;
+                string uploadFolder = dataUsed.RelativeUploadFolder.CompareTo("") != 0 ? dataUsed.RelativeUploadFolder : pdm.Vault.Name;
                 // When the path does not contain the upload folder, the vault name is used as the
                 // anchor instead.
-                if (-1 == fpath.IndexOf(tempSubString))
+                if (-1 == fpath.IndexOf(uploadFolder))
                 {
                     sPath = name;
                 }
@@ -1759,14 +1759,14 @@ namespace EPDMCompanionMVC.Utilities
 
             #region CutListItem Extra Data
             IEdmRefItemInternal intRefItem = refItem as IEdmRefItemInternal;
-            var vCutListType = null as object;
+            var internalValue = null as object;
             if (null != intRefItem)
             {
                 if (outModel.Type == FileModelType.CutListItem)
                 {
-                    intRefItem.GetPropertyInternal(InternalPropCutListType, out vCutListType);
+                    intRefItem.GetPropertyInternal(InternalPropCutListType, out internalValue);
                     // A missing cut-list type is treated as 0, which falls through to Weldment.
-                    switch (null != vCutListType ? Convert.ToInt32(vCutListType) : 0)
+                    switch (null != internalValue ? Convert.ToInt32(internalValue) : 0)
                     {
                         case CutListSolidBody:
                             outModel.CutListType = CutListType.SolidBody;
@@ -1781,8 +1781,8 @@ namespace EPDMCompanionMVC.Utilities
                 }
                 else
                 {
-                    intRefItem.GetPropertyInternal(InternalPropIsShared, out vCutListType);
-                    outModel.IsShared = null != vCutListType ? Convert.ToInt32(vCutListType) != 0 : false;
+                    intRefItem.GetPropertyInternal(InternalPropIsShared, out internalValue);
+                    outModel.IsShared = null != internalValue ? Convert.ToInt32(internalValue) != 0 : false;
                 }
             }
             else
@@ -1849,21 +1849,21 @@ namespace EPDMCompanionMVC.Utilities
                     ch2 = s2[marker2];
                 }
                 while (char.IsDigit(ch2) == char.IsDigit(space2[0]));
-                string str1 = new string(space1);
-                string str2 = new string(space2);
+                string chunk1 = new string(space1);
+                string chunk2 = new string(space2);
                 int result;
                 if (char.IsDigit(space1[0]) && char.IsDigit(space2[0]))
                 {
                     // BigInteger takes digit runs of any length.
-                    System.Numerics.BigInteger thisNumericChunk = System.Numerics.BigInteger.Parse(str1);
-                    System.Numerics.BigInteger thatNumericChunk = System.Numerics.BigInteger.Parse(str2);
+                    System.Numerics.BigInteger thisNumericChunk = System.Numerics.BigInteger.Parse(chunk1);
+                    System.Numerics.BigInteger thatNumericChunk = System.Numerics.BigInteger.Parse(chunk2);
                     result = thisNumericChunk.CompareTo(thatNumericChunk);
                 }
                 else
                 {
                     // Non-digit runs use culture-sensitive CompareTo, so case and accents follow
                     // the current culture.
-                    result = str1.CompareTo(str2);
+                    result = chunk1.CompareTo(chunk2);
                 }
                 if (result != 0)
                 {
@@ -1880,10 +1880,10 @@ namespace EPDMCompanionMVC.Utilities
         {
             try
             {
-                object[] found_outChildItems;
-                refItem.GetRefs(RefTypeFiles, out found_outChildItems);
+                object[] childItems;
+                refItem.GetRefs(RefTypeFiles, out childItems);
 
-                foreach (IEdmRefItem childItem in found_outChildItems)
+                foreach (IEdmRefItem childItem in childItems)
                 {
                     // The cycle list starts fresh below each root or drawing, so the same pair may
                     // appear under different roots, and below a parent that was given none.
@@ -1972,15 +1972,15 @@ namespace EPDMCompanionMVC.Utilities
             // Set the comment field:
             batchUnlock.Comment = uploads[0].Comment;
 
-            int done = 0, minor = 0;
-            pdm.Vault.GetVersion(ref done, ref minor);
+            int major = 0, minor = 0;
+            pdm.Vault.GetVersion(ref major, ref minor);
 
             // Add additional flags to allow for >= 2020 compatibility ..
             bool run2020OrHigherFlags = true;
             // Vault versions up to and including 15.3 take the older path, and 15.4 or any major
             // version above 15 take the newer flags. For example, 15.3 gives false, while 15.4 and
             // 16.0 stay true.
-            if ((done == 15 && minor <= 3) || done < 15)
+            if ((major == 15 && minor <= 3) || major < 15)
             {
                 run2020OrHigherFlags = false;
             }
@@ -2002,20 +2002,20 @@ namespace EPDMCompanionMVC.Utilities
                 }
                 
                 // Retrieve reference items for all transactions ..
-                int foundCnt = 0;
-                object[] found_outItems;
-                (batchUnlock as IEdmRefItemContainer).GetItems(RefItemsForCheckIn, out found_outItems);
-                if (found_outItems != null && 0 < found_outItems.Length)
+                int failureCount = 0;
+                object[] refItems;
+                (batchUnlock as IEdmRefItemContainer).GetItems(RefItemsForCheckIn, out refItems);
+                if (refItems != null && 0 < refItems.Length)
                 {
                     IEdmUser7 user = pdm.User;
-                    bool refuseToCheckIn = false;
+                    bool canCheckInForOthers = false;
                     if (null != user)
                     {
-                        refuseToCheckIn = user.HasSysRightEx(SysPermUndoOrCheckInForOthers);
+                        canCheckInForOthers = user.HasSysRightEx(SysPermUndoOrCheckInForOthers);
                     }
 
                     // Sanity checks:
-                    foreach (IEdmRefItem result in found_outItems)
+                    foreach (IEdmRefItem result in refItems)
                     {
                         object foundOperationResult;
                         result.GetProperty(RefPropResultMessage, out foundOperationResult);
@@ -2043,13 +2043,13 @@ namespace EPDMCompanionMVC.Utilities
                             (EdmResultErrorCodes_e.E_EDM_FILE_IN_3DXCOMPATIBILITY != (EdmResultErrorCodes_e)foundResult)) &&
                             (foundUp != null)
                         ) {
-                            foundCnt++;
+                            failureCount++;
                         }
                         else if (null != foundUp && EdmResultErrorCodes_e.E_EDM_FILE_NOT_LOCKED_BY_YOU == ((EdmResultErrorCodes_e)foundResult))
                         {
-                            if (!refuseToCheckIn)
+                            if (!canCheckInForOthers)
                             {
-                                foundCnt++;
+                                failureCount++;
                             }
                         }
 
@@ -2072,7 +2072,7 @@ namespace EPDMCompanionMVC.Utilities
                             result.GetProperty(RefPropBlockingError, out foundHasBlocker);
                             if ((bool)foundHasBlocker)
                             {
-                                foundCnt++;
+                                failureCount++;
                             }
                             else if (null != foundUp)
                             {
@@ -2085,7 +2085,7 @@ namespace EPDMCompanionMVC.Utilities
                 // A zero count means no matched upload hit a counted failure, so the files are
                 // actually checked in and every upload is marked as succeeded. Warnings set in the
                 // loop above are kept.
-                if (0 == foundCnt)
+                if (0 == failureCount)
                 {
                     batchUnlock.UnlockFiles(0, cb);
 
@@ -2097,7 +2097,7 @@ namespace EPDMCompanionMVC.Utilities
                 }
                 // Any counted failure is turned into a COMException so that it goes through the
                 // same rollback below as a failure raised by the API itself.
-                if (0 != foundCnt)
+                if (0 != failureCount)
                 {
                     throw new COMException();
                 }
@@ -2131,13 +2131,13 @@ namespace EPDMCompanionMVC.Utilities
                 {
                     // This copies the array so that the loop does not walk the ref array that
                     // callers share.
-                    List<UploadParam> uncloudData = new List<UploadParam>(uploads);
-                    List<DeleteParam> foldersToDelete = new List<DeleteParam>();
+                    List<UploadParam> uploadsCopy = new List<UploadParam>(uploads);
+                    List<DeleteParam> filesToDelete = new List<DeleteParam>();
 
-                    List<RestoreFile> restoreHash = new List<RestoreFile>();
+                    List<RestoreFile> filesToRestore = new List<RestoreFile>();
 
                     #region FilesToRestoreCheckIn
-                    foreach (UploadParam u in uncloudData)
+                    foreach (UploadParam u in uploadsCopy)
                     {
                         string localPath = System.IO.Path.Combine(u.VaultPath, u.FileName);
                         // Rollback only touches uploads that failed or carry a message. Added
@@ -2155,7 +2155,7 @@ namespace EPDMCompanionMVC.Utilities
                                     ItemPath = localPath,
                                     ID = u.ID,
                                 };
-                                foldersToDelete.Add(param);
+                                filesToDelete.Add(param);
                             }
                             // Store files to be restored ..
                             // In case the file has been checked in before the failure raised this in the COM API ..
@@ -2175,7 +2175,7 @@ namespace EPDMCompanionMVC.Utilities
                                         ParentID = foundSelect.mlProjID,
                                         CurrentVersion = u.CurrentVersion,
                                     };
-                                    restoreHash.Add( rf );
+                                    filesToRestore.Add( rf );
                                 }
                             }
                         }
@@ -2186,17 +2186,17 @@ namespace EPDMCompanionMVC.Utilities
                     // The restore runs before the deletion. It is passed only files that already
                     // existed, while the deletion only handles files added in this batch, so the
                     // two sets do not overlap.
-                    if (0 < restoreHash.Count)
+                    if (0 < filesToRestore.Count)
                     {
-                        RestoreFiles(pdm.Vault, restoreHash);
+                        RestoreFiles(pdm.Vault, filesToRestore);
                     }
                     #endregion
 
                     #region Clean-Up Original Uploaded Files Workaround
                     // Remove the files that were added before the failure:
                     {
-                        DeleteParam[] foldersToDeleteArray = foldersToDelete.ToArray();
-                        PDMUtility.Delete(pdm,  ref foldersToDeleteArray);
+                        DeleteParam[] filesToDeleteArray = filesToDelete.ToArray();
+                        PDMUtility.Delete(pdm,  ref filesToDeleteArray);
                     }
 
                     #endregion
@@ -2213,15 +2213,15 @@ namespace EPDMCompanionMVC.Utilities
 
         private static bool ResolveCheckinErrors(IEdmRefItemContainer refContainer, ref UploadParam[] uploads)
         {
-            object[] found_outItems;
-            refContainer.GetItems(RefItemsForCheckIn, out found_outItems);
-            if (found_outItems != null && 0 < found_outItems.Length)
+            object[] refItems;
+            refContainer.GetItems(RefItemsForCheckIn, out refItems);
+            if (refItems != null && 0 < refItems.Length)
             {
                 bool proceed = false;
-                StringBuilder folders = new StringBuilder();
-                folders.AppendLine(Localization.LocalizationManager.GetLocalizedString("Dialogs.CheckIn.Errors.Batch"));
+                StringBuilder errorReport = new StringBuilder();
+                errorReport.AppendLine(Localization.LocalizationManager.GetLocalizedString("Dialogs.CheckIn.Errors.Batch"));
                 {
-                    foreach (IEdmRefItem result in found_outItems)
+                    foreach (IEdmRefItem result in refItems)
                     {
                         object foundResult;
                         result.GetProperty(RefPropResult, out foundResult);
@@ -2240,27 +2240,27 @@ namespace EPDMCompanionMVC.Utilities
                                 String.Compare(u.OriginalFileName, foundFilename.ToString(), true) == 0) // Corrupt file on check in
                                 {
                                     // The file: ... locale message
-                                    folders.Append(Localization.LocalizationManager.GetLocalizedString("Labels.Filename"));
-                                    folders.Append(" ");
-                                    folders.Append(foundFilename);
-                                    folders.Append(" ");
-                                    folders.Append(Localization.LocalizationManager.GetLocalizedString("Labels.Error"));
-                                    folders.Append(" ");
-                                    folders.AppendLine(foundResultMessage.ToString());
+                                    errorReport.Append(Localization.LocalizationManager.GetLocalizedString("Labels.Filename"));
+                                    errorReport.Append(" ");
+                                    errorReport.Append(foundFilename);
+                                    errorReport.Append(" ");
+                                    errorReport.Append(Localization.LocalizationManager.GetLocalizedString("Labels.Error"));
+                                    errorReport.Append(" ");
+                                    errorReport.AppendLine(foundResultMessage.ToString());
 
                                     u.Error = u.OriginalFileName + ": " + foundResultMessage.ToString();
                                     u.Succeeded = false;
-                                    EdmResultErrorCodes_e e = (EdmResultErrorCodes_e)foundResult;
+                                    EdmResultErrorCodes_e resultCode = (EdmResultErrorCodes_e)foundResult;
                                     // For any non-zero result other than not-regenerated, proceed
                                     // is set and the matching stops for that item. For
                                     // not-regenerated, proceed follows the item's blocking flag
                                     // only.
                                     if ((int)foundResult != 0 &&
-                                    e != EdmResultErrorCodes_e.E_EDM_FILE_NOT_REGENERATED)
+                                    resultCode != EdmResultErrorCodes_e.E_EDM_FILE_NOT_REGENERATED)
                                     {
                                         proceed = true;
                                     }
-                                    if (EdmResultErrorCodes_e.E_EDM_FILE_NOT_REGENERATED != e)
+                                    if (EdmResultErrorCodes_e.E_EDM_FILE_NOT_REGENERATED != resultCode)
                                     {
                                         break;
                                     }
@@ -2292,7 +2292,7 @@ namespace EPDMCompanionMVC.Utilities
             //The point here is to avoid an exception where the file is renamed to a
             //"dangerous file extension name" that is already existing in the vault.
             //So we check each file before renaming it
-            List<DeleteParam> foldersToDelete = new List<DeleteParam>();
+            List<DeleteParam> filesToDelete = new List<DeleteParam>();
 
             foreach (EdmSelItem item in selectedItems)
             {
@@ -2340,14 +2340,14 @@ namespace EPDMCompanionMVC.Utilities
                         ItemType = ItemType.File,
                         ItemPath = Path.Combine(foundUpload.VaultPath, file.Name)
                     };
-                    foldersToDelete.Add(param);
+                    filesToDelete.Add(param);
                 }
             }
-            if (0 < foldersToDelete.Count)
+            if (0 < filesToDelete.Count)
             {
                 // clean up the duplicated files:
-                DeleteParam[] foldersToDeleteArray = foldersToDelete.ToArray();
-                PDMUtility.Delete(pdm, ref foldersToDeleteArray);
+                DeleteParam[] filesToDeleteArray = filesToDelete.ToArray();
+                PDMUtility.Delete(pdm, ref filesToDeleteArray);
             }
         }
 
