@@ -1088,10 +1088,9 @@ namespace EPDMCompanionMVC.Utilities
 
                     // Set the comment field:
                     batchUnlock.Comment = _uploads[0].Comment;
-                    int uiEdmUnlockFlag = UnlockFlagsConfirm;
                     // The confirm flags only build the tree, and UnlockFiles is never called here.
                     // No file is checked in by this method.
-                    batchUnlock.CreateTree(0, uiEdmUnlockFlag, cb);
+                    batchUnlock.CreateTree(0, UnlockFlagsConfirm, cb);
                     
                     object[] refItems;
                     (batchUnlock as IEdmRefItemContainer).GetItems(RefItemsForTree, out refItems);
@@ -1598,8 +1597,7 @@ namespace EPDMCompanionMVC.Utilities
         {
             // Maintain file-only reference results:
             object foundPath;
-            // This is boxed as an object, so every test has to unbox it.
-            object shouldSkip = false;
+            bool shouldSkip = false;
             object foundNameAndExtension;
             refItem.GetProperty(RefPropName, out foundNameAndExtension);
             refItem.GetProperty(RefPropPath, out foundPath);
@@ -1637,7 +1635,7 @@ namespace EPDMCompanionMVC.Utilities
                         shouldSkip = !dataUsed.Roots.Exists(r => r == parFolderId || r == modelId) &&
                         (!dataUsed.IncludeSimulation) && 0 == String.Compare(".cwr", extension, true);
 
-                        if (!((bool)shouldSkip) && !dataUsed.IncludeSubfolders && 0 < dataUsed.AllowedPaths.Count)
+                        if (!shouldSkip && !dataUsed.IncludeSubfolders && 0 < dataUsed.AllowedPaths.Count)
                         {
                             bool allow = false;
                             bool pathProcessed = false;
@@ -1658,7 +1656,7 @@ namespace EPDMCompanionMVC.Utilities
 
                             // No allowed means we're not in the current working directory, and should definitely not be included in the retrieved PDM tree ..
                             shouldSkip = !allow;
-                            if ((bool)shouldSkip)
+                            if (shouldSkip)
                             {
                                 // Items outside the allowed folders return
                                 // E_EDM_CONDITIONS_NOT_MET, while skipped simulation files return
@@ -1669,7 +1667,7 @@ namespace EPDMCompanionMVC.Utilities
                     }
                 }
             }
-            if ((bool)shouldSkip)
+            if (shouldSkip)
             {
                 return EPDM.Interop.EPDMResultCode.EdmResultErrorCodes_e.E_EDM_INVALID_FILE_ID;
             }
@@ -1991,8 +1989,7 @@ namespace EPDMCompanionMVC.Utilities
                 // flag 1.
                 if (run2020OrHigherFlags)
                 {
-                    int flags = UnlockFlagsCheckIn;
-                    batchUnlock.CreateTree(0, flags, cb);
+                    batchUnlock.CreateTree(0, UnlockFlagsCheckIn, cb);
                 }
                 else
                 {
@@ -2434,11 +2431,10 @@ namespace EPDMCompanionMVC.Utilities
                         batchGet.AddSelectionEx(vault as EdmVault5, rs.FileID, rs.ParentID, rs.CurrentVersion);
                     }
 
-                    int flags = GetFlagsRestore;
                     EdmGetOpCallbackImpl cb = new EdmGetOpCallbackImpl();
                     // The tree must be built before GetFiles, which fetches what the tree
                     // selected.
-                    batchGet.CreateTree(0, flags);
+                    batchGet.CreateTree(0, GetFlagsRestore);
                     batchGet.GetFiles(0, cb);
                 }
             }
