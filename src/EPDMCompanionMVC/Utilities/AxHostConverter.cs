@@ -22,16 +22,12 @@ namespace EPDMCompanionMVC.Utilities
 		{
 			// GetIPictureDispFromPicture is protected static on AxHost, so only a subclass like
 			// this can reach it from outside.
-			IPictureDisp convertedPictureDisp = (IPictureDisp)AxHost.GetIPictureDispFromPicture(image);
-
-			return convertedPictureDisp;
+			return (IPictureDisp)AxHost.GetIPictureDispFromPicture(image);
 		}
 	
 		public static Image PictureDispToImage(IPictureDisp pictureDisp)
 		{
-			Image convertedImage = AxHost.GetPictureFromIPicture(pictureDisp);
-
-			return convertedImage;
+			return AxHost.GetPictureFromIPicture(pictureDisp);
 		}
 	}
 }
