@@ -115,7 +115,7 @@ namespace EPDMCompanionMVC.Utilities
             bool is_windows_login = (principal as VaultPrincipalBase)?.IsWindowsLogin ?? false;
             PDM pdm = null;
             string msg = LocalizationManager.GetLocalizedString("Dialogs.Login.Headers.LoginFailed");
-            string msg2 = LocalizationManager.GetLocalizedString("Dialogs.Login.Headers.WindowsLoginDisabled");
+            string windowsLoginDisabledMsg = LocalizationManager.GetLocalizedString("Dialogs.Login.Headers.WindowsLoginDisabled");
             try
             {
                 pdm = new PDM(new EdmVault5Class());
@@ -154,7 +154,7 @@ namespace EPDMCompanionMVC.Utilities
                     bool supports_win_login;
                     bool supports_win_autologin;
                     v.VaultSupportsWindowsAuth(principal.Vault, out supports_win_login, out supports_win_autologin);
-                    if (!supports_win_login) throw new Exception(msg2 + " (WIN_LOGIN_DISABLED)");
+                    if (!supports_win_login) throw new Exception(windowsLoginDisabledMsg + " (WIN_LOGIN_DISABLED)");
 
                     if (!useLicense)
                     {

@@ -130,11 +130,11 @@ namespace EPDMCompanionMVC.Utilities
             EPDM.Interop.EdmInternal.IEdmFileInternal file = model.File as EPDM.Interop.EdmInternal.IEdmFileInternal;
             if (file != null)
             {
-                object[] o;
-                file.GetAvailableTransitions(model.File.ID, model.Folder.ID, out o);
-                if (o != null && o.Length > 0)
+                object[] availableTransitions;
+                file.GetAvailableTransitions(model.File.ID, model.Folder.ID, out availableTransitions);
+                if (availableTransitions != null && availableTransitions.Length > 0)
                 {
-                    foreach (IEdmTransition10 transition in o)
+                    foreach (IEdmTransition10 transition in availableTransitions)
                     {
                         if (transition != null)
                         {
