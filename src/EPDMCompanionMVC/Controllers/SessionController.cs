@@ -198,7 +198,7 @@ namespace EPDMCompanionMVC.Controllers
 						Vault = login.Vault
 					}))
 					{
-						Expires = DateTime.Now.AddDays((double)Settings.RememberMeDays),
+						Expires = DateTime.Now.AddDays(Settings.RememberMeDays),
 						HttpOnly = true,
 						Secure = me.Request.IsSecureConnection
 					};
@@ -208,12 +208,12 @@ namespace EPDMCompanionMVC.Controllers
 				// request carried (expired, or for another vault or user).
 				string userData = new JavaScriptSerializer().Serialize(vaultPrincipalBase);
 				FormsAuthenticationTicket ticket = new FormsAuthenticationTicket(1, vaultPrincipalBase.Vault, DateTime.Now, DateTime.Now.AddHours(1.0), false, userData);
-				HttpCookie cookie2 = new HttpCookie(FormsAuthentication.FormsCookieName, FormsAuthentication.Encrypt(ticket))
+				HttpCookie authCookie = new HttpCookie(FormsAuthentication.FormsCookieName, FormsAuthentication.Encrypt(ticket))
 				{
 					HttpOnly = true,
 					Secure = me.Request.IsSecureConnection
 				};
-				me.Response.Cookies.Add(cookie2);
+				me.Response.Cookies.Add(authCookie);
 				me.HttpContext.User = new VaultPrincipal(ticket.Name, vaultPrincipalBase);
 				me.SetPDM(pdm);
 				return true;
@@ -250,29 +250,29 @@ namespace EPDMCompanionMVC.Controllers
 		{
 			this.SetVaultSelectionToViewBag(vault);
 			PDM sessionPdm = this.Session["pdm"] as PDM;
-			string[] array = (from v in PDM.Vaults.Intersect(Settings.GetVisibleVaults())
+			string[] visibleVaults = (from v in PDM.Vaults.Intersect(Settings.GetVisibleVaults())
 							  select v).ToArray<string>();
 			// Automatic Windows sign-in is attempted only when it is enabled and
 			// ShouldAttemptAutoWinAuth approves. That check requires exactly one visible vault, so
-			// array[0] is always defined here.
-			if (Settings.WindowsLoginEnabled && this.ShouldAttemptAutoWinAuth(sessionPdm, error, array))
+			// visibleVaults[0] is always defined here.
+			if (Settings.WindowsLoginEnabled && this.ShouldAttemptAutoWinAuth(sessionPdm, error, visibleVaults))
 			{
 				try
 				{
-					string text = Settings.DefaultLicenseType == LicenseType.Viewer ? "Viewer" : "Web";
+					string licenseName = Settings.DefaultLicenseType == LicenseType.Viewer ? "Viewer" : "Web";
 					return base.Redirect(base.Url.Action("WinAuthLanding", "Session", new
 					{
-						vaultName = array[0],
-						license = text
+						vaultName = visibleVaults[0],
+						license = licenseName
 					}));
 				}
 				catch (Exception ex)
 				{
-					this.LogWinAuthFailure("WINAUTH_FAILED", array[0], ex);
+					this.LogWinAuthFailure("WINAUTH_FAILED", visibleVaults[0], ex);
 					// The raw code is stored rather than a localized message, because this view is
 					// rendered directly and does not pass through Login's error mapping.
 					base.ModelState.AddModelError("Login", "WINAUTH_FAILED");
-					return base.View("Home", SessionController.InitLoginForm(array[0], this));
+					return base.View("Home", SessionController.InitLoginForm(visibleVaults[0], this));
 				}
 			}
 			base.ViewBag.Vault = vault;
@@ -299,26 +299,26 @@ namespace EPDMCompanionMVC.Controllers
 		[HttpGet]
 		public ActionResult WindowsCallback()
 		{
-			string text = base.Request.QueryString["vault"] ?? Settings.VaultName;
+			string requestedVault = base.Request.QueryString["vault"] ?? Settings.VaultName;
 			try
 			{
 				if (!Settings.WindowsLoginEnabled)
 				{
 					return base.RedirectToAction("Login", new
 					{
-						vault = text,
+						vault = requestedVault,
 						error = "WIN_LOGIN_DISABLED"
 					});
 				}
 				HttpCookie httpCookie = base.Request.Cookies["WINAUTH_TOKEN"];
 				if (httpCookie == null || string.IsNullOrEmpty(httpCookie.Value))
 				{
-					string text2 = "NO_TOKEN";
-					this.LogWinAuthFailure(text2, text, null);
+					string errorCode = "NO_TOKEN";
+					this.LogWinAuthFailure(errorCode, requestedVault, null);
 					return base.RedirectToAction("Login", new
 					{
-						vault = text,
-						error = text2
+						vault = requestedVault,
+						error = errorCode
 					});
 				}
 				WinAuthData winAuthData;
@@ -332,37 +332,37 @@ namespace EPDMCompanionMVC.Controllers
 				}
 				catch (Exception ex)
 				{
-					string text3 = "INVALID_TOKEN";
-					this.LogWinAuthFailure(text3, text, ex);
+					string errorCode = "INVALID_TOKEN";
+					this.LogWinAuthFailure(errorCode, requestedVault, ex);
 					return base.RedirectToAction("Login", new
 					{
-						error = text3
+						error = errorCode
 					});
 				}
 				// The token's age is measured against its IssuedAt in UTC, so this assumes
 				// IssuedAt was stored as UTC. With the default timeout of 1 minute, a token issued
 				// at 10:00:00 is rejected from 10:01:00 plus any fraction of a second.
-				if ((DateTime.UtcNow - winAuthData.IssuedAt).TotalMinutes > (double)SessionController.WINAUTH_TIMEOUT_MINUTES)
+				if ((DateTime.UtcNow - winAuthData.IssuedAt).TotalMinutes > SessionController.WINAUTH_TIMEOUT_MINUTES)
 				{
-					string text4 = "EXPIRED";
-					this.LogWinAuthFailure(text4, winAuthData.VaultName, null);
+					string errorCode = "EXPIRED";
+					this.LogWinAuthFailure(errorCode, winAuthData.VaultName, null);
 					return base.RedirectToAction("Login", new
 					{
 						vault = winAuthData.VaultName,
-						error = text4
+						error = errorCode
 					});
 				}
-				string vaultName2 = winAuthData.VaultName;
+				string tokenVault = winAuthData.VaultName;
 				// The vault named in the token must still be one the server has and configuration
 				// shows. The comparison ignores case.
-				if (!Array.Exists<string>(PDM.Vaults.Intersect(Settings.GetVisibleVaults()).ToArray<string>(), (string v) => string.Equals(v, vaultName2, StringComparison.OrdinalIgnoreCase)))
+				if (!Array.Exists<string>(PDM.Vaults.Intersect(Settings.GetVisibleVaults()).ToArray<string>(), (string v) => string.Equals(v, tokenVault, StringComparison.OrdinalIgnoreCase)))
 				{
-					string text5 = "INVALID_VAULT";
-					this.LogWinAuthFailure(text5, winAuthData.VaultName, null);
+					string errorCode = "INVALID_VAULT";
+					this.LogWinAuthFailure(errorCode, winAuthData.VaultName, null);
 					return base.RedirectToAction("Login", new
 					{
 						vault = winAuthData.VaultName,
-						error = text5
+						error = errorCode
 					});
 				}
 				VaultPrincipalBase vaultPrincipalBase = new VaultPrincipalBase
@@ -376,40 +376,39 @@ namespace EPDMCompanionMVC.Controllers
 				// The previous session PDM is dropped before the Windows login, so a failed login
 				// below cannot leave the old connection attached.
 				base.Session.Remove("pdm");
-				PDM pdm = null;
-				pdm = PDM.Login(vaultPrincipalBase, true);
+				PDM pdm = PDM.Login(vaultPrincipalBase, true);
 				this.SetupAuthenticatedSession(pdm, vaultPrincipalBase);
 				// The token is single-use. It is expired on the same path "/" it is read from, so
 				// a reload cannot replay it.
-				HttpCookie httpCookie2 = new HttpCookie("WINAUTH_TOKEN")
+				HttpCookie expiredTokenCookie = new HttpCookie("WINAUTH_TOKEN")
 				{
 					Expires = DateTime.Now.AddDays(-1.0),
 					HttpOnly = true,
 					Secure = base.Request.IsSecureConnection,
 					Path = "/"
 				};
-				base.Response.Cookies.Add(httpCookie2);
-				MvcHtmlString htmlString = FileListModelHelper.GenerateUserRightsJS(User, pdm);
-				string text6 = ViewBag.Path as string;
-				if (string.IsNullOrEmpty(text6))
+				base.Response.Cookies.Add(expiredTokenCookie);
+				MvcHtmlString userRights = FileListModelHelper.GenerateUserRightsJS(User, pdm);
+				string folderPath = ViewBag.Path as string;
+				if (string.IsNullOrEmpty(folderPath))
 				{
-					text6 = "/";
+					folderPath = "/";
 				}
-				MvcHtmlString htmlString2 = FileListModelHelper.GenerateModelRightsJS(pdm, text6);
+				MvcHtmlString folderRights = FileListModelHelper.GenerateModelRightsJS(pdm, folderPath);
 				// The rights JSON is stashed in the session for the WinAuthBoot view. The redirect
 				// chain that follows cannot carry it in ViewBag.
-				base.Session["WinAuth_UserJson"] = htmlString.ToHtmlString();
-				base.Session["WinAuth_FolderJson"] = htmlString2.ToHtmlString();
+				base.Session["WinAuth_UserJson"] = userRights.ToHtmlString();
+				base.Session["WinAuth_FolderJson"] = folderRights.ToHtmlString();
 				return base.View("WinAuthBoot");
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				string text7 = "WINAUTH_FAILED";
-				this.LogWinAuthFailure(text7, text, ex2);
+				string errorCode = "WINAUTH_FAILED";
+				this.LogWinAuthFailure(errorCode, requestedVault, ex);
 				return base.RedirectToAction("Login", new
 				{
-					vault = text,
-					error = text7
+					vault = requestedVault,
+					error = errorCode
 				});
 			}
 		}
@@ -449,20 +448,20 @@ namespace EPDMCompanionMVC.Controllers
 				EPDM.Interop.EdmInternal.IEdmVaultInternal2 edmVaultInternal = new EdmVault5Class() as IEdmVault8 as EPDM.Interop.EdmInternal.IEdmVaultInternal2;
 				if (edmVaultInternal != null)
 				{
-					bool flag;
-					bool flag2;
-					edmVaultInternal.VaultSupportsWindowsAuth(vault, out flag, out flag2);
+					bool supportsWinLogin;
+					bool supportsWinAutoLogin;
+					edmVaultInternal.VaultSupportsWindowsAuth(vault, out supportsWinLogin, out supportsWinAutoLogin);
 					// In this response the first flag is reported as archiveServerConfigured and
 					// the second as windowsAuthEnabled. Only the first flag decides here, while
 					// ShouldAttemptAutoWinAuth requires both.
-					if (!flag)
+					if (!supportsWinLogin)
 					{
 						return base.Json(new
 						{
 							supported = false,
 							reason = "vault_archive_disabled",
-							archiveServerConfigured = flag,
-							windowsAuthEnabled = flag2
+							archiveServerConfigured = supportsWinLogin,
+							windowsAuthEnabled = supportsWinAutoLogin
 						}, JsonRequestBehavior.AllowGet);
 					}
 				}
@@ -521,8 +520,8 @@ namespace EPDMCompanionMVC.Controllers
 			{
 				return false;
 			}
-			string text = visibleVaults[0];
-			if (!Settings.IsWindowsLoginEnabledForVault(text))
+			string vaultName = visibleVaults[0];
+			if (!Settings.IsWindowsLoginEnabledForVault(vaultName))
 			{
 				return false;
 			}
@@ -531,10 +530,10 @@ namespace EPDMCompanionMVC.Controllers
 				EPDM.Interop.EdmInternal.IEdmVaultInternal2 edmVaultInternal = new EdmVault5Class() as IEdmVault8 as EPDM.Interop.EdmInternal.IEdmVaultInternal2;
 				if (edmVaultInternal != null)
 				{
-					bool flag;
-					bool flag2;
-					edmVaultInternal.VaultSupportsWindowsAuth(text, out flag, out flag2);
-					if (!flag || !flag2)
+					bool supportsWinLogin;
+					bool supportsWinAutoLogin;
+					edmVaultInternal.VaultSupportsWindowsAuth(vaultName, out supportsWinLogin, out supportsWinAutoLogin);
+					if (!supportsWinLogin || !supportsWinAutoLogin)
 					{
 						return false;
 					}
@@ -570,24 +569,24 @@ namespace EPDMCompanionMVC.Controllers
 			{
 				// The challenge cookie is scoped under the application's /WinAuth path. Expiring
 				// it needs the same path, and a root app must not produce "//WinAuth".
-				string str = (base.Request.ApplicationPath == "/") ? "" : base.Request.ApplicationPath;
-				string path = str + "/WinAuth";
-				HttpCookie httpCookie = new HttpCookie("WinAuthChallengeSent")
+				string appPath = (base.Request.ApplicationPath == "/") ? "" : base.Request.ApplicationPath;
+				string path = appPath + "/WinAuth";
+				HttpCookie challengeCookie = new HttpCookie("WinAuthChallengeSent")
 				{
 					Path = path,
 					Expires = DateTime.Now.AddDays(-1.0),
 					HttpOnly = true,
 					Secure = base.Request.IsSecureConnection
 				};
-				base.Response.Cookies.Add(httpCookie);
-				HttpCookie httpCookie2 = new HttpCookie("WINAUTH_TOKEN")
+				base.Response.Cookies.Add(challengeCookie);
+				HttpCookie tokenCookie = new HttpCookie("WINAUTH_TOKEN")
 				{
 					Path = "/",
 					Expires = DateTime.Now.AddDays(-1.0),
 					HttpOnly = true,
 					Secure = base.Request.IsSecureConnection
 				};
-				base.Response.Cookies.Add(httpCookie2);
+				base.Response.Cookies.Add(tokenCookie);
 			}
 			catch (Exception ex)
 			{
@@ -597,10 +596,10 @@ namespace EPDMCompanionMVC.Controllers
 		static SessionController()
 		{
 			SessionController.RememberMeCookieName = "rememberme";
-			int num;
+			int timeout;
 			// A missing or non-numeric WinAuthTokenTimeout setting falls back to 1 minute. A value
 			// of 0 or less makes every token count as expired as soon as any time has passed.
-			SessionController.WINAUTH_TIMEOUT_MINUTES = ((int.TryParse(System.Configuration.ConfigurationManager.AppSettings["WinAuthTokenTimeout"], out num) ? num : 1));
+			SessionController.WINAUTH_TIMEOUT_MINUTES = ((int.TryParse(System.Configuration.ConfigurationManager.AppSettings["WinAuthTokenTimeout"], out timeout) ? timeout : 1));
 		}
 	}
 }
