@@ -95,7 +95,7 @@ namespace EPDMCompanionMVC.Controllers
                         upload.Error = string.Format(filenameTooLongMessage, fileNameAllowedLengthBytes);
                         upload.InternalAction = UploadAction.None;
                     }
-                    upload.Succeeded = (uint)upload.InternalAction != 0;
+                    upload.Succeeded = upload.InternalAction != UploadAction.None;
                 }
                 return GenerateUploadJSON(uploads, false);
             }
@@ -391,7 +391,7 @@ namespace EPDMCompanionMVC.Controllers
                 string itemPath = Path.Combine(pdm.Vault.GetLocalVaultPath(""), p.ItemPath);
 
                 IEdmFolder5 folder;
-                IEdmFile5 file = (IEdmFile5)pdm.Vault.GetFileFromPath(itemPath, out folder);
+                IEdmFile5 file = pdm.Vault.GetFileFromPath(itemPath, out folder);
                 if (file != null)
                 {
                     EdmSelItem selItem = new EdmSelItem() { mlDocID = file.ID, mlProjID = folder.ID };
@@ -668,9 +668,9 @@ namespace EPDMCompanionMVC.Controllers
                         var file = v.GetObject(EdmObjectType.EdmObject_File, f.VaultFileID) as IEdmFile5;
                         if (file != null)
                         {
-                            var test = file.Name;
-                            f.ItemPath = f.ItemPath.Replace(f.ItemName, test);
-                            f.ItemName = test;
+                            var currentName = file.Name;
+                            f.ItemPath = f.ItemPath.Replace(f.ItemName, currentName);
+                            f.ItemName = currentName;
                         }
 
                         f.VaultName = v.Name;
@@ -785,14 +785,14 @@ namespace EPDMCompanionMVC.Controllers
 
         private bool ResolveTransitionErrors(IEdmRefItemContainer refContainer, ChangeStateParam fileInTransition, IEdmVault13 v)
         {
-            object[] refitems2 = null;
-            refContainer.GetItems(EdmRefItemType.EdmRefItemType_Error, out refitems2);
+            object[] errorItems = null;
+            refContainer.GetItems(EdmRefItemType.EdmRefItemType_Error, out errorItems);
 
-            if (refitems2 != null && refitems2.Length > 0)
+            if (errorItems != null && errorItems.Length > 0)
             {
                 StringBuilder sb = new StringBuilder();
                 sb.Append("Batch Change State in operation has following errors: \n");
-                foreach (IEdmRefItem refItem in refitems2)
+                foreach (IEdmRefItem refItem in errorItems)
                 {
                     object errorCode;
                     refItem.GetProperty(EdmRefItemProperty.EdmRefProp_ErrorCode, out errorCode);
@@ -889,19 +889,19 @@ namespace EPDMCompanionMVC.Controllers
             , int totalFailed = 0, int warnings = 0)
         {
             int resultsCount = 0;
-            object[] resultss = new object[] { };
+            object[] resultArray = new object[] { };
 
             if (results != null)
             {
                 resultsCount = results.Length;
-                resultss = results.ToArray();
+                resultArray = results.ToArray();
             }
 
             return CustomJsonResult.Json(new {
                 success = true,
                 succeeded,
                 failed = totalFailed > 0 ? totalFailed : resultsCount - succeeded,
-                results = resultss,
+                results = resultArray,
                 warnings
             });
         }
@@ -925,7 +925,7 @@ namespace EPDMCompanionMVC.Controllers
                 {
                     string localPath = pdm.Vault.GetLocalVaultPath(p.ItemPath);
                     IEdmFolder5 folder;
-                    IEdmFile5 file = (IEdmFile5)pdm.Vault.GetFileFromPath(localPath, out folder);
+                    IEdmFile5 file = pdm.Vault.GetFileFromPath(localPath, out folder);
 
                     p.ItemName = Path.GetFileName(p.ItemPath);
                     p.ItemType = ItemType.File;
@@ -968,7 +968,7 @@ namespace EPDMCompanionMVC.Controllers
                 {
                     string localPath = pdm.Vault.GetLocalVaultPath(p.ItemPath);
                     IEdmFolder5 folder;
-                    IEdmFile5 file = (IEdmFile5)pdm.Vault.GetFileFromPath(localPath, out folder);
+                    IEdmFile5 file = pdm.Vault.GetFileFromPath(localPath, out folder);
 
                     p.ItemName = Path.GetFileName(p.ItemPath);
                     p.ItemType = ItemType.File;
@@ -1081,7 +1081,7 @@ namespace EPDMCompanionMVC.Controllers
                     if (p.ItemType == ItemType.File)
                     {
                         IEdmFolder5 parentFolder;
-                        IEdmFile5 file = (IEdmFile5)pdm.Vault.GetFileFromPath(pdm.Vault.GetLocalVaultPath(p.ItemPath), out parentFolder);
+                        IEdmFile5 file = pdm.Vault.GetFileFromPath(pdm.Vault.GetLocalVaultPath(p.ItemPath), out parentFolder);
                         if (file == null)
                         {
                             p.Error = LocalizationManager.GetLocalizedString("Errors.VaultFileNotFound");
@@ -1093,7 +1093,7 @@ namespace EPDMCompanionMVC.Controllers
                     }
                     else if (p.ItemType == ItemType.Folder)
                     {
-                        IEdmFolder5 folder = (IEdmFolder5)pdm.Vault.GetFolderFromPath(pdm.Vault.GetLocalVaultPath(p.ItemPath));
+                        IEdmFolder5 folder = pdm.Vault.GetFolderFromPath(pdm.Vault.GetLocalVaultPath(p.ItemPath));
                         if (folder == null)
                             continue;
 
@@ -1258,7 +1258,7 @@ namespace EPDMCompanionMVC.Controllers
                     {
                         // Throws exception if not exist
                         IEdmFolder5 parentFolder;
-                        IEdmFile5 file = (IEdmFile5)pdm.Vault.GetFileFromPath(pdm.Vault.GetLocalVaultPath(p.ItemPath), out parentFolder);
+                        IEdmFile5 file = pdm.Vault.GetFileFromPath(pdm.Vault.GetLocalVaultPath(p.ItemPath), out parentFolder);
                         if (file == null)
                         {
                             p.Error = LocalizationManager.GetLocalizedString("Errors.VaultFileNotFound");
@@ -1271,7 +1271,7 @@ namespace EPDMCompanionMVC.Controllers
                     else if (p.ItemType == ItemType.Folder)
                     {
                         // Throws exception if not exist
-                        IEdmFolder5 folder = (IEdmFolder5)pdm.Vault.GetFolderFromPath(pdm.Vault.GetLocalVaultPath(p.ItemPath));
+                        IEdmFolder5 folder = pdm.Vault.GetFolderFromPath(pdm.Vault.GetLocalVaultPath(p.ItemPath));
                         if (folder == null)
                             continue;
 
@@ -1323,8 +1323,8 @@ namespace EPDMCompanionMVC.Controllers
                     bool isSucceeded = internalVault.IntCopyTree(ref selItemsArr, virtualTempFolder, options, out tempPath, out hr) == 0;
 
                     DownloadParam param = new DownloadParam();
-                    List<DownloadParam> params1 = new List<DownloadParam>(downloadParams.files);
-                    params1.Clear();
+                    List<DownloadParam> resultFiles = new List<DownloadParam>(downloadParams.files);
+                    resultFiles.Clear();
                     if (isSucceeded)
                     {
                         param.ItemType = ItemType.File;
@@ -1359,8 +1359,8 @@ namespace EPDMCompanionMVC.Controllers
                         param.Error = PDMUtility.GetPDMErrorMessage(vault11.GetErrorName(hr),
                             internalVault.IntGetLocalizedErrorMessage((int)LocalizationManager.PDMLanguageCode, hr));
                     }
-                    params1.Add(param);
-                    downloadParams.files = params1;
+                    resultFiles.Add(param);
+                    downloadParams.files = resultFiles;
                 }
             }
             catch (COMException e)
@@ -1414,7 +1414,7 @@ namespace EPDMCompanionMVC.Controllers
                     }
 
                     IEdmFolder5 folder;
-                    IEdmFile5 file = (IEdmFile5)pdm.Vault.GetFileFromPath(pdm.Vault.GetLocalVaultPath(p.ItemPath), out folder);
+                    IEdmFile5 file = pdm.Vault.GetFileFromPath(pdm.Vault.GetLocalVaultPath(p.ItemPath), out folder);
                     if (file == null)
                     {
                         p.Error = LocalizationManager.GetLocalizedString("Errors.Folder.CannotDownloadFolder");
@@ -1430,13 +1430,13 @@ namespace EPDMCompanionMVC.Controllers
                     string relativePath = Path.Combine(pdm.Vault.Name, vaultPath);
 
                     string filehash = string.IsNullOrEmpty(fileHash) ? BaseController.HashVaultPath(relativePath, sessionid, pdm.User.ID.ToString()) : fileHash;
-                    string testepathfile = Path.GetFullPath(Path.Combine(serverRoot, filehash));
-                    if (!testepathfile.StartsWith(Path.GetFullPath(serverRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+                    string targetFolder = Path.GetFullPath(Path.Combine(serverRoot, filehash));
+                    if (!targetFolder.StartsWith(Path.GetFullPath(serverRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
                     {
                         p.Error = LocalizationManager.GetLocalizedString("Errors.Unknown");
                         continue;
                     }
-                    DirectoryInfo finfo = new DirectoryInfo(testepathfile);
+                    DirectoryInfo finfo = new DirectoryInfo(targetFolder);
                     if (!finfo.Exists)
                     {
                         finfo.Create();
@@ -1446,17 +1446,17 @@ namespace EPDMCompanionMVC.Controllers
                     // This results in an error message like this: "Failed to create file C:\Windows\Temp\c_bfb781448b536050478a39f0527e7f5a\Console1c_bfb781448b536050478a39f0527e7f5a\Console1.SLDPRT"
                     // Internally IEdmFile5.GetFileCopy resolves the local file server through some code that might trim a string without using Path.GetFullPath.
                     // This causes file path names that don't end with '\' to have unintentional behaviour.
-                    if (!testepathfile.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    if (!targetFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     {
-                        testepathfile = testepathfile + Path.DirectorySeparatorChar.ToString();
+                        targetFolder = targetFolder + Path.DirectorySeparatorChar.ToString();
                     }
 
                     object revision = null;
-                    object path = testepathfile;
+                    object path = targetFolder;
 
-                    if (file is IEdmFileInternal file2)
+                    if (file is IEdmFileInternal internalFile)
                     {
-                        revision = string.IsNullOrEmpty(p.Ver) ? file2.IntGetHighestAccessibleVersion(folder.ID) : int.Parse(p.Ver);
+                        revision = string.IsNullOrEmpty(p.Ver) ? internalFile.IntGetHighestAccessibleVersion(folder.ID) : int.Parse(p.Ver);
                     }
 
                     file.GetFileCopy(0, ref revision, ref path, 1, "");
@@ -1465,8 +1465,8 @@ namespace EPDMCompanionMVC.Controllers
 
                     try
                     {
-                        FileInfo finfo2 = new FileInfo(testepathfile + p.ItemName);
-                        finfo2.IsReadOnly = false;
+                        FileInfo copiedFile = new FileInfo(targetFolder + p.ItemName);
+                        copiedFile.IsReadOnly = false;
                     }
                     catch (Exception) { }
 
@@ -1497,7 +1497,7 @@ namespace EPDMCompanionMVC.Controllers
 
             IEdmFolder5 parentFolder;
             string localPath = Path.Combine(pdm.Vault.RootFolderPath, path);
-            IEdmFile5 file = (IEdmFile5)pdm.Vault.GetFileFromPath(localPath, out parentFolder);
+            IEdmFile5 file = pdm.Vault.GetFileFromPath(localPath, out parentFolder);
             if (file != null)
             {
                 itemType = ItemType.File;
@@ -1627,7 +1627,7 @@ namespace EPDMCompanionMVC.Controllers
         [VerifyTokenFilter("Service")]
         public ActionResult Thumbs()
         {
-            PDM pdm2 = null;
+            PDM thumbnailPdm = null;
             string jsonString;
             using (StreamReader reader = new StreamReader(Request.InputStream))
             {
@@ -1638,8 +1638,8 @@ namespace EPDMCompanionMVC.Controllers
 
             try
             {
-                pdm2 = PDM.Login((IVaultPrincipal)User, false);
-                GenerateThumbnailsSTA(data, pdm2.Vault);
+                thumbnailPdm = PDM.Login(User, false);
+                GenerateThumbnailsSTA(data, thumbnailPdm.Vault);
             }
             catch (Exception)
             {
