@@ -225,8 +225,8 @@ namespace EPDMCompanionMVC.Controllers
 
                 if (format == FileFormat.Image)
                 {
-                    var path2 = GetFile(path, cachedFile.Hash);
-                    infoModel.ImagePath = EncodingExtensions.EncodeValue(Url, CleanUrl(Url.Content("~") + path2));
+                    var cachedPath = GetFile(path, cachedFile.Hash);
+                    infoModel.ImagePath = EncodingExtensions.EncodeValue(Url, CleanUrl(Url.Content("~") + cachedPath));
                 }
 
                 if (format == FileFormat.SolidWorks || format == FileFormat.WebGLSupported)
@@ -237,7 +237,7 @@ namespace EPDMCompanionMVC.Controllers
                     imagePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(serverRoot + queryResult), cachedFile.Hash + ".png");
                     if (!System.IO.File.Exists(imagePath))
                     {
-                        var path2 = GetFile(path, cachedFile.Hash);
+                        var cachedPath = GetFile(path, cachedFile.Hash);
                         string extension = data.Model.Extension;
                         // The extensions come from GetExtension on these literals, giving
                         // ".sldprt", ".slddrw" and ".sldasm". Only these go to the SOLIDWORKS
@@ -295,13 +295,13 @@ namespace EPDMCompanionMVC.Controllers
                             // status polling finds this entry.
                             FileService.CachedFileCache[cachedFileInfo.CachedName] = cachedFileInfo;
                             infoModel.HWFInfo = cachedFileInfo;
-                            infoModel.SWPath = (string)Url.Content("~") + cachedFileInfo.WebPath.Replace("\\", "/");
+                            infoModel.SWPath = Url.Content("~") + cachedFileInfo.WebPath.Replace("\\", "/");
                         }
                     }
                     else
                     {
                         infoModel.HWFInfo = cachedFileInfo;
-                        infoModel.SWPath = (string)Url.Content("~") + cachedFileInfo.WebPath.Replace("\\", "/");
+                        infoModel.SWPath = Url.Content("~") + cachedFileInfo.WebPath.Replace("\\", "/");
                     }
                 }
             }
@@ -348,7 +348,7 @@ namespace EPDMCompanionMVC.Controllers
             ViewBag.WVXConversionStatus = CachedFile.ConversionStatus.Unknown;
             if (convertedFile != null)
             {
-                ViewBag.HtmlPath = (string)Url.Content("~") + convertedFile.WebPath.Replace("\\", "/");
+                ViewBag.HtmlPath = Url.Content("~") + convertedFile.WebPath.Replace("\\", "/");
                 ViewBag.WVXConversionStatus = convertedFile.Status;
                 if (convertedFile.Status == CachedFile.ConversionStatus.Error)
                 {
@@ -452,7 +452,7 @@ namespace EPDMCompanionMVC.Controllers
 
                 if (convertedFile != null)
                 {
-                    ViewBag.HtmlPath = (string)Url.Content("~") + convertedFile.WebPath.Replace("\\", "/");
+                    ViewBag.HtmlPath = Url.Content("~") + convertedFile.WebPath.Replace("\\", "/");
                     ViewBag.WVXConversionStatus = convertedFile.Status;
                     if (convertedFile.Status == CachedFile.ConversionStatus.Error)
                     {
@@ -493,7 +493,7 @@ namespace EPDMCompanionMVC.Controllers
                         ViewBag.ShowWebGl = true;
                     }
 
-                    ViewBag.SWPath = (string)Url.Content("~") + convertedFile.WebPath.Replace("\\", "/");
+                    ViewBag.SWPath = Url.Content("~") + convertedFile.WebPath.Replace("\\", "/");
 
                     ViewBag.Poll = "";
                     string lang = "&lang=" + LocalizationManager.LanguageCode;
@@ -643,10 +643,10 @@ namespace EPDMCompanionMVC.Controllers
 
                 Rights rights = new Rights(file);
 
-                var c2 = card as IEdmCardInternal;
-                if (c2 != null)
+                var cardInternal = card as IEdmCardInternal;
+                if (cardInternal != null)
                 {
-                    webView = c2.Webview;
+                    webView = cardInternal.Webview;
                 }
 
                 bool settingEditable = Settings.AllowDataCardEdit;

@@ -138,7 +138,6 @@ namespace EPDMCompanionMVC.Controllers
         internal string GetFile(string path)
         {
             var dir = GetFileTempPath();
-            var temp = Url.Content("~");
 
             var fileParams = new[] { new DownloadParam(CleanPath(path)) };
 
@@ -201,7 +200,7 @@ namespace EPDMCompanionMVC.Controllers
                 var outputPath = "";
                 // Without the internal vault interface there is no preview bitmap to save, so this
                 // returns an empty string, unlike the null returned on exceptions.
-                if (!((object)pdm.Vault is EPDM.Interop.EdmInternal.IEdmVaultInternal2 internalVault)) return outputPath;
+                if (!(pdm.Vault is EPDM.Interop.EdmInternal.IEdmVaultInternal2 internalVault)) return outputPath;
 
                 var dir = Path.GetDirectoryName(path);
                 var directoryInfo = new DirectoryInfo(dir);

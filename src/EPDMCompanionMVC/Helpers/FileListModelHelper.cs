@@ -107,7 +107,7 @@ namespace EPDMCompanionMVC.Helpers
             }
 
             var userManager = pdm.Vault as IEdmUserMgr5;
-            IEdmUser7 user2 = null;
+            IEdmUser7 user7 = null;
 
             if (userManager == null)
             {
@@ -120,9 +120,9 @@ namespace EPDMCompanionMVC.Helpers
             if (user != null)
             {
                 // Looked up again by ID to obtain the IEdmUser7 interface for system rights.
-                user2 = userManager.GetUser(user.ID) as IEdmUser7;
+                user7 = userManager.GetUser(user.ID) as IEdmUser7;
 
-                output.AppendLine("\t{ \"name\": \"" + HttpUtility.JavaScriptStringEncode(user2.Name) +
+                output.AppendLine("\t{ \"name\": \"" + HttpUtility.JavaScriptStringEncode(user7.Name) +
                     "\", \"license\": \"" + principal.License.ToString() + "\", \"vault\": \"" + HttpUtility.JavaScriptStringEncode(principal.Vault) + "\", ");
 
                 output.AppendLine("\t\t\"rights\": {");
@@ -131,7 +131,7 @@ namespace EPDMCompanionMVC.Helpers
                 bool requiresComma = false;
 
                 //Check System level permissions
-                if (user2.HasSysRightEx(EdmSysPerm.EdmSysPerm_ForceCheckinComment))
+                if (user7.HasSysRightEx(EdmSysPerm.EdmSysPerm_ForceCheckinComment))
                 {
                     if (requiresComma)
                     {
@@ -142,7 +142,7 @@ namespace EPDMCompanionMVC.Helpers
                     requiresComma = true;
                 }
 
-                if (user2.HasSysRightEx(EdmSysPerm.EdmSysPerm_ForceStateChangeComment))
+                if (user7.HasSysRightEx(EdmSysPerm.EdmSysPerm_ForceStateChangeComment))
                 {
                     if (requiresComma)
                     {
@@ -179,7 +179,7 @@ namespace EPDMCompanionMVC.Helpers
                 if (permissionManager != null)
                 {
 					// Placeholder only; the out parameter replaces this array.
-					var userRights = (EdmStatePermission[])Array.CreateInstance(typeof(EdmStatePermission), 1);
+					var userRights = new EdmStatePermission[1];
                     permissionManager.GetStatePermissions(user.ID, EdmObjectType.EdmObject_User, 0, out userRights);
 
 					if (requiresComma)
