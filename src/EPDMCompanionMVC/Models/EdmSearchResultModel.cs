@@ -106,8 +106,7 @@ namespace EPDMCompanionMVC.Models
                 // and it is retried on every read.
                 if (string.IsNullOrEmpty(_extension))
                 {
-                    int invalidChar = -1;
-                    invalidChar = Name.IndexOfAny(INVALID_CHARS);
+                    int invalidChar = Name.IndexOfAny(INVALID_CHARS);
                     if (invalidChar < 0)
                     {
                         // For example "Bracket.SLDPRT" gives ".sldprt"; a name with no dot gives

@@ -238,8 +238,7 @@ namespace EPDMCompanionMVC.Models
         {
             this.folder = folder;
 
-            bool rightToSeeFile = this.Folder.HasRightsEx((int)EdmRightFlags.EdmRight_See, 0);
-            this.CanSeeThisFile = rightToSeeFile;
+            this.CanSeeThisFile = this.Folder.HasRightsEx((int)EdmRightFlags.EdmRight_See, 0);
             PrivateStateRight = this.Folder.HasRightsEx((int)EdmRightFlags2.edmRight_ModifyPrivateState, 0);
             SeePrivateStateFileContent = this.Folder.HasRightsEx((int)EdmRightFlags2.edmRight_ReadPrivateData, 0);
 
@@ -340,8 +339,7 @@ namespace EPDMCompanionMVC.Models
         {
             file = fileRef.File;
             this.folder = folder;
-            bool rightToSeeFile = this.Folder.HasRightsEx((int)EdmRightFlags.EdmRight_See, 0);
-            this.CanSeeThisFile = rightToSeeFile;
+            this.CanSeeThisFile = this.Folder.HasRightsEx((int)EdmRightFlags.EdmRight_See, 0);
 
             PrivateStateRight = this.Folder.HasRightsEx((int)EdmRightFlags2.edmRight_ModifyPrivateState, 0);
             SeePrivateStateFileContent = this.Folder.HasRightsEx((int)EdmRightFlags2.edmRight_ReadPrivateData, 0);
@@ -713,7 +711,7 @@ namespace EPDMCompanionMVC.Models
                 IEdmUser10 aUser = pdm.User;
                 if (aUser != null)
                 {
-                    EdmFolderPermission[] pPermRets = (EdmFolderPermission[])Array.CreateInstance(typeof(EdmFolderPermission), 1);
+                    EdmFolderPermission[] pPermRets;
                     // Asks for the user's rights on one folder only; the result is read from the
                     // first entry.
                     aUserMgr.GetFolderPermissions(aUser.ID, aUser.ObjectType, FolderId, 1, out pPermRets);
