@@ -450,10 +450,10 @@ namespace EPDMCompanionMVC.Models
 			get
 			{
 				int flags = variable.Flags;
-				int bit4 = flags & 4;
-				int bit8 = flags & 8;
+				int updateAll = flags & 4;
+				int updateLatest = flags & 8;
 				// True if either of the two flag bits is set.
-				return bit4 == 4 || bit8 == 8;
+				return updateAll == 4 || updateLatest == 8;
 			}
 		}
 
