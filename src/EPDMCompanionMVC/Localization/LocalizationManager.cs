@@ -730,8 +730,7 @@ namespace EPDMCompanionMVC.Localization
             }
             else
             {
-                ResourceTreeNode defaultLocale = DefaultLocaleTree;
-                localeTree.Merge(defaultLocale);
+                localeTree.Merge(DefaultLocaleTree);
             }
 
             Tuple<Dictionary<string, string>, ResourceTreeNode> value = new Tuple<Dictionary<string, string>, ResourceTreeNode>(localeDict, localeTree);
