@@ -157,9 +157,9 @@ namespace EPDMCompanionMVC.Services
             // from overwriting it.
             if (!response.LocalizeDefaultColumns.HasValue)
             {
-                if (batchListing is IEdmBatchListingInternal inernaltype)
+                if (batchListing is IEdmBatchListingInternal internalListing)
                 {
-                    response.LocalizeDefaultColumns = inernaltype.LocalizeDefaultColumns;
+                    response.LocalizeDefaultColumns = internalListing.LocalizeDefaultColumns;
                 }
             }
             try
@@ -329,16 +329,16 @@ namespace EPDMCompanionMVC.Services
                     if (itm.ObjectType != EdmObjectType.EdmObject_Folder)
                     {
                         IEdmFile5 file = itm as IEdmFile5;
-                        // depdata is filled only when the file exposes IEdmFileInternal; otherwise
+                        // fileDate is filled only when the file exposes IEdmFileInternal; otherwise
                         // the file is listed with the minimum date.
-                        long size; object depdata = null;
-                        (file as IEdmFileInternal)?.InternalGetFileSizeAndDate(out size, out depdata);
+                        long size; object fileDate = null;
+                        (file as IEdmFileInternal)?.InternalGetFileSizeAndDate(out size, out fileDate);
 
                         history.AddFile(itm.ID);
 
                         // This listing is keyed by id, not by path as in the search-result
                         // overload.
-                        listing.AddFile(itm.ID, depdata == null ? DateTime.MinValue : DateTime.Parse(depdata.ToString()));
+                        listing.AddFile(itm.ID, fileDate == null ? DateTime.MinValue : DateTime.Parse(fileDate.ToString()));
                     }
                     else
                         listingFolders.AddFolder(itm.ID, 0, 1);
@@ -478,7 +478,6 @@ namespace EPDMCompanionMVC.Services
             IEnumerable<IEdmObject5> workingItems;
             FileListModel model = null;
             int local_count = page.Count;
-            int local_position = 0;
             int objectId;
             int local_size = batch_size;
             while (local_count > 0)
@@ -553,9 +552,9 @@ namespace EPDMCompanionMVC.Services
                         EdmListCol[] cols = null;
                         listing.CreateListEx(Settings.ColumnSetName, (int)(EdmCreateListFlags.EdmCLF_Columns), out cols);
                     }
-                    if (listing is IEdmBatchListingInternal inernaltype)
+                    if (listing is IEdmBatchListingInternal internalListing)
                     {
-                        response.LocalizeDefaultColumns = inernaltype.LocalizeDefaultColumns;
+                        response.LocalizeDefaultColumns = internalListing.LocalizeDefaultColumns;
                     }
                     listing.GetFiles2(out lfiles);
                     // Folders are added only after GetFiles2, so the file array is read before any
@@ -614,7 +613,6 @@ namespace EPDMCompanionMVC.Services
                 }
                 columnTiming.stopwatch.Stop();
                 model = null;
-                local_position += local_size;
                 local_count -= local_size;
                 // The last batch shrinks to whatever is left. Example: Count 250, batch 100 gives
                 // batches of 100, 100 and 50.
@@ -634,11 +632,7 @@ namespace EPDMCompanionMVC.Services
             Models.TimingEntry columnTiming = new Models.TimingEntry("Custom Columns");
             page.Timing.Add(modelTiming);
             page.Timing.Add(columnTiming);
-            List<ResultDelegate> delegates = new List<ResultDelegate>();
-            Models.FileListRequest request = new Models.FileListRequest();
             List<FileListModel> models = new List<FileListModel>();
-            List<IEdmBatchListing4> listings = new List<IEdmBatchListing4>();
-            List<IEdmHistory> histories = new List<IEdmHistory>();
 
             IEdmBatchListing4 listing;
             IEdmHistory history;
@@ -646,7 +640,6 @@ namespace EPDMCompanionMVC.Services
             IEnumerable<IEdmSearchResult5> workingItems;
             FileListModel model = null;
             int local_count = page.Count;
-            int local_position = 0;
             int objectId;
             int local_size = batch_size;
             while (local_count > 0)
@@ -729,9 +722,9 @@ namespace EPDMCompanionMVC.Services
                         EdmListCol[] cols = null;
                         listing.CreateListEx(Settings.ColumnSetName, (int)(EdmCreateListFlags.EdmCLF_Columns), out cols);
                     }
-                    if (listing is IEdmBatchListingInternal inernaltype)
+                    if (listing is IEdmBatchListingInternal internalListing)
                     {
-                        response.LocalizeDefaultColumns = inernaltype.LocalizeDefaultColumns;
+                        response.LocalizeDefaultColumns = internalListing.LocalizeDefaultColumns;
                     }
                     listing.GetFiles2(out lfiles);
                     foreach (int folderId in foldersIdsInBatch)
@@ -826,7 +819,6 @@ namespace EPDMCompanionMVC.Services
                     page.Error = "Aggregate History Batch Error: " + ex.Message;
                 }
 
-                local_position += local_size;
                 local_count -= local_size;
                 if (local_count < local_size)
                     local_size = local_count;
