@@ -14,7 +14,6 @@ using EPDMCompanionMVC.Services.WebApi;
 using EPDMCompanionMVC.Utilities;
 using EPDMCompanionMVC.Localization;
 using System.Net.Http;
-using System.Text;
 using Newtonsoft.Json;
 using System.IO;
 using EPDM.Interop.EdmInternal;
@@ -320,11 +319,10 @@ namespace EPDMCompanionMVC.Services
         /// </summary>
         public static IEdmSearch6 BuildSearch(PDM pdm, Models.FileListFilter searchFilter, object allVersions)
         {
-            IEdmSearch6 search = null;
             IEdmVault21 v21 = pdm.Vault as IEdmVault21;
             // CreateSearch2 is used when the vault exposes IEdmVault21; either result is cast to
             // IEdmSearch6, which throws if the object lacks that interface.
-            search = (IEdmSearch6)((v21 != null)
+            IEdmSearch6 search = (IEdmSearch6)((v21 != null)
                 ? v21.CreateSearch2()
                 : pdm.Vault.CreateSearch());
             if (!string.IsNullOrEmpty(searchFilter.Search))
@@ -1568,11 +1566,11 @@ namespace EPDMCompanionMVC.Services
                         // If the vault lacks IEdmVaultInternal2, results stays null and the later
                         // sort receives null.
                         results = new List<IEdmObject5>();
-                        object[] results_tmp;
-                        vaultInternal2.BrowseFolder(folderId, out results_tmp);
-                        if (results_tmp != null)
+                        object[] browsedObjects;
+                        vaultInternal2.BrowseFolder(folderId, out browsedObjects);
+                        if (browsedObjects != null)
                         {
-                            results = results_tmp.Cast<IEdmObject5>();
+                            results = browsedObjects.Cast<IEdmObject5>();
                         }
                     }
                 }
