@@ -73,22 +73,22 @@ namespace EPDMCompanionMVC.Services.DataCard
 
 					try
 					{
-						string[] jobNames;
+						string[] controllingValues;
 						// When the list depends on another variable, List is reset to empty and
 						// each controlling value gets its own list in Lists, keyed by that value.
-						if (internalControl.ControlledByVariableList(out jobNames))
+						if (internalControl.ControlledByVariableList(out controllingValues))
 						{
 							this.List = new List<object>();
-							foreach (string j in jobNames)
+							foreach (string controllingValue in controllingValues)
 							{
-								List<object> list = this.GetAliasList(internalControl, j);
+								List<object> list = this.GetAliasList(internalControl, controllingValue);
 								if (Lists == null)
 								{
 									Lists = new Dictionary<string, List<object>>();
 								}
 								// Add throws on a repeated key, which the catch below swallows,
 								// leaving Lists partly filled.
-								Lists.Add(j, list);
+								Lists.Add(controllingValue, list);
 							}
 						}
 					}
@@ -136,13 +136,13 @@ namespace EPDMCompanionMVC.Services.DataCard
 			// flags in Attribs.
 			this.SetAttributes(c);
 
-			int ID;
-			int PageIndex;
+			int parentId;
+			int pageIndex;
 
-			c.GetParentInfo(out ID, out PageIndex);
+			c.GetParentInfo(out parentId, out pageIndex);
 
-			this.ParentID = ID;
-			this.PageIndex = PageIndex;
+			this.ParentID = parentId;
+			this.PageIndex = pageIndex;
 		}
 
 		public int ID;
@@ -478,10 +478,10 @@ namespace EPDMCompanionMVC.Services.DataCard
 			IEdmCardControlInternal internalEdmCardControl = this.control as IEdmCardControlInternal;
 			if (internalEdmCardControl != null)
 			{
-				int controlByVariabled = internalEdmCardControl.ControlledByVariableID;
+				int controlledByVariableId = internalEdmCardControl.ControlledByVariableID;
 				// Only a positive ID is stored, so 0 means the control isn't driven by another
 				// variable.
-				setAttrib(controlByVariabled > 0, "ControlledByVariableID", controlByVariabled);
+				setAttrib(controlledByVariableId > 0, "ControlledByVariableID", controlledByVariableId);
             }
         }
 

@@ -384,8 +384,7 @@ namespace EPDMCompanionMVC.Services.DataCard
                             object date = null;
                             object[] varValues;
                             string[] configNames;
-                            EdmGetVarData versionVars;
-                            versionVars = new EdmGetVarData();
+                            EdmGetVarData versionVars = new EdmGetVarData();
                             IEdmEnumeratorVariable10 varEnum = file.File.GetEnumeratorVariable("") as IEdmEnumeratorVariable10;
                             if (varEnum != null)
                             {
@@ -468,9 +467,9 @@ namespace EPDMCompanionMVC.Services.DataCard
                     }
                     return invalidConfigs;
                 }
-                // tmpList is the same list as configs, not a copy; removing updated names leaves
+                // configsToRead is the same list as configs, not a copy; removing updated names leaves
                 // only the configurations that still need reading from the vault.
-                var tmpList = configs;
+                var configsToRead = configs;
                 foreach (var u in configUpdates)
                 {
                     var c = u.Item1;
@@ -479,9 +478,9 @@ namespace EPDMCompanionMVC.Services.DataCard
                     {
                         invalidConfigs.Add(c);
                     }
-                    tmpList.Remove(c);
+                    configsToRead.Remove(c);
                 }
-                CheckConfigsOnEmptyMandatory(tmpList, file, control.Variable.Name, invalidConfigs);
+                CheckConfigsOnEmptyMandatory(configsToRead, file, control.Variable.Name, invalidConfigs);
 
             } else
             {
@@ -708,12 +707,12 @@ namespace EPDMCompanionMVC.Services.DataCard
                         object idForUpdate = v.Item2;
                         updateTaskConfig.SetVar(file.File.ID, v.Item1, ref idForUpdate, item.Key, 0);
                     }
-                    EdmBatchError2[] errorsbc = null;
-                    updateTaskConfig.CommitUpdate(out errorsbc, edmCallback);
-                    if (errorsbc != null && errorsbc.Count() > 0)
+                    EdmBatchError2[] uniqueBatchErrors = null;
+                    updateTaskConfig.CommitUpdate(out uniqueBatchErrors, edmCallback);
+                    if (uniqueBatchErrors != null && uniqueBatchErrors.Count() > 0)
                     {
                         Dictionary<int, String> batchErrors = new Dictionary<int, string>();
-                        foreach (var e in errorsbc)
+                        foreach (var e in uniqueBatchErrors)
                         {
                             String strErrorCode = "";
                             String description = "";
@@ -786,8 +785,7 @@ namespace EPDMCompanionMVC.Services.DataCard
                 file.File.Refresh();
                 file.SetFileProperties(pdm, file.File);
                 IEdmBatchUnlock unlockTask = (IEdmBatchUnlock)pdm.Vault.CreateUtility(EdmUtility.EdmUtil_BatchUnlock);
-                EdmSelItem selItem;
-                selItem = new EdmSelItem();
+                EdmSelItem selItem = new EdmSelItem();
                 selItem.mlDocID = file.File.ID;
                 selItem.mlProjID = file.Folder.ID;
                 EdmSelItem[] selItems = {
