@@ -218,10 +218,10 @@ namespace EPDMCompanionMVC.Services.BOM
         private static List<string> GetConfigurations(IEdmFile13 file)
         {
             List<string> configs = new List<string>();
-            object configArray = null;
-            // The configuration names are read from the returned list by position; the ref array
-            // is not used.
-            IEdmStrLst5 cfgList = file.GetConfigurations(ref configArray);
+            object version = null;
+            // The configuration names are read from the returned list by position; version is
+            // left null.
+            IEdmStrLst5 cfgList = file.GetConfigurations(ref version);
             IEdmPos5 cfgPos = cfgList.GetHeadPosition();
             while (!cfgPos.IsNull)
             {
@@ -277,14 +277,14 @@ namespace EPDMCompanionMVC.Services.BOM
                     var id = layout.mlLayoutID;
 
 
-                    var pdmUser = vault as IEdmUserMgr7;
+                    var userMgr = vault as IEdmUserMgr7;
                     bool canUserAccessLayout = true;
                     // If the vault cannot be used as a user manager, every layout is treated as
                     // accessible.
-                    if (pdmUser != null)
+                    if (userMgr != null)
                     {
                         canUserAccessLayout = bomLayout.CanAccessLayout(id,
-                            pdmUser.GetLoggedInUser().ID);
+                            userMgr.GetLoggedInUser().ID);
                     }
                     if (canUserAccessLayout)
                     {
@@ -324,8 +324,6 @@ namespace EPDMCompanionMVC.Services.BOM
         private static void CreateBOMTree(BomListResponse model, BomColumn[] edmColumns,
             object[] edmRows, BomType bomType)
         {
-            int index = 0;
-
             var modelsEnum = edmRows.GetEnumerator();
             Func<int, List<BomItem>, bool> FillBomTreeRecursive = null;
             FillBomTreeRecursive = (treeLevel, siblings) =>
@@ -362,7 +360,6 @@ namespace EPDMCompanionMVC.Services.BOM
                             return false;
                         }
                     }
-                    index++;
                 }
                 return true;
             };
@@ -391,7 +388,6 @@ namespace EPDMCompanionMVC.Services.BOM
             var edmRowEnum = edmRows.GetEnumerator();
             while (edmRowEnum.MoveNext())
             {
-                var cell = edmRowEnum.Current as IEdmBomCell;
                 var cellLevel = (edmRowEnum.Current as IEdmBomCell).GetTreeLevel();
                 levels.Add(cellLevel);
             }

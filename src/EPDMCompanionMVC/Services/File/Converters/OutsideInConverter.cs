@@ -118,9 +118,9 @@ namespace EPDMCompanionMVC.Services.File.Converters
                                         {
                                             continue;
                                         }
-                                        object ppoutFolderPathID = null;
+                                        object version = null;
                                         object ppoutFolderPath = folderPath;
-                                        depFile.GetFileCopy(0, ref ppoutFolderPathID, ref ppoutFolderPath, 1, "");
+                                        depFile.GetFileCopy(0, ref version, ref ppoutFolderPath, 1, "");
                                         outDownloadedReferences.Add(folderPath + depFile.Name);
 
                                         DownloadReferences(depFile, target, ref outDownloadedReferences);
