@@ -122,9 +122,8 @@ namespace EPDMCompanionMVC.Utilities
                 IEdmVault17 v17 = pdm.Vault as IEdmVault17;
 
                 pdm.LoggedUsrInfo = principal;
-                int license = 1;
                 // A principal license of 0 maps to 1, and any other value maps to 2.
-                license = principal.License == 0 ? 1 : 2;
+                int license = principal.License == 0 ? 1 : 2;
 
                 IEdmVaultInternal2 v = pdm.Vault as IEdmVaultInternal2;
                 if (v != null)
@@ -140,10 +139,9 @@ namespace EPDMCompanionMVC.Utilities
                         if (HttpContext.Current?.Request != null)
                         {
                             string ip = HttpContext.Current.Request.UserHostAddress;
-                            string name = "";
 
                             v.SetClientMachineIP(ip);
-                            v.SetClientMachineName(name);
+                            v.SetClientMachineName("");
                         }
                     }
                 }
