@@ -36,9 +36,9 @@ namespace EPDMCompanionMVC.Utilities
                         folder = pdm.Vault.GetFolderFromPath(vaultpath);
                         // The parent is read with ?. before the null check, so a missing folder
                         // does not throw here.
-                        var parentpath = folder?.ParentFolder;
+                        var parentFolder = folder?.ParentFolder;
                         if (folder == null) item.Error = Localization.LocalizationManager.GetLocalizedString("Errors.VaultFolderNotFound");
-                        else parentpath.DeleteFolder(0, folder.ID, true);                        
+                        else parentFolder.DeleteFolder(0, folder.ID, true);                        
                     }
                     else
                     {
@@ -78,8 +78,7 @@ namespace EPDMCompanionMVC.Utilities
         public static string GetPDMErrorMessage(string pdmErrCode, string pdmErrMessage)
         {
             string message;
-            string key = "Errors.";
-            key += pdmErrCode;
+            string key = "Errors." + pdmErrCode;
 
             if ("E_EDM_LOGIN_FAILED" == pdmErrCode) { return Localization.LocalizationManager.GetLocalizedString("Dialogs.Login.Headers.LoginFailed"); }
             else if ("E_EDM_PERMISSION_DENIED" == pdmErrCode) { return Localization.LocalizationManager.GetLocalizedString("Errors.ActionNotAllowed"); }
