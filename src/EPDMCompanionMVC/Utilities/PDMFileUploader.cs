@@ -591,11 +591,10 @@ namespace EPDMCompanionMVC.Utilities
 
                         // Case: Vault name is *included* or *not* in vault path.
                         string relativeUploadFolder = u.VaultPath.Length > 0 ? u.VaultPath : pdm.Vault.Name;
-                        string newRelativePath = "";
                         // Only the first occurrence of the upload folder followed by a backslash
                         // is removed. For example, "Proj\\Sub\\a.sldprt" becomes "Sub\\a.sldprt".
                         Regex rgx = new Regex(Regex.Escape(relativeUploadFolder + "\\"));
-                        newRelativePath = rgx.Replace(u.RelativePath, "", 1);
+                        string newRelativePath = rgx.Replace(u.RelativePath, "", 1);
 
                         // Set re-written relative path
                         rpath = Path.Combine(folderPath, newRelativePath);
@@ -1757,7 +1756,7 @@ namespace EPDMCompanionMVC.Utilities
 
             #region CutListItem Extra Data
             IEdmRefItemInternal intRefItem = refItem as IEdmRefItemInternal;
-            var internalValue = null as object;
+            object internalValue = null;
             if (null != intRefItem)
             {
                 if (outModel.Type == FileModelType.CutListItem)
@@ -2264,7 +2263,7 @@ namespace EPDMCompanionMVC.Utilities
 
                                     object foundHasBlocker;
                                     result.GetProperty(RefPropBlockingError, out foundHasBlocker);
-                                    proceed = (bool)foundHasBlocker ? true : false;
+                                    proceed = (bool)foundHasBlocker;
                                     break;
                                 }
                             }
