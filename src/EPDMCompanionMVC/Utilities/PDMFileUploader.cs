@@ -1464,13 +1464,13 @@ namespace EPDMCompanionMVC.Utilities
             string sPath = foundPath.ToString();
             if (sPath != null && sPath.Length > 0)
             {
-                string[] fpointer = foundPath.ToString().Split('\\');
+                string[] pathSegments = foundPath.ToString().Split('\\');
                 string fpath = "";
                 bool foundDirAdded = false;
-                for (int n = 0; n < fpointer.Length; ++n)
+                for (int n = 0; n < pathSegments.Length; ++n)
                 {
                     //Tag with <b> in case of an added path:
-                    string target = fpath + fpointer[n];
+                    string target = fpath + pathSegments[n];
                     if (!foundDirAdded)
                     {
                         foundDirAdded = dataUsed.NewlyCreatedPaths.ContainsKey(target);
@@ -1478,18 +1478,18 @@ namespace EPDMCompanionMVC.Utilities
                     // Once a segment matches a newly created folder, that segment and every later
                     // one are wrapped in bold tags. Only the prefixes are tested, not the later
                     // segments.
-                    fpath += foundDirAdded ? "<b>" + fpointer[n] + "</b>" : fpointer[n];
-                    fpath += n < fpointer.Length - 1 ? "\\" : "";
+                    fpath += foundDirAdded ? "<b>" + pathSegments[n] + "</b>" : pathSegments[n];
+                    fpath += n < pathSegments.Length - 1 ? "\\" : "";
                 }
                              
-                string name = pdm.Vault.Name;
+                string vaultName = pdm.Vault.Name;
 
                 string uploadFolder = dataUsed.RelativeUploadFolder.CompareTo("") != 0 ? dataUsed.RelativeUploadFolder : pdm.Vault.Name;
                 // When the path does not contain the upload folder, the vault name is used as the
                 // anchor instead.
                 if (-1 == fpath.IndexOf(uploadFolder))
                 {
-                    sPath = name;
+                    sPath = vaultName;
                 }
                 else
                 {
@@ -1497,7 +1497,7 @@ namespace EPDMCompanionMVC.Utilities
                 }
 
                 // Turns D:\PDM\Vault\Folder2\Folder3 into \Folder2\Folder3
-                string rootPath = pdm.Vault.RootFolderPath.Substring(0, pdm.Vault.RootFolderPath.Length - name.Length);
+                string rootPath = pdm.Vault.RootFolderPath.Substring(0, pdm.Vault.RootFolderPath.Length - vaultName.Length);
                 fpath = fpath.Substring(rootPath.Length - 1);
 
                 // Turns \Folder2\Folder3 into \Folder3
