@@ -92,9 +92,8 @@ namespace EPDMCompanionMVC.Controllers
 						loginForm = javaScriptSerializer.Deserialize<LoginForm>(httpCookie.Value);
 					}
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
-					string text = ex.Message;
 				}
 			}
 			// Remembered details are dropped when the requested vault differs from the remembered
