@@ -309,7 +309,7 @@ namespace EPDMCompanionMVC.Controllers
 						error = "WIN_LOGIN_DISABLED"
 					});
 				}
-				HttpCookie httpCookie = base.Request.Cookies["WINAUTH_TOKEN"];
+				HttpCookie httpCookie = base.Request.Cookies[SessionController.WINAUTH_COOKIE_NAME];
 				if (httpCookie == null || string.IsNullOrEmpty(httpCookie.Value))
 				{
 					string errorCode = "NO_TOKEN";
@@ -379,7 +379,7 @@ namespace EPDMCompanionMVC.Controllers
 				this.SetupAuthenticatedSession(pdm, vaultPrincipalBase);
 				// The token is single-use. It is expired on the same path "/" it is read from, so
 				// a reload cannot replay it.
-				HttpCookie expiredTokenCookie = new HttpCookie("WINAUTH_TOKEN")
+				HttpCookie expiredTokenCookie = new HttpCookie(SessionController.WINAUTH_COOKIE_NAME)
 				{
 					Expires = DateTime.Now.AddDays(-1.0),
 					HttpOnly = true,
@@ -570,7 +570,7 @@ namespace EPDMCompanionMVC.Controllers
 				// it needs the same path, and a root app must not produce "//WinAuth".
 				string appPath = (base.Request.ApplicationPath == "/") ? "" : base.Request.ApplicationPath;
 				string path = appPath + "/WinAuth";
-				HttpCookie challengeCookie = new HttpCookie("WinAuthChallengeSent")
+				HttpCookie challengeCookie = new HttpCookie(SessionController.WINAUTH_CHALLENGE_COOKIE)
 				{
 					Path = path,
 					Expires = DateTime.Now.AddDays(-1.0),
@@ -578,7 +578,7 @@ namespace EPDMCompanionMVC.Controllers
 					Secure = base.Request.IsSecureConnection
 				};
 				base.Response.Cookies.Add(challengeCookie);
-				HttpCookie tokenCookie = new HttpCookie("WINAUTH_TOKEN")
+				HttpCookie tokenCookie = new HttpCookie(SessionController.WINAUTH_COOKIE_NAME)
 				{
 					Path = "/",
 					Expires = DateTime.Now.AddDays(-1.0),
