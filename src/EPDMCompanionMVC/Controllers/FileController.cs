@@ -231,10 +231,9 @@ namespace EPDMCompanionMVC.Controllers
 
                 if (format == FileFormat.SolidWorks || format == FileFormat.WebGLSupported)
                 {
-                    string imagePath = "";
                     // The thumbnail sits next to the cached file as "<hash>.png". When it already
                     // exists, rendering is skipped.
-                    imagePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(serverRoot + queryResult), cachedFile.Hash + ".png");
+                    string imagePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(serverRoot + queryResult), cachedFile.Hash + ".png");
                     if (!System.IO.File.Exists(imagePath))
                     {
                         var cachedPath = GetFile(path, cachedFile.Hash);
@@ -338,8 +337,7 @@ namespace EPDMCompanionMVC.Controllers
             // Same identity as in PreviewInfo: model, vault, session and user. This ensures both
             // paths reuse one cached conversion.
             var cachedFile = new CachedFile(data.Model, pdm.Vault.Name, HttpContext.Session.SessionID, pdm.User.ID.ToString());
-            CachedFile convertedFile = null;
-            convertedFile = FileService.GetHtmlPreviewFile(pdm.Vault, cachedFile, UrlHelper.GenerateContentUrl("~/lib/outsideinassets", HttpContext));
+            CachedFile convertedFile = FileService.GetHtmlPreviewFile(pdm.Vault, cachedFile, UrlHelper.GenerateContentUrl("~/lib/outsideinassets", HttpContext));
 
             // Defaults hold when no conversion is available. Error hides the viewer, Converting
             // turns polling on, and any other status shows the result.
@@ -447,8 +445,7 @@ namespace EPDMCompanionMVC.Controllers
                 }
 
                 var cachedFile = new CachedFile(data.Model, pdm.Vault.Name, HttpContext.Session.SessionID, pdm.User.ID.ToString());
-                CachedFile convertedFile = null;
-                convertedFile = FileService.GetHtmlPreviewFile(pdm.Vault, cachedFile, UrlHelper.GenerateContentUrl("~/lib/outsideinassets", HttpContext));
+                CachedFile convertedFile = FileService.GetHtmlPreviewFile(pdm.Vault, cachedFile, UrlHelper.GenerateContentUrl("~/lib/outsideinassets", HttpContext));
 
                 if (convertedFile != null)
                 {
