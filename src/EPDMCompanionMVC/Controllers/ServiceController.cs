@@ -467,9 +467,7 @@ namespace EPDMCompanionMVC.Controllers
             string filetempserverpath = Server.MapPath("~" + filetemppath);
 
             DownloadWithCopyTree(pdm, ref downloadParams, filetempserverpath, filetemppath, HttpContext.Session.SessionID);
-            DownloadParam param;
-
-            param = downloadParams.files[0];
+            DownloadParam param = downloadParams.files[0];
 
             var arr = new[] { new { ID = -1, param.ItemName, param.ItemPath, DownloadLocation = CleanUrl(param.DownloadLocation), param.Succeeded, param.Error, Download = true } };
 
