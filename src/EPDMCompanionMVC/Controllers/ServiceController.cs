@@ -54,8 +54,8 @@ namespace EPDMCompanionMVC.Controllers
                 }
                 else
                 {
-                    object[] s = new object[1] { new { folder.Error } };
-                    return GenerateServiceResultJSON(0, s, true);
+                    object[] errorResults = new object[1] { new { folder.Error } };
+                    return GenerateServiceResultJSON(0, errorResults, true);
                 }
             }
         }
