@@ -163,7 +163,8 @@ namespace EPDMCompanionMVC.Controllers
 						if (((pdm != null) ? pdm.Vault : null) != null)
 						{
 							IEdmUserMgr5 userMgr = pdm.Vault as IEdmUserMgr5;
-							if (userMgr != null && userMgr.GetLoggedInUser() != null && string.Compare(userMgr.GetLoggedInUser().Name, login.Username, true) == 0)
+							IEdmUser5 loggedInUser = (userMgr != null) ? userMgr.GetLoggedInUser() : null;
+							if (loggedInUser != null && string.Compare(loggedInUser.Name, login.Username, true) == 0)
 							{
 								me.SetPDM(pdm);
 								return true;
