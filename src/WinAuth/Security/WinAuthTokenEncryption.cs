@@ -14,11 +14,6 @@ namespace WinAuth.Security
         private static readonly byte[] EncryptionKey;
         private static readonly byte[] SigningKey;
 
-        /// <summary>
-        /// Where the keys were loaded from: web.config, as there are no built-in keys
-        /// </summary>
-        private static string _keySource;
-
         static WinAuthTokenEncryption()
         {
             EncryptionKey = GetConfiguredKey("EncryptionKey", 32);
@@ -36,7 +31,6 @@ namespace WinAuth.Security
                     key = HexToBytes(configured);
                     if (key.Length == expectedLength)
                     {
-                        _keySource = "web.config";
                         return key;
                     }
                 }
